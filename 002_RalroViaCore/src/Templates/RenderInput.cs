@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using RalroVia.Core.Models;
+
+namespace RalroVia.Core.Templates;
+
+/// <summary>
+/// Logo and Accent default to null, so callers may omit them.
+/// </summary>
+public sealed record RenderInput(
+    DocData Doc,
+    Totals Totals,
+    PdfLabels Labels,
+    IReadOnlyList<string> Footer,
+    string NumberText,
+    byte[]? Logo = null,
+    string? Accent = null
+);

@@ -4,7 +4,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 
-namespace RalroVia.Core.Pdf;
+namespace RalroVia.Core.Engine;
 
 /// <summary>
 /// The PdfSharp 6 primitives the engines need: reference resolution,

@@ -2,7 +2,7 @@ using PdfSharp.Pdf.IO;
 using PdfSharp.Pdf.Security;
 using RalroVia.Core.Pdfium;
 
-namespace RalroVia.Core.Pdf;
+namespace RalroVia.Core.Engine;
 
 /// <summary>
 /// Document encryption. PDFsharp encrypts on save with AES-256; removal is

@@ -1,4 +1,4 @@
-namespace RalroVia.Core.Pdf;
+namespace RalroVia.Core.Engine;
 
 /// <summary>
 /// What a document asks for to open and what it allows.

@@ -103,6 +103,7 @@ internal static class Native
     [DllImport(Dll)] public static extern int FPDF_SaveAsCopy(nint doc, ref FpdfFileWrite fileWrite, int flags);
 
     // Form type
+    public const int FORMTYPE_NONE = 0;
     [DllImport(Dll)] public static extern int FPDF_GetFormType(nint doc);
 
     // Pages
@@ -299,6 +300,8 @@ internal static class Native
     [DllImport(Dll)] public static extern int FPDFAnnot_GetSubtype(nint annot);
     [DllImport(Dll)] public static extern int FPDFAnnot_GetRect(nint annot, out FsRectF rect);
     [DllImport(Dll)] public static extern int FPDFAnnot_SetRect(nint annot, ref FsRectF rect);
+    public const int FPDFANNOT_COLORTYPE_Color = 0;
+    public const int FPDFANNOT_COLORTYPE_InteriorColor = 1;
     [DllImport(Dll)] public static extern int FPDFAnnot_GetColor(nint annot, int type, out uint r, out uint g, out uint b, out uint a);
     [DllImport(Dll)] public static extern int FPDFAnnot_SetColor(nint annot, int type, uint r, uint g, uint b, uint a);
     [DllImport(Dll)] public static extern uint FPDFAnnot_GetStringValue(nint annot, byte[] key, byte[]? buffer, uint buflen);

@@ -26,14 +26,14 @@ public static class PdfSecurity
         settings.OwnerPassword = string.IsNullOrEmpty(o.OwnerPassword)
             ? Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16))
             : o.OwnerPassword;
-        settings.PermitPrint = o.AllowPrint;
+        settings.PermitPrint = o.Print;
         // Full-quality printing is granted only together with printing.
-        settings.PermitFullQualityPrint = o.AllowPrint && o.AllowHighQualityPrint;
-        settings.PermitModifyDocument = o.AllowModify;
-        settings.PermitExtractContent = o.AllowCopy;
-        settings.PermitAnnotations = o.AllowAnnotations;
-        settings.PermitFormsFill = o.AllowForms;
-        settings.PermitAssembleDocument = o.AllowAssemble;
+        settings.PermitFullQualityPrint = o.Print && o.PrintHighRes;
+        settings.PermitModifyDocument = o.ModifyContent;
+        settings.PermitExtractContent = o.ExtractText;
+        settings.PermitAnnotations = o.ModifyAnnotations;
+        settings.PermitFormsFill = o.FillForms;
+        settings.PermitAssembleDocument = o.Assemble;
         doc.SecurityHandler.SetEncryptionToV5(true);
         using var saved = new MemoryStream();
         doc.Save(saved, false);

@@ -1,0 +1,113 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO.Compression;
+using System.Runtime.InteropServices;
+using PdfSharp.Pdf;
+
+namespace RalroVia.Core.Content;
+
+/// <summary>Images from BGRA pixels: PNG and JPEG files, and image XObjects in a PDF.</summary>
+public static class ImageXObject
+{
+    /// <summary>An RGBA PNG (8 bits a channel).</summary>
+    public static byte[] Png(byte[] bgra, int w, int h)
+    {
+        var raw = new byte[(w * 4 + 1) * h];
+        for (int y = 0; y < h; y++)
+        {
+            int o = y * (w * 4 + 1) + 1;
+            for (int x = 0; x < w; x++)
+            {
+                int i = (y * w + x) * 4, j = o + x * 4;
+                raw[j] = bgra[i + 2]; raw[j + 1] = bgra[i + 1]; raw[j + 2] = bgra[i]; raw[j + 3] = bgra[i + 3];
+            }
+        }
+        using var ms = new MemoryStream();
+        ms.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);
+        var ihdr = new byte[13];
+        BigEndian(ihdr, 0, (uint)w); BigEndian(ihdr, 4, (uint)h);
+        ihdr[8] = 8; ihdr[9] = 6;
+        Chunk(ms, "IHDR", ihdr);
+        using (var z = new MemoryStream())
+        {
+            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) zs.Write(raw);
+            Chunk(ms, "IDAT", z.ToArray());
+        }
+        Chunk(ms, "IEND", []);
+        return ms.ToArray();
+    }
+
+    static void BigEndian(byte[] b, int at, uint v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
+
+    static void Chunk(Stream s, string type, byte[] data)
+    {
+        var head = new byte[8];
+        BigEndian(head, 0, (uint)data.Length);
+        for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
+        s.Write(head);
+        s.Write(data);
+        uint crc = Crc(Crc(0xFFFFFFFF, head.AsSpan(4)), data) ^ 0xFFFFFFFF;
+        var c = new byte[4];
+        BigEndian(c, 0, crc);
+        s.Write(c);
+    }
+
+    static uint Crc(uint crc, ReadOnlySpan<byte> data)
+    {
+        foreach (byte b in data)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+        }
+        return crc;
+    }
+
+    /// <summary>A baseline JPEG at the given quality (1–100).</summary>
+    public static byte[] Jpeg(byte[] bgra, int w, int h, int quality)
+    {
+        using var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+        for (int y = 0; y < h; y++) Marshal.Copy(bgra, y * w * 4, data.Scan0 + y * data.Stride, w * 4);
+        bmp.UnlockBits(data);
+        var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+        using var args = new EncoderParameters(1);
+        args.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
+        using var ms = new MemoryStream();
+        bmp.Save(ms, codec, args);
+        return ms.ToArray();
+    }
+
+    public static bool IsJpeg(byte[] data) => data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF;
+
+    /// <summary>Pixel size of an image file (PNG, JPEG, BMP, GIF, TIFF).</summary>
+    public static (int W, int H) Size(byte[] image)
+    {
+        using var img = Image.FromStream(new MemoryStream(image));
+        return (img.Width, img.Height);
+    }
+
+    /// <summary>An RGB image XObject (Flate), already added to the document as an indirect object.</summary>
+    public static PdfDictionary FromBgra(PdfDocument doc, byte[] bgra, int w, int h, int stride)
+    {
+        var rgb = new byte[w * h * 3];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+            {
+                int i = y * stride + x * 4, j = (y * w + x) * 3;
+                rgb[j] = bgra[i + 2]; rgb[j + 1] = bgra[i + 1]; rgb[j + 2] = bgra[i];
+            }
+        using var z = new MemoryStream();
+        using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) zs.Write(rgb);
+        var d = new PdfDictionary(doc);
+        d.CreateStream(z.ToArray());
+        d.Elements["/Type"] = new PdfName("/XObject");
+        d.Elements["/Subtype"] = new PdfName("/Image");
+        d.Elements["/Width"] = new PdfInteger(w);
+        d.Elements["/Height"] = new PdfInteger(h);
+        d.Elements["/ColorSpace"] = new PdfName("/DeviceRGB");
+        d.Elements["/BitsPerComponent"] = new PdfInteger(8);
+        d.Elements["/Filter"] = new PdfName("/FlateDecode");
+        doc.Internals.AddObject(d);
+        return d;
+    }
+}

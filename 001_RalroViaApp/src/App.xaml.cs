@@ -6,7 +6,7 @@ namespace RalroVia.App;
 
 public partial class App : Application
 {
-    public static App Current => (App)Application.Current;
+    public static new App Current => (App)Application.Current;
     public static MainWindow Main { get; private set; } = null!;
     public static DispatcherQueue UiQueue { get; private set; } = null!;
 

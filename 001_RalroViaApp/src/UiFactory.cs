@@ -7,13 +7,18 @@ using FontWeights = Microsoft.UI.Text.FontWeights;
 
 namespace RalroVia.App;
 
-public static class UiFactory
+public static partial class Ui
 {
     /// <summary>
     /// Unwrapped text is trimmed with an ellipsis. Wrapped text is never trimmed.
     /// </summary>
-    public static TextBlock Text(string s, double size = 12, string brush = "Text", FontWeight? weight = null, TextWrapping wrap = TextWrapping.NoWrap)
+    public static TextBlock Text(string s, double size = 12, string brush = "Text", FontWeight? weight = null, TextWrapping wrap = TextWrapping.NoWrap,
+        string? color = null, bool bold = false, TextWrapping? textWrapping = null)
     {
+        // color and textWrapping are other names for brush and wrap; bold is a bold weight.
+        brush = color ?? brush;
+        wrap = textWrapping ?? wrap;
+        if (bold) weight ??= FontWeights.Bold;
         var t = new TextBlock { Text = s, FontSize = size, FontWeight = weight ?? FontWeights.Normal, TextWrapping = wrap,
             TextTrimming = wrap == TextWrapping.NoWrap ? TextTrimming.CharacterEllipsis : TextTrimming.None,
             VerticalAlignment = VerticalAlignment.Center };
@@ -83,13 +88,15 @@ public static class UiFactory
         return s;
     }
 
-    public static Button Button(string label, Action onClick, bool accent = false, string? icon = null)
+    /// <param name="primary">The same accent look as <paramref name="accent"/>.</param>
+    /// <param name="pill">Rounded ends; false gives the standard control corners.</param>
+    public static Button Button(string label, Action onClick, bool accent = false, string? icon = null, bool pill = true, bool primary = false)
     {
         // Without an icon the plain label string becomes the content.
         var content = icon == null ? (object)label
             : Row(6, Icons.Image(icon, 16), Text(label));
-        var b = new Button { Content = content, Padding = new Thickness(14, 6, 14, 7), CornerRadius = new CornerRadius(8) };
-        if (accent) b.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
+        var b = new Button { Content = content, Padding = new Thickness(14, 6, 14, 7), CornerRadius = new CornerRadius(pill ? 8 : 4) };
+        if (accent || primary) b.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
         b.Click += (_, _) => onClick();
         return b;
     }
@@ -184,8 +191,10 @@ public static class UiFactory
         return e;
     }
 
-    public static MenuFlyoutItem MenuItem(string label, Action a, string? icon = null, string? shortcut = null, bool enabled = true)
+    /// <param name="keys">Another name for <paramref name="shortcut"/>.</param>
+    public static MenuFlyoutItem MenuItem(string label, Action a, string? icon = null, string? shortcut = null, bool enabled = true, string? keys = null)
     {
+        shortcut ??= keys;
         var m = new MenuFlyoutItem { Text = label, IsEnabled = enabled };
         if (icon != null) m.Icon = new ImageIcon { Source = Icons.Source(icon, 16) };
         // This only shows the shortcut text in the menu; it registers no keyboard accelerator.

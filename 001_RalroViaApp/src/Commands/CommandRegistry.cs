@@ -136,7 +136,7 @@ public sealed class CommandRegistry
     private bool Run(string id, bool textFocus)
     {
         var c = _cmds[id];
-        if (textFocus && c.Scope != CommandScope.Global) return false;
+        if (textFocus && c.Scope != KeyScope.Global) return false;
         if (!CanExecute(c)) return true; // swallow the shortcut even when the command is disabled
         _ = Execute(id);
         return true;

@@ -286,7 +286,7 @@ public static class RibbonLayout
         {
             new RibbonGroup("grp.properties", new[] { S("fmt.exclusive", "E"), S("hand.inertial", "I"),
                 S("hand.selecttext", "S"), L("fmt.properties", "P") }),
-        }, contextual: true),
+        }, Contextual: true),
 
         new("format.tool", "Y 1", new[]
         {
@@ -295,7 +295,7 @@ public static class RibbonLayout
             new("grp.textformat", new[] { S("fmt.font", "T F"), S("fmt.fontsize", "T S"), S("fmt.fontcolor", "T C") }),
             new("grp.properties", new[] { L("fmt.keepselected", "K"), S("fmt.exclusive", "E"),
                 S("fmt.makedefault", "D"), L("fmt.properties", "P") }),
-        }, contextual: true),
+        }, Contextual: true),
 
         new("format.sel", "Y 1", new[]
         {
@@ -307,13 +307,13 @@ public static class RibbonLayout
                 S("fmt.resetpopup", "P R"), S("comments.reply", "R"), S("comments.status", "T") }),
             new("grp.optionalcontent", new[] { S("fmt.layer", "Y L") }),
             new("grp.properties", new[] { L("fmt.properties", "P") }),
-        }, contextual: true),
+        }, Contextual: true),
 
         new("format.field", "Y 1", new[]
         {
             new RibbonGroup("grp.fieldprops", new[] { L("form.properties", "P"), S("form.deletefield", "D"),
                 S("form.taborder", "T"), S("pane.fields", "V F") }),
-        }, contextual: true),
+        }, Contextual: true),
 
         new("arrange", "Y 2", new[]
         {
@@ -330,6 +330,6 @@ public static class RibbonLayout
             new("grp.zorder", new[] { S("arr.forward", "O"), S("arr.front", "F"),
                 S("arr.backward", "A"), S("arr.back", "B") }),
             new("grp.transform", new[] { S("arr.transform", "Y P"), S("arr.duplicate", "Y Q"), S("edit.delete", "Y R") }),
-        }, contextual: true),
+        }, Contextual: true),
     };
 }

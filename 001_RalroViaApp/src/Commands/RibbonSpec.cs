@@ -1,6 +1,6 @@
 namespace RalroVia.App.Commands;
 
-public enum ItemSize { Small, Medium, Large }
+public enum ItemSize { Small, Medium, Large, Icon }
 
 /// <summary>One slot on the ribbon. The command supplies the label, icon and action.</summary>
 public sealed record RibbonItem(string Id, ItemSize Size = ItemSize.Small, string Keytip = "", string[]? More = null);

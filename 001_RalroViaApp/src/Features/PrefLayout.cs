@@ -2,7 +2,6 @@ using System.Globalization;
 using Windows.Storage.Pickers;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using RalroVia.App.Documents;
 using WinRT.Interop;
 
 namespace RalroVia.App.Features;
@@ -66,7 +65,7 @@ public static class PrefLayout
     /// one leave the action to whatever handles the key, and buttons with one carry a dotted
     /// command name such as "help.updates".
     /// </summary>
-    static PrefItem B(string key, string? command = null) => new(PrefKind.Button, key, command: command);
+    static PrefItem B(string key, string? command = null) => new(PrefKind.Button, key, Command: command);
     /// <summary>
     /// A note carries only its key and holds no value of its own.
     /// </summary>

@@ -1,8 +1,7 @@
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
-    using System;
-    using System.Globalization;
-    using System.Runtime.CompilerServices;
+    // global:: because inside Microsoft.Windows a plain "System" means Microsoft.Windows.System.
+    using global::System.Runtime.CompilerServices;
 
     internal class AutoInitialize
     {
@@ -19,8 +18,16 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System;
-    using System.Globalization;
+    using global::System;
+    using global::System.Globalization;
+    using global::System.Runtime.InteropServices;
+
+    internal static class NativeMethods
+    {
+        /// <summary>Does nothing itself; calling it makes the loader bring in the Windows App Runtime.</summary>
+        [DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+    }
 
     internal class AutoInitialize
     {

@@ -1,0 +1,163 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+
+namespace RalroVia.App;
+
+/// <summary>
+/// The program's dialogs: messages, questions, a line of input, custom content, and the file and
+/// folder pickers, all bound to the main window. WinUI shows one ContentDialog at a time, so
+/// dialogs wait for the one before them.
+/// </summary>
+public static class Dialogs
+{
+    private static readonly SemaphoreSlim One = new(1, 1);
+
+    private static XamlRoot Root => App.Main.Content.XamlRoot;
+
+    /// <summary>A dialog around custom content; empty or null button texts leave that button out.</summary>
+    public static ContentDialog Make(string title, object content, string? primary = null, string? secondary = null, string? close = null)
+        => new()
+        {
+            Title = title,
+            Content = content,
+            PrimaryButtonText = primary ?? "",
+            SecondaryButtonText = secondary ?? "",
+            CloseButtonText = close ?? "",
+            DefaultButton = string.IsNullOrEmpty(primary) ? ContentDialogButton.None : ContentDialogButton.Primary,
+        };
+
+    public static async Task<ContentDialogResult> ShowAsync(ContentDialog d)
+    {
+        await One.WaitAsync();
+        try
+        {
+            d.XamlRoot ??= Root;
+            d.RequestedTheme = Theme.IsDark ? ElementTheme.Dark : ElementTheme.Light;
+            return await DialogService.Current.Run(d);
+        }
+        finally { One.Release(); }
+    }
+
+    public static async Task Message(string title, string text)
+        => await ShowAsync(Make(title, Body(text), null, null, L.T("ui.ok")));
+
+    /// <summary>A message without a title.</summary>
+    public static Task Plain(string text) => Message("", text);
+
+    /// <summary>True for the confirm button, false for cancel or Esc.</summary>
+    public static async Task<bool> Confirm(string title, string text, string? ok = null, string? cancel = null)
+        => await ShowAsync(Make(title, Body(text), ok ?? L.T("ui.ok"), null, cancel ?? L.T("ui.cancel")))
+           == ContentDialogResult.Primary;
+
+    /// <summary>One line of input; null when cancelled.</summary>
+    public static async Task<string?> Input(string title, string label, string value = "", string? placeholder = null)
+    {
+        var box = new TextBox { Header = label, Text = value, PlaceholderText = placeholder ?? "", MinWidth = 320, AcceptsReturn = false };
+        box.Loaded += (_, _) => { box.Focus(FocusState.Programmatic); box.SelectAll(); };
+        var d = Make(title, box, L.T("ui.ok"), null, L.T("ui.cancel"));
+        box.KeyDown += (_, e) =>
+        {
+            if (e.Key != Windows.System.VirtualKey.Enter) return;
+            e.Handled = true;
+            DialogService.Current.Close(ContentDialogResult.Primary);
+        };
+        return await ShowAsync(d) == ContentDialogResult.Primary ? box.Text : null;
+    }
+
+    /// <summary>A text as a file-type label: one line.</summary>
+    public static string ML(string text) => string.Join(" ", text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+
+    private static TextBlock Body(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap, MaxWidth = 520, IsTextSelectionEnabled = true };
+
+    // ---------- pickers ----------
+
+    private static IEnumerable<string> Filter(string[] exts)
+    {
+        var list = exts.Select(e => e == "*" || e.StartsWith('.') ? e : "." + e).ToList();
+        return list.Count == 0 ? ["*"] : list;
+    }
+
+    public static async Task<string?> PickFile(params string[] exts)
+    {
+        var p = new FileOpenPicker();
+        InitializeWithWindow.Initialize(p, App.Main.Hwnd);
+        foreach (var e in Filter(exts)) p.FileTypeFilter.Add(e);
+        var f = await p.PickSingleFileAsync();
+        return f?.Path;
+    }
+
+    /// <summary>The picked files; empty when cancelled.</summary>
+    public static async Task<List<string>> PickFiles(bool multiple, params string[] exts)
+    {
+        if (!multiple) return await PickFile(exts) is { } one ? [one] : [];
+        var p = new FileOpenPicker();
+        InitializeWithWindow.Initialize(p, App.Main.Hwnd);
+        foreach (var e in Filter(exts)) p.FileTypeFilter.Add(e);
+        var files = await p.PickMultipleFilesAsync();
+        return files.Select(f => f.Path).ToList();
+    }
+
+    public static async Task<string?> PickFolder()
+    {
+        var p = new FolderPicker();
+        InitializeWithWindow.Initialize(p, App.Main.Hwnd);
+        p.FileTypeFilter.Add("*");
+        var f = await p.PickSingleFolderAsync();
+        return f?.Path;
+    }
+
+    /// <summary>Asks where to save <paramref name="name"/>; null when cancelled.</summary>
+    public static async Task<string?> SaveFile(string name, string typeLabel, params string[] exts)
+    {
+        var p = new FileSavePicker { SuggestedFileName = Path.GetFileNameWithoutExtension(name) };
+        InitializeWithWindow.Initialize(p, App.Main.Hwnd);
+        var types = Filter(exts).Where(e => e != "*").ToList();
+        if (types.Count == 0 && Path.GetExtension(name) is { Length: > 0 } own) types.Add(own);
+        p.FileTypeChoices.Add(typeLabel.Length > 0 ? typeLabel : string.Join(", ", types), types);
+        var f = await p.PickSaveFileAsync();
+        return f?.Path;
+    }
+
+    /// <summary>A plain dialog with a caller-made content and one confirm button (print).</summary>
+    public sealed class FormDialog(XamlRoot root, string title, UIElement content, string primary)
+    {
+        private readonly ContentDialog _d = new()
+        {
+            XamlRoot = root, Title = title, Content = content,
+            PrimaryButtonText = primary, CloseButtonText = L.T("ui.cancel"), DefaultButton = ContentDialogButton.Primary,
+        };
+
+        public Task<ContentDialogResult> ShowAsync() => Dialogs.ShowAsync(_d);
+    }
+}
+
+/// <summary>The dialog on screen, so code inside it can close it with a result.</summary>
+public sealed class DialogService
+{
+    public static DialogService Current { get; } = new();
+
+    private ContentDialog? _shown;
+    private ContentDialogResult? _forced;
+
+    internal async Task<ContentDialogResult> Run(ContentDialog d)
+    {
+        _shown = d;
+        _forced = null;
+        try
+        {
+            var r = await d.ShowAsync();
+            return _forced ?? r;
+        }
+        finally { _shown = null; }
+    }
+
+    /// <summary>Closes the dialog on screen as if <paramref name="r"/> had been pressed.</summary>
+    public void Close(ContentDialogResult r)
+    {
+        if (_shown == null) return;
+        _forced = r;
+        _shown.Hide();
+    }
+}

@@ -1,0 +1,4 @@
+namespace RalroVia.App;
+
+/// <summary>How a status message is shown.</summary>
+public enum StatusSeverity { Info, Success, Warning, Error }

@@ -17,12 +17,9 @@ using RalroVia.Core.Editing;
 using RalroVia.Core.Engine;
 using RalroVia.Core.Forms;
 using RalroVia.Core.Model;
-using RalroVia.Core.Ocr;
 using RalroVia.Core.Ops;
 using RalroVia.Core.Pdfium;
-using RalroVia.Core.Render;
 using RalroVia.Core.Security;
-using RalroVia.Core.Signing;
 
 namespace RalroVia.App.Commands;
 

@@ -5,15 +5,11 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
-using RalroVia.Core.Annotation;
 using RalroVia.Core.Conversion;
 using RalroVia.Core.Forms;
-using RalroVia.Core.Forms.Actions;
 using RalroVia.Core.Model;
-using RalroVia.Core.Ocr;
 using RalroVia.Core.Ops;
 using RalroVia.Core.Pdfium;
-using RalroVia.Core.Scan;
 
 namespace RalroVia.App.Commands;
 

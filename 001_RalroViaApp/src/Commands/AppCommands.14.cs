@@ -10,12 +10,9 @@ using RalroVia.App.Features;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Annotations;
-using RalroVia.Core.Comments;
 using RalroVia.Core.Content;
 using RalroVia.Core.Engine;
 using RalroVia.Core.Pdfium;
-using RalroVia.App.Views;
-using Commander = RalroVia.App.Shell.CommandRegistry;
 using PdfLow = RalroVia.Core.Engine.PdfLow;
 
 namespace RalroVia.App.Commands;

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.VisualBasic.FileIO;
 using Mp = RalroVia.Core.Pdfium;
 using Annotations = RalroVia.Core.Annotations;
-using RalroVia.App.Forms;
 using RalroVia.App.Panes;
 using RalroVia.App.Shell;
 using RalroVia.App.View;

@@ -24,11 +24,7 @@ using Windows.ApplicationModel.DataTransfer;
 
 using RalroVia.App.Commands;
 using RalroVia.App.View;
-using RalroVia.Core.Layers;
-using RalroVia.Core.Optimize;
 using RalroVia.Core.Ops;
-using RalroVia.Core.Render;
-using RalroVia.Core.Text;
 using RalroVia.Core.Security;
 
 namespace RalroVia.App.Commands

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 using RalroVia.App.Panes;
 using RalroVia.App.Shell;
-using RalroVia.App.Update;
 using RalroVia.App.View;
 using RalroVia.Core;
 using RalroVia.Core.Pdfium;
@@ -18,7 +17,6 @@ using RalroVia.Core.Engine;
 using RalroVia.Core.Forms;
 using RalroVia.Core.Ops;
 using RalroVia.Core.Signatures;
-using RalroVia.Core.Tables;
 
 namespace RalroVia.App.Commands;
 

@@ -5,11 +5,8 @@ using Microsoft.Windows.Storage.Pickers;
 using System.Text.RegularExpressions;
 using RalroVia.App.View;
 using RalroVia.Core.Account;
-using RalroVia.Core.Ai;
 using RalroVia.Core.Annotations;
-using RalroVia.Core.Convert;
 using RalroVia.Core.Model;
-using RalroVia.Core.Pages;
 using RalroVia.Core.Pdfium;
 using RalroVia.Core.Templates;
 using Windows.Graphics;
@@ -235,8 +232,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
         Add("view.fullscreen", "full-screen", () => _w.SetFullScreen(!_w.FullScreen), "F11",
             isActive: () => _w.FullScreen, scope: KeyScope.Global, documentOnly: false);
-        Add("view.readaloud", "read-aloud", () => RalroVia.App.View.ReadAloud.Toggle(_w),
-            isActive: () => RalroVia.App.View.ReadAloud.Speaking, scope: KeyScope.Document, documentOnly: true);
+        Add("view.readaloud", "read-aloud", () => ReadAloud.Toggle(_w),
+            isActive: () => ReadAloud.Speaking, scope: KeyScope.Document, documentOnly: true);
         Add("view.autoscroll", "continuous", () => AutoScroll.Toggle(View), "Ctrl+Shift+H",
             isActive: () => AutoScroll.Active, scope: KeyScope.Document, documentOnly: true);
         Add("view.back", "back", () => View?.GoBack(), "Alt+Left", isEnabled: () => View?.CanGoBack ?? false, scope: KeyScope.Document, documentOnly: true);

@@ -115,14 +115,14 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var replies = live.Where(x => x.InReplyTo == a.Index && x.State.Length == 0).ToList();
         var states = live.Where(x => x.InReplyTo == a.Index && x.State.Length > 0).ToList();
         var box = new TextBox { Text = a.Contents, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 120, Width = 460, IsSpellCheckEnabled = true };
-        var root = RalroVia.App.View.Ui.Col(6, RalroVia.App.View.Ui.Text(a.Author + " · " + Pretty(a.Modified), 12, "TextMuted"), box);
+        var root = Ui.Col(6, Ui.Text(a.Author + " · " + Pretty(a.Modified), 12, "TextMuted"), box);
         if (states.Count > 0)
-            root.Children.Add(RalroVia.App.View.Ui.Text(L.T("ann.status") + ": " + L.T("status." + states[^1].State.ToLowerInvariant()), 12.5, "Accent"));
+            root.Children.Add(Ui.Text(L.T("ann.status") + ": " + L.T("status." + states[^1].State.ToLowerInvariant()), 12.5, "Accent"));
         foreach (var r in replies)
         {
             var item = new Border { Background = Theme.Brush("PaneHeader"), CornerRadius = new(4), Padding = new(8) };
-            item.Child = RalroVia.App.View.Ui.Col(2, RalroVia.App.View.Ui.Text(r.Author + " · " + Pretty(r.Modified), 11.5, "TextMuted"),
-                RalroVia.App.View.Ui.Text(r.Contents, 13, "Text", null, TextWrapping.Wrap));
+            item.Child = Ui.Col(2, Ui.Text(r.Author + " · " + Pretty(r.Modified), 11.5, "TextMuted"),
+                Ui.Text(r.Contents, 13, "Text", null, TextWrapping.Wrap));
             root.Children.Add(item);
         }
         var reply = new TextBox { PlaceholderText = L.T("ann.replyplaceholder"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Width = 460, IsSpellCheckEnabled = true };

@@ -16,10 +16,8 @@ using RalroVia.Core;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;
 using RalroVia.Core.Forms;
-using RalroVia.Core.Placement;
 using RalroVia.Core.Pdfium;
 using RalroVia.Core.Security;
-using RalroVia.Core.Services;
 
 namespace RalroVia.App.Commands;
 
@@ -73,7 +71,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         if (tab is null)
             return;
         BookmarksPane? bookmarks = _w.Left.Pane<BookmarksPane>();
-        Document doc = tab.Session.Doc;
+        PdfiumDocument doc = tab.Session.Doc;
         List<BookmarkNode>? roots = bookmarks?.Roots;
         // Falls back to reading bookmarks from the document on the PDFium thread when the pane is
         // absent or shows none.

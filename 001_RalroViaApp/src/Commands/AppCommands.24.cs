@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using RalroVia.App.Services;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Annotations;

@@ -62,7 +62,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             // The company stamp is 150 wide, keeping its aspect ratio.
             spec = spec with { Rect = new RectD(0, 0, 150, 150 * spec.Rect.H / Math.Max(1, spec.Rect.W)),
-                                Subject = I18n.L.T("stamp.company"), Contents = I18n.L.T("stamp.company") };
+                                Subject = L.T("stamp.company"), Contents = L.T("stamp.company") };
         }
         return Task.FromResult<Core.Annotations.AnnotSpec?>(spec);
     }
@@ -74,9 +74,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         if (file == null) return;
         byte[]? png;
         try { (png, _, _) = await ImageImport.ToPng(await File.ReadAllBytesAsync(file)); }
-        catch (IOException ex) { await Dialogs.Message(I18n.L.T("stamp.fromimage"), ex.Message); return; }
+        catch (IOException ex) { await Dialogs.Message(L.T("stamp.fromimage"), ex.Message); return; }
         // A null result means the image could not be converted to PNG.
-        if (png == null) { await Dialogs.Message(I18n.L.T("stamp.fromimage"), I18n.L.T("attach.image.bad")); return; }
+        if (png == null) { await Dialogs.Message(L.T("stamp.fromimage"), L.T("attach.image.bad")); return; }
         Directory.CreateDirectory(StampFolder);
         // The id is "img-" followed by the first 8 hex characters of a new GUID.
         var id = "img-" + Guid.NewGuid().ToString("N")[..8];
@@ -88,7 +88,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Settings.Current.CustomStamps.Add(JsonSerializer.Serialize(def));
         Settings.Save();
         UseStampDef(def, "o:" + id);
-        _w.Toast(I18n.L.T("stamp.saved"));
+        _w.Toast(L.T("stamp.saved"));
     }
 
     /// <summary>"Create custom stamp…" — compose a stamp: the text, sub-text, the format
@@ -96,22 +96,22 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// stamp.</summary>
     private async Task CustomStampsDialog()
     {
-        var dlg = new FormDialog("customstamp2", I18n.L.T("stamp.create.title"))
-            .Text("text", I18n.L.T("stamp.text"), I18n.L.T("stamp.text.default"), secondary: true)
-            .Choice("line", I18n.L.T("stamp.sub"), [
-                ("", I18n.L.T("stamp.line.none")), ("{Datum}", I18n.L.T("stamp.line.date")),
-                ("{Datum} {Zeit}", I18n.L.T("stamp.line.datetime")), ("{Datum} · {Benutzer}", I18n.L.T("stamp.line.dateuser")),
-                ("custom", I18n.L.T("stamp.line.custom"))], "{Datum} · {Benutzer}")
-            .Text("sub", I18n.L.T("stamp.line.customtext"), "{Datum} · {Benutzer}", secondary: true)
-            .Note(I18n.L.T("stamp.macros"))
-            .Choice("color", I18n.L.T("fmt.color"), [
-                ("#1f5fbf", I18n.L.T("stamp.color.blue")), ("#1e8e3e", I18n.L.T("stamp.color.green")),
-                ("#c62828", I18n.L.T("stamp.color.red")), ("#e07a00", I18n.L.T("stamp.color.orange")),
-                ("#6a3fc8", I18n.L.T("stamp.color.violet")), ("#1f2328", I18n.L.T("stamp.color.black"))], "#1f5fbf")
-            .Choice("shape", I18n.L.T("stamp.shape"), [
-                ("round", I18n.L.T("stamp.shape.round")), ("rect", I18n.L.T("stamp.shape.rect")),
-                ("ellipse", I18n.L.T("stamp.shape.ellipse")), ("double", I18n.L.T("stamp.shape.double"))], "round")
-            .Check("save", I18n.L.T("stamp.save"), true);
+        var dlg = new FormDialog("customstamp2", L.T("stamp.create.title"))
+            .Text("text", L.T("stamp.text"), L.T("stamp.text.default"), secondary: true)
+            .Choice("line", L.T("stamp.sub"), [
+                ("", L.T("stamp.line.none")), ("{Datum}", L.T("stamp.line.date")),
+                ("{Datum} {Zeit}", L.T("stamp.line.datetime")), ("{Datum} · {Benutzer}", L.T("stamp.line.dateuser")),
+                ("custom", L.T("stamp.line.custom"))], "{Datum} · {Benutzer}")
+            .Text("sub", L.T("stamp.line.customtext"), "{Datum} · {Benutzer}", secondary: true)
+            .Note(L.T("stamp.macros"))
+            .Choice("color", L.T("fmt.color"), [
+                ("#1f5fbf", L.T("stamp.color.blue")), ("#1e8e3e", L.T("stamp.color.green")),
+                ("#c62828", L.T("stamp.color.red")), ("#e07a00", L.T("stamp.color.orange")),
+                ("#6a3fc8", L.T("stamp.color.violet")), ("#1f2328", L.T("stamp.color.black"))], "#1f5fbf")
+            .Choice("shape", L.T("stamp.shape"), [
+                ("round", L.T("stamp.shape.round")), ("rect", L.T("stamp.shape.rect")),
+                ("ellipse", L.T("stamp.shape.ellipse")), ("double", L.T("stamp.shape.double"))], "round")
+            .Check("save", L.T("stamp.save"), true);
         dlg.Preview(async v =>
         {
             // The preview uses the placeholder id "p"; the real id is made only once the dialog is
@@ -156,16 +156,16 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var tab = Tab;
         if (tab == null) return;
         var cur = Scale(tab.ActiveView);
-        var form = await new FormDialog("calibrate", I18n.L.T("cmd.measure.calibrate"))
-            .Note(I18n.L.T("measure.calibrate.text"))
-            .Choice("preset", I18n.L.T("measure.preset"), [
-                ("custom", I18n.L.T("measure.custom")), ("1:1", "1:1"), ("1:10", "1:10"), ("1:20", "1:20"), ("1:25", "1:25"),
+        var form = await new FormDialog("calibrate", L.T("cmd.measure.calibrate"))
+            .Note(L.T("measure.calibrate.text"))
+            .Choice("preset", L.T("measure.preset"), [
+                ("custom", L.T("measure.custom")), ("1:1", "1:1"), ("1:10", "1:10"), ("1:20", "1:20"), ("1:25", "1:25"),
                 ("1:50", "1:50"), ("1:100", "1:100"), ("1:200", "1:200"), ("1:500", "1:500"), ("1:1000", "1:1000")], "custom")
-            .Number("paper", I18n.L.T("measure.paper"), cur.PaperValue, 0.001, 100000, 1, 3)
-            .Choice("paperunit", I18n.L.T("measure.paperunit"), [("mm", "mm"), ("cm", "cm"), ("in", "in"), ("pt", "pt")], cur.PaperUnit)
-            .Number("real", I18n.L.T("measure.real"), cur.RealValue, 0.001, 1000000, 1, 3)
-            .Choice("realunit", I18n.L.T("measure.realunit"), [("mm", "mm"), ("cm", "cm"), ("m", "m"), ("km", "km"), ("in", "in"), ("ft", "ft")], cur.RealUnit)
-            .Number("decimals", I18n.L.T("measure.decimals"), cur.Decimals, 0, 6, 1, 0)
+            .Number("paper", L.T("measure.paper"), cur.PaperValue, 0.001, 100000, 1, 3)
+            .Choice("paperunit", L.T("measure.paperunit"), [("mm", "mm"), ("cm", "cm"), ("in", "in"), ("pt", "pt")], cur.PaperUnit)
+            .Number("real", L.T("measure.real"), cur.RealValue, 0.001, 1000000, 1, 3)
+            .Choice("realunit", L.T("measure.realunit"), [("mm", "mm"), ("cm", "cm"), ("m", "m"), ("km", "km"), ("in", "in"), ("ft", "ft")], cur.RealUnit)
+            .Number("decimals", L.T("measure.decimals"), cur.Decimals, 0, 6, 1, 0)
             .ShowAsync();
         if (form == null) return;
         var preset = form.S("preset");
@@ -180,7 +180,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         else
             _scales[tab.Session] = new MeasureScale(form.D("paper"), form.S("paperunit"), form.D("real"), form.S("realunit"), form.I("decimals"));
         // Re-read from the dictionary so the toast shows the ratio that was actually stored.
-        _w.Toast(I18n.L.F("measure.scaleset", _scales[tab.Session].Ratio));
+        _w.Toast(L.F("measure.scaleset", _scales[tab.Session].Ratio));
     }
 
     /// <summary>"Export measurements (CSV)…" — one row per distance / area / perimeter
@@ -196,20 +196,20 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                     .Select(a => (Page: p, A: a)))
                 .ToList());
         // With no measurements, the user is told so before any save dialog appears.
-        if (rows.Count == 0) { await Dialogs.Message(I18n.L.T("cmd.measure.export"), I18n.L.T("measure.none")); return; }
+        if (rows.Count == 0) { await Dialogs.Message(L.T("cmd.measure.export"), L.T("measure.none")); return; }
         var path = await Dialogs.SaveFile(Path.GetFileNameWithoutExtension(tab.Session.DisplayName) + "-Messungen.csv",
             "CSV", [".csv"]);
         if (path == null) return;
         var sb = new StringBuilder();
-        sb.AppendLine(string.Join(";", I18n.L.T("csv.page"), I18n.L.T("csv.type"), I18n.L.T("csv.value"), I18n.L.T("csv.author"), I18n.L.T("csv.date")));
+        sb.AppendLine(string.Join(";", L.T("csv.page"), L.T("csv.type"), L.T("csv.value"), L.T("csv.author"), L.T("csv.date")));
         foreach (var (p, a) in rows)
             sb.AppendLine(string.Join(";", p + 1,
-                a.Intent == "LineDimension" ? I18n.L.T("cmd.tool.distance") : a.Intent == "PolygonDimension" ? I18n.L.T("cmd.tool.area") : I18n.L.T("cmd.tool.perimeter"),
+                a.Intent == "LineDimension" ? L.T("cmd.tool.distance") : a.Intent == "PolygonDimension" ? L.T("cmd.tool.area") : L.T("cmd.tool.perimeter"),
                 Csv(a.Contents), Csv(a.Author), Csv(Pretty(a.Modified))));
         // The CSV is written as UTF-8 with a byte-order mark. Its fields are separated by
         // semicolons, matching the Csv helper.
         await File.WriteAllTextAsync(path, sb.ToString(), new UTF8Encoding(true));
-        _w.Toast(I18n.L.F("info.saved", Path.GetFileName(path)));
+        _w.Toast(L.F("info.saved", Path.GetFileName(path)));
     }
     /// <summary>
     /// Fields containing a semicolon, a quote or a newline are quoted, with inner quotes doubled.
@@ -223,14 +223,14 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var tab = Tab;
         if (tab == null) return;
         // Builds a PDF — keep it off the UI thread.
-        var bytes = await _w.Busy(I18n.L.T("cmd.comments.summarize"), () => Task.Run(() =>
+        var bytes = await _w.Busy(L.T("cmd.comments.summarize"), () => Task.Run(() =>
             Core.Annotations.CommentSummary.Build(tab.Session.Doc, tab.Session.DisplayName,
-                new Core.Annotations.CommentSummary.Labels(I18n.L.T("summary.title"), I18n.L.T("summary.page"),
-                    I18n.L.T("summary.none"), I18n.L.T("summary.created"),
-                    t => I18n.L.T("annot." + t.ToString().ToLowerInvariant())), true)));
+                new Core.Annotations.CommentSummary.Labels(L.T("summary.title"), L.T("summary.page"),
+                    L.T("summary.none"), L.T("summary.created"),
+                    t => L.T("annot." + t.ToString().ToLowerInvariant())), true)));
         // The summary opens in the background so the current tab stays in view.
         await _w.OpenBytesAsync(bytes, null, Path.GetFileNameWithoutExtension(tab.Session.DisplayName) + " - "
-            + I18n.L.T("summary.title") + ".pdf", background: true);   // don't lose the current view
+            + L.T("summary.title") + ".pdf", background: true);   // don't lose the current view
     }
 
     private async Task ExportComments()
@@ -244,7 +244,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var xml = await Task.Run(() => Core.Annotations.Xfdf.Export(tab.Session.Bytes, tab.Session.DisplayName));
         // The XFDF is written without a byte-order mark.
         await File.WriteAllTextAsync(path, xml, new UTF8Encoding(false));
-        _w.Toast(I18n.L.F("info.saved", Path.GetFileName(path)));
+        _w.Toast(L.F("info.saved", Path.GetFileName(path)));
     }
 
     private async Task ImportComments()
@@ -256,12 +256,12 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             // Only XML parse errors are shown as a message here; any other exception from the
             // import propagates.
-            await Edit(I18n.L.T("cmd.comments.import"), b => Core.Annotations.Xfdf.Import(b, xml),
+            await Edit(L.T("cmd.comments.import"), b => Core.Annotations.Xfdf.Import(b, xml),
                 ChangeInfo.All);
         }
         catch (System.Xml.XmlException ex)
         {
-            await Dialogs.Message(I18n.L.T("err.title"), ex.Message);
+            await Dialogs.Message(L.T("err.title"), ex.Message);
         }
     }
 
@@ -271,11 +271,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         if (tab == null) return;
         if (!selectedOnly)
         {
-            var dlg = new FormDialog("flatten", I18n.L.T("cmd.comments.flattenall"))
-                .Note(I18n.L.T("dlg.flatten.text"))
-                .Check("forms", I18n.L.T("flatten.forms"), false)
+            var dlg = new FormDialog("flatten", L.T("cmd.comments.flattenall"))
+                .Note(L.T("dlg.flatten.text"))
+                .Check("forms", L.T("flatten.forms"), false)
                 .Pages("pages", tab.Session.Doc.PageCount, tab.ActiveView.CurrentPage, defaultAll: true);
-            dlg.PrimaryText = I18n.L.T("cmd.comments.flatten");
+            dlg.PrimaryText = L.T("cmd.comments.flatten");
             var form = await dlg.ShowAsync();
             // A cancelled dialog or an empty page list leaves the document untouched.
             if (form == null || form["pages"] is not List<int> pages || pages.Count == 0) return;
@@ -283,11 +283,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             // only in that case, even if the box was ticked.
             var all = pages.Count == tab.Session.Doc.PageCount;
             if (form.B("forms") && all)
-                await Edit(I18n.L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenWithForms(b), ChangeInfo.All);
+                await Edit(L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenWithForms(b), ChangeInfo.All);
             else if (all)
-                await Edit(I18n.L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenAll(b), ChangeInfo.All);
+                await Edit(L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenAll(b), ChangeInfo.All);
             else
-                await Edit(I18n.L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenPages(b, pages.ToHashSet()), ChangeInfo.ForPages(pages.ToArray()));
+                await Edit(L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenPages(b, pages.ToHashSet()), ChangeInfo.ForPages(pages.ToArray()));
             // The selected entries point at annotation indices that flattening removes, so the
             // selection must be cleared.
             tab.SelectedAnnots.Clear();
@@ -296,17 +296,17 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
         // Only the selected-only path reaches this confirmation; the full flatten already had its
         // own dialog.
-        if (!await Dialogs.Confirm(I18n.L.T("cmd.comments.flatten"), I18n.L.T("dlg.flatten.text"), I18n.L.T("cmd.comments.flatten"), null)) return;
+        if (!await Dialogs.Confirm(L.T("cmd.comments.flatten"), L.T("dlg.flatten.text"), L.T("cmd.comments.flatten"), null)) return;
         if (selectedOnly)
         {
             // Annotations are identified by (page, index). Only the pages holding them are
             // reported as changed.
             var keep = tab.SelectedAnnots.Select(s => (s.Page, s.Index)).ToHashSet();
             var pages = keep.Select(k => k.Page).Distinct().ToArray();
-            await Edit(I18n.L.T("cmd.comments.flattensel"), b => Core.Annotations.Flattening.FlattenSelected(b, keep),
+            await Edit(L.T("cmd.comments.flattensel"), b => Core.Annotations.Flattening.FlattenSelected(b, keep),
                 ChangeInfo.ForPages(pages));
         }
-        else await Edit(I18n.L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenAll(b), ChangeInfo.All);
+        else await Edit(L.T("cmd.comments.flattenall"), b => Core.Annotations.Flattening.FlattenAll(b), ChangeInfo.All);
         tab.SelectedAnnots.Clear();
     }
 
@@ -343,7 +343,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 return;
             }
         }
-        _w.Toast(I18n.L.T("info.nocomments"), InfoBarSeverity.Informational);
+        _w.Toast(L.T("info.nocomments"), InfoBarSeverity.Informational);
     }
 
     /// <summary>Reply to the single selected comment (works across pages).</summary>
@@ -353,10 +353,10 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Take the annotation info before the dialog opens, because the selection can change while
         // it is showing.
         var info = Tab.SelectedAnnots[0].Info;
-        var text = await Dialogs.Input(I18n.L.T("cmd.comments.reply"),
-            I18n.L.T("ann.replyplaceholder"));
+        var text = await Dialogs.Input(L.T("cmd.comments.reply"),
+            L.T("ann.replyplaceholder"));
         if (string.IsNullOrWhiteSpace(text)) return;
-        await Edit(I18n.L.T("undo.addreply"), b =>
+        await Edit(L.T("undo.addreply"), b =>
             Core.Annotations.AnnotWriter.Reply(b, info.Page, info.Index, text, Author), ChangeInfo.ForAnnots(info.Page));
     }
 
@@ -366,7 +366,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         if (Tab is not { SelectedAnnots.Count: 1 }) return;
         // Only a single selected comment gets a status; any other selection count does nothing.
         var info = Tab.SelectedAnnots[0].Info;
-        await Edit(I18n.L.T("undo.setstatus"), b =>
+        await Edit(L.T("undo.setstatus"), b =>
             Core.Annotations.AnnotWriter.SetState(b, info.Page, info.Index, state, Author), ChangeInfo.ForAnnots(info.Page));
     }
 
@@ -378,7 +378,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var (name, data) = await Task.Run(() => Attachments.FromAnnotation(tab.Session.Bytes, a.Page, a.Index));
         // Nothing is saved when the annotation has no embedded data.
         if (data == null) return;
-        var path = await Dialogs.SaveFile(name, I18n.L.T("pane.attachments"),
+        var path = await Dialogs.SaveFile(name, L.T("pane.attachments"),
             [Path.GetExtension(name) is { Length: > 0 } e ? e : ".bin"]);
         if (path != null) await File.WriteAllBytesAsync(path, data);
     }

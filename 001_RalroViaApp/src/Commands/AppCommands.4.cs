@@ -2,14 +2,12 @@ using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using RalroVia.App.Account;
-using RalroVia.App.Config;
 using RalroVia.App.Features;
-using RalroVia.App.Redaction;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Account;
 using RalroVia.Core.Annotations;
-using RalroVia.Core.Pdf;
+using RalroVia.Core.Engine;
 using RalroVia.Core.Pdfium;
 
 namespace RalroVia.App.Commands;
@@ -129,10 +127,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         await RalroVia.App.WorkIndicator.ModalOpen(_w, L.T("redact.snapshotting"));
         try
         {
-            using RalroVia.Core.Pdfium.PdfDocument visual = new(await v.Session.ExportBytesAsync());
+            using PdfiumDocument visual = PdfiumDocument.Open(await v.Session.ExportBytesAsync());
             // Rendering runs off the UI thread; the page is rendered from a fresh export of the
             // session, so unsaved edits are included.
-            byte[] png = await Task.Run(() => RalroVia.Core.Rendering.PageRenderer.Render(visual, page, 2).Png);
+            RenderedBitmap shot = await PdfiumThread.Run(() => visual.RenderPageAtDpi(page, 144));
+            byte[] png = RalroVia.Core.Content.ImageXObject.Png(shot.Pixels, shot.Width, shot.Height);
             ByteArrayContent content = new(png);
             // The part is labelled as PNG so the server receives a typed image; the page number
             // sent is one-based while `page` is zero-based.

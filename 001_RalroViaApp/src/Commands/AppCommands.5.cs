@@ -9,14 +9,11 @@ using RalroVia.App.Account;
 using RalroVia.Core.Account;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
-using RalroVia.Core.Admin;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Engine;
-using RalroVia.Core.Exchange;
 using RalroVia.Core.Forms;
 using RalroVia.Core.Model;
 using RalroVia.Core.Pdfium;
-using RalroVia.Core.Reference;
 
 namespace RalroVia.App.Commands;
 

@@ -1,6 +1,7 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using RalroVia.App.Shell;
 using RalroVia.Core.Engine;
-using RalroVia.Core.Engine.Pdf;
 
 namespace RalroVia.App.Panes;
 

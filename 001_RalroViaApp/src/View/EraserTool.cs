@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using RalroVia.Core.Pdfium;
-using RalroVia.Core.Pdfium.Native;
 
 namespace RalroVia.App.View;
 

@@ -1,7 +1,6 @@
 using Microsoft.UI.Input;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Pdfium;
-using RalroVia.Strings;
 
 namespace RalroVia.App.View;
 

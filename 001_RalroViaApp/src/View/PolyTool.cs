@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Shapes;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Pdfium;
-using RalroVia.Strings;
 using Windows.Foundation;
 using Windows.System;
 

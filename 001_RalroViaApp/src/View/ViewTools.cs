@@ -5,14 +5,11 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using RalroVia.App.Commands;
-using RalroVia.App.Services;
 using RalroVia.App.Shell;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Forms;
-using RalroVia.Core.History;
 using RalroVia.Core.Model;
 using RalroVia.Core.Pdfium;
-using RalroVia.Core.Text;
 using Windows.Foundation;
 
 namespace RalroVia.App.View;

@@ -59,8 +59,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     {
         TemplateKind.Invoice => "invoice",
         TemplateKind.Offer => "offer",
-        TemplateKind.DeliveryNote => "delivery",
-        TemplateKind.PurchaseOrder => "order",
+        TemplateKind.Delivery => "delivery",
+        TemplateKind.Order => "order",
         TemplateKind.Letter => "letter",
         _ => "receipt",
     };
@@ -372,7 +372,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     private static readonly Dictionary<Edition, string[]> Highlights = new()
     {
         [Edition.Standard] = new[] { "hl.std.edit", "hl.std.marks", "hl.std.export" },
-        [Edition.Professional] = new[] { "hl.pro.ocr", "hl.pro.redact", "hl.pro.sign" },
+        [Edition.Pro] = new[] { "hl.pro.ocr", "hl.pro.redact", "hl.pro.sign" },
     };
 
     /// <summary>

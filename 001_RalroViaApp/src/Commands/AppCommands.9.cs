@@ -77,8 +77,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         foreach (var h in HighlightsFor(need, commandId)) list.Children.Add(Ui.Check(h));
         panel.Children.Add(Ui.Card(Ui.Col(10,
             list,
-            Ui.Text(Price(need), color: need == Core.Account.Edition.Professional ? "Pro" : "OnPrimaryContainer", bold: true)),
-            need == Core.Account.Edition.Professional ? "ProContainer" : "PrimaryContainer"));
+            Ui.Text(Price(need), color: need == Core.Account.Edition.Pro ? "Pro" : "OnPrimaryContainer", bold: true)),
+            need == Core.Account.Edition.Pro ? "ProContainer" : "PrimaryContainer"));
         // The dialog is declared before the links that hide it; the lambdas run only on click,
         // after it has been assigned.
         ContentDialog? dlg = null;
@@ -142,7 +142,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var list = Ui.Col(6);
         // Free is excluded and editions up to the current one are included, so Professional lists
         // the Standard features too.
-        foreach (var e in new[] { Core.Account.Edition.Standard, Core.Account.Edition.Professional }.Where(x => x != Core.Account.Edition.Free && x <= now))
+        foreach (var e in new[] { Core.Account.Edition.Standard, Core.Account.Edition.Pro }.Where(x => x != Core.Account.Edition.Free && x <= now))
             foreach (var h in Highlights[e]) list.Children.Add(Ui.Check(L.T(h)));
         // With nothing listed, the empty card is left out instead of showing an empty box.
         if (list.Children.Count > 0) col.Children.Add(Ui.Card(list, "PrimaryContainer"));
@@ -191,21 +191,21 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
         var col = new StackPanel { Spacing = 14, Width = 580 };
         var head = Ui.Col(6, Ui.Text("RALROVIA Editor", 13, color: "TextMuted"),
-            Ui.Text(EditionName(ed), 28, color: ed == Core.Account.Edition.Professional ? "Pro" : ed == Core.Account.Edition.Standard ? "Accent" : "Text", bold: true));
+            Ui.Text(EditionName(ed), 28, color: ed == Core.Account.Edition.Pro ? "Pro" : ed == Core.Account.Edition.Standard ? "Accent" : "Text", bold: true));
         head.Children.Add(ed == Core.Account.Edition.Free ? Ui.Chip(L.T("licence.chip.free"), "PrimaryContainer", "OnPrimaryContainer")
             : Ui.Chip(until is null ? L.T("licence.chip.activeplain") : L.F("licence.chip.active", until.Value.ToLocalTime().ToString("dd.MM.yyyy")), "PrimaryContainer", "Success"));
         var summary = Ui.Grid("auto,*", "auto"); summary.ColumnSpacing = 18;
         summary.Children.Add(Ui.At(Ui.Mascot(ed == Core.Account.Edition.Free ? "wave" : "thumbs", 80), 0));
         head.VerticalAlignment = VerticalAlignment.Center;
         summary.Children.Add(Ui.At(head, 1));
-        col.Children.Add(Ui.Card(summary, ed == Core.Account.Edition.Professional ? "ProContainer" : "MascotBg"));
+        col.Children.Add(Ui.Card(summary, ed == Core.Account.Edition.Pro ? "ProContainer" : "MascotBg"));
 
         if (ed == Core.Account.Edition.Free)
         {
             col.Children.Add(Ui.Text(L.T("licence.free.text"), color: "Text", wrap: TextWrapping.Wrap));
             var cmp = Ui.Grid("*,*", "auto"); cmp.ColumnSpacing = 10;
             cmp.Children.Add(Ui.At(CompareCard(Core.Account.Edition.Standard), 0));
-            cmp.Children.Add(Ui.At(CompareCard(Core.Account.Edition.Professional), 1));
+            cmp.Children.Add(Ui.At(CompareCard(Core.Account.Edition.Pro), 1));
             col.Children.Add(cmp);
             col.Children.Add(Ui.Row(10, Ui.Button(L.T("licence.upgrade"), () => Open(BuyUrl), primary: true),
                 Ui.Button(L.T("unlock.key"), () => { dlg!.Hide(); _ = EnterKey(); })));
@@ -278,7 +278,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             var list = Ui.Col(4);
             foreach (var h in Highlights[e]) list.Children.Add(Ui.Check(L.T(h), 12.5));
-            return Ui.Card(Ui.Col(6, Ui.Text(EditionName(e), color: e == Core.Account.Edition.Professional ? "Pro" : "Accent", bold: true), list), "SurfaceNeutral");
+            return Ui.Card(Ui.Col(6, Ui.Text(EditionName(e), color: e == Core.Account.Edition.Pro ? "Pro" : "Accent", bold: true), list), "SurfaceNeutral");
         }
     }
 

@@ -316,11 +316,11 @@ public sealed class TemplateEditor
             Date("serviceend", L.T("tpl.serviceend"), doc.ServiceEnd, true);
             Text("buyerref", L.T("tpl.buyerref"), doc.BuyerReference, placeholder: L.T("tpl.buyerref.hint"));
         }
-        if (_kind == TemplateKind.DeliveryNote || _kind == TemplateKind.Order)
+        if (_kind == TemplateKind.Delivery || _kind == TemplateKind.Order)
         {
             Date("service", L.T("tpl.deliverydate"), doc.ServiceDate, true);
         }
-        if (_kind == TemplateKind.Quote)
+        if (_kind == TemplateKind.Offer)
         {
             Date("validuntil", L.T("tpl.validuntil"), doc.ValidUntil, true);
         }

@@ -31,7 +31,7 @@ public sealed record DocData
     /// </summary>
     public IReadOnlyList<ItemInput> Items { get; init; } = [new ItemInput("", "1", "C62", "", 19)];
 
-    public VatMode VatMode { get; init; } = VatMode.Standard19;
+    public VatMode VatMode { get; init; } = VatMode.Standard;
     /// <summary>Hinweis zur Steuerbefreiung.</summary>
     public string ExemptionNote { get; init; } = "";
 
@@ -45,7 +45,7 @@ public sealed record DocData
 
     public string Amount { get; init; } = "";
     /// <summary>
-    /// Tax rate in whole percent, matching the default VatMode.Standard19.
+    /// Tax rate in whole percent, matching the default VatMode.Standard.
     /// </summary>
     public int ReceiptRate { get; init; } = 19;
     public string Purpose { get; init; } = "";

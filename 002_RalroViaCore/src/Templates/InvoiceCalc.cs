@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using RalroVia.Core.Fields;
 
 namespace RalroVia.Core.Templates;
 

@@ -59,7 +59,12 @@ public static class PdfA3
         if (xml != null) EmbedInvoice(doc, xml, now);
 
         var bytes = PdfLow.Save(doc, true);
-        return FixXmp(bytes, title, author, xml != null);
+        // PDFsharp 6 writes an XMP packet of its own on saving and points /Metadata at it. The
+        // catalog is pointed back at ours, the number padded with spaces so no byte offset moves.
+        var theirs = cat.Elements.GetReference("/Metadata")!.ObjectNumber.ToString(CultureInfo.InvariantCulture);
+        var ours = xmpStream.Reference!.ObjectNumber.ToString(CultureInfo.InvariantCulture).PadLeft(theirs.Length);
+        var s = Encoding.Latin1.GetString(bytes).Replace($"/Metadata {theirs} 0 R", $"/Metadata {ours} 0 R");
+        return FixXmp(Encoding.Latin1.GetBytes(s), title, author, xml != null, xmpStream.Reference!.ObjectNumber);
     }
 
     static void EmbedInvoice(PdfDocument doc, byte[] xml, DateTimeOffset now)
@@ -75,8 +80,8 @@ public static class PdfA3
             fs.CreateStream(ms.ToArray());
         }
         fs.Elements["/Type"] = new PdfName("/EmbeddedFile");
-        // #2F is an escaped "/" in a PDF name, giving text/xml.
-        fs.Elements["/Subtype"] = new PdfName("/text#2Fxml");
+        // PDFsharp writes the "/" inside the name as #2F, giving text/xml.
+        fs.Elements["/Subtype"] = new PdfName("/text/xml");
         fs.Elements["/Filter"] = new PdfName("/FlateDecode");
         var fp = new PdfDictionary(doc);
         // /Size is the uncompressed length. The stream itself holds the deflated bytes.
@@ -120,7 +125,7 @@ public static class PdfA3
     /// Saving may change the Info entries, so the packet is rebuilt from what was actually written,
     /// keeping XMP and Info in agreement.
     /// </summary>
-    static byte[] FixXmp(byte[] pdf, string title, string author, bool fx)
+    static byte[] FixXmp(byte[] pdf, string title, string author, bool fx, int xmpObject)
     {
         string prod, cd, md;
         using (var doc = PdfLow.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
@@ -136,7 +141,10 @@ public static class PdfA3
         // Latin1 maps each byte to exactly one char, so string indexes here are byte offsets into
         // pdf.
         var s = Encoding.Latin1.GetString(pdf);
-        var start = s.IndexOf("<?xpacket begin", StringComparison.Ordinal);
+        // The search starts at the metadata object, so an XMP packet inside an earlier object (a
+        // JPEG logo's) is not taken for it.
+        var obj = s.IndexOf($"\n{xmpObject} 0 obj", StringComparison.Ordinal);
+        var start = obj < 0 ? -1 : s.IndexOf("<?xpacket begin", obj, StringComparison.Ordinal);
         var end = start < 0 ? -1 : s.IndexOf("<?xpacket end", start, StringComparison.Ordinal);
         var e2 = end < 0 ? -1 : s.IndexOf("?>", end, StringComparison.Ordinal) + 2;
         if (start < 0 || e2 <= start) throw new InvalidOperationException("XMP packet not found (compressed?)");

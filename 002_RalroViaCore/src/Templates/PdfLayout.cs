@@ -15,11 +15,11 @@ public static class PdfLayout
         return doc;
     }
 
-    /// <summary>Renders to PDF bytes in the configured conformance level.</summary>
+    /// <summary>Renders to PDF bytes; PDF/A-3 is made from <see cref="Render"/>'s document by <see cref="PdfA3.Convert"/>.</summary>
     public static byte[] RenderBytes(RenderInput input)
     {
         using var doc = Render(input);
-        return PdfLow.Save(doc, pdfA: true);
+        return PdfLow.Save(doc);
     }
 
     /// <summary>
@@ -272,7 +272,8 @@ public static class PdfLayout
                 // The smaller of the two ratios fits the logo into the box; a wide logo is limited
                 // by 55 mm, a tall one by 24 mm.
                 var k = Math.Min(maxW / _logo.PointWidth, maxH / _logo.PointHeight);
-                var w = _logo.PointWidth * k, h = _logo.PointHeight * k;
+                var w = _logo.PointWidth * k;
+                var h = _logo.PointHeight * k;
                 // The image position is given in the top-down PDFsharp space, so PageH - Top(11)
                 // is 11 mm from the top edge.
                 g.DrawImage(_logo, right - w, PageH - Top(11), w, h);

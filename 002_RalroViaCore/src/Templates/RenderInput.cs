@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RalroVia.Core.Models;
 
 namespace RalroVia.Core.Templates;
 

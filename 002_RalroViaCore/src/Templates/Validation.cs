@@ -1,5 +1,3 @@
-using RalroVia.Core.Fields;
-
 namespace RalroVia.Core.Templates;
 
 /// <summary>Geschlüsselter Befund der Belegprüfung.</summary>
@@ -64,7 +62,29 @@ public enum ProblemCode
     OutOfProfileLine,
     ImplausibleAmount,
     OutOfScopeVatMode,
-    OutOfScopeCompanySeller
+    OutOfScopeCompanySeller,
+    SenderName,
+    SenderAddress,
+    SenderTaxId,
+    SenderCountry,
+    RecipientName,
+    RecipientAddress,
+    RecipientCountry,
+    BuyerVatId,
+    ServiceDate,
+    ServicePeriod,
+    ExemptionNote,
+    NegativeTotal,
+    NoItems,
+    ItemDescription,
+    ItemQuantity,
+    ItemPrice,
+    IbanInvalid,
+    PaymentDays,
+    Skonto,
+    ReceiptAmount,
+    ReceiptPurpose,
+    LetterContent
 }
 
 /// <summary>Ein Befund; <see cref="Line"/> ist ein Zeilenhinweis ohne darstellende Freitexte.</summary>

@@ -8,12 +8,10 @@ namespace RalroVia.App;
 /// <summary>
 /// The program's dialogs: messages, questions, a line of input, custom content, and the file and
 /// folder pickers, all bound to the main window. WinUI shows one ContentDialog at a time, so
-/// dialogs wait for the one before them.
+/// a dialog opened while another is up takes its place until it closes (see <see cref="DialogService"/>).
 /// </summary>
 public static class Dialogs
 {
-    private static readonly SemaphoreSlim One = new(1, 1);
-
     private static XamlRoot Root => App.Main.Content.XamlRoot;
 
     /// <summary>A dialog around custom content; empty or null button texts leave that button out.</summary>
@@ -28,16 +26,11 @@ public static class Dialogs
             DefaultButton = string.IsNullOrEmpty(primary) ? ContentDialogButton.None : ContentDialogButton.Primary,
         };
 
-    public static async Task<ContentDialogResult> ShowAsync(ContentDialog d)
+    public static Task<ContentDialogResult> ShowAsync(ContentDialog d)
     {
-        await One.WaitAsync();
-        try
-        {
-            d.XamlRoot ??= Root;
-            d.RequestedTheme = Theme.IsDark ? ElementTheme.Dark : ElementTheme.Light;
-            return await DialogService.Current.Run(d);
-        }
-        finally { One.Release(); }
+        d.XamlRoot ??= Root;
+        d.RequestedTheme = Theme.IsDark ? ElementTheme.Dark : ElementTheme.Light;
+        return DialogService.Current.Run(d);
     }
 
     public static async Task Message(string title, string text)
@@ -133,31 +126,64 @@ public static class Dialogs
     }
 }
 
-/// <summary>The dialog on screen, so code inside it can close it with a result.</summary>
+/// <summary>
+/// The dialogs on screen. WinUI shows one ContentDialog at a time, so a dialog opened while another
+/// is up hides that one for as long as it is open; the one below then comes back as it was and its
+/// caller never sees the interruption. Code inside a dialog can close it with a result.
+/// </summary>
 public sealed class DialogService
 {
     public static DialogService Current { get; } = new();
 
-    private ContentDialog? _shown;
-    private ContentDialogResult? _forced;
+    private sealed class Shown(ContentDialog dialog)
+    {
+        public ContentDialog Dialog { get; } = dialog;
+        public ContentDialogResult? Forced;
+        public bool Suspended;
+        public TaskCompletionSource Closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TaskCompletionSource Resume = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    }
+
+    private readonly Stack<Shown> _stack = new();
 
     internal async Task<ContentDialogResult> Run(ContentDialog d)
     {
-        _shown = d;
-        _forced = null;
+        Shown? below = _stack.Count > 0 ? _stack.Peek() : null;
+        if (below != null)
+        {
+            below.Suspended = true;
+            below.Resume = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            below.Dialog.Hide();
+            await below.Closed.Task;
+        }
+        var me = new Shown(d);
+        _stack.Push(me);
         try
         {
-            var r = await d.ShowAsync();
-            return _forced ?? r;
+            while (true)
+            {
+                me.Closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                var r = await d.ShowAsync();
+                me.Closed.TrySetResult();
+                if (!me.Suspended) return me.Forced ?? r;
+                // Hidden for a dialog opened on top: wait until that one is done, then show again.
+                await me.Resume.Task;
+                me.Suspended = false;
+            }
         }
-        finally { _shown = null; }
+        finally
+        {
+            _stack.Pop();
+            below?.Resume.TrySetResult();
+        }
     }
 
     /// <summary>Closes the dialog on screen as if <paramref name="r"/> had been pressed.</summary>
     public void Close(ContentDialogResult r)
     {
-        if (_shown == null) return;
-        _forced = r;
-        _shown.Hide();
+        if (_stack.Count == 0) return;
+        var top = _stack.Peek();
+        top.Forced = r;
+        top.Dialog.Hide();
     }
 }

@@ -102,7 +102,8 @@ public sealed class PaneHost : Grid
         if (!switchTo && Current != null && Current != id) return;
         Current = id;
         _body.Content = pane.View;
-        _title.Text = _kinds.First(k => k.Id == id).Command is var cmd && _w.Commands.TryGet(cmd, out var c) ? c.Label : id;
+        var cmd = _kinds.First(k => k.Id == id).Command;
+        _title.Text = _w.Commands.TryGet(cmd, out var c) ? c.Label : id;
         _frame.Width = Width0;
         _frame.Visibility = Visibility.Visible;
         ((FrameworkElement)_frame.Tag).Visibility = Visibility.Visible;

@@ -14,7 +14,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     static int FirstItem((int, int) i) => i.Item1;
 
     static bool IsConvertibleShape(AnnotRef a) =>
-        a.Info.Subtype is AnnotSubtype.Line or AnnotSubtype.Square or AnnotSubtype.Polygon or AnnotSubtype.Polyline;
+        a.Info.Subtype is AnnotSubtype.Line or AnnotSubtype.Square or AnnotSubtype.Polygon or AnnotSubtype.PolyLine;
 
     static (string, string) DeviceChoice(DeviceInformation d) => (d.Id, d.Name);
 

@@ -253,9 +253,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // unchanged. The stroke picker passes "color", which is the key these branches test.
         await ApplyStyle(s => s with
         {
-            Color = what == "color" ? (Rgb?)Rgb.Parse(hex) : s.Color,
-            InteriorColor = what == "fill" ? (Rgb?)(none ? null : Rgb.Parse(hex)) : s.InteriorColor,
-            FontColor = what == "fontColor" ? (Rgb?)Rgb.Parse(hex) : s.FontColor,
+            Color = what == "color" ? Rgb.FromHex(hex) : s.Color,
+            Interior = what == "fill" ? (Rgb?)(none ? null : Rgb.FromHex(hex)) : s.Interior,
+            FontColor = what == "fontColor" ? Rgb.FromHex(hex) : s.FontColor,
         }, st => st with
         {
             Color = what == "color" ? hex : st.Color,

@@ -24,8 +24,6 @@ public readonly record struct Rgb(double R, double G, double B)
         return FromArgb(v);
     }
 
-    public static Rgb Parse(string hex) => FromHex(hex);
-
     /// <summary>From 0xAARRGGBB (the alpha byte is ignored).</summary>
     public static Rgb FromArgb(uint argb) => new(((argb >> 16) & 0xFF) / 255.0, ((argb >> 8) & 0xFF) / 255.0, (argb & 0xFF) / 255.0);
 }

@@ -527,7 +527,7 @@ public sealed class PdfiumDocument : IDisposable
                 ink.Add([.. pts.Select(x => new PointD(x.X, x.Y))]);
             }
         var verts = new List<PointD>();
-        if (sub is AnnotSubtype.Polygon or AnnotSubtype.Polyline)
+        if (sub is AnnotSubtype.Polygon or AnnotSubtype.PolyLine)
         {
             uint n = Native.FPDFAnnot_GetVertices(a, null, 0);
             var pts = new FsPointF[n];

@@ -41,7 +41,7 @@ public readonly record struct RectD(double X, double Y, double W, double H)
 public enum AnnotSubtype
 {
     Unknown = 0, Text = 1, Link = 2, FreeText = 3, Line = 4, Square = 5, Circle = 6, Polygon = 7,
-    Polyline = 8, Highlight = 9, Underline = 10, Squiggly = 11, StrikeOut = 12, Stamp = 13, Caret = 14,
+    PolyLine = 8, Highlight = 9, Underline = 10, Squiggly = 11, StrikeOut = 12, Stamp = 13, Caret = 14,
     Ink = 15, Popup = 16, FileAttachment = 17, Widget = 20, Redact = 28,
 }
 

@@ -1,0 +1,86 @@
+using PdfSharp.Pdf.IO;
+using RalroVia.Core.Annotations;
+using RalroVia.Core.Content;
+using RalroVia.Core.Engine;
+using RalroVia.Core.Pdfium;
+
+namespace RalroVia.Tests;
+
+public class AnnotationTests
+{
+    // The A4 test page is 842 pt high; its text runs from x = 72 about 80..100 pt from the top.
+    static readonly RectD Word = new(72, 742, 150, 22);
+
+    static AnnotSpec Highlight => new() { Subtype = AnnotSubtype.Highlight, Page = 0, Quads = [Word], Color = Rgb.Yellow, Contents = "gelb", Author = "Ann" };
+    static AnnotSpec Note => new() { Subtype = AnnotSubtype.Text, Page = 0, Rect = new RectD(400, 600, 20, 20), Color = Rgb.Red, Contents = "Notiz", Author = "Ben" };
+    static AnnotSpec Box => new() { Subtype = AnnotSubtype.Square, Page = 0, Rect = new RectD(100, 300, 120, 60), Color = Rgb.Red, Interior = new Rgb(0, 0, 1), BorderWidth = 2 };
+
+    static List<AnnotInfo> Annots(byte[] pdf, int page = 0)
+    {
+        using var doc = PdfiumDocument.Open(pdf);
+        return PdfiumThread.Invoke(() => doc.Annotations(page));
+    }
+
+    static RenderedBitmap Render(byte[] pdf, RenderOptions options = RenderOptions.Annotations)
+    {
+        using var doc = PdfiumDocument.Open(pdf);
+        return PdfiumThread.Invoke(() => doc.RenderPage(0, 595, options));
+    }
+
+    /// <summary>BGRA of the pixel at page point (x, y), y up, on a 595 px wide rendering of the A4 page.</summary>
+    static (byte B, byte G, byte R) Pixel(RenderedBitmap b, double x, double y)
+    {
+        int i = ((int)(842 - y) * b.Width + (int)x) * 4;
+        return (b.Pixels[i], b.Pixels[i + 1], b.Pixels[i + 2]);
+    }
+
+    [Fact]
+    public void AddedHighlightAndNoteReadBackThroughPdfiumAndShow()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("Hello RalroVia"), [Highlight, Note]);
+        var list = Annots(pdf);
+        Assert.Equal(2, list.Count);
+        var h = list[0];
+        Assert.Equal(AnnotSubtype.Highlight, h.Subtype);
+        Assert.Equal(0xFFFFFF00u, h.Color);
+        Assert.Equal("gelb", h.Contents);
+        Assert.Equal("Ann", h.Author);
+        Assert.Equal(Word.X, h.Rect.X, 1);
+        Assert.Equal(Word.Bottom2, h.Rect.Bottom2, 1);
+        Assert.Equal(Word, Assert.Single(h.Quads));
+        var n = list[1];
+        Assert.Equal(AnnotSubtype.Text, n.Subtype);
+        Assert.Equal(new RectD(400, 600, 20, 20), n.Rect);
+        Assert.Equal(0xFFFF0000u, n.Color);
+        Assert.Equal("Notiz", n.Contents);
+
+        // The highlight tints the white page yellow (blue gone, red and green kept), the note
+        // paints red where the page was white; without annotations both stay white.
+        var with = Render(pdf);
+        var (b, g, r) = Pixel(with, 150, 762);
+        Assert.True(b < 60 && g > 200 && r > 200, $"highlight pixel {r},{g},{b}");
+        var note = Pixel(with, 402, 611);
+        Assert.True(note.R > 200 && note.G < 80 && note.B < 80, $"note pixel {note}");
+        var without = Render(pdf, RenderOptions.None);
+        Assert.Equal((255, 255, 255), ((int)Pixel(without, 150, 762).R, (int)Pixel(without, 150, 762).G, (int)Pixel(without, 150, 762).B));
+    }
+
+    [Fact]
+    public void AddToReturnsTheIndexAndReadGivesTheSpecBack()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Note]);
+        int index = -1;
+        pdf = PdfLow.Edit(pdf, doc => index = AnnotWriter.AddTo(doc, Box with { Dash = [3, 2], Opacity = 0.5, Subject = "Kasten" }));
+        Assert.Equal(1, index);
+        using var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import);
+        var s = AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 1)!, 0, 0)!;
+        Assert.Equal(AnnotSubtype.Square, s.Subtype);
+        Assert.Equal(Box.Rect, s.Rect);
+        Assert.Equal(new Rgb(0, 0, 1), s.Interior);
+        Assert.Equal(Rgb.Red, s.Color);
+        Assert.Equal(2, s.BorderWidth);
+        Assert.Equal([3d, 2d], s.Dash);
+        Assert.Equal(0.5, s.Opacity);
+        Assert.Equal("Kasten", s.Subject);
+    }
+}

@@ -83,4 +83,89 @@ public class AnnotationTests
         Assert.Equal(0.5, s.Opacity);
         Assert.Equal("Kasten", s.Subject);
     }
+
+    [Fact]
+    public void MoveShiftsGeometryAndTheAppearanceAlong()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Highlight, Box]);
+        pdf = AnnotWriter.Move(pdf, [(0, 0), (0, 1)], 10, -200);
+        var list = Annots(pdf);
+        Assert.Equal(Word.Moved(10, -200), Assert.Single(list[0].Quads));
+        Assert.Equal(Box.Rect.Moved(10, -200), list[1].Rect);
+        // The blue fill is now drawn at the new place only.
+        var bmp = Render(pdf);
+        Assert.Equal((255, 0, 0), ((int)Pixel(bmp, 170, 130).B, (int)Pixel(bmp, 170, 130).G, (int)Pixel(bmp, 170, 130).R));
+        Assert.Equal((255, 255, 255), ((int)Pixel(bmp, 120, 330).B, (int)Pixel(bmp, 120, 330).G, (int)Pixel(bmp, 120, 330).R));
+    }
+
+    [Fact]
+    public void ResizeGivesTheNewRectangleAndScalesTheGeometry()
+    {
+        var line = new AnnotSpec { Subtype = AnnotSubtype.Line, Page = 0, Start = new PointD(100, 100), End = new PointD(200, 150), EndEnding = LineEnding.OpenArrow };
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Box, line]);
+        var to = new RectD(50, 50, 240, 30);
+        pdf = AnnotWriter.Resize(pdf, 0, 0, to);
+        var before = Annots(pdf)[1].Rect;
+        pdf = AnnotWriter.Resize(pdf, 0, 1, new RectD(before.X, before.Y, before.W * 2, before.H));
+        var list = Annots(pdf);
+        Assert.Equal(to, list[0].Rect);
+        // Both ends keep their place in the box as it doubles in width from its left edge.
+        Assert.Equal(before.X + 2 * (100 - before.X), list[1].LineStart!.Value.X, 1);
+        Assert.Equal(before.X + 2 * (200 - before.X), list[1].LineEnd!.Value.X, 1);
+        Assert.Equal(150, list[1].LineEnd!.Value.Y, 1);
+    }
+
+    [Fact]
+    public void SetContentsReplyAndStateMakeAThreadOnTheNote()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Highlight, Note]);
+        pdf = AnnotWriter.SetContents(pdf, 0, 1, "geändert");
+        pdf = AnnotWriter.Reply(pdf, 0, 1, "Antwort", "Cem");
+        pdf = AnnotWriter.SetState(pdf, 0, 1, "Accepted", "Cem");
+        var list = Annots(pdf);
+        Assert.Equal(4, list.Count);
+        Assert.Equal("geändert", list[1].Contents);
+        var reply = list[2];
+        Assert.Equal((AnnotSubtype.Text, 1, "Antwort", "Cem", ""), (reply.Subtype, reply.InReplyTo, reply.Contents, reply.Author, reply.State ?? ""));
+        Assert.False(reply.Hidden);
+        var state = list[3];
+        Assert.Equal((1, "Accepted", "Review"), (state.InReplyTo, state.State, state.StateModel));
+        Assert.True(state.Hidden);
+        // Neither reply paints anything over the note.
+        Assert.Equal(Render(AnnotWriter.Add(TestPdf.Make("x"), [Highlight, Note])).Pixels, Render(pdf).Pixels);
+    }
+
+    [Fact]
+    public void SetFlagSetsAndClearsOnlyThatBit()
+    {
+        const int locked = 128;
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Highlight, Note]);
+        int before = Annots(pdf)[1].Flags;
+        pdf = AnnotWriter.SetFlag(pdf, [(0, 1)], locked, true);
+        Assert.Equal(before | locked, Annots(pdf)[1].Flags);
+        Assert.Equal(0, Annots(pdf)[0].Flags & locked);
+        pdf = AnnotWriter.SetFlag(pdf, [(0, 1)], locked, false);
+        Assert.Equal(before, Annots(pdf)[1].Flags);
+    }
+
+    [Fact]
+    public void DeleteRemovesTheItemsAndTheirReplies()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Highlight, Note, Box]);
+        pdf = AnnotWriter.Reply(pdf, 0, 1, "Antwort", "Cem");
+        pdf = AnnotWriter.Delete(pdf, [(0, 1), (0, 2)]);
+        var left = Assert.Single(Annots(pdf));
+        Assert.Equal(AnnotSubtype.Highlight, left.Subtype);
+    }
+
+    [Fact]
+    public void UpdateRestylesAndRedraws()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Note, Box]);
+        pdf = AnnotWriter.Update(pdf, [(0, 1)], s => s with { Interior = new Rgb(0, 1, 0), Contents = "grün" });
+        var a = Annots(pdf)[1];
+        Assert.Equal((0xFF00FF00u, "grün", Box.Rect), (a.InteriorColor, a.Contents, a.Rect));
+        var (b, g, r) = Pixel(Render(pdf), 160, 330);
+        Assert.True(g > 200 && r < 60 && b < 60, $"fill {r},{g},{b}");
+    }
 }

@@ -584,7 +584,7 @@ public static class AnnotWriter
         c.Fill(s.Color).Text(ap.Font(true), size, (w - WinAnsi.Measure(s.StampText, size, true)) / 2, y, s.StampText);
         if (sub)
         {
-            double ss = Math.Min(h * 0.2, inner / Math.Max(1, WinAnsi.Measure(s.StampSubText, 1)));
+            double ss = Math.Min(Math.Min(h * 0.2, size * 0.6), inner / Math.Max(1, WinAnsi.Measure(s.StampSubText, 1)));
             c.Text(ap.Font(false), ss, (w - WinAnsi.Measure(s.StampSubText, ss)) / 2, h * 0.45 - ss * 1.3, s.StampSubText);
         }
     }

@@ -168,4 +168,103 @@ public class AnnotationTests
         var (b, g, r) = Pixel(Render(pdf), 160, 330);
         Assert.True(g > 200 && r < 60 && b < 60, $"fill {r},{g},{b}");
     }
+
+    [Fact]
+    public void StampSpecExpandsItsMacrosAndIsDrawn()
+    {
+        var def = Stamps.BuiltIn.First(d => d.SubText.Contains("{Benutzer}"));
+        var spec = Stamps.Spec(def, new MacroContext { User = "Ann", Now = new DateTime(2026, 12, 13) }, 0, "Ann", null);
+        Assert.Equal(def.Text, spec.StampText);
+        Assert.Equal("13.12.2026 · Ann", spec.StampSubText);
+        Assert.Equal((0d, 0d), (spec.Rect.X, spec.Rect.Y));
+        // Placed as the stamp tool does, it reads back and paints in its colour.
+        var placed = spec with { Rect = spec.Rect with { X = 100, Y = 300 } };
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [placed]);
+        using (var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import))
+            Assert.Equal("13.12.2026 · Ann", AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 0)!, 0, 0)!.StampSubText);
+        Assert.Equal(AnnotSubtype.Stamp, Assert.Single(Annots(pdf)).Subtype);
+        var bmp = Render(pdf);
+        var c = Rgb.FromHex(def.Color);
+        int hits = 0;
+        for (int y = 300; y < 300 + spec.Rect.H; y++)
+            for (int x = 100; x < 100 + spec.Rect.W; x++)
+                if (Pixel(bmp, x, y) is var p && Math.Abs(p.R - c.R * 255) < 40 && Math.Abs(p.G - c.G * 255) < 40 && Math.Abs(p.B - c.B * 255) < 40) hits++;
+        Assert.True(hits > 100, $"{hits} stamp pixels");
+    }
+
+    [Fact]
+    public void XfdfExportThenImportIntoABlankCopyGivesTheSameComments()
+    {
+        var line = new AnnotSpec { Subtype = AnnotSubtype.Line, Page = 1, Start = new PointD(100, 100), End = new PointD(300, 120), EndEnding = LineEnding.ClosedArrow, Color = new Rgb(0, 0, 1), Contents = "Pfeil" };
+        var ink = new AnnotSpec { Subtype = AnnotSubtype.Ink, Page = 1, Ink = [[new(50, 50), new(60, 70), new(80, 40)]], BorderWidth = 2 };
+        var text = new AnnotSpec { Subtype = AnnotSubtype.FreeText, Page = 0, Rect = new RectD(300, 400, 150, 40), Contents = "Textfeld", FontSize = 10 };
+        var pdf = AnnotWriter.Add(TestPdf.Make("one", "two"), [Highlight, Note, Box, text, line, ink]);
+        var xml = Xfdf.Export(pdf, "a.pdf");
+        var copy = Xfdf.Import(TestPdf.Make("one", "two"), xml);
+        static object Key(AnnotInfo a) => (a.Subtype, Math.Round(a.Rect.X), Math.Round(a.Rect.Y), Math.Round(a.Rect.W), Math.Round(a.Rect.H), a.Color, a.InteriorColor, a.Contents, a.Author, a.BorderWidth);
+        for (int p = 0; p < 2; p++)
+            Assert.Equal(Annots(pdf, p).Select(Key), Annots(copy, p).Select(Key));
+        Assert.Equal(4, Annots(copy, 0).Count);
+    }
+
+    [Fact]
+    public void LinksGoToTheirPageAndWebLinksComeAndGo()
+    {
+        var pdf = Links.Add(TestPdf.Make("Inhalt", "Ziel"), 0, new RectD(72, 700, 100, 20), "", destPage: 1, destY: 500);
+        using (var d = PdfiumDocument.Open(pdf))
+        {
+            var link = Assert.Single(PdfiumThread.Invoke(() => d.Links(0)));
+            Assert.Equal((1, 500d), (link.DestPage, link.DestY));
+            Assert.Equal(new RectD(72, 700, 100, 20), link.Rect);
+        }
+
+        var (withUrls, added) = Links.LinkUrls(TestPdf.Make("see www.example.com now"));
+        Assert.Equal(1, added);
+        using (var d = PdfiumDocument.Open(withUrls))
+            Assert.Matches("^https?://www.example.com$", Assert.Single(PdfiumThread.Invoke(() => d.Links(0))).Uri);
+        // A second pass finds the link already there.
+        Assert.Equal(0, Links.LinkUrls(withUrls).added);
+        var (without, removed) = Links.RemoveWebLinks(withUrls);
+        Assert.Equal(1, removed);
+        Assert.Empty(Annots(without));
+    }
+
+    [Fact]
+    public void FlatteningLeavesNoAnnotationButTheSamePixels()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("Hello RalroVia"), [Highlight, Note, Box with { Opacity = 0.5 }]);
+        var flat = Flattening.FlattenAll(pdf);
+        Assert.Empty(Annots(flat));
+        var before = Render(pdf).Pixels;
+        var after = Render(flat, RenderOptions.None).Pixels;
+        int off = 0;
+        for (int i = 0; i < before.Length; i++) if (Math.Abs(before[i] - after[i]) > 24) off++;
+        Assert.True(off < before.Length / 2000, $"{off} channels differ");
+        Assert.NotEqual(Render(TestPdf.Make("Hello RalroVia")).Pixels, after);
+    }
+
+    [Fact]
+    public void AttachmentsAddListReadAndRemove()
+    {
+        var pdf = Attachments.Add(TestPdf.Make("x"), "b.txt", "zwei"u8.ToArray(), "zweite", "text/plain");
+        pdf = Attachments.Add(pdf, "a.txt", "eins"u8.ToArray());
+        var list = Attachments.List(pdf);
+        Assert.Equal(["a.txt", "b.txt"], list.Select(i => i.Name));
+        Assert.Equal(("zweite", 4L), (list[1].Description, list[1].Size));
+        Assert.Equal("eins"u8.ToArray(), Attachments.Data(pdf, "a.txt"));
+        using (var d = PdfiumDocument.Open(pdf))
+            Assert.Equal(2, PdfiumThread.Invoke(() => d.Attachments()).Count);
+        pdf = Attachments.Remove(pdf, "a.txt");
+        Assert.Equal("b.txt", Assert.Single(Attachments.List(pdf)).Name);
+    }
+
+    [Fact]
+    public void FileAttachmentCommentCarriesItsFile()
+    {
+        var spec = new AnnotSpec { Subtype = AnnotSubtype.FileAttachment, Page = 0, Rect = new RectD(300, 300, 16, 20), FileData = "Inhalt"u8.ToArray(), FileName = "notiz.txt", Icon = "PushPin" };
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [spec]);
+        var (name, data) = Attachments.FromAnnotation(pdf, 0, 0);
+        Assert.Equal("notiz.txt", name);
+        Assert.Equal("Inhalt"u8.ToArray(), data);
+    }
 }

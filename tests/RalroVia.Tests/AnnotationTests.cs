@@ -267,4 +267,62 @@ public class AnnotationTests
         Assert.Equal("notiz.txt", name);
         Assert.Equal("Inhalt"u8.ToArray(), data);
     }
+
+    [Fact]
+    public void MeasurementKeepsItsScaleAndLabel()
+    {
+        var scale = new MeasureScale(1, "mm", 100, "mm", 1);
+        var spec = new AnnotSpec { Subtype = AnnotSubtype.PolyLine, Page = 0, Vertices = [new(100, 100), new(200, 100), new(200, 200)], Intent = "PolyLineDimension", MeasureLabel = "7.055,6 mm", Scale = scale, FontSize = 10 };
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [spec]);
+        var a = Assert.Single(Annots(pdf));
+        Assert.Equal((AnnotSubtype.PolyLine, "PolyLineDimension", 3), (a.Subtype, a.Intent, a.Vertices.Count));
+        using var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import);
+        var back = AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 0)!, 0, 0)!;
+        Assert.Equal(scale, back.Scale);
+        Assert.Equal(spec.MeasureLabel, back.MeasureLabel);
+        // The label sits after the last vertex, inside the annotation's rectangle.
+        Assert.True(a.Rect.Right > 200 + WinAnsi.Measure(spec.MeasureLabel, 10));
+    }
+
+    [Fact]
+    public void RotatingAStampTurnsItsBoxInPlace()
+    {
+        var stamp = Stamps.Spec(Stamps.BuiltIn[0], new MacroContext { User = "Ann" }, 0, "Ann", null);
+        var r = new RectD(200, 300, stamp.Rect.W, stamp.Rect.H);
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [stamp with { Rect = r }]);
+        pdf = AnnotTransform.Rotate(pdf, [(0, 0)], 90);
+        var a = Assert.Single(Annots(pdf));
+        Assert.Equal(r.H, a.Rect.W, 1);
+        Assert.Equal(r.W, a.Rect.H, 1);
+        Assert.Equal(r.X + r.W / 2, a.Rect.X + a.Rect.W / 2, 1);
+        Assert.Equal(r.Y + r.H / 2, a.Rect.Y + a.Rect.H / 2, 1);
+    }
+
+    [Fact]
+    public void ImageStampShowsItsPictureAndKeepsItThroughRestyleAndResize()
+    {
+        // A 4 × 2 pixel picture, pure blue.
+        var png = ImageXObject.Png([.. Enumerable.Range(0, 8).SelectMany(_ => new byte[] { 255, 0, 0, 255 })], 4, 2);
+        var spec = Stamps.Spec(new StampDef("img", "Bild", "", "#000000", "image", "/x.png", 0, 0), new MacroContext(), 0, "Ann", png);
+        Assert.Equal((150d, 75d), (spec.Rect.W, spec.Rect.H));
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [spec with { Rect = spec.Rect with { X = 100, Y = 300 } }]);
+        Assert.Equal((255, 0, 0), ((int)Pixel(Render(pdf), 170, 330).B, (int)Pixel(Render(pdf), 170, 330).G, (int)Pixel(Render(pdf), 170, 330).R));
+        pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Color = Rgb.Red, Contents = "neu" });
+        pdf = AnnotWriter.Resize(pdf, 0, 0, new RectD(100, 300, 300, 150));
+        var bmp = Render(pdf);
+        Assert.Equal((255, 0, 0), ((int)Pixel(bmp, 390, 440).B, (int)Pixel(bmp, 390, 440).G, (int)Pixel(bmp, 390, 440).R));
+        Assert.Equal("neu", Assert.Single(Annots(pdf)).Contents);
+    }
+
+    [Fact]
+    public void UpdateKeepsFlagsItDoesNotOwn()
+    {
+        const int readOnly = 64, locked = 128;
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [Box with { Locked = true }]);
+        pdf = AnnotWriter.SetFlag(pdf, [(0, 0)], readOnly, true);
+        pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Color = Rgb.Black });
+        Assert.Equal(readOnly | locked, Assert.Single(Annots(pdf)).Flags & (readOnly | locked));
+        pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Locked = false });
+        Assert.Equal(readOnly, Assert.Single(Annots(pdf)).Flags & (readOnly | locked));
+    }
 }

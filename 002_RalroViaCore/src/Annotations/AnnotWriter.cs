@@ -49,7 +49,7 @@ public static class AnnotWriter
     // ───────────────────────── edits of existing annotations ─────────────────────────
 
     /// <summary>Shifts every coordinate of the items by (dx, dy); their appearances move along unchanged.</summary>
-    public static byte[] Move(byte[] pdf, IEnumerable<(int Page, int Index)> items, double dx, double dy) => Each(pdf, items, (doc, d, _) =>
+    public static byte[] Move(byte[] pdf, IEnumerable<(int Page, int Index)> items, double dx, double dy) => Each(pdf, items, (doc, d, _, _) =>
     {
         foreach (var key in new[] { "/Rect", "/QuadPoints", "/Vertices", "/L", "/CL" }) Shift(d.Elements[key], dx, dy);
         if (PdfLow.Array(d.Elements["/InkList"]) is { } ink) foreach (var stroke in ink.Elements) Shift(stroke, dx, dy);
@@ -58,7 +58,7 @@ public static class AnnotWriter
     });
 
     /// <summary>Gives one annotation a new rectangle; its geometry is scaled from the old rectangle onto the new one.</summary>
-    public static byte[] Resize(byte[] pdf, int page, int index, RectD to) => Each(pdf, [(page, index)], (doc, d, turns) =>
+    public static byte[] Resize(byte[] pdf, int page, int index, RectD to) => Each(pdf, [(page, index)], (doc, d, _, turns) =>
     {
         if (Read(d, page, turns) is not { } s) return;
         var r = s.Rect;
@@ -78,7 +78,7 @@ public static class AnnotWriter
         });
     });
 
-    public static byte[] SetContents(byte[] pdf, int page, int index, string text) => Each(pdf, [(page, index)], (doc, d, _) =>
+    public static byte[] SetContents(byte[] pdf, int page, int index, string text) => Each(pdf, [(page, index)], (doc, d, _, _) =>
     {
         d.Elements["/Contents"] = PdfLow.Text(text);
         d.Elements["/M"] = new PdfString(PdfLow.Date(DateTimeOffset.Now));
@@ -87,7 +87,7 @@ public static class AnnotWriter
     /// <summary>Adds a reply (a /Text annotation with /IRT) to an annotation. A reply carrying a
     /// state is hidden, as review states are; none of them paints anything.</summary>
     public static byte[] Reply(byte[] pdf, int page, int index, string text, string author, string state = "", string stateModel = "")
-        => Each(pdf, [(page, index)], (doc, parent, _) =>
+        => Each(pdf, [(page, index)], (doc, parent, _, _) =>
     {
         var d = new PdfDictionary(doc);
         doc.Internals.AddObject(d);
@@ -117,7 +117,7 @@ public static class AnnotWriter
     public static byte[] SetState(byte[] pdf, int page, int index, string state, string author)
         => Reply(pdf, page, index, state, author, state, state is "Marked" or "Unmarked" ? "Marked" : "Review");
 
-    public static byte[] SetFlag(byte[] pdf, IEnumerable<(int Page, int Index)> items, int flag, bool on) => Each(pdf, items, (doc, d, _) =>
+    public static byte[] SetFlag(byte[] pdf, IEnumerable<(int Page, int Index)> items, int flag, bool on) => Each(pdf, items, (doc, d, _, _) =>
     {
         int f = PdfLow.Resolve(d.Elements["/F"]) is PdfInteger i ? i.Value : 0;
         d.Elements["/F"] = new PdfInteger(on ? f | flag : f & ~flag);
@@ -157,24 +157,18 @@ public static class AnnotWriter
 
     /// <summary>Reads each item, lets change alter the spec and writes it back with a new appearance.</summary>
     public static byte[] Update(byte[] pdf, IEnumerable<(int Page, int Index)> items, Func<AnnotSpec, AnnotSpec> change)
-        => Each(pdf, items, (doc, d, turns) =>
+        => Each(pdf, items, (doc, d, page, turns) =>
     {
-        if (Read(d, PageOf(doc, d), turns) is { } s) Write(d, change(s) with { Page = s.Page });
+        if (Read(d, page, turns) is { } s) Write(d, change(s) with { Page = page });
     });
 
-    static int PageOf(PdfDocument doc, PdfDictionary d)
-    {
-        for (int p = 0; p < doc.PageCount; p++)
-            if (PdfLow.Annots(doc.Pages[p], false).Elements.Any(e => ReferenceEquals(PdfLow.Dict(e), d))) return p;
-        return 0;
-    }
-
-    static byte[] Each(byte[] pdf, IEnumerable<(int Page, int Index)> items, Action<PdfDocument, PdfDictionary, int> edit) => PdfLow.Edit(pdf, doc =>
+    /// <summary>Runs edit on each item's dictionary with its page and the page's quarter turns.</summary>
+    static byte[] Each(byte[] pdf, IEnumerable<(int Page, int Index)> items, Action<PdfDocument, PdfDictionary, int, int> edit) => PdfLow.Edit(pdf, doc =>
     {
         // All items are looked up before the first edit, so an edit that appends never shifts them.
         var found = items.Select(i => (i.Page, d: i.Page >= 0 && i.Page < doc.PageCount ? PdfLow.AnnotAt(doc.Pages[i.Page], i.Index) : null)).ToList();
         foreach (var (p, d) in found)
-            if (d is not null) edit(doc, d, doc.Pages[p].Rotate / 90 & 3);
+            if (d is not null) edit(doc, d, p, doc.Pages[p].Rotate / 90 & 3);
     });
 
     static void Shift(PdfItem? item, double dx, double dy)
@@ -190,6 +184,9 @@ public static class AnnotWriter
     static void Write(PdfDictionary d, AnnotSpec s)
     {
         var doc = d.Owner;
+        // Text markup drawn as a box (area highlight, redaction) covers its rectangle.
+        if (s.Subtype is AnnotSubtype.Highlight or AnnotSubtype.Underline or AnnotSubtype.StrikeOut or AnnotSubtype.Squiggly or AnnotSubtype.Redact
+            && s.Quads.Count == 0 && !s.Rect.IsEmpty) s = s with { Quads = [s.Rect] };
         // A stamp with neither text nor image (an image stamp read back, or another program's
         // stamp) keeps the appearance it has: there is nothing to draw it again from.
         var keep = s.Subtype == AnnotSubtype.Stamp && s.Image is null && s.StampText.Length == 0 ? d.Elements["/AP"] : null;
@@ -255,7 +252,7 @@ public static class AnnotWriter
         if (s.Subtype == AnnotSubtype.FileAttachment && s.FileData is not null) e["/FS"] = FileSpec(doc, s.FileName, s.FileData);
         if (s.Subtype == AnnotSubtype.Stamp && s.StampText.Length > 0)
         {
-            e["/Name"] = new PdfName("/" + Regex.Replace(s.StampText, "[^A-Za-z0-9]", ""));
+            e["/Name"] = new PdfName("/" + (Regex.Replace(s.StampText, "[^A-Za-z0-9]", "") is { Length: > 0 } nm ? nm : "Stamp"));
             var st = new PdfArray(doc);
             foreach (var t in new[] { s.StampText, s.StampSubText, s.StampShape }) st.Elements.Add(PdfLow.Text(t));
             e["/TALMERIOStamp"] = st;

@@ -325,4 +325,22 @@ public class AnnotationTests
         pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Locked = false });
         Assert.Equal(readOnly, Assert.Single(Annots(pdf)).Flags & (readOnly | locked));
     }
+
+    [Fact]
+    public void CommentSummaryListsTheComments()
+    {
+        var pdf = AnnotWriter.Add(TestPdf.Make("one", "two"), [Highlight, Note with { Page = 1, Contents = "Bitte prüfen" }]);
+        using var doc = PdfiumDocument.Open(pdf);
+        var labels = new CommentSummary.Labels("Kommentare", "Seite", "Keine", "erstellt", t => "Typ" + t);
+        var summary = CommentSummary.Build(doc, "a.pdf", labels);
+        using var sum = PdfiumDocument.Open(summary);
+        var text = string.Join("\n", PdfiumThread.Invoke(() => Enumerable.Range(0, sum.PageCount).Select(sum.PageTextString).ToList()));
+        foreach (var s in new[] { "Kommentare", "a.pdf", "Seite 1", "TypHighlight · Ann", "gelb", "Seite 2", "TypText · Ben", "Bitte prüfen" })
+            Assert.Contains(s, text);
+        Assert.DoesNotContain("Keine", text);
+
+        using var empty = PdfiumDocument.Open(TestPdf.Make("x"));
+        using var none = PdfiumDocument.Open(CommentSummary.Build(empty, "b.pdf", labels, false));
+        Assert.Contains("Keine", PdfiumThread.Invoke(() => none.PageTextString(0)));
+    }
 }

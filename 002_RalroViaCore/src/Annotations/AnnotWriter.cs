@@ -7,6 +7,7 @@ using PdfSharp.Pdf.Advanced;
 using RalroVia.Core.Content;
 using RalroVia.Core.Engine;
 using RalroVia.Core.Pdfium;
+using RalroVia.Core.Templates;
 
 namespace RalroVia.Core.Annotations;
 
@@ -526,7 +527,7 @@ public static class AnnotWriter
         c.Save().Cm(f.A, f.B, f.C, f.D, bx + f.E, by + f.F);
         c.Op($"0 0 {N(f.W)} {N(f.H)} re W n");
         double pad = bw + 2, size = s.FontSize, lead = size * 1.17;
-        var lines = Wrap(s.Contents, f.W - 2 * pad, size, s.Bold);
+        var lines = TextWrap.Wrap(s.Contents, f.W - 2 * pad, t => WinAnsi.Measure(t, size, s.Bold));
         string font = ap.Font(s.Bold);
         c.Fill(s.FontColor);
         for (int i = 0; i < lines.Count; i++)
@@ -536,23 +537,6 @@ public static class AnnotWriter
             c.Text(font, size, x, f.H - pad - size * 0.9 - i * lead, lines[i]);
         }
         c.Restore();
-    }
-
-    static List<string> Wrap(string text, double width, double size, bool bold)
-    {
-        var lines = new List<string>();
-        foreach (var para in text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n'))
-        {
-            var cur = "";
-            foreach (var word in para.Split(' '))
-            {
-                var test = cur.Length == 0 ? word : cur + " " + word;
-                if (cur.Length > 0 && WinAnsi.Measure(test, size, bold) > width) { lines.Add(cur); cur = word; }
-                else cur = test;
-            }
-            lines.Add(cur);
-        }
-        return lines;
     }
 
     static void Stamp(Ap ap, AnnotSpec s, RectD rect)

@@ -288,46 +288,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         return MoveEach(L.T("cmd.arr.dist" + edge), moves);
     }
 
-    /// <summary>Same Width/Height: a size list with the base as the default (W/H/X/Y fields), applied to the rest via magnet layers.</summary>
-    private async Task SameDimension(bool width)
-    {
-        // Needs at least two selected objects and an open view, since the result is added as view
-        // layers.
-        if (Tab is not { } t || t.SelectedAnnots.Count < 2 || View is not { } v) return;
-        var refs = t.SelectedAnnots
-            .Select(x => new { x.Page, x.Index, r = x.Info.Rect }).ToList();
-        double Dim(PdfRectangle r) => width ? r.Width : r.Height;
-        // Rounds to 0.1 pt and removes duplicates so equal sizes show once; the custom entry is
-        // appended last.
-        var values = refs.Select(x => Math.Round(Dim(x.r), 1))
-            .Distinct().OrderBy(x => x).Select(x => $"{x:0.#}")
-            .Append(L.T("formats.values.custom")).ToList();
-        var r = await FormDialog.Show(_w, L.T(width ? "cmd.arr.samewidth" : "cmd.arr.sameheight"), [
-            new FormField("base", L.T("formats.base"), FormKind.Choice,
-                Choices: [.. values.Take(values.Count - 1)], Choices2: values),
-        ], L.T("formats.apply"));
-        // Choosing custom, or cancelling, ends without changing anything.
-        if (r is null || r.S("base", 0) == L.T("formats.values.custom")) return;
-        double basis = double.Parse(r.S("base", 0));
-        // Zero-sized objects are skipped to avoid dividing by zero.
-        var scales = refs.Where(x => Dim(x.r) > 0).Select(x =>
-        {
-            // Scale factor to reach the base size; for example a base of 50 and a width of 40 give
-            // f = 1.25.
-            double f = basis / Dim(x.r);
-            // Objects already within 0.1 % of the base produce no layer.
-            if (Math.Abs(f - 1) <= 0.001) return null;
-            double cx = (x.r.Left + x.r.Right) / 2, cy = (x.r.Bottom + x.r.Top) / 2;
-            // Scales about the object's centre: translating by c·(1 − f) keeps the centre fixed,
-            // so with cx = 100 and f = 1.25 the x offset is −25.
-            return x.Page + "#" + LayerFactory.Format(new Matrix(width ? f : 1, width ? 1 : f,
-                cx * (1 - (width ? f : 1)), cy * (1 - (width ? 1 : f))));
-        }).OfType<string>().ToList();
-        // Nothing is added when every object already has the base size.
-        if (scales.Count > 0)
-            await v.AddLayerGroup(L.T("cmd.arr.same" + (width ? "width" : "height")), Tab, null,
-                [.. scales], "perPage");
-    }
+    // Same width/height is built once, in AppCommands.24 (resizes to the first selected comment with
+    // AnnotWriter.Resize); the layer-based copy that stood here needed types that exist nowhere.
 
     /// <summary>One step of Arrange › Send Forward/Backward.</summary>
     private async Task ZOrderStep(bool forward)

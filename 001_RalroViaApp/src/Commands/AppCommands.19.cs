@@ -220,9 +220,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             isActive: () => View?.RenderFlags.HasFlag(RenderOptions.ShowWidgets) ?? false, scope: KeyScope.Document, documentOnly: true);
         Add("view.darkpage", "dark-page", () => ToggleFlag(RenderOptions.DarkPage), "Ctrl+Shift+6",
             isActive: () => View?.RenderFlags.HasFlag(RenderOptions.DarkPage) ?? false, scope: KeyScope.Document, documentOnly: true);
-        // Registered with no action and as a toggle, so its state is handled by the toggle
-        // mechanism and not here.
-        Add("view.thinlines", "thin-lines", null, "Ctrl+5", scope: KeyScope.Document, documentOnly: true, toggle: true);
+        // Registered with no action: thin-line rendering is not built yet, so it is marked later.
+        Add("view.thinlines", "thin-lines", null, "Ctrl+5", scope: KeyScope.Document, documentOnly: true, later: true);
 
         Add("view.splitnone", "single-page", () => Tab?.SetSplit("none"), isActive: () => Tab?.SplitMode == "none", scope: KeyScope.Document, documentOnly: true);
         Add("view.splitv", "split", () => Tab?.SetSplit("vertical"), isActive: () => Tab?.SplitMode == "vertical", scope: KeyScope.Document, documentOnly: true);
@@ -266,7 +265,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Add("pane.fields", "field-text", () => _w.ShowLeftPane("fields"), "Ctrl+I", isActive: () => _w.LeftPaneShows("fields"), scope: KeyScope.Document, documentOnly: false);
         Add("pane.signatures", "sign", () => _w.ShowLeftPane("signatures"), isActive: () => _w.LeftPaneShows("signatures"), scope: KeyScope.Document, documentOnly: false);
         Add("pane.search", "search-pane", () => _w.ShowLeftPane("search"), isActive: () => _w.LeftPaneShows("search"), scope: KeyScope.Document, documentOnly: false);
-        Add("pane.layers", "layers", null, "Ctrl+L", scope: KeyScope.Document, documentOnly: true, toggle: true);
+        Add("pane.layers", "layers", null, "Ctrl+L", scope: KeyScope.Document, documentOnly: true, later: true);
         Add("pane.properties", "properties", () => _w.ShowRightPane(), "Ctrl+`", isActive: () => _w.RightPaneOpen, scope: KeyScope.Document, documentOnly: false);
         Add("pane.allpanes", "pane", () => _w.ShowLeftPane(null), "Ctrl+F8", scope: KeyScope.Document, documentOnly: false);
         Add("pane.reset", "pane", ResetPanes, scope: KeyScope.Document, documentOnly: false);

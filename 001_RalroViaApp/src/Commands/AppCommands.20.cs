@@ -15,8 +15,6 @@ namespace RalroVia.App.Commands;
 /// </summary>
 public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHost, IObjectHost
 {
-    private DocumentView View { get; }
-
     private sealed record IdChoice(string Key, string Label, DigitalId Store, string Pfx);
     /// <summary>
     /// Prefers PNG and falls back to JPEG; if the scanner supports neither, the configured format
@@ -28,31 +26,12 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         else if (cfg.IsFormatSupported(ImageScannerFormat.Jpeg)) cfg.Format = ImageScannerFormat.Jpeg;
     }
 
-    internal static TabViewItem Tab(string title, FrameworkElement content)
-    {
-        var tab = new TabViewItem { Header = title, IsClosable = false };
-        // Wraps the content in a padded ScrollViewer so a tall settings page scrolls inside the
-        // tab.
-        tab.Content = new ScrollViewer { Content = content, Padding = new Thickness(12) };
-        return tab;
-    }
-
     // ----------------------------------------------------------------- helpers privés
 
     /// <summary>Zone de saisie monoligne standard (largeur 420).</summary>
     internal static TextBox Line(string v) => new() { Text = v, Width = 420 };
     private sealed record SpellItem(string Kind, string Label, string Text, Func<string, Func<byte[], byte[]>> Apply);
 
-    /// <summary>
-    /// Writes the label in column 0 and the value in column 1 of row a.r, then advances a.r so the
-    /// next call fills the row below.
-    /// </summary>
-    private static void Row(string label, string value, ref tx a)
-    {
-        a.rows.Children.Add(Ui.At((TextBlock)Ui.Text(label, 12.5, "TextMuted", wrap: TextWrapping.NoWrap), 0, a.r));
-        a.rows.Children.Add(Ui.At((TextBlock)Ui.Text(value, 12.5, "Text", wrap: TextWrapping.Wrap), 1, a.r));
-        a.r++;
-    }
 
     private sealed record GalleryItem(string Key, string Label, string Search,
                                        Func<FrameworkElement> Preview,

@@ -32,8 +32,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             var st = s;
             Add("stamp." + s.Id, "stamp",
-                () => { UseStampDef(st, "b:" + st.Id); return Task.CompletedTask; },
-                labelKey: null);
+                () => { UseStampDef(st, "b:" + st.Id); return Task.CompletedTask; });
         }
         Add("stamp.custom", "stamp", CustomStampsDialog);
         Add("stamp.image", "add-image", ImageStamp);

@@ -423,7 +423,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             // present.
             for (int i = 0; i < 5; i++)
             {
-                f.File(i.ToString(), L.T("company.signature.file") + $" {i + 1}", L.T("fill.evidence.file.filter"));
+                f.File(i.ToString(), L.T("company.signature.file") + $" {i + 1}", [".png"]);
             }
             FormValues? v = await f.ShowAsync();
             if (v == null)
@@ -606,7 +606,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             await Dialogs.Message(L.T("cmd.help.messages"), L.F("account.offline", e.Message));
             return;
         }
-        FormDialog f = new("thread", d.Title).Note(L.T("thread.kind." + d.Kind) + " · " + L.T("thread.status." + d.Status));
+        var f = new FormDialog("thread", d.Title).Note(L.T("thread.kind." + d.Kind) + " · " + L.T("thread.status." + d.Status));
         foreach (ThreadMessage m in d.Messages)
         {
             bool fromSupport = m.AuthorKind == "garranor";

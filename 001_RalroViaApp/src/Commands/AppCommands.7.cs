@@ -331,16 +331,16 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     }
 
     /// <summary>
-    /// Registers file, edit and find commands. The keys strings are extra search terms; those
+    /// Registers file, edit and find commands. The keywords strings are extra search terms; those
     /// marked onlyInContext are limited to their context, and those with KeyScope.Document bind
     /// their shortcut to the document scope.
     /// </summary>
     private void RegisterFile()
     {
         // ---- File --------------------------------------------------------
-        Add("file.open", "open", async () => await OpenDialog(), "Ctrl+O", keys: "open öffnen datei");
-        Add("file.openurl", "url", async () => await OpenUrl(), null, scope: KeyScope.Document, keys: "url web download");
-        Add("file.new", "new-doc", () => { _w.ShowBackstage("new"); return Task.CompletedTask; });
+        Add("file.open", "open", async () => await OpenDialog(), "Ctrl+O", keywords: "open öffnen datei", needsDoc: false);
+        Add("file.openurl", "url", async () => await OpenUrl(), null, scope: KeyScope.Document, keywords: "url web download", needsDoc: false);
+        Add("file.new", "new-doc", () => { _w.ShowBackstage("new"); return Task.CompletedTask; }, needsDoc: false);
         Add("file.save", "save", async () => { if (Tab is not null) await Save(Tab); }, "Ctrl+S", onlyInContext: true);
         Add("file.saveas", "save-as", async () => { if (Tab is not null) await SaveAs(Tab); }, "Ctrl+Shift+S", onlyInContext: true);
         Add("file.saveoptimized", "save-optimized", () => SaveOptimized(), enabled: () => HasDoc, onlyInContext: true, scope: KeyScope.Document);
@@ -351,11 +351,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Add("file.rename", "rename", () => Rename(), "F2", enabled: () => Tab?.Session.FilePath is not null, onlyInContext: true, scope: KeyScope.Document);
         Add("file.close", "close", async () => { if (Tab is not null) await _w.CloseTab(Tab, true); }, "Ctrl+W", onlyInContext: true);
         Add("file.closeall", "close", () => _w.CloseAll(), onlyInContext: true);
-        Add("file.reopen", "recent", () => _w.ReopenClosed(), "Ctrl+Shift+W");
-        Add("file.settings", "settings", () => Preferences(), "Ctrl+K");
-        Add("file.exit", "exit", () => _w.Close(), "Ctrl+Q");
+        Add("file.reopen", "recent", () => _w.ReopenClosed(), "Ctrl+Shift+W", needsDoc: false);
+        Add("file.settings", "settings", () => Preferences(), "Ctrl+K", needsDoc: false);
+        Add("file.exit", "exit", () => _w.Close(), "Ctrl+Q", needsDoc: false);
 
-        Add("file.opensession", "sessions", () => OpenSessionFile(), scope: KeyScope.Document);
+        Add("file.opensession", "sessions", () => OpenSessionFile(), scope: KeyScope.Document, needsDoc: false);
         Add("file.savesession", "sessions", () => SaveSessionFile(), scope: KeyScope.Document);
 
         // ---- Edit ---------------------------------------------------------

@@ -62,13 +62,34 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     private bool HasDoc => _w.Active != null;
     private bool CanModify => _w.Active is { Session.ReadOnly: false };
 
-    private void Add(string id, string icon, Func<Task> run, string? keys = null,
+    /// <summary>
+    /// Registers a command. Parts of this class name some parameters differently; each alias means
+    /// the same as the parameter it stands beside: enabled/canExecute/isEnabled/available = can,
+    /// isActive/isOn/active = check, submenu/children/delegates = menu, shortcut = keys,
+    /// search/searchWords = keywords, keyCustomization = scope, documentOnly/needsPdf/onlyInContext/
+    /// needsEdit = needsDoc (a command needs a document unless one of them says false).
+    /// canCustomize: false keeps the command out of the customize dialog's shortcut list.
+    /// </summary>
+    private void Add(string id, string icon, Func<Task>? run = null, string? keys = null,
         Func<bool>? can = null, Func<bool>? check = null, bool tool = false,
         string[]? menu = null, bool later = false, bool needsDoc = true,
-        KeyScope scope = KeyScope.Document, string keywords = "", bool split = false)
-        => _reg.Add(new Command { Id = id, Icon = icon, Run = run, Shortcut = keys, DefaultShortcut = keys,
-            CanRun = can, IsChecked = check, IsTool = tool, Menu = menu, Later = later, NeedsDocument = needsDoc,
-            Scope = scope, Keywords = keywords, Split = split });
+        KeyScope scope = KeyScope.Document, string keywords = "", bool split = false,
+        Func<bool>? enabled = null, Func<bool>? canExecute = null, Func<bool>? isEnabled = null, Func<bool>? available = null,
+        Func<bool>? isActive = null, Func<bool>? isOn = null, Func<bool>? active = null,
+        string[]? submenu = null, string[]? children = null, string[]? delegates = null,
+        string? shortcut = null, string? search = null, string? searchWords = null, KeyScope? keyCustomization = null,
+        bool documentOnly = true, bool needsPdf = true, bool onlyInContext = true, bool needsEdit = true,
+        bool canCustomize = true)
+    {
+        keys ??= shortcut;
+        _reg.Add(new Command { Id = id, Icon = icon, Run = run, Shortcut = keys, DefaultShortcut = keys,
+            CanRun = can ?? enabled ?? canExecute ?? isEnabled ?? available,
+            IsChecked = check ?? isActive ?? isOn ?? active, IsTool = tool,
+            Menu = menu ?? submenu ?? children ?? delegates, Later = later,
+            NeedsDocument = needsDoc && documentOnly && needsPdf && onlyInContext && needsEdit,
+            Scope = keyCustomization ?? scope, Keywords = search ?? searchWords ?? keywords, Split = split,
+            Customizable = canCustomize });
+    }
 
     /// <summary>
     /// Synchronous actions are wrapped as completed tasks. They always take the defaults for menu,
@@ -76,8 +97,16 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// </summary>
     private void Add(string id, string icon, Action run, string? keys = null,
         Func<bool>? can = null, Func<bool>? check = null, bool tool = false, bool needsDoc = true,
-        KeyScope scope = KeyScope.Document, string keywords = "")
-        => Add(id, icon, () => { run(); return Task.CompletedTask; }, keys, can, check, tool, null, false, needsDoc, scope, keywords);
+        KeyScope scope = KeyScope.Document, string keywords = "",
+        Func<bool>? enabled = null, Func<bool>? canExecute = null, Func<bool>? isEnabled = null, Func<bool>? available = null,
+        Func<bool>? isActive = null, Func<bool>? isOn = null, Func<bool>? active = null,
+        string? shortcut = null, string? search = null, string? searchWords = null, KeyScope? keyCustomization = null,
+        bool documentOnly = true, bool needsPdf = true, bool onlyInContext = true, bool needsEdit = true,
+        bool canCustomize = true)
+        => Add(id, icon, () => { run(); return Task.CompletedTask; }, keys ?? shortcut,
+            can ?? enabled ?? canExecute ?? isEnabled ?? available, check ?? isActive ?? isOn ?? active, tool, null, false,
+            needsDoc && documentOnly && needsPdf && onlyInContext && needsEdit, keyCustomization ?? scope,
+            search ?? searchWords ?? keywords, canCustomize: canCustomize);
 
     public void Register(CommandRegistry reg)
     {
@@ -170,8 +199,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
     /// <summary>Registers a view tool and the command that selects it.</summary>
     private void Tool(string id, string icon, Func<ViewTool> factory, string? keys = null, bool annot = true,
-        bool later = false, Func<bool>? can = null)
+        bool later = false, Func<bool>? can = null, Func<bool>? enabled = null)
     {
+        can ??= enabled;
         Tools.Register(id, factory, annot);
         // Without its own condition, a tool is enabled whenever a document is open. The checked
         // state follows whichever tool is active.

@@ -38,6 +38,8 @@ public sealed class Command
     public KeyScope Scope { get; init; } = KeyScope.Document;
     public bool NeedsDocument { get; init; } = true;
     public string Keywords { get; init; } = "";
+    /// <summary>False keeps the command out of the customize dialog's shortcut list.</summary>
+    public bool Customizable { get; init; } = true;
 }
 
 public readonly record struct KeyGesture(Windows.System.VirtualKey Key, bool Ctrl, bool Shift, bool Alt)

@@ -1,5 +1,7 @@
 namespace RalroVia.Core.Conversion;
 
+public enum ImageFormatKind { Png, Jpeg, Tiff }
+
 public sealed record ImageExportOptions
 {
     public ImageFormatKind Format { get; init; } = ImageFormatKind.Png;

@@ -78,7 +78,7 @@ public static class ImagesToPdf
         var page = doc.AddPage();
         if (paper.Name != null)
         {
-            pw = paper.Width; ph = paper.Height;
+            pw = paper.W; ph = paper.H;
             // Landscape images turn the paper sideways so a wide scan is not shrunk to fit a
             // portrait width.
             if (wPt > hPt) (pw, ph) = (ph, pw);

@@ -155,7 +155,7 @@ public static class Ocr
         }
         cb.Op("ET").Op("Q");
 
-        var layer = PdfLow.Stream(doc, cb.Bytes(), flate: true);
+        var layer = PdfLow.Stream(doc, cb.Bytes(), compress: true);
         var res = PdfLow.Dict(pg.Elements["/Resources"]);
         if (res is null) { res = new PdfDictionary(doc); pg.Elements["/Resources"] = res; }
         PdfDictionary? fonts = PdfLow.Dict(res.Elements["/Font"]);

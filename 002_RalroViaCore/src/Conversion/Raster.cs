@@ -23,7 +23,7 @@ public static class Raster
             int W = Math.Max(1, (int)Math.Round(g.BoxWidth * s)), H = Math.Max(1, (int)Math.Round(g.BoxHeight * s));
             int rot = g.Rotation;
             // PDFium renders clockwise while rotation by rot quarter-turns; compensate
-            RenderedBitmap bmp = d.RenderTile(page, s, 0, 0, W, H, (4 - rot) & 3, annotations ? RenderOptions.RenderAnnotations : 0);
+            RenderedBitmap bmp = d.RenderTile(page, s, 0, 0, W, H, (4 - rot) & 3, annotations ? RenderOptions.Annotations : 0);
             return new PageRaster { Width = bmp.Width, Height = bmp.Height, Bgra = bmp.Pixels, Box = new RectD(g.Left, g.Bottom, g.BoxWidth, g.BoxHeight), Rotation = rot };
         });
 

@@ -40,8 +40,7 @@ public static class TextToPdf
             }
             g.DrawString($"{p + 1} / {pages}", small, XBrushes.Gray, 508.58, 813.54);
         }
-        // Fonts are saved as standard fonts, so widths are measured with WinAnsi metrics.
-        return PdfLow.Save(doc, standardFonts: true);
+        return PdfLow.Save(doc);
     }
 
     /// <summary>

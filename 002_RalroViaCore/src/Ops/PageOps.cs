@@ -20,9 +20,9 @@ public static class PageOps
         return d.PageCount;
     }
 
-    /// <summary>Insert pages of another PDF before page <paramref name="at"/>.
-    /// PDFsharp clones the inserted pages, so the source can be disposed.</summary>
-    public static byte[] Insert(byte[] pdf, byte[] other, IReadOnlyList<int>? otherPages, int at) =>
+    /// <summary>Insert pages of another PDF (all by default) before page <paramref name="at"/>
+    /// (at the end by default). PDFsharp clones the inserted pages, so the source can be disposed.</summary>
+    public static byte[] Insert(byte[] pdf, byte[] other, IReadOnlyList<int>? otherPages = null, int at = int.MaxValue) =>
         PdfLow.Edit(pdf, doc =>
         {
             using var src = Import(other);
@@ -247,7 +247,7 @@ public static class PageOps
     {
         const double dpi = 600;
         var bmp = PdfiumThread.Invoke(() =>
-            d.RenderPage(page, dpi, RenderOptions.Annotations));
+            d.RenderPageAtDpi(page, dpi, RenderOptions.Annotations));
         var minX = int.MaxValue; var minY = int.MaxValue;
         var maxX = -1; var maxY = -1;
         for (var y = 0; y < bmp.Height; y++)

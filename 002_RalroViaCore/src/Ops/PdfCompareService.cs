@@ -3,6 +3,8 @@ using RalroVia.Core.Pdfium;
 
 namespace RalroVia.Core.Ops;
 
+public enum ChangeKind { Inserted, Deleted, Replaced }
+
 public sealed record TextChange(ChangeKind Kind, int OldPage, int NewPage,
     string OldText, string NewText, IReadOnlyList<RectD> NewRects, IReadOnlyList<RectD> OldRects);
 

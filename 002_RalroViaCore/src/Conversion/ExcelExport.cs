@@ -1,6 +1,10 @@
+using System.Globalization;
 using System.Text;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using Page = UglyToad.PdfPig.Content.Page;
 
 // Table export: words are grouped into lines by their y-coordinate; columns are found by clustering
 // the cells' left-hand coordinates across the page. This is a heuristic approach suitable for exports.
@@ -8,6 +12,52 @@ namespace RalroVia.Core.Conversion;
 
 public static class ExcelExport
 {
+    /// <summary>An .xlsx with one worksheet per page ("Seite n"), each holding that page's <see cref="Grid"/>;
+    /// cells that read as numbers are stored as numbers.</summary>
+    public static byte[] Convert(byte[] pdf, IReadOnlyList<int> pages)
+    {
+        using var ms = new MemoryStream();
+        using (var xlsx = SpreadsheetDocument.Create(ms, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+        {
+            var book = xlsx.AddWorkbookPart();
+            book.Workbook = new Workbook(new Sheets());
+            using var pig = PdfDocument.Open(pdf);
+            uint id = 1;
+            foreach (var p in pages)
+            {
+                var data = new SheetData();
+                uint r = 1;
+                foreach (var row in Grid(pig.GetPage(p + 1)))
+                {
+                    var line = new Row { RowIndex = r };
+                    for (int c = 0; c < row.Length; c++)
+                    {
+                        if (row[c] is not { } text) continue;
+                        var cell = new Cell { CellReference = Col(c) + r };
+                        var n = Normalize(text);
+                        if (n.Length > 0 && decimal.TryParse(n, NumberStyles.Number, CultureInfo.InvariantCulture, out _))
+                        {
+                            cell.DataType = CellValues.Number;
+                            cell.CellValue = new CellValue(n);
+                        }
+                        else
+                        {
+                            cell.DataType = CellValues.InlineString;
+                            cell.InlineString = new InlineString(new Text(text));
+                        }
+                        line.Append(cell);
+                    }
+                    data.Append(line);
+                    r++;
+                }
+                var part = book.AddNewPart<WorksheetPart>();
+                part.Worksheet = new Worksheet(data);
+                book.Workbook.Sheets!.Append(new Sheet { Id = book.GetIdOfPart(part), SheetId = id++, Name = $"Seite {p + 1}" });
+            }
+        }
+        return ms.ToArray();
+    }
+
     /// <summary>
     /// Strips currency and percent signs and normalises decimals; "1.234,5" becomes "1234.5" and
     /// "1,234.5" becomes "1234.5".

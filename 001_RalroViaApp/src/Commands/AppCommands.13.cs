@@ -62,7 +62,7 @@ public sealed partial class AppCommands
                 "ranges" => PageRanges.ParseGroups(values.S("ranges"), count).Select(g => ((string?)null, g)).ToList(),
                 "every" => PageRanges.EveryN(Math.Max(1, values.I("n")), count).Select(g => ((string?)null, g)).ToList(),
                 "size" => PageOps.GroupsBySize(bytes, (long)(values.D("mb") * 1024 * 1024)).Select(g => ((string?)null, g)).ToList(),
-                _ => PageOps.GroupsByBookmarks(doc).Select(g => (g.Name, g.Pages)).ToList()
+                _ => PageOps.GroupsByBookmarks(doc).Select(g => (g.Title, g.Pages)).ToList()
             };
             int made = 0;
             foreach ((string? name, List<int> pages) in groups)
@@ -145,8 +145,8 @@ public sealed partial class AppCommands
         Opacity = v.D("opacity") / 100,
         Angle = v.D("angle"),
         ScaleToPage = v.D("scale") / 100,
-        HAlign = int.Parse(v.S("h")),
-        VAlign = int.Parse(v.S("v")),
+        HAlign = (HAlign)int.Parse(v.S("h")),
+        VAlign = (VAlign)int.Parse(v.S("v")),
         Behind = v.B("behind")
     };
 
@@ -380,7 +380,7 @@ public sealed partial class AppCommands
         // with a selection ending at index 27, index 28 gets label start 29.
         if (to + 1 < doc.PageCount && !numbered)
             ranges.Add((to + 1, "D", "", to + 2));
-        await Edit(L.T("cmd.marks.numberpages"), b => PageLabels.Apply(b, ranges), new ChangeInfo());
+        await Edit(L.T("cmd.marks.numberpages"), b => PageMarks.SetPageLabels(b, ranges), new ChangeInfo());
         _w.Left.Pane<ThumbnailsPane>()?.RefreshLabels();
     }
 

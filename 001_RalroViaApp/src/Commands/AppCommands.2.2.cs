@@ -144,7 +144,7 @@ public sealed partial class AppCommands
         if (r == null)
             return;
         var s = PageOps.PaperSizes.First(p => p.Name == r.S("size"));
-        double w = s.Width, h = s.Height;
+        double w = s.W, h = s.H;
         // Landscape always puts the longer side as the width, whichever way round the paper size
         // is stored.
         if (r.S("orient") == "landscape")

@@ -138,12 +138,12 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     {
         // Mono scans get JPEG quality 0 and any non-colour mode is converted to grayscale; the
         // mono pages are then rasterized again below.
-        byte[] b = ImagesToPdf.Build(images, new ImagesToPdf.Options { PageSize = "image", JpegQuality = color == RasterColor.Mono ? 0 : 80, Grayscale = color != RasterColor.Color });
+        byte[] b = ImagesToPdf.Build(images, new ImagesToPdf.Options { PageSize = "image", JpegQuality = color == RasterColor.BlackWhite ? 0 : 80, Grayscale = color != RasterColor.Color });
         int count = PageOps.Count(b);
         var pages = Enumerable.Range(0, count).ToList();
         // Rasterizing runs whenever enhancement is on or the output is mono, and deskewing is tied
         // to the enhance flag.
-        if (r.B("enhance") || color == RasterColor.Mono)
+        if (r.B("enhance") || color == RasterColor.BlackWhite)
             b = Raster.Rasterize(b, pages, new RasterOptions { Dpi = double.Parse(r.S("dpi")), Color = color, Enhance = r.B("enhance"), Deskew = r.B("enhance") }, null);
         // Text recognition is skipped when no recognition languages are available, even if it was
         // requested.

@@ -76,7 +76,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             JpegQuality = r.I("quality"),
             KeepAnnotations = r.B("keep"),
         };
-        await Edit(L.T("cmd.convert.rasterize"), b => Rasterizer.Rasterize(b, options, pages));
+        await Edit(L.T("cmd.convert.rasterize"), b => Raster.Rasterize(b, pages, options));
     }
 
     /// <summary>Give the selected annotations the width (or height) of the first one.</summary>

@@ -1,0 +1,317 @@
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using RalroVia.Core.Engine;
+using RalroVia.Core.Ops;
+using RalroVia.Core.Pdfium;
+
+namespace RalroVia.Tests;
+
+public class OpsTests
+{
+    /// <summary>The text of every page, trimmed.</summary>
+    static List<string> Texts(byte[] pdf)
+    {
+        using var d = PdfiumDocument.Open(pdf);
+        return PdfiumThread.Invoke(() => Enumerable.Range(0, d.PageCount).Select(p => d.PageTextString(p).Trim()).ToList());
+    }
+
+    static PageGeometry Geometry(byte[] pdf, int page)
+    {
+        using var d = PdfiumDocument.Open(pdf);
+        return d.Geometry[page];
+    }
+
+    /// <summary>Page-space boxes of a word found on a page.</summary>
+    static List<RectD> Where(byte[] pdf, int page, string word)
+    {
+        using var d = PdfiumDocument.Open(pdf);
+        return PdfiumThread.Invoke(() => d.Find(page, word, false, false).SelectMany(h => h.Rects).ToList());
+    }
+
+    static readonly byte[] Abc = TestPdf.Make("alpha", "bravo", "charlie");
+
+    [Fact]
+    public void InsertPutsTheOtherPagesBeforeTheTargetOrAtTheEnd()
+    {
+        var other = TestPdf.Make("xray", "yankee");
+        Assert.Equal(["alpha", "xray", "yankee", "bravo", "charlie"], Texts(PageOps.Insert(Abc, other, at: 1)));
+        Assert.Equal(["alpha", "bravo", "charlie", "yankee"], Texts(PageOps.Insert(Abc, other, [1])));
+        // An out-of-range position prepends or appends.
+        Assert.Equal("xray", Texts(PageOps.Insert(Abc, other, null, -5))[0]);
+    }
+
+    [Fact]
+    public void InsertBlankAddsPagesOfTheGivenSize()
+    {
+        var b = PageOps.InsertBlank(Abc, 1, 2, 612, 792);
+        Assert.Equal(["alpha", "", "", "bravo", "charlie"], Texts(b));
+        Assert.Equal(612, Geometry(b, 2).Width, 1);
+        Assert.Equal(792, Geometry(b, 2).Height, 1);
+    }
+
+    [Fact]
+    public void DeleteRemovesPagesButNeverTheLast()
+    {
+        Assert.Equal(["bravo"], Texts(PageOps.Delete(Abc, [2, 0, 0, 9])));
+        Assert.Throws<InvalidOperationException>(() => PageOps.Delete(Abc, [0, 1, 2]));
+    }
+
+    [Fact]
+    public void DeleteEmptyPagesFindsOnlyTheBlankOnes()
+    {
+        var b = PageOps.InsertBlank(Abc, 1, 1, 595, 842);
+        using var d = PdfiumDocument.Open(b);
+        var empty = PdfiumThread.Invoke(() => Enumerable.Range(0, d.PageCount).Where(p => d.IsPageEmpty(p)).ToList());
+        Assert.Equal([1], empty);
+        Assert.Equal(["alpha", "bravo", "charlie"], Texts(PageOps.Delete(b, empty)));
+    }
+
+    [Fact]
+    public void ReorderingKeepsEveryPageWhereItBelongs()
+    {
+        Assert.Equal(["bravo", "charlie", "alpha"], Texts(PageOps.Move(Abc, [0], 2)));
+        Assert.Equal(["alpha", "alpha", "bravo", "charlie", "charlie"], Texts(PageOps.Duplicate(Abc, [0, 2])));
+        Assert.Equal(["charlie", "bravo", "alpha"], Texts(PageOps.Swap(Abc, 0, 2)));
+        Assert.Equal(["charlie", "bravo", "alpha"], Texts(PageOps.Reverse(Abc)));
+        Assert.Equal(["bravo", "alpha", "charlie"], Texts(PageOps.Reverse(Abc, [0, 1])));
+        Assert.Equal(["charlie", "charlie", "alpha"], Texts(PageOps.Reorder(Abc, [2, 2, 0])));
+    }
+
+    [Fact]
+    public void ReplaceAndExtractTakeTheChosenPages()
+    {
+        var other = TestPdf.Make("xray", "yankee");
+        Assert.Equal(["alpha", "yankee", "charlie"], Texts(PageOps.Replace(Abc, [1], other, [1])));
+        Assert.Equal(["charlie", "alpha"], Texts(PageOps.Extract(Abc, [2, 0])));
+    }
+
+    [Fact]
+    public void RotateAddsToTheRotationAndWrapsNegativeTurns()
+    {
+        var b = PageOps.Rotate(Abc, [1], 90);
+        Assert.Equal(1, Geometry(b, 1).Rotation);
+        Assert.Equal(0, Geometry(b, 0).Rotation);
+        Assert.Equal(842, Geometry(b, 1).Width, 0);
+        Assert.Equal(3, Geometry(PageOps.Rotate(b, [1], -180), 1).Rotation);
+    }
+
+    [Fact]
+    public void SplitMakesOneDocumentPerGroup()
+    {
+        var parts = PageOps.Split(Abc, [[0, 1], [], [2]]);
+        Assert.Equal(2, parts.Count);
+        Assert.Equal(["alpha", "bravo"], Texts(parts[0]));
+        Assert.Equal(["charlie"], Texts(parts[1]));
+    }
+
+    [Fact]
+    public void GroupsBySizeKeepEachPartUnderTheLimit()
+    {
+        long two = PageOps.Extract(Abc, [0, 1]).Length, three = PageOps.Extract(Abc, [0, 1, 2]).Length;
+        Assert.Equal([[0, 1], [2]], PageOps.GroupsBySize(Abc, (two + three) / 2));
+        // A limit below a single page still gives every page its own group.
+        Assert.Equal(3, PageOps.GroupsBySize(Abc, 10).Count);
+    }
+
+    [Fact]
+    public void GroupsByBookmarksSpanFromEachBookmarkToTheNext()
+    {
+        Fonts.EnsureResolver();
+        var b = PdfLow.Edit(TestPdf.Make("a", "b", "c", "d"), doc =>
+        {
+            doc.Outlines.Add("Two", doc.Pages[1]);
+            doc.Outlines.Add("Four", doc.Pages[3]);
+        });
+        using var d = PdfiumDocument.Open(b);
+        var groups = PageOps.GroupsByBookmarks(d);
+        Assert.Equal(["Anfang", "Two", "Four"], groups.Select(g => g.Title));
+        Assert.Equal([[0], [1, 2], [3]], groups.Select(g => g.Pages));
+    }
+
+    [Fact]
+    public void CropSetsTheVisibleBoxAndNullRemovesIt()
+    {
+        var b = PageOps.Crop(Abc, [0], _ => new RectD(50, 600, 300, 200));
+        var g = Geometry(b, 0);
+        Assert.Equal((50f, 600f, 350f, 800f), (g.Left, g.Bottom, g.Right, g.Top));
+        Assert.Equal(842, Geometry(PageOps.Crop(b, [0], _ => null), 0).Height, 0);
+        // Margins follow the displayed page: on a page turned 90° the left margin trims the box's top.
+        var turned = PageOps.CropMargins(PageOps.Rotate(Abc, [0], 90), [0], 100, 0, 0, 0);
+        Assert.Equal(742, Geometry(turned, 0).BoxHeight, 0);
+    }
+
+    [Fact]
+    public void AutoCropFitsTheBoxAroundTheText()
+    {
+        var b = PageOps.AutoCrop(Abc, [0]);
+        var g = Geometry(b, 0);
+        var word = Assert.Single(Where(Abc, 0, "alpha"));
+        Assert.InRange(g.Left, word.X - 10, word.X);
+        Assert.InRange(g.Right, word.Right, word.Right + 10);
+        Assert.True(g.Height < 60);
+        Assert.Equal("alpha", Texts(b)[0]);
+    }
+
+    [Fact]
+    public void ResizeScalesTheContentOntoTheNewPaper()
+    {
+        var b = PageOps.Resize(Abc, [0], 612, 792);
+        Assert.Equal((612.0, 792.0), (Geometry(b, 0).Width, Geometry(b, 0).Height));
+        // The content shrinks by 792 / 842 and is centred across the wider sheet.
+        double k = 792 / 841.89, dx = (612 - 595.28 * k) / 2;
+        var before = Assert.Single(Where(Abc, 0, "alpha"));
+        var word = Assert.Single(Where(b, 0, "alpha"));
+        Assert.Equal(before.X * k + dx, word.X, 0.5);
+        Assert.Equal(before.Y * k, word.Y, 0.5);
+        Assert.Equal(842, Geometry(b, 1).Height, 0);
+    }
+
+    [Fact]
+    public void AddMarginsGrowsThePage()
+    {
+        var b = PageOps.AddMargins(Abc, [0], 10, 20, 30, 40);
+        var g = Geometry(b, 0);
+        Assert.Equal(595 + 40, g.Width, 0);
+        Assert.Equal(842 + 60, g.Height, 0);
+    }
+
+    [Fact]
+    public void MergeJoinsTheFilesWithABookmarkEach()
+    {
+        var b = PageOps.Merge([new("first.pdf", Abc, [2]), new("second.pdf", TestPdf.Make("xray"))], true);
+        Assert.Equal(["charlie", "xray"], Texts(b));
+        using var d = PdfiumDocument.Open(b);
+        Assert.Equal([("first", 0), ("second", 1)], PdfiumThread.Invoke(() => d.Bookmarks()).Select(m => (m.Title, m.PageIndex)));
+    }
+
+    [Fact]
+    public void WatermarkIsStampedWhereAskedAndRemovedAgain()
+    {
+        var o = new WatermarkOptions { Text = "DRAFT {Seite}", Angle = 0, HAlign = HAlign.Left, VAlign = VAlign.Bottom, FontSize = 30 };
+        var b = PageMarks.AddWatermark(Abc, [1], o);
+        Assert.Empty(Where(b, 0, "DRAFT"));
+        var r = Assert.Single(Where(b, 1, "DRAFT 2"));
+        // Bottom left, 20 pt in from the edges.
+        Assert.InRange(r.X, 15, 40);
+        Assert.InRange(r.Y, 15, 50);
+        var (clean, removed) = PageMarks.RemoveAll(b, MarkKind.Watermark);
+        Assert.Equal(1, removed);
+        Assert.Equal("bravo", Texts(clean)[1]);
+        // Removing another kind leaves the watermark.
+        Assert.Equal(0, PageMarks.RemoveAll(b, MarkKind.Bates).Removed);
+    }
+
+    [Fact]
+    public async Task BackgroundLiesBehindTheText()
+    {
+        var b = PageMarks.AddBackground(Abc, [0], "#ff0000", null);
+        using var d = PdfiumDocument.Open(b);
+        var bmp = await PdfiumThread.Run(() => d.RenderPage(0, 595));
+        int i = (400 * bmp.Width + 300) * 4;
+        Assert.Equal((0, 0, 255), (bmp.Pixels[i], bmp.Pixels[i + 1], bmp.Pixels[i + 2]));
+        // The text still shows on top.
+        Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 72, 75, 300, 105) > 0.05);
+        Assert.Equal(1, PageMarks.RemoveAll(b, MarkKind.Background).Removed);
+    }
+
+    [Fact]
+    public void HeaderAndFooterExpandTheirMacrosInTheMargins()
+    {
+        var o = new HeaderFooterOptions { HeaderLeft = "Kopf", FooterCenter = "Seite {Seite} von {Seiten}", FooterRight = "", FontSize = 10, StartNumber = 5 };
+        var b = PageMarks.AddHeaderFooter(Abc, [0, 2], o);
+        Assert.Contains("Seite 5 von 6", Texts(b)[0]);
+        Assert.Contains("Seite 6 von 6", Texts(b)[2]);
+        Assert.Equal("bravo", Texts(b)[1]);
+        Assert.True(Assert.Single(Where(b, 0, "Kopf")).Y > 790);
+        Assert.True(Where(b, 0, "von").Single().Y < 50);
+    }
+
+    [Fact]
+    public void BatesNumbersRunOnAcrossFiles()
+    {
+        var o = new HeaderFooterOptions { BatesStart = 41, BatesDigits = 5, BatesPrefix = "AB" };
+        o = o with { FooterRight = "", FooterCenter = o.BatesToken };
+        var first = PageMarks.AddHeaderFooter(Abc, [0, 1, 2], o, bates: true);
+        Assert.Equal(["AB00041", "AB00042", "AB00043"], Where3(first));
+        Assert.Equal(3, PageMarks.RemoveAll(first, MarkKind.Bates).Removed);
+        Assert.Equal(0, PageMarks.RemoveAll(first, MarkKind.HeaderFooter).Removed);
+
+        static List<string> Where3(byte[] pdf) => Texts(pdf).Select(t => t.Split('\n').Last().Trim()).ToList();
+    }
+
+    [Fact]
+    public async Task PageLabelsAreWrittenAndDetected()
+    {
+        var b = PageMarks.SetPageLabels(Abc, [(1, "D", "", 1), (0, "r", "", 1)]);
+        using var d = PdfiumDocument.Open(b);
+        Assert.Equal(["i", "1", "2"], await PdfiumThread.Run(() => PageLabels.Detect(d)));
+        using var plain = PdfiumDocument.Open(Abc);
+        Assert.All(await PdfiumThread.Run(() => PageLabels.Detect(plain)), l => Assert.Equal("", l));
+    }
+
+    [Fact]
+    public void SpaceAuditCountsImagesAndFonts()
+    {
+        Fonts.EnsureResolver();
+        var png = Png(400, 300);
+        using var doc = new PdfDocument();
+        var page = doc.AddPage();
+        using (var g = XGraphics.FromPdfPage(page))
+        {
+            g.DrawImage(XImage.FromStream(new MemoryStream(png)), 0, 0, 400, 300);
+            g.DrawString("text", new XFont("Arial", 12), XBrushes.Black, 50, 400);
+        }
+        var items = SpaceAudit.Run(PdfLow.Save(doc));
+        var images = Assert.Single(items, i => i.Kind == "images");
+        Assert.True(images.Bytes > 1000);
+        Assert.Contains(items, i => i.Kind == "fonts" && i.Objects >= 2);
+        Assert.Contains(items, i => i.Kind == "content");
+        Assert.Equal(items.OrderByDescending(i => i.Bytes), items);
+    }
+
+    /// <summary>A PNG of noise, so it does not compress away.</summary>
+    internal static byte[] Png(int w, int h)
+    {
+        var px = new byte[w * h * 4];
+        new Random(1).NextBytes(px);
+        for (int i = 3; i < px.Length; i += 4) px[i] = 255;
+        return RalroVia.Core.Content.ImageXObject.Png(px, w, h);
+    }
+
+    [Fact]
+    public void NupFillsRowsOrColumnsOnTheSheetGrid()
+    {
+        var pages = Enumerable.Range(0, 5).ToList();
+        var across = Imposition.Sheets(pages, SheetLayout.Nup, 4, false, true, false, BookletSides.LeftToRight);
+        Assert.Equal(2, across.Count);
+        Assert.Equal((2, 2), (across[0].Cols, across[0].Rows));
+        Assert.Equal([0, 1, 2, 3], across[0].Cells);
+        Assert.Equal([4, -1, -1, -1], across[1].Cells);
+        var down = Imposition.Sheets(pages, SheetLayout.Nup, 6, false, false, false, BookletSides.LeftToRight);
+        // Portrait: 2 columns by 3 rows, filled column by column.
+        var s = Assert.Single(down);
+        Assert.Equal((2, 3), (s.Cols, s.Rows));
+        Assert.Equal([0, 3, 1, 4, 2, -1], s.Cells);
+        Assert.Equal((3, 2), (Imposition.Sheets(pages, SheetLayout.Nup, 6, true, true, false, default)[0].Cols, 2));
+    }
+
+    [Fact]
+    public void BookletFoldsThePagesIntoSheetOrder()
+    {
+        var pages = Enumerable.Range(10, 6).ToList(); // six pages pad to eight
+        var sheets = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, true, false, BookletSides.LeftToRight);
+        Assert.Equal([[-1, 10], [11, -1], [15, 12], [13, 14]], sheets.Select(x => x.Cells));
+        Assert.All(sheets, x => Assert.Equal((2, 1), (x.Cols, x.Rows)));
+        var rtl = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, true, false, BookletSides.RightToLeft);
+        Assert.Equal([10, -1], rtl[0].Cells);
+        var oneSided = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, true, false, BookletSides.OneSided);
+        Assert.Equal([[-1, 10], [15, 12], [11, -1], [13, 14]], oneSided.Select(x => x.Cells));
+    }
+
+    [Fact]
+    public void PerSheetPrintsOnePageASheetInReverseWhenAsked()
+    {
+        var sheets = Imposition.Sheets([3, 4, 5], SheetLayout.PerSheet, 2, false, true, true, default);
+        Assert.Equal([[5], [4], [3]], sheets.Select(x => x.Cells));
+    }
+}

@@ -1,0 +1,199 @@
+using System.Drawing;
+using DocumentFormat.OpenXml.Packaging;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using RalroVia.Core.Conversion;
+using RalroVia.Core.Engine;
+using RalroVia.Core.Pdfium;
+using S = DocumentFormat.OpenXml.Spreadsheet;
+
+namespace RalroVia.Tests;
+
+public class ConversionTests
+{
+    static readonly byte[] Two = TestPdf.Make("alpha", "bravo");
+
+    /// <summary>A PDF of one A4 page drawn by the test.</summary>
+    static byte[] Draw(Action<XGraphics> draw)
+    {
+        Fonts.EnsureResolver();
+        using var doc = new PdfDocument();
+        using (var g = XGraphics.FromPdfPage(doc.AddPage())) draw(g);
+        return PdfLow.Save(doc);
+    }
+
+    static async Task<RenderedBitmap> Render(byte[] pdf, int page = 0, int width = 595)
+    {
+        using var d = PdfiumDocument.Open(pdf);
+        return await PdfiumThread.Run(() => d.RenderPage(page, width));
+    }
+
+    static string Text(byte[] pdf, int page)
+    {
+        using var d = PdfiumDocument.Open(pdf);
+        return PdfiumThread.Invoke(() => d.PageTextString(page).Trim());
+    }
+
+    static string Temp()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ralrovia-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void WordExportHoldsThePageTextOnePageEach()
+    {
+        var docx = WordExport.Convert(Two, [1, 0], new WordExportOptions());
+        using var w = WordprocessingDocument.Open(new MemoryStream(docx), false);
+        var text = w.MainDocumentPart!.Document!.Body!.InnerText;
+        Assert.True(text.IndexOf("bravo") is >= 0 and var i && i < text.IndexOf("alpha"));
+        Assert.Single(w.MainDocumentPart.Document.Body.Descendants<DocumentFormat.OpenXml.Wordprocessing.Break>());
+    }
+
+    [Fact]
+    public void ExcelExportPutsTheTableIntoCellsWithNumbersAsNumbers()
+    {
+        var pdf = Draw(g =>
+        {
+            var f = new XFont("Arial", 12);
+            g.DrawString("Artikel", f, XBrushes.Black, 72, 100); g.DrawString("Preis", f, XBrushes.Black, 300, 100);
+            g.DrawString("Apfel", f, XBrushes.Black, 72, 120); g.DrawString("1.234,50", f, XBrushes.Black, 300, 120);
+        });
+        var xlsx = ExcelExport.Convert(pdf, [0]);
+        using var x = SpreadsheetDocument.Open(new MemoryStream(xlsx), false);
+        var book = x.WorkbookPart!;
+        Assert.Equal("Seite 1", book.Workbook!.Sheets!.Elements<S.Sheet>().Single().Name!.Value);
+        var cells = book.WorksheetParts.Single().Worksheet!.Descendants<S.Cell>().ToDictionary(c => c.CellReference!.Value!);
+        Assert.Equal("Artikel", cells["A1"].InnerText);
+        Assert.Equal("Apfel", cells["A2"].InnerText);
+        Assert.Equal(S.CellValues.Number, cells["B2"].DataType!.Value);
+        Assert.Equal("1234.50", cells["B2"].CellValue!.Text);
+    }
+
+    [Fact]
+    public void PowerPointExportShowsEachPageAsASlidePicture()
+    {
+        var pptx = PowerPointExport.Convert(Two, [0, 1], 72);
+        using var p = PresentationDocument.Open(new MemoryStream(pptx), false);
+        var slides = p.PresentationPart!.SlideParts.ToList();
+        Assert.Equal(2, slides.Count);
+        var size = p.PresentationPart.Presentation!.SlideSize!;
+        Assert.Equal((595.28 * 12700, 841.89 * 12700), (size.Cx!.Value, size.Cy!.Value), new Tolerance(12700));
+        var descriptions = slides.Select(s => s.Slide!.Descendants<DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties>()
+            .Single(n => n.Id! == 2U).Description!.Value).ToList();
+        Assert.Contains(descriptions, d => d!.Contains("alpha"));
+        Assert.Contains(descriptions, d => d!.Contains("bravo"));
+        using var img = Image.FromStream(slides[0].ImageParts.Single().GetStream());
+        Assert.Equal((595, 842), (img.Width, img.Height));
+    }
+
+    sealed class Tolerance(double d) : IEqualityComparer<(double, double)>
+    {
+        public bool Equals((double, double) a, (double, double) b) => Math.Abs(a.Item1 - b.Item1) <= d && Math.Abs(a.Item2 - b.Item2) <= d;
+        public int GetHashCode((double, double) v) => 0;
+    }
+
+    [Fact]
+    public void ImagesAreWrittenInTheirFormatAndSize()
+    {
+        var dir = Temp();
+        var png = Export.Images(Two, [0, 1], dir, "doc.pdf", new ImageExportOptions { Dpi = 36, NamePattern = "p{Seite}" });
+        Assert.Equal(["p1.png", "p2.png"], png.Select(Path.GetFileName));
+        using (var i = Image.FromFile(png[0]))
+        {
+            Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, i.RawFormat);
+            Assert.Equal((298, 421), (i.Width, i.Height));
+        }
+        var jpg = Assert.Single(Export.Images(Two, [1], dir, "doc.pdf", new ImageExportOptions { Format = ImageFormatKind.Jpeg, Dpi = 72, NamePattern = "p{Seite}" }));
+        using (var i = Image.FromFile(jpg))
+            Assert.Equal((System.Drawing.Imaging.ImageFormat.Jpeg, 595, 842), (i.RawFormat, i.Width, i.Height));
+        // libgdiplus cannot add frames to a TIFF (SaveAdd), so one file a page here.
+        var tif = Export.Images(Two, [0, 1], dir, "doc.pdf", new ImageExportOptions { Format = ImageFormatKind.Tiff, Dpi = 36, MultiPageTiff = false });
+        Assert.Equal(2, tif.Count);
+        using (var i = Image.FromFile(tif[1]))
+            Assert.Equal((System.Drawing.Imaging.ImageFormat.Tiff, 298), (i.RawFormat, i.Width));
+        // An existing name is not overwritten.
+        Assert.Equal("p1 (2).png", Path.GetFileName(Export.Images(Two, [0], dir, "doc.pdf", new ImageExportOptions { Dpi = 36, NamePattern = "p{Seite}" })[0]));
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void TextExportSeparatesThePages()
+    {
+        using var d = PdfiumDocument.Open(Two);
+        Assert.Equal("--- 1 ---\r\nalpha\r\n\r\n--- 2 ---\r\nbravo\r\n\r\n", Export.Text(d, [0, 1], true));
+        Assert.Equal("bravo\r\n\f", Export.Text(d, [1], false));
+    }
+
+    [Fact]
+    public void ImagesToPdfSizesThePageToTheImageOrFitsItOnPaper()
+    {
+        var png = OpsTests.Png(192, 96); // 96 dpi: 144 x 72 pt
+        var b = ImagesToPdf.Build([png, png], new ImagesToPdf.Options());
+        using (var d = PdfiumDocument.Open(b))
+        {
+            Assert.Equal(2, d.PageCount);
+            Assert.Equal((144 + 28, 72 + 28), (Math.Round(d.Geometry[0].Width), Math.Round(d.Geometry[0].Height)));
+        }
+        // A wide image turns A4 sideways.
+        using var a4 = PdfiumDocument.Open(ImagesToPdf.Build([png], new ImagesToPdf.Options { PageSize = "A4" }));
+        Assert.Equal((842, 595), (Math.Round(a4.Geometry[0].Width), Math.Round(a4.Geometry[0].Height)));
+    }
+
+    [Fact]
+    public async Task RasterizeTurnsThePageIntoAGrayImage()
+    {
+        var b = Raster.Rasterize(Two, [1], new RasterOptions { Dpi = 100, Color = RasterColor.Gray });
+        Assert.Equal("", Text(b, 1));
+        Assert.Equal("alpha", Text(b, 0));
+        var bmp = await Render(b, 1);
+        Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 72, 75, 300, 105) > 0.02);
+        Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, 0, 300, 595, 800));
+        using var doc = PdfLow.Open(b);
+        var img = PdfLow.Dict(PdfLow.Dict(doc.Pages[1].Resources.Elements["/XObject"])!.Elements["/TALMERIORaster"])!;
+        Assert.Equal(("DeviceGray", 8, 826), (PdfLow.Str(img, "/ColorSpace"), img.Elements.GetInteger("/BitsPerComponent"), img.Elements.GetInteger("/Width")));
+    }
+
+    [Fact]
+    public void RasterizeInBlackAndWhiteStoresOneBitPixels()
+    {
+        var b = Raster.Rasterize(Two, [0], new RasterOptions { Dpi = 72, Color = RasterColor.BlackWhite });
+        using var doc = PdfLow.Open(b);
+        var img = PdfLow.Dict(PdfLow.Dict(doc.Pages[0].Resources.Elements["/XObject"])!.Elements["/TALMERIORaster"])!;
+        Assert.Equal(1, img.Elements.GetInteger("/BitsPerComponent"));
+        var bits = img.Stream.UnfilteredValue;
+        // 595 pixels pack into 75 bytes a row; the text rows hold black (zero) bits.
+        Assert.Equal(75 * 842, bits.Length);
+        Assert.Contains(bits, v => v != 0xFF);
+    }
+
+    [Fact]
+    public async Task GrayscaleRecoloursVectorsAndImages()
+    {
+        var pdf = Draw(g =>
+        {
+            g.DrawRectangle(XBrushes.Red, 50, 50, 200, 100);
+            g.DrawImage(XImage.FromStream(new MemoryStream(Colour(40, 20))), 300, 50, 200, 100);
+        });
+        var (gray, report) = Recolor.ToGray(pdf);
+        Assert.Equal(1, report.Images);
+        Assert.True(report.Operators >= 1);
+        var bmp = await Render(gray);
+        foreach (var (x, y) in new[] { (150, 100), (400, 100) })
+        {
+            int i = (y * bmp.Width + x) * 4;
+            Assert.Equal(bmp.Pixels[i], bmp.Pixels[i + 1]);
+            Assert.Equal(bmp.Pixels[i + 1], bmp.Pixels[i + 2]);
+            Assert.InRange(bmp.Pixels[i], 50, 200);
+        }
+    }
+
+    /// <summary>A solid blue PNG.</summary>
+    static byte[] Colour(int w, int h)
+    {
+        var px = new byte[w * h * 4];
+        for (int i = 0; i < px.Length; i += 4) (px[i], px[i + 1], px[i + 2], px[i + 3]) = ((byte)200, (byte)60, (byte)30, (byte)255);
+        return RalroVia.Core.Content.ImageXObject.Png(px, w, h);
+    }
+}

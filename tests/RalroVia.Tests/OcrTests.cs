@@ -100,4 +100,19 @@ public class OcrTests
         Assert.True(words[0] > 50);
         Assert.Equal(12, Find(result, 0, "Rechnung").Count);
     }
+
+    [Fact]
+    public async Task ScannedImagesBecomeASearchablePdf()
+    {
+        // The scanner's picture: a page of text rendered at 150 dpi.
+        using var src = PdfiumDocument.Open(TestPdf.Make("Lieferschein Nummer 815"));
+        var bmp = await PdfiumThread.Run(() => src.RenderPageAtDpi(0, 150));
+        var image = RalroVia.Core.Content.ImageXObject.Png(bmp.Pixels, bmp.Width, bmp.Height);
+        // As the scan command builds it in black and white.
+        var b = ImagesToPdf.Build([image], new ImagesToPdf.Options { PageSize = "image", JpegQuality = 0, Grayscale = true });
+        b = Raster.Rasterize(b, [0], new RasterOptions { Dpi = 300, Color = RasterColor.BlackWhite, Enhance = true, Deskew = true }, null);
+        var (pdf, words) = await Ocr.RunAsync(b, [0], new OcrOptions { Language = "de-DE" }, null, default);
+        Assert.Equal(3, words[0]);
+        Assert.Single(Find(pdf, 0, "Lieferschein"));
+    }
 }

@@ -199,6 +199,9 @@ public static class Raster
         // The search only looks at 128..255 because the paper is assumed to be the brightest
         // dominant tone. On a tie the lower value wins.
         for (int v = 128; v < 256; v++) if (h[v] > h[peak]) peak = v;
+        // On a page with less than 1 % ink the black point found above lies in the paper, which
+        // would turn the whole page black; it is kept 30 levels below the white point instead.
+        black = Math.Min(black, peak - 38);
         // The white point stays at least 30 levels above black, so a flat or dark page cannot
         // collapse the ramp.
         white = Math.Max(black + 30, peak - 8);

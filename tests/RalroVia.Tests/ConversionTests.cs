@@ -196,4 +196,69 @@ public class ConversionTests
         for (int i = 0; i < px.Length; i += 4) (px[i], px[i + 1], px[i + 2], px[i + 3]) = ((byte)200, (byte)60, (byte)30, (byte)255);
         return RalroVia.Core.Content.ImageXObject.Png(px, w, h);
     }
+
+    [Fact]
+    public void TextToPdfWrapsLinesOntoNumberedA4Pages()
+    {
+        var text = string.Join("\n", Enumerable.Range(1, 60).Select(i => $"Zeile {i}")) + "\n" + string.Concat(Enumerable.Repeat("lang ", 40));
+        var b = TextToPdf.Build(text, "Notiz");
+        using var d = PdfiumDocument.Open(b);
+        Assert.Equal(2, d.PageCount);
+        Assert.Equal((595, 842), ((int)Math.Round(d.Geometry[0].Width), (int)Math.Round(d.Geometry[0].Height)));
+        var first = PdfiumThread.Invoke(() => d.PageTextString(0));
+        Assert.Contains("Zeile 52", first);
+        Assert.DoesNotContain("Zeile 53", first);
+        Assert.Contains("1 / 2", first);
+        // The long line is wrapped into two rows of whole words.
+        var second = PdfiumThread.Invoke(() => d.PageTextString(1)).Split('\n').Where(l => l.StartsWith("lang")).ToList();
+        Assert.Equal(2, second.Count);
+        Assert.Equal("Notiz", d.Meta("Title"));
+    }
+
+    /// <summary>Two files holding the same noisy picture, each drawn small, combined into one.</summary>
+    static byte[] Photos()
+    {
+        Fonts.EnsureResolver();
+        using var doc = new PdfDocument();
+        doc.Info.Title = "Fotos";
+        using (var g = XGraphics.FromPdfPage(doc.AddPage()))
+            g.DrawImage(XImage.FromStream(new MemoryStream(OpsTests.Png(900, 900))), 50, 50, 200, 200);
+        var one = PdfLow.Save(doc);
+        return RalroVia.Core.Ops.PageOps.Merge([new("a.pdf", one), new("b.pdf", one)], false);
+    }
+
+    [Fact]
+    public async Task OptimizeDownsamplesSharesImagesAndStillRenders()
+    {
+        var pdf = Photos();
+        var (small, rep) = Optimizer.Run(pdf, new OptimizeOptions { RemoveMetadata = true });
+        Assert.Equal(1, rep.Duplicates);
+        Assert.Equal(1, rep.ImagesResampled);
+        Assert.True(small.Length < pdf.Length / 4);
+        Assert.Equal((pdf.LongLength, small.LongLength), (rep.Before, rep.After));
+        Assert.Contains("metadata", rep.Removed);
+        using var d = PdfiumDocument.Open(small);
+        Assert.Equal("", d.Meta("Title"));
+        // 200 pt at 150 dpi: the picture keeps its place at about 417 pixels.
+        using var doc = PdfLow.Open(small);
+        var imgs = doc.Pages.Cast<PdfPage>().Select(p => PdfLow.Dict(p.Resources.Elements["/XObject"])!)
+            .SelectMany(xo => xo.Elements.Keys.Select(k => PdfLow.Dict(xo.Elements[k])!)).Distinct().ToList();
+        var img = Assert.Single(imgs);
+        Assert.InRange(img.Elements.GetInteger("/Width"), 415, 419);
+        foreach (var page in new[] { 0, 1 })
+        {
+            var bmp = await Render(small, page);
+            Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 60, 60, 240, 240) > 0.1);
+        }
+    }
+
+    [Fact]
+    public void OptimizeLeavesImagesBelowTheThresholdAlone()
+    {
+        var pdf = Photos();
+        var (_, rep) = Optimizer.Run(pdf, new OptimizeOptions { DownsampleAboveDpi = 400, Deduplicate = false });
+        Assert.Equal(0, rep.ImagesResampled);
+        Assert.Equal(0, rep.Duplicates);
+        Assert.Empty(rep.Removed);
+    }
 }

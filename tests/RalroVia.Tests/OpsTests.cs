@@ -314,4 +314,49 @@ public class OpsTests
         var sheets = Imposition.Sheets([3, 4, 5], SheetLayout.PerSheet, 2, false, true, true, default);
         Assert.Equal([[5], [4], [3]], sheets.Select(x => x.Cells));
     }
+
+    [Fact]
+    public void CompareFindsTheChangedWordAndSummarisesIt()
+    {
+        var old = TestPdf.Make("Der Preis ist 100 Euro", "Seite zwei");
+        // The new version also carries a stamp, which only the page comparison sees.
+        var neu = PdfLow.Edit(TestPdf.Make("Der Preis ist 120 Euro", "Seite zwei"), doc =>
+        {
+            using var g = XGraphics.FromPdfPage(doc.Pages[0]);
+            g.DrawRectangle(XBrushes.Blue, 300, 400, 100, 60);
+        });
+        var r = Compare.Run(old, neu);
+        var c = Assert.Single(r.Changes);
+        Assert.Equal((ChangeKind.Replaced, "100", "120", 0), (c.Kind, c.OldText, c.NewText, c.NewPage));
+        Assert.Equal([0], r.VisuallyChangedPages);
+        var marked = Compare.Annotate(neu, r, "alt.pdf", "neu.pdf", "Prüfer");
+        var texts = Texts(marked);
+        Assert.Equal(3, texts.Count);
+        Assert.Contains("~ 100 → 120", texts[2]);
+        Assert.Contains("Textänderungen: 1", texts[2]);
+        using var d = PdfiumDocument.Open(marked);
+        var note = Assert.Single(PdfiumThread.Invoke(() => d.Annotations(0)));
+        Assert.Equal(AnnotSubtype.Highlight, note.Subtype);
+        // The highlight lies over the new word.
+        var word = Assert.Single(Where(neu, 0, "120"));
+        Assert.True(note.Rect.Intersects(word));
+        // Without changes the summary says so and nothing is marked.
+        Assert.Empty(Compare.Run(old, old).Changes);
+    }
+
+    [Fact]
+    public void TableOfContentsComesFirstAndPointsAtTheShiftedPages()
+    {
+        var roots = new List<BookmarkNode> { new() { Title = "Kapitel Bravo", PageIndex = 1 } };
+        var b = Bookmarks.BuildToc(Abc, roots, "Inhalt");
+        var texts = Texts(b);
+        Assert.Equal(4, texts.Count);
+        Assert.Contains("Inhalt", texts[0]);
+        // The entry prints the page number after the contents page.
+        Assert.Contains("Kapitel Bravo", texts[0]);
+        Assert.EndsWith("3", texts[0]);
+        using var d = PdfiumDocument.Open(b);
+        Assert.Equal([("Inhalt", 0), ("Kapitel Bravo", 2)], PdfiumThread.Invoke(() => d.Bookmarks()).Select(m => (m.Title, m.PageIndex)));
+        Assert.Equal(2, PdfiumThread.Invoke(() => d.Links(0)).Single().DestPage);
+    }
 }

@@ -57,6 +57,8 @@ public static class Optimizer
             Drop(o.RemoveBookmarks, "bookmarks", () => catalog.Elements.Remove("/Outlines"));
             Drop(o.RemoveForms, "forms", () => catalog.Elements.Remove("/AcroForm") | RemoveAnnots(doc, "Widget"));
 
+            // Duplicates go first, so each image is resampled once.
+            if (o.Deduplicate) duplicates = Deduplicate(objects);
             // Images: the highest resolution at which each one is drawn decides.
             var dpi = new Dictionary<PdfDictionary, double>(ReferenceEqualityComparer.Instance);
             foreach (PdfPage page in doc.Pages)
@@ -82,7 +84,6 @@ public static class Optimizer
                     }
                 }
             }
-            if (o.Deduplicate) duplicates = Deduplicate(objects);
         });
         return (result, new OptimizeReport(pdf.LongLength, result.LongLength, resampled, recompressed, duplicates, removed));
     }
@@ -175,6 +176,14 @@ public static class Optimizer
     /// then unreachable and not written.</summary>
     static int Deduplicate(List<PdfDictionary> objects)
     {
+        var total = 0;
+        // Twin images with twin soft masks only match once their masks are shared, hence the rounds.
+        for (var found = Round(objects); found > 0; found = Round(objects)) total += found;
+        return total;
+    }
+
+    static int Round(List<PdfDictionary> objects)
+    {
         var first = new Dictionary<string, PdfReference>();
         var map = new Dictionary<PdfReference, PdfReference>();
         foreach (var d in objects)
@@ -187,6 +196,7 @@ public static class Optimizer
             if (!first.TryAdd(key, d.Reference)) map[d.Reference] = first[key];
         }
         if (map.Count == 0) return 0;
+        objects.RemoveAll(d => d.Reference is { } r && map.ContainsKey(r));
         void Relink(PdfItem? item)
         {
             if (item is PdfDictionary dict)

@@ -46,7 +46,7 @@ public static class Compare
                 // through the page counts.
                 for (int p = 0; p < Math.Min(pa, pb); p++)
                 {
-                    var ia = a.RenderPage(p, 300); var ib = b.RenderPage(p, 300);
+                    var ia = a.RenderPageAtDpi(p, 300); var ib = b.RenderPageAtDpi(p, 300);
                     // A page whose rendered size differs counts as visually changed without a
                     // pixel comparison.
                     if (ia.Width != ib.Width || ia.Height != ib.Height) { visualPages.Add(p); continue; }

@@ -116,13 +116,15 @@ namespace Windows.Media.Ocr
 
         sealed record Operation(Task<OcrResult> Task) : IAsyncOperation<OcrResult>;
 
-        static List<string> Installed()
+        static List<string> Installed() => InstalledOnce.Value;
+
+        static readonly Lazy<List<string>> InstalledOnce = new(() =>
         {
             // The first line is a heading ("List of available languages in …"); "osd" is no language.
             var (output, _) = Tesseract(["--list-langs"], null);
             return output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Skip(1).Where(l => l != "osd").ToList();
-        }
+        });
 
         async Task<OcrResult> Recognize(SoftwareBitmap bitmap)
         {

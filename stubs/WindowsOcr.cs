@@ -68,11 +68,15 @@ namespace Windows.Graphics.Imaging
 
     internal enum BitmapAlphaMode { Premultiplied = 0 }
 
-    internal sealed class SoftwareBitmap(BitmapPixelFormat format, int width, int height, BitmapAlphaMode alpha)
+    /// <summary>BGRA pixels, the only format the caller uses.</summary>
+    internal sealed class SoftwareBitmap
     {
-        internal int Width { get; } = width;
-        internal int Height { get; } = height;
-        internal byte[] Bgra { get; private set; } = new byte[width * height * 4];
+        public SoftwareBitmap(BitmapPixelFormat format, int width, int height, BitmapAlphaMode alpha) =>
+            (Width, Height, Bgra) = (width, height, new byte[width * height * 4]);
+
+        internal int Width { get; }
+        internal int Height { get; }
+        internal byte[] Bgra { get; private set; }
 
         public void CopyFromBuffer(IBuffer buffer) => Bgra = buffer.Bytes[..(Width * Height * 4)];
     }

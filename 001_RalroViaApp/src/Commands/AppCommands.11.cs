@@ -36,7 +36,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Tool("tool.editobjects", "edit-objects", () => new EditObjectsTool(this), null, true, false, () => CanModify);
         Tool("add.text", "add-text", () => new EditTextTool(this), null, true, false, () => CanModify);
         Tool("add.image", "add-image", () => new RectTool("add-image", (v, page, rect, _) => AddImageAt(v, page, rect), true), null, true, false, () => CanModify);
-        Tool("add.rect", "rectangle", () => new RectTool("add-rect", (v, page, rect, _) => AddShapeAt(v, page, rect, PageEditor.Shape.Rect), true), null, true, false, () => CanModify);
+        Tool("add.rect", "rectangle", () => new RectTool("add-rect", (v, page, rect, _) => AddShapeAt(v, page, rect, PageEditor.Shape.Rectangle), true), null, true, false, () => CanModify);
         Tool("add.ellipse", "oval", () => new RectTool("add-ellipse", (v, page, rect, _) => AddShapeAt(v, page, rect, PageEditor.Shape.Ellipse), true), null, true, false, () => CanModify);
         Tool("add.line", "line", () => new RectTool("add-line", (v, page, rect, _) => AddShapeAt(v, page, rect, PageEditor.Shape.Line), true), null, true, false, () => CanModify);
         Tool("add.qr", "qr", () => new RectTool("add-qr", (v, page, rect, _) => AddQrAt(v, page, rect), true), null, true, false, () => CanModify);

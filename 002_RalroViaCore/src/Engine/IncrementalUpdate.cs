@@ -129,6 +129,10 @@ public sealed class IncrementalUpdate
         PdfLongInteger l => l.Value.ToString(CultureInfo.InvariantCulture),
         PdfReal d => d.Value.ToString("0.######", CultureInfo.InvariantCulture),
         PdfBoolean b => b.Value ? "true" : "false",
+        // PDFsharp turns some arrays and strings into these types when it reads them.
+        PdfRectangle r => "[" + string.Join(" ", new[] { r.X1, r.Y1, r.X2, r.Y2 }.Select(v => v.ToString("0.######", CultureInfo.InvariantCulture))) + "]",
+        PdfDate t => TextString(PdfLow.Date(t.Value)),
+        PdfLiteral l => l.Value,
         PdfArray a => "[" + string.Join(" ", a.Elements.Select(Serialize)) + "]",
         PdfDictionary d => "<<" + string.Concat(d.Elements.Keys.Select(k => Name(k) + " " + Serialize(d.Elements[k]!) + " ")) + ">>",
         _ => "null",

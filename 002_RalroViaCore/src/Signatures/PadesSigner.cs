@@ -44,7 +44,7 @@ public static class PadesSigner
     {
         IncrementalUpdate b = new(pdf);
         PdfDocument doc = b.Document;
-        if (doc.SecuritySettings.IsEncrypted)
+        if (PdfSecurity.IsEncrypted(pdf))
         {
             throw new NotSupportedException("encrypted documents cannot be signed; remove the protection first");
         }

@@ -3,15 +3,15 @@ using RalroVia.Core.Pdfium;
 namespace RalroVia.Core.Signatures;
 
 /// <summary>
-/// Signatur-Optionen. <see cref="Page"/> ist 1-basiert; <see cref="Rect"/> ist
+/// Signatur-Optionen. <see cref="Page"/> ist 0-basiert; <see cref="Rect"/> ist
 /// in PDF-Punkten mit unterer linken Ecke als Ursprung.
 /// </summary>
 public sealed record SignOptions
 {
     /// <summary>
-    /// One-based, so the first page is 1.
+    /// Zero-based, so the first page is 0.
     /// </summary>
-    public int Page { get; init; } = 1;
+    public int Page { get; init; }
     public RectD? Rect { get; init; }
     public string Reason { get; init; } = "";
     public string Location { get; init; } = "";

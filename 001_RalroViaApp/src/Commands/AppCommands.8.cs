@@ -254,7 +254,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         await ApplyStyle(s => s with
         {
             Color = what == "color" ? (Rgb?)Rgb.Parse(hex) : s.Color,
-            InteriorColor = what == "fill" ? (Rgb?)(none ? null : Rgb.Parse(hex)) : s.InteriorColor,
+            Interior = what == "fill" ? (Rgb?)(none ? null : Rgb.Parse(hex)) : s.Interior,
             FontColor = what == "fontColor" ? (Rgb?)Rgb.Parse(hex) : s.FontColor,
         }, st => st with
         {

@@ -159,23 +159,48 @@ public class SecurityTests
     }
 
     [Fact]
-    public void SanitizeRemovesInvisibleTextOnly()
+    public void SanitizeRemovesInvisibleTextAndHiddenLayersOnly()
     {
         var input = PdfLow.Edit(TestPdf.Make("visible words"), doc =>
         {
             var page = doc.Pages[0];
-            var fonts = PdfLow.Dict(PdfLow.Dict(page.Elements["/Resources"])!.Elements["/Font"])!;
-            fonts.Elements["/FH"] = Appearance.StandardFont(doc, "Helvetica");
-            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes("BT /FH 12 Tf 3 Tr 72 500 Td (hidden layer text) Tj ET"));
+            var resources = PdfLow.Dict(page.Elements["/Resources"])!;
+            PdfLow.Dict(resources.Elements["/Font"])!.Elements["/FH"] = Appearance.StandardFont(doc, "Helvetica");
+            // Two layers, "off" hidden by default; their text sits in /OC marked content.
+            PdfDictionary Layer(string name)
+            {
+                var g = new PdfDictionary(doc);
+                g.Elements["/Type"] = new PdfName("/OCG");
+                g.Elements["/Name"] = new PdfString(name);
+                doc.Internals.AddObject(g);
+                return g;
+            }
+            PdfDictionary on = Layer("on"), off = Layer("off");
+            var props = new PdfDictionary(doc);
+            props.Elements["/L1"] = on.Reference;
+            props.Elements["/L2"] = off.Reference;
+            resources.Elements["/Properties"] = props;
+            var d = new PdfDictionary(doc);
+            d.Elements["/OFF"] = new PdfArray(doc, off.Reference!);
+            var ocp = new PdfDictionary(doc);
+            ocp.Elements["/OCGs"] = new PdfArray(doc, on.Reference!, off.Reference!);
+            ocp.Elements["/D"] = d;
+            doc.Internals.Catalog.Elements["/OCProperties"] = ocp;
+            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(
+                "q BT /FH 12 Tf 3 Tr 72 500 Td (invisible words) Tj ET Q\n" +
+                "/OC /L2 BDC BT /FH 12 Tf 72 450 Td (layer off) Tj ET EMC\n" +
+                "/OC /L1 BDC BT /FH 12 Tf 72 400 Td (layer on) Tj ET EMC\n"));
         });
         using (var before = PdfiumDocument.Open(input))
-            Assert.Contains("hidden layer text", PdfiumThread.Invoke(() => before.PageTextString(0)));
+            Assert.Contains("invisible words", PdfiumThread.Invoke(() => before.PageTextString(0)));
 
-        var (output, stages) = Sanitize.Run(input, new SanitizeOptions { HiddenText = true });
-        Assert.Equal(["hiddentext"], stages);
+        var (output, stages) = Sanitize.Run(input, new SanitizeOptions { HiddenText = true, HiddenLayers = true });
+        Assert.Equal(["hiddentext", "layers"], stages);
         using var after = PdfiumDocument.Open(output);
         string text = PdfiumThread.Invoke(() => after.PageTextString(0));
         Assert.Contains("visible words", text);
-        Assert.DoesNotContain("hidden", text);
+        Assert.Contains("layer on", text);
+        Assert.DoesNotContain("invisible", text);
+        Assert.DoesNotContain("layer off", text);
     }
 }

@@ -63,6 +63,36 @@ public class SignatureTests
     }
 
     [Fact]
+    public async Task AppearanceWithImageStaysInsideTheRectOnARotatedPage()
+    {
+        // A black 8 × 4 PNG (with alpha), as the app's stored hand-drawn signature is handed over.
+        byte[] png;
+        using (var img = new System.Drawing.Bitmap(8, 4))
+        {
+            using (var g = System.Drawing.Graphics.FromImage(img)) g.Clear(System.Drawing.Color.Black);
+            using var ms = new MemoryStream();
+            img.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            png = ms.ToArray();
+        }
+        var rotated = RalroVia.Core.Engine.PdfLow.Edit(TestPdf.Make("contract"), d => d.Pages[0].Rotate = 90);
+        var signed = await Sign(rotated, Visible() with { Image = png });
+        Assert.Equal(SignatureStatus.ValidUntrusted, Assert.Single(SignatureValidator.Validate(signed)).Status);
+
+        using var doc = PdfiumDocument.Open(signed);
+        var geo = doc.Geometry[0];
+        var bmp = await PdfiumThread.Run(() => doc.RenderPage(0, (int)geo.Width, RenderOptions.Annotations | RenderOptions.FormFields));
+        // The rect 300..520 × 600..660 in page space, in display pixels of the turned page.
+        var (x0, y0) = geo.ToDisplay(300, 660);
+        var (x1, y1) = geo.ToDisplay(520, 600);
+        int l = (int)Math.Min(x0, x1), r = (int)Math.Max(x0, x1), t = (int)Math.Min(y0, y1), b = (int)Math.Max(y0, y1);
+        Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, l, t, r, b) > 0.1);
+        // Nothing is drawn beside the rect on the display's left half (the page text sits on the right).
+        Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, 0, 0, l - 1, bmp.Height));
+        Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, l, 0, r, t - 1));
+        Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, l, b + 1, r, bmp.Height));
+    }
+
+    [Fact]
     public async Task ChangingAByteAfterSigningBreaksTheSignature()
     {
         var signed = await Sign(TestPdf.Make("contract"));

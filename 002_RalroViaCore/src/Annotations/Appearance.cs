@@ -18,19 +18,18 @@ public static class Appearance
     }
 
     /// <summary>
-    /// The matrix (A..F) that maps an upright W × H frame, origin at its lower-left corner, onto rect
-    /// in page space (an appearance whose BBox is rect), so that the frame reads upright on a page
-    /// turned by rotation quarter turns clockwise.
+    /// The matrix (A..F) that maps an upright W × H frame onto rect, whose lower-left corner is the
+    /// origin, so that the frame reads upright on a page turned by rotation quarter turns clockwise.
     /// </summary>
     public static (double A, double B, double C, double D, double E, double F, double W, double H) TextFrame(RectD rect, int rotation)
     {
-        double w = rect.W, h = rect.H, x = rect.X, y = rect.Y;
+        double w = rect.W, h = rect.H;
         return (rotation & 3) switch
         {
-            1 => (0, 1, -1, 0, x + w, y, h, w),
-            2 => (-1, 0, 0, -1, x + w, y + h, w, h),
-            3 => (0, -1, 1, 0, x, y + h, h, w),
-            _ => (1, 0, 0, 1, x, y, w, h),
+            1 => (0, 1, -1, 0, w, 0, h, w),
+            2 => (-1, 0, 0, -1, w, h, w, h),
+            3 => (0, -1, 1, 0, 0, h, h, w),
+            _ => (1, 0, 0, 1, 0, 0, w, h),
         };
     }
 }

@@ -207,7 +207,8 @@ public static class PadesSigner
         {
             return m.Bytes();
         }
-        m.Save().Cm(a, b, c, d, e, f);
+        // The form's BBox is rect in page space, so the frame is moved to the rect's corner.
+        m.Save().Cm(a, b, c, d, r.X + e, r.Y + f);
         double textX = 3;
         if (image)
         {

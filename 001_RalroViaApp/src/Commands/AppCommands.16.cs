@@ -243,8 +243,8 @@ namespace RalroVia.App.Commands
       }
       // Quads with no rectangles are dropped, so RedactSpec never receives an empty list; Min and
       // Max would throw on one.
-      var specs = sel.SelectedQuads().Where(q => q.Rects.Count > 0)
-        .Select(q => RedactSpec(q.Page, q.Rects, q.Text)).ToList();
+      var specs = sel.SelectedQuads().Where(q => q.Quads.Count > 0)
+        .Select(q => RedactSpec(q.Page, q.Quads, q.Text)).ToList();
       sel.Clear();
       if (specs.Count > 0) await Create(tab.ActiveView, "tool.redact", specs, false);
     }

@@ -200,10 +200,10 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             scope: KeyScope.Document, documentOnly: true);
 
         // same layout additionally for every split pane
-        Add("layout.single", "single-page", () => SetLayout(LayoutMode.SinglePage), isActive: () => Tab?.View.Layout == LayoutMode.SinglePage, scope: KeyScope.Document, documentOnly: true);
+        Add("layout.single", "single-page", () => SetLayout(LayoutMode.OnePage), isActive: () => Tab?.View.Layout == LayoutMode.OnePage, scope: KeyScope.Document, documentOnly: true);
         Add("layout.continuous", "continuous", () => SetLayout(LayoutMode.Continuous), isActive: () => Tab?.View.Layout == LayoutMode.Continuous, scope: KeyScope.Document, documentOnly: true);
         Add("layout.two", "two-pages", () => SetLayout(LayoutMode.TwoPages), isActive: () => Tab?.View.Layout == LayoutMode.TwoPages, scope: KeyScope.Document, documentOnly: true);
-        Add("layout.twocontinuous", "two-continuous", () => SetLayout(LayoutMode.TwoContinuous), isActive: () => Tab?.View.Layout == LayoutMode.TwoContinuous, scope: KeyScope.Document, documentOnly: true);
+        Add("layout.twocontinuous", "two-continuous", () => SetLayout(LayoutMode.TwoPagesContinuous), isActive: () => Tab?.View.Layout == LayoutMode.TwoPagesContinuous, scope: KeyScope.Document, documentOnly: true);
         // Flips each view from its own state, so views that differ stay different; ToggleFlag
         // instead sets them all to one value.
         Add("view.gaps", "continuous", () => { foreach (var v in Tab.Views) v.SetShowGaps(!v.ShowGaps); },
@@ -216,10 +216,10 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             isActive: () => Tab?.Rulers ?? false, scope: KeyScope.Document, documentOnly: true);
         Add("view.grid", "grid", ToggleGrid, "Ctrl+'",
             isActive: () => Tab?.GridOn ?? false, scope: KeyScope.Document, documentOnly: true);
-        Add("view.transparency", "transparency", () => ToggleFlag(RenderOptions.ShowWidgets),
-            isActive: () => View?.RenderFlags.HasFlag(RenderOptions.ShowWidgets) ?? false, scope: KeyScope.Document, documentOnly: true);
-        Add("view.darkpage", "dark-page", () => ToggleFlag(RenderOptions.DarkPage), "Ctrl+Shift+6",
-            isActive: () => View?.RenderFlags.HasFlag(RenderOptions.DarkPage) ?? false, scope: KeyScope.Document, documentOnly: true);
+        Add("view.transparency", "transparency", () => ToggleFlag(RenderOptions.TransparencyGrid),
+            isActive: () => View?.RenderFlags.HasFlag(RenderOptions.TransparencyGrid) ?? false, scope: KeyScope.Document, documentOnly: true);
+        Add("view.darkpage", "dark-page", () => ToggleFlag(RenderOptions.DarkPaper), "Ctrl+Shift+6",
+            isActive: () => View?.RenderFlags.HasFlag(RenderOptions.DarkPaper) ?? false, scope: KeyScope.Document, documentOnly: true);
         // Registered with no action and as a toggle, so its state is handled by the toggle
         // mechanism and not here.
         Add("view.thinlines", "thin-lines", null, "Ctrl+5", scope: KeyScope.Document, documentOnly: true, toggle: true);
@@ -249,11 +249,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Add("nav.goto", "next-page", GoToPageDialog, "Ctrl+Shift+N", scope: KeyScope.Document, documentOnly: true);
 
         // ----- comments -----
-        Add("comments.showall", "show-comments", () => { foreach (var v in Tab.Views) v.SetRenderFlag(RenderOptions.ShowAnnotations, true); },
-            "Ctrl+8", isActive: () => View?.RenderFlags.HasFlag(RenderOptions.ShowAnnotations) ?? false, scope: KeyScope.Document, documentOnly: true);
+        Add("comments.showall", "show-comments", () => { foreach (var v in Tab.Views) v.SetRenderFlag(RenderOptions.Annotations, true); },
+            "Ctrl+8", isActive: () => View?.RenderFlags.HasFlag(RenderOptions.Annotations) ?? false, scope: KeyScope.Document, documentOnly: true);
         // With no view the expression gives true, so the hide entry is not shown as active.
-        Add("comments.hideall", "hide-comments", () => { foreach (var v in Tab.Views) v.SetRenderFlag(RenderOptions.ShowAnnotations, false); },
-            "Ctrl+Shift+8", isActive: () => !(View?.RenderFlags.HasFlag(RenderOptions.ShowAnnotations) ?? true),
+        Add("comments.hideall", "hide-comments", () => { foreach (var v in Tab.Views) v.SetRenderFlag(RenderOptions.Annotations, false); },
+            "Ctrl+Shift+8", isActive: () => !(View?.RenderFlags.HasFlag(RenderOptions.Annotations) ?? true),
             scope: KeyScope.Document, documentOnly: true);
         Add("comments.show", "show-comments", null, delegates: new[] { "comments.showall", "comments.hideall" },
             scope: KeyScope.Document, documentOnly: true);

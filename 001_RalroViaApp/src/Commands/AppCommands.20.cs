@@ -61,13 +61,13 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     // ---------------------------------------------------------------- états d'affichage
 
     private bool IsContinuous => View?.Layout == LayoutMode.Continuous;
-    private bool IsTwoPage => View?.Layout == LayoutMode.TwoPage;
-    private bool IsRecto2 => View?.Layout == LayoutMode.RectoVerso;
-    private bool IsCover => View?.Layout == LayoutMode.Cover;
+    private bool IsTwoPage => View?.Layout == LayoutMode.TwoPages;
+    private bool IsRecto2 => View?.Layout is LayoutMode.TwoPages or LayoutMode.TwoPagesContinuous && !View.CoverPage;
+    private bool IsCover => View?.CoverPage ?? false;
     /// <summary>
     /// Without a view, night mode reads as off; a flag combined with others still counts as set.
     /// </summary>
-    private bool IsDark => View != null && View.RenderFlags.HasFlag(RenderOptions.NightMode);
+    private bool IsDark => View != null && View.RenderFlags.HasFlag(RenderOptions.DarkPaper);
     private bool IsBW => View != null && View.RenderFlags.HasFlag(RenderOptions.Grayscale);
     private bool OleOn => View != null && View.RenderFlags.HasFlag(RenderOptions.LcdText);
     /// <summary>

@@ -390,9 +390,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 		string[] ids;
 		if (annot is not null)
 		{
-			// Selection is compared by page and id, not by reference, because the hit-tested
+			// Selection is compared by page and index, not by reference, because the hit-tested
 			// annotation may be a different object from the one already held in the selection.
-			if (!tab.SelectedAnnots.Any(s => s.Page == annot.Page && s.Id == annot.Id))
+			if (!tab.SelectedAnnots.Any(s => s.Page == annot.Page && s.Index == annot.Index))
 				SetSelection(view, [annot], false); // Rechtsklick wählt, sonst wirken die Befehle nicht
 			ids = ContextMenus.Comment;
 		}

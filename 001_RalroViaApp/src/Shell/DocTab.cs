@@ -5,7 +5,13 @@ using RalroVia.Core.Engine;
 
 namespace RalroVia.App.Shell;
 
-public sealed record AnnotRef(int Page, int Index, Core.Pdfium.AnnotInfo Info);
+public sealed record AnnotRef(int Page, int Index, Core.Pdfium.AnnotInfo Info)
+{
+    public Core.Pdfium.AnnotSubtype Subtype => Info.Subtype;
+}
+
+/// <summary>A placement preview drawn on the page (PDF space): what will go there and where.</summary>
+public sealed record PlacementMarker(string Label, double X, double Y, double W, double H, Core.Content.Rgb Color, string Contents);
 
 /// <summary>One open document: its session, its view, its header button.</summary>
 public sealed class DocTab
@@ -64,6 +70,39 @@ public sealed class DocTab
     public bool GridOn { get; set; }
     public Rulers? RulerBars { get; set; }
 
+    /// <summary>Placement previews drawn on the page each view shows.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<PlacementMarker> Marks { get; } = new();
+    /// <summary>The folder the document's file lies in; null for a document never saved.</summary>
+    public string? Folder => Session.FilePath is { } p ? System.IO.Path.GetDirectoryName(p) : null;
+    private readonly List<string> _temps = new();
+
+    /// <summary>A temporary file that belongs to this tab and is deleted when the tab goes.</summary>
+    public void AddTemp(string path) => _temps.Add(path);
+
+    private void DeleteTemps()
+    {
+        foreach (var f in _temps)
+            try { File.Delete(f); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Error("temp: " + ex.Message); }
+        _temps.Clear();
+    }
+
+    private void DrawMarks()
+    {
+        foreach (var v in Views)
+        {
+            if (Marks.Count == 0) { v.ClearDecorations("marks"); continue; }
+            v.SetDecorations("marks", Marks.Select(m => new RalroVia.App.View.Decoration
+            {
+                Group = "marks", Page = v.CurrentPage,
+                Rects = [new Core.Pdfium.RectD(m.X, m.Y, m.W, m.H)],
+                Fill = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(48, C(m.Color.R), C(m.Color.G), C(m.Color.B))),
+                Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, C(m.Color.R), C(m.Color.G), C(m.Color.B))),
+                StrokeWidth = 1.5,
+            }));
+        }
+        static byte C(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
+    }
+
     public Grid Root { get; } = new();
     /// <summary>
     /// The views grid sits inside the frame at cell (1,1), leaving row 0 and column 0 for the
@@ -98,6 +137,9 @@ public sealed class DocTab
         Root.Children.Add(Ui.At(_frame, 0, 1));
         Item.Content = Root;
         Item.Tag = this;
+        Marks.CollectionChanged += (_, _) => DrawMarks();
+        // The header leaves the visual tree when the tab is taken off the strip.
+        Item.Unloaded += (_, _) => { if (App.Main?.Docs.Contains(this) != true) DeleteTemps(); };
         // The tab is selected before the menu opens, so menu commands act on this document and not
         // on the tab that was active before.
         Item.RightTapped += (_, e) =>

@@ -53,7 +53,7 @@ public sealed class EraserTool(IAnnotHost host) : AnnotToolBase("tool.eraser", h
         var list = View.AnnotsOf(_page);
         ClearPreview();
         if (list is null) return;
-        var jixiangji = list.Where(a => a.Subtype == (AnnotSubtype)FPDF.FPDF_ANNOT_INK);
+        var jixiangji = list.Where(a => a.Subtype == AnnotSubtype.Ink);
         var plan = new List<(AnnotInfo Annot, List<List<PointD>> Segments)>();
         foreach (var annot in jixiangji)
         {

@@ -32,7 +32,13 @@ public sealed class RenderCache
 	/// <summary>
 	/// At least one slot is kept, so a document with zero pages still has a valid versions array.
 	/// </summary>
-	public RenderCache(PdfSession session) { _session = session; _versions = new int[Math.Max(1, session.Doc.PageCount)]; }
+	public RenderCache(PdfSession session)
+	{
+		_session = session;
+		_versions = new int[Math.Max(1, session.Doc.PageCount)];
+		// Subscribed before any view of the session, so the views find the stale keys gone.
+		session.Changed += change => Invalidate(change, session.Doc.PageCount);
+	}
 
 	public PdfSession Session => _session;
 

@@ -233,6 +233,7 @@ public sealed class PdfiumDocument : IDisposable
                 if (options.HasFlag(RenderOptions.Annotations)) flags |= Native.FPDF_ANNOT;
                 if (options.HasFlag(RenderOptions.Grayscale)) flags |= Native.FPDF_GRAYSCALE;
                 if (options.HasFlag(RenderOptions.Printing)) flags |= Native.FPDF_PRINTING;
+                if (options.HasFlag(RenderOptions.LcdText)) flags |= Native.FPDF_LCD_TEXT;
 
                 nint page = Page(pageIndex);
                 // A negative origin shifts the page so that the tile's top-left pixel lands at 0,0

@@ -62,6 +62,8 @@ public enum RenderOptions
     Grayscale = 8,
     Printing = 16,
     DarkPaper = 32,
+    /// <summary>Text anti-aliased for LCD panels (FPDF_LCD_TEXT).</summary>
+    LcdText = 64,
 }
 
 /// <summary>Pixels in BGRA, 4 bytes per pixel, no row padding.</summary>

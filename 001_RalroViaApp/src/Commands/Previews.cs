@@ -38,7 +38,7 @@ public static async Task<ImageSource> Annotation(AnnotSpec spec)
         await bmp.SetSourceAsync(st);
         return bmp;
     }
-    public static async Task<ImageSource> Render(byte[] pdf, int page, int width)
+    public static async Task<ImageSource> Render(byte[] pdf, int page, int width = 260)
     {
         var bmp = await Task.Run(() =>
         {

@@ -706,6 +706,24 @@ public sealed class DocumentView : UserControl
             EscapeUnhandled?.Invoke(this);
             handled = true;
         }
+        // The view holds the focus, not its scroller: the scrolling keys are taken here.
+        if (!handled && !ctrl)
+        {
+            bool paged = Layout is LayoutMode.OnePage or LayoutMode.TwoPages;
+            handled = true;
+            switch (e.Key)
+            {
+                case VirtualKey.Down: ScrollBy(40); break;
+                case VirtualKey.Up: ScrollBy(-40); break;
+                case VirtualKey.Right: Scroller.ChangeView(Scroller.HorizontalOffset + 40, null, null, true); break;
+                case VirtualKey.Left: Scroller.ChangeView(Scroller.HorizontalOffset - 40, null, null, true); break;
+                case VirtualKey.PageDown when paged: NextPage(); break;
+                case VirtualKey.PageUp when paged: PrevPage(); break;
+                case VirtualKey.PageDown: ScrollBy(Scroller.ViewportHeight * .9); break;
+                case VirtualKey.PageUp: ScrollBy(-Scroller.ViewportHeight * .9); break;
+                default: handled = false; break;
+            }
+        }
         e.Handled = handled;
         if (!handled) base.OnKeyDown(e);
     }

@@ -262,11 +262,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var order = t.SelectedAnnots.OrderBy(s => horizontal ? s.Info.Rect.Left : s.Info.Rect.Bottom).ToList();
         // With fewer than three objects there is no inner object to move.
         if (order.Count < 3) return Task.CompletedTask;
-        double Pos(PdfRectangle r) => edge switch
+        double Pos(RectD r) => edge switch
         {
             "left" or "bottom" => horizontal ? r.Left : r.Bottom,
-            "center" or "middle" => horizontal ? (r.Left + r.Right) / 2 : (r.Bottom + r.Top) / 2,
-            _ => horizontal ? r.Right : r.Top,
+            "center" or "middle" => horizontal ? (r.Left + r.Right) / 2 : (r.Bottom + r.Bottom2) / 2,
+            _ => horizontal ? r.Right : r.Bottom2,
         };
         // The first and last objects keep their positions; the others get equal steps between
         // them. Example: left edges 0, 30, 100 give step 50, so the middle one moves by +20.

@@ -272,7 +272,7 @@ public sealed partial class AppCommands :
         if (Tab == null) return;
         _w.ShowLeftPane("signatures", switchTo: false);
         if (_w.Left.Pane<SignaturesPane>() is not { } pane) return;
-        await pane.Validate(announce: true);
+        await pane.Validate(true);
         var all = pane.Checks;
         if (all.Count == 0) { _w.Toast(L.T("sig.none"), InfoBarSeverity.Informational); return; }
         var valid = all.Count(c => c.Status == SignatureStatus.Valid);

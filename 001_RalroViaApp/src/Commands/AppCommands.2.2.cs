@@ -17,12 +17,12 @@ public sealed partial class AppCommands
     {
         Add("convert.scan", "scan", () => ScanInto(false), search: "scanner scannen einscannen");
         Add("convert.fromfiles", "from-files", CreateFromFiles);
-        Add("convert.combine", "combine", CombineFiles, search: "zusammenführen kombinieren merge");
+        Add("convert.combine", "combine", () => CombineFiles(false), search: "zusammenführen kombinieren merge");
         Add("convert.fromimages", "from-images", CreateFromImages);
         Add("convert.clipboard", "paste", CreateFromClipboard);
         Add("convert.blank", "blank", CreateBlank, "Ctrl+N", scope: KeyScope.Global);
 
-        Add("convert.rasterize", "rasterize", () => RasterizeDialog(),
+        Add("convert.rasterize", "rasterize", () => Rasterize(),
             canExecute: () => CanModify, needsPdf: true);
         Add("convert.optimize", "optimize", SaveOptimized,
             canExecute: () => HasDoc, needsPdf: true);

@@ -58,7 +58,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             Author = Author,
             Subject = L.T("ann.image"),
         };
-        await this.Create(view, "edit.paste", [spec], audio: true);
+        await this.Create(view, "edit.paste", [spec]);
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Falls back to reading bookmarks from the document on the PDFium thread when the pane is
         // absent or shows none.
         if (roots is not { Count: > 0 })
-            roots = await PdfiumThread.Run(() => doc.GetBookmarks(), WorkPriority.UserInitiated);
+            roots = await PdfiumThread.Run(() => doc.Bookmarks(), WorkPriority.UserInitiated);
         if (roots.Count == 0)
         {
             await Dialogs.Message(L.T("cmd.bm.buildtoc"), L.T("toc.nobookmarks"));
@@ -87,7 +87,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Null means the dialog was cancelled. An empty title still builds the table of contents.
         if (title is null)
             return;
-        await Edit(L.T("cmd.bm.buildtoc"), d => d.BuildToc(roots, title));
+        await Edit(L.T("cmd.bm.buildtoc"), d => Bookmarks.BuildToc(d, roots, title));
         _w.Toast(L.T("toc.done"), InfoBarSeverity.Success);
     }
 

@@ -38,7 +38,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // clipboard holds an image or text.
         if (_clipAnnots != null) { await PasteAnnots(); return; }
         var data = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
-        if (data.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap)) await AddImageFromClipboard();
+        if (data.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Bitmap)) await PasteImageAsync();
         else if (data.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text))
         {
             var text = await data.GetTextAsync();

@@ -337,7 +337,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             {
                 // The selection only shows under the comment-select tool, so switch to it first.
                 if (Tools.Current(tab) is not SelectAnnotTool) Tools.Select("tool.selectcomments");
-                SetSelection(v, [next], sticky: false);
+                SetSelection(v, [next], false);
                 v.Reveal(page, next.Rect);
                 return;
             }

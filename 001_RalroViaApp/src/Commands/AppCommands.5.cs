@@ -104,7 +104,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 				catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ApiException)
 				{ await Dialogs.Message(L.T("share.mylinks.title"), ex.Message); }
 			});
-			list.Children.Add(Ui.Row(open, info));
+			list.Children.Add(Ui.Row(6, open, info));
 		}
 		var panel = new ScrollViewer { Content = list, Width = 560, MaxHeight = 420 };
 		await Dialogs.ShowAsync(Dialogs.Make(L.T("share.mylinks.title"), panel, L.T("ui.close")));
@@ -285,7 +285,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 		Later("doc.trash", "trash");
 		Add("doc.copypath", "copy", () => CopyToClipboard(Tab?.Session.FilePath),
 			canExecute: () => !string.IsNullOrEmpty(Tab?.Session.FilePath));
-		Add("doc.copyfile", "copy", () => CopyFileToClipboard(),
+		Add("doc.copyfile", "copy", () => CopyFileAsync(),
 			canExecute: () => File.Exists(Tab?.Session.FilePath));
 		Add("doc.openfolder", "browse", () => OpenFolderOf(Tab?.Session.FilePath ?? ""),
 			canExecute: () => File.Exists(Tab?.Session.FilePath));
@@ -402,7 +402,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 				ids = ContextMenus.TextSelection;
 			else if (fieldAt is not null && Tools.Current(tab) is FieldSelectTool)
 			{
-				SelectField(view, fieldAt.Value.Entry); // wie beim Klick: Feld wird ausgewählt
+				SelectField(view, fieldAt.Value.Item1); // wie beim Klick: Feld wird ausgewählt
 				ids = ["form.properties", "form.deletefield", "-", "edit.cut", "edit.copy", "edit.delete", "-", "form.taborder", "pane.fields"];
 			}
 			else ids = ContextMenus.Page;
@@ -431,9 +431,10 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 			// „Stile verwenden“: aktiver Stil je Kommentarart.
 			if (ids == "#usestyles")
 			{
-				return [.. MarkupTypes.Supported.Where(t => _reg.CanExecute(_reg.Get(ApplyStyle.Id(t))))
-					.Select(t => Ui.MenuItem("„" + Style(t.Key).Name + "“", () => _reg.Execute(ApplyStyle.Id(t)),
-						style: Style(t.Key).PreviewConfig(), enabled: tab.SelectedAnnots.Count > 0))];
+				return [.. MarkupTypes.Supported.Select(t => Ui.MenuItem(t.GermanLabel, () => _ = ApplyStyle(
+						s => s with { Color = Core.Content.Rgb.FromHex(Style(t.Key).Color), Interior = Style(t.Key).Fill is { } f ? Core.Content.Rgb.FromHex(f) : null,
+							BorderWidth = Style(t.Key).Width, Opacity = Style(t.Key).Opacity },
+						st => st), MarkupTypes.Icon(t.Key), enabled: tab.SelectedAnnots.Count > 0))];
 			}
 			// Vorhandene Kommentarart ändern: nur andere unterstützte Arten.
 			if (ids == "#converttype")

@@ -1,3 +1,4 @@
+using RalroVia.App.Account;
 using RalroVia.App.View;
 
 using System.Text.Json.Nodes;
@@ -130,7 +131,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // state it started from.
         var before = Edition;
         try { await _w.Busy(L.T("licence.activating"), async () => { await Account.Licence.Activate(key); return true; }); await ActivatedCard(before); }
-        catch (Exception e) when (e is Account.ApiException or HttpRequestException or TaskCanceledException) { await ShowLicenceError(L.T("unlock.key"), e); }
+        catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException) { await ShowLicenceError(L.T("unlock.key"), e); }
     }
 
     /// <summary>Confirms the activation and lists what the active edition unlocks.</summary>
@@ -159,7 +160,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var before = Edition;
         // Null asks for the signed-in account's licence rather than a typed key.
         try { await _w.Busy(L.T("licence.activating"), async () => { await Account.Licence.Activate(null); return true; }); await ActivatedCard(before); }
-        catch (Exception e) when (e is Account.ApiException or HttpRequestException or TaskCanceledException) { await ShowLicenceError(L.T("unlock.signin"), e); }
+        catch (Exception e) when (e is ApiException or HttpRequestException or TaskCanceledException) { await ShowLicenceError(L.T("unlock.signin"), e); }
     }
 
     /// <summary>"Licence no longer valid" with a way out: renew on the website, or use another key.</summary>
@@ -247,7 +248,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                         foreach (var d in devices)
                             adv.Children.Add(Ui.Text("• " + d.Name + (d.LastSeen is { } t ? "  (" + t.ToLocalTime().ToString("g") + ")" : ""), 12));
                 }
-                catch (Exception e) when (e is HttpRequestException or TaskCanceledException or Account.ApiException) { Log.Error("licence mine: " + e.Message); }
+                catch (Exception e) when (e is HttpRequestException or TaskCanceledException or ApiException) { Log.Error("licence mine: " + e.Message); }
             // Releases this computer's seat; the link then says whether that worked.
             if (!string.IsNullOrEmpty(Settings.Current.LicenceToken))
             {

@@ -54,7 +54,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Cache entries are keyed by session and hold the version they were read at. A hit is only
         // valid while the session version is unchanged, so any edit invalidates it without
         // explicit eviction.
-        if (_fieldCache.TryGetValue(s, out var cached) && cached.Ver == s.Version) return cached.Fields;
+        if (_fieldCache.TryGetValue(s, out var cached) && cached.BuiltAtRevision == s.Version) return cached.Fields;
         // Version, bytes and doc are captured before awaiting, so the worker parses one consistent
         // snapshot even if the session is edited meanwhile.
         var ver = s.Version; var data = s.Bytes; var doc = s.Doc;
@@ -70,7 +70,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// <summary>Synchron lesen, was schon berechnet ist (für Klick-Trefferprüfung); löst sonst eine Berechnung aus.</summary>
     private List<FieldEntry>? FieldsNow(DocTab tab) {
         var s = tab.Session;
-        if (_fieldCache.TryGetValue(s, out var cached) && cached.Ver == s.Version) return cached.Fields;
+        if (_fieldCache.TryGetValue(s, out var cached) && cached.BuiltAtRevision == s.Version) return cached.Fields;
         // The HashSet guard starts at most one background load per session. The continuation runs
         // on the UI context, so removal from _fieldLoading never races with Add. A click that
         // arrives before loading finishes simply misses.
@@ -150,7 +150,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             }
             case FieldKind.PushButton:
                 switch (f.Spec.Action) {
-                    case "reset": await ResetForm(confirm: false); break;
+                    case "reset": await ResetForm(ask: false); break;
                     case "print": await _reg.Execute("file.print"); break;
                     case { } a when a.StartsWith("url:"): await OpenUri(a[4..]); break;
                     default: await FieldButtonAction(tab, f); break;
@@ -263,7 +263,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         if (_editor is null || _editing is null) return true;
         string text = _editor is Microsoft.UI.Xaml.Controls.TextBox tb ? tb.Text
             : _editor is Microsoft.UI.Xaml.Controls.ComboBox cb
-              ? (cb.IsEditable ? cb.Text : cb.SelectedItem as string ?? _editing.Value.Field.Value) : "";
+              ? (cb.IsEditable ? cb.Text : cb.SelectedItem as string ?? _editing.Value.Item2.Value) : "";
         return await CommitEditorValue(text);
     }
 

@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using RalroVia.App.Account;
 using RalroVia.App.Features;
 using RalroVia.Core.Account;
 using RalroVia.Core.Templates;
@@ -103,7 +104,7 @@ public sealed partial class AppCommands
         {
             await _w.Busy(L.T("update.checking"), () => Account.CheckVersion());
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or Account.ApiException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or ApiException)
         {
             await Dialogs.Message(L.T("cmd.help.updates"), L.F("update.fail", e.Message));
             return;

@@ -333,7 +333,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         _w.Right.Refresh();
         // Only an empty note opens its popup straight away. A note that already has text stays
         // closed.
-        if (made.Subtype == AnnotSubtype.Note && made.Contents.Length == 0)
+        if (made.Subtype == AnnotSubtype.Text && made.Contents.Length == 0)
             await OpenNotePopup(view, made);
     }
 
@@ -348,10 +348,10 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             var t = _w.Docs.FirstOrDefault(d => d.Views.Contains(view));
             if (t == null) return;
-            // The selection is cleared only when the escape step is Selection or HandTool and
-            // something is actually selected.
+            // The selection is cleared only when the escape step deselects or returns to the default
+            // tool and something is actually selected.
             var e = ToolManager.Model.Escape(false, t.SelectedAnnots.Count > 0);
-            if (e is EscapeStep.Selection or EscapeStep.HandTool && t.SelectedAnnots.Count > 0)
+            if (e is EscapeStep.Deselected or EscapeStep.ReturnedToDefaultTool && t.SelectedAnnots.Count > 0)
                 SetSelection(view, Array.Empty<AnnotInfo>(), false);
         };
     }

@@ -98,10 +98,10 @@ public sealed class StatusBar : Grid
         views.VerticalAlignment = VerticalAlignment.Center;
         foreach (var (mode, icon, key) in new[]
         {
-            (LayoutMode.Single, "single-page", "layout.single"),
+            (LayoutMode.OnePage, "single-page", "layout.single"),
             (LayoutMode.Continuous, "continuous", "layout.continuous"),
-            (LayoutMode.TwoColumns, "two-pages", "layout.two"),
-            (LayoutMode.TwoColumnsContinuous, "two-continuous", "layout.twocontinuous")
+            (LayoutMode.TwoPages, "two-pages", "layout.two"),
+            (LayoutMode.TwoPagesContinuous, "two-continuous", "layout.twocontinuous")
         })
         {
             var b = NavButton(icon, key);

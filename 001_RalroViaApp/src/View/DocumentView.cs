@@ -80,7 +80,7 @@ public sealed class DocumentView : UserControl
         _content.PointerMoved += OnMoved;
         _content.PointerReleased += OnReleased;
         _content.PointerCaptureLost += (_, _) => _dragging = false;
-        _content.RightTapped += (_, e) => LastContextPosition = e.GetPosition(_content);
+        _content.RightTapped += OnRightTapped;
         session.Changed += OnDocumentChanged;
         Relayout();
     }
@@ -110,6 +110,7 @@ public sealed class DocumentView : UserControl
     public PageLayout PageLayoutInfo => _layout;
     public int PageCount => Session.Doc.PageCount;
     public int CurrentPage => _current;
+    /// <summary>Where the last context menu was asked for, relative to the view.</summary>
     public Point LastContextPosition { get; private set; }
     public bool CanGoBack => _back.Count > 0;
     public bool CanGoForward => _forward.Count > 0;
@@ -653,7 +654,7 @@ public sealed class DocumentView : UserControl
         _lastPress = dbl ? 0 : now;
         _lastPressAt = pos;
         var p = Pointer(e, dbl ? 2 : 1);
-        if (p.Right) { LastContextPosition = p.Layout; return; }
+        if (p.Right) { LastContextPosition = e.GetCurrentPoint(this).Position; return; }
         if (LeaveToScroller(e, _tool)) return;
 
         var tool = _tool;
@@ -693,6 +694,15 @@ public sealed class DocumentView : UserControl
         tool.Released(Pointer(e));
         e.Handled = true;
         RefreshCursor();
+    }
+
+    /// <summary>The context menu of what lies under the pointer: a comment, the text selection, a field or the page.</summary>
+    void OnRightTapped(object sender, RightTappedRoutedEventArgs e)
+    {
+        LastContextPosition = e.GetPosition(this);
+        if (App.Main is not { } w || w.Docs.FirstOrDefault(t => t.Views.Contains(this)) is not { } tab) return;
+        w.Cmds.PageContextMenu(tab, this, FromLayout(e.GetPosition(_content)));
+        e.Handled = true;
     }
 
     protected override void OnKeyDown(KeyRoutedEventArgs e)

@@ -18,6 +18,10 @@ public sealed record CommentStyle(string Color, string? Fill, double Width, doub
     public RalroVia.Core.Content.Rgb? FillRgb => Fill is null ? null : RalroVia.Core.Content.Rgb.FromHex(Fill);
 }
 
+/// <summary>A tool's style as the style manager shows it.</summary>
+/// <param name="Transparency">0 (opaque) to 100 percent.</param>
+public sealed record SavedStyle(string Color, bool? Fill, double Width, double Transparency, double FontSize);
+
 /// <summary>Style per tool (id = "tool.*").</summary>
 public static class CommentStyles
 {
@@ -99,6 +103,36 @@ public static class CommentStyles
         // Dropping the override brings back the built-in default on the next call to For.
         Settings.Current.CommentStyles.Remove(toolId);
         Settings.Save();
+    }
+
+    /// <summary>
+    /// The stored style of a tool as the style manager edits it: fill on or off, and transparency in
+    /// percent (0 = opaque) instead of opacity.
+    /// </summary>
+    public static SavedStyle Load(string toolId)
+    {
+        var s = For(toolId);
+        return new SavedStyle(s.Color, s.Fill is not null, s.Width, Math.Round((1 - s.Opacity) * 100), s.FontSize);
+    }
+
+    /// <summary>
+    /// Saves what the style manager holds. A fill that is switched on keeps the tool's fill colour, or takes
+    /// the main colour when it had none; a font size of 0 keeps the stored one.
+    /// </summary>
+    public static void Save(string toolId, string color, bool fill, double width, double opacity, double fontSize = 0)
+    {
+        var cur = For(toolId);
+        // The colour picker gives #AARRGGBB; the styles keep #RRGGBB.
+        var hex = color.Length == 9 && color[0] == '#' ? "#" + color[3..] : color;
+        Set(toolId, cur with
+        {
+            Color = hex,
+            Fill = fill ? cur.Fill ?? hex : null,
+            Width = width,
+            // The parameter carries the transparency in percent, as the dialog passes it.
+            Opacity = Math.Clamp((100 - opacity) / 100, 0, 1),
+            FontSize = fontSize > 0 ? fontSize : cur.FontSize,
+        });
     }
 
     /// <summary>

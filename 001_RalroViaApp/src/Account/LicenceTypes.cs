@@ -17,4 +17,8 @@ public sealed record LicenceInfo(
     string? Key4,
     string Email,
     string Status,
-    string? Company);
+    string? Company)
+{
+    /// <summary>How seats are counted: "device" (a seat per computer) or "named" (a seat per person).</summary>
+    public string Metering { get; init; } = "device";
+}

@@ -35,6 +35,7 @@ public sealed class PrintDialog
   private int _sheet;
   private CancellationTokenSource? _cts;
   private List<System.Drawing.Printing.PaperSize> _papers = [];
+  private AppStatus Status { get; }
 
   public PrintDialog(MainWindow w, DocTab tab)
   {
@@ -59,6 +60,7 @@ public sealed class PrintDialog
     _autoRotate = new() { Content = L.T("print.autorotate"), IsChecked = true };
     _preview = new() { Width = 340, Height = 440, Stretch = Stretch.Uniform };
     _sheetText = Ui.Text("", 12, "TextMuted");
+    Status = new AppStatus(w);
   }
 
   PdfiumDocument Doc => _tab.Session.Doc;
@@ -91,6 +93,7 @@ public sealed class PrintDialog
     layout.Children.Add(Ui.Text(L.T("print.section.layout"), 11.5, "TextSecondary", FontWeights.SemiBold));
     layout.Children.Add(Row(L.T("prefs.general.appearance"), _layout));
     layout.Children.Add(_range.Root);
+    _range.Changed += () => { _sheet = 0; Refresh(); };
     var nupPanel = Ui.Stack(4); nupPanel.Children.Add(Row(L.T("print.persheet"), _perSheet)); nupPanel.Children.Add(Row(L.T("print.order"), _order)); nupPanel.Children.Add(_borders);
     var bookletPanel = Ui.Stack(4); bookletPanel.Children.Add(Row(L.T("print.booklet.sides"), _bookletSides));
     var sizePanel = Ui.Stack(4); sizePanel.Children.Add(Row(L.T("print.scaling"), _sizing)); sizePanel.Children.Add(Row(L.T("print.percent"), _percent));
@@ -109,7 +112,7 @@ public sealed class PrintDialog
       nupPanel.Visibility = _layout.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
       bookletPanel.Visibility = _layout.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
       sizePanel.Visibility = _layout.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
-      _percent.IsEnabled = _sizing.SelectedIndex == 3;
+      _percent.IsEnabled = _sizing.SelectedIndex == 2;
     }
     // Changing layout changes what a sheet holds, so the preview goes back to the first sheet.
     _layout.SelectionChanged += (_, _) => { ShowPanels(); _sheet = 0; Refresh(); };

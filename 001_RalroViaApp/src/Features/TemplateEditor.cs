@@ -442,6 +442,88 @@ public sealed class TemplateEditor
         return _root;
     }
 
+    /// <summary>
+    /// Shows the editor for a new document of that kind. "Create" renders it (as a PDF/A-3 e-invoice
+    /// with its Factur-X/XRechnung XML when chosen), gives it the next number of its sequence (the
+    /// company's in company mode) and opens it as a new tab; "Save as" writes it to a file first and
+    /// opens that. A document with problems goes back to the form.
+    /// </summary>
+    public static async Task OpenAsync(MainWindow w, TemplateKind kind, DocData data, RenderInputFactory render)
+    {
+        var account = w.Cmds.Account;
+        bool company = account.CompanyMode;
+        var editor = new TemplateEditor(kind, data with { Kind = kind }, company, d => d.Sender, () => render);
+        FrameworkElement content = editor.Build(Settings.Current.Recipients);
+        string title = L.T("cmd.tpl." + kind.ApiKind());
+        while (true)
+        {
+            ContentDialog dialog = Dialogs.Make(title, content, L.T("tpl.create"), L.T("tpl.saveas"), L.T("ui.cancel"));
+            dialog.Resources["ContentDialogMaxWidth"] = 1100.0;
+            ContentDialogResult result = await Dialogs.ShowAsync(dialog);
+            // The form is reused when the dialog opens again, so it leaves this one first.
+            dialog.Content = null;
+            if (result == ContentDialogResult.None) return;
+
+            DocData doc = editor.Collect();
+            Totals totals = InvoiceCalc.Calc(doc);
+            List<Problem> problems = Validation.Validate(doc, totals, editor.EInvoice);
+            if (problems.Count > 0)
+            {
+                await Dialogs.Message(title, L.T("tpl.problems") + "\n" + string.Join("\n", problems.Select(p => "• " + ProblemText(p))));
+                continue;
+            }
+
+            byte[] bytes;
+            string number;
+            try
+            {
+                number = !TemplateKinds.Numbered(kind) ? ""
+                    : company ? await account.CompanyNumber(kind)
+                    : new NumberRegistry(new FileNumberStorage()).Sequence(kind).Issue();
+                doc = doc with { Number = number };
+                RenderInput input = render(doc, totals, number);
+                bool eInvoice = editor.EInvoice, xRechnung = editor.XRechnung;
+                bytes = await Task.Run(() =>
+                {
+                    if (!eInvoice) return PdfLayout.RenderBytes(input);
+                    string xml = CiiXml.Build(doc, totals, input.Labels.Cii(doc), xRechnung ? CiiXml.GuidelineXRechnung : CiiXml.GuidelineEn16931);
+                    using var pdf = PdfLayout.Render(input);
+                    return PdfA3.Convert(pdf, (input.Labels.Title(kind) + " " + number).Trim(), doc.Sender.Name, System.Text.Encoding.UTF8.GetBytes(xml));
+                });
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or Account.ApiException or IOException or InvalidOperationException)
+            {
+                Log.Error("template: " + ex.Message);
+                await Dialogs.Message(title, ex.Message);
+                continue;
+            }
+
+            // The choice and the recipient are remembered for the next document.
+            if (kind == TemplateKind.Invoice) Settings.Current.EInvoice = editor.EInvoice;
+            if (doc.Recipient.HasName)
+            {
+                Settings.Current.Recipients.RemoveAll(x => x.Key == doc.Recipient.Key);
+                Settings.Current.Recipients.Insert(0, doc.Recipient);
+                if (Settings.Current.Recipients.Count > 200) Settings.Current.Recipients.RemoveRange(200, Settings.Current.Recipients.Count - 200);
+            }
+            Settings.Save();
+
+            string name = string.Join(" ", new[] { PdfLabels.For(doc.Language).Title(kind), number }.Where(x => x.Length > 0)) + ".pdf";
+            if (result == ContentDialogResult.Secondary)
+            {
+                string? path = await Dialogs.SaveFile(name, "PDF", ".pdf");
+                if (path is null) continue;
+                await File.WriteAllBytesAsync(path, bytes);
+                await w.OpenFileAsync(path);
+            }
+            else
+            {
+                await w.OpenBytesAsync(bytes, name: name, dirty: true);
+            }
+            return;
+        }
+    }
+
     /// Pulls the current form into a DocData.
     public DocData Collect()
     {

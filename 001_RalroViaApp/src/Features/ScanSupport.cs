@@ -54,14 +54,14 @@ public static class ScanSupport
         if (src == ImageScannerScanSource.Flatbed)
         {
             var cfg = scanner.FlatbedConfiguration;
-            Format(cfg);
+            AppCommands.ImgPnt(cfg);
             if (cfg.IsColorModeSupported(mode)) cfg.ColorMode = mode;
             cfg.DesiredResolution = resolution;
         }
         else if (src == ImageScannerScanSource.Feeder)
         {
             var cfg = scanner.FeederConfiguration;
-            Format(cfg);
+            AppCommands.ImgPnt(cfg);
             if (cfg.IsColorModeSupported(mode)) cfg.ColorMode = mode;
             cfg.DesiredResolution = resolution;
             cfg.MaxNumberOfPages = (uint)s.RequestedPages;
@@ -77,12 +77,5 @@ public static class ScanSupport
         }
         progress.Report(100);
         return s.RecoveredPages > 0 && (s.RequestedPages == 0 || s.RecoveredPages >= s.RequestedPages);
-    }
-
-    /// <summary>PNG where the device offers it (lossless for text and OCR), else the device's default format.</summary>
-    private static void Format(IImageScannerFormatConfiguration cfg)
-    {
-        if (cfg.IsFormatSupported(ImageScannerFormat.Png)) cfg.Format = ImageScannerFormat.Png;
-        else if (cfg.IsFormatSupported(ImageScannerFormat.Jpeg)) cfg.Format = ImageScannerFormat.Jpeg;
     }
 }

@@ -30,7 +30,7 @@ public sealed class FieldsPane : IPane
         _root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         var tools = Ui.Row(2,
             Ui.Flat(Icons.Image("properties"), () => _ = Properties(), L.T("cmd.form.properties")),
-            Ui.Flat(Icons.Image("delete"), () => { if (Select()) _w.Commands.Execute("form.deletefield"); }, L.T("cmd.form.deletefield")),
+            Ui.Flat(Icons.Image("delete"), () => { if (Select()) _ = _w.Commands.Execute("form.deletefield"); }, L.T("cmd.form.deletefield")),
             Ui.Flat(Icons.Image("update"), () => Refresh(), L.T("ui.refresh")));
         tools.Margin = new Thickness(6, 0, 6, 4);
         _root.Children.Add(Ui.At(tools, 0, 0));

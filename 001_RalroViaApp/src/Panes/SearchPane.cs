@@ -117,7 +117,7 @@ public sealed class SearchPane : IPane
                         foreach (var b in Bookmarks.Flatten(doc.Bookmarks()).Where(b => b.Title.Contains(q, cmp) && b.PageIndex >= 0))
                             list.Add((b.PageIndex, b.Title, Array.Empty<RectD>(), L.T("pane.bookmarks")));
                     return list;
-                }, cancellation: cts.Token);
+                }, token: cts.Token);
                 if (hits.Count > 0)
                 {
                     _results.Items.Add(new ListViewItem

@@ -67,7 +67,7 @@ public sealed class SignaturesPane : IPane
     {
         SignatureStatus.Valid => L.T("sig.status.valid"),
         SignatureStatus.ValidUntrusted => L.T("sig.status.untrusted"),
-        SignatureStatus.ValidButChanged => L.T("sig.status.changed"),
+        SignatureStatus.ValidUnchecked => L.T("sig.status.changed"),
         SignatureStatus.Unsupported => L.T("sig.status.unsupported"),
         _ => L.T("sig.status.invalid"),
     };
@@ -75,7 +75,7 @@ public sealed class SignaturesPane : IPane
     public static string StatusIcon(SignatureStatus s) => s switch
     {
         SignatureStatus.Valid => "sig-valid",
-        SignatureStatus.ValidUntrusted or SignatureStatus.ValidButChanged => "sig-warn",
+        SignatureStatus.ValidUntrusted or SignatureStatus.ValidUnchecked => "sig-warn",
         _ => "sig-invalid",
     };
 
@@ -119,7 +119,7 @@ public sealed class SignaturesPane : IPane
             var line = Ui.Row(8, Icons.Image(StatusIcon(c.Status), 20),
                 Ui.Col(1, Ui.Text(who.Length > 0 ? who : L.T("sig.unknownsigner"), 12.5, "Text", Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping.NoWrap),
                           Ui.Text(StatusText(c.Status), 11.5, c.Status == SignatureStatus.Valid ? "Success"
-                              : c.Status is SignatureStatus.ValidUntrusted or SignatureStatus.ValidButChanged ? "Warning" : "Danger"),
+                              : c.Status is SignatureStatus.ValidUntrusted or SignatureStatus.ValidUnchecked ? "Warning" : "Danger"),
                           Ui.Text((c.SigningTime?.LocalDateTime.ToString("dd.MM.yyyy HH:mm") ?? "")
                               + (c.HasTimestamp ? " · " + L.T("sig.hastimestamp") : "")
                               + (c.Reason.Length > 0 ? " · " + c.Reason : ""), 11, "TextMuted")));

@@ -250,7 +250,7 @@ public sealed class ThumbnailsPane : IPane
         var cache = _doc.Cache;
         // A cached render with built-in annotations is final and ends the method. Otherwise any
         // older preview is shown as a placeholder while the render runs.
-        var cached = cache.CachedPreview(page, 0, RenderOptions.BuiltInAnnots);
+        var cached = cache.CachedPreview(page, 0, RenderOptions.Annotations);
         img.Source = cached ?? (ImageSource?)cache.AnyPreview(page, 0);
         if (cached != null) return;
 
@@ -261,7 +261,7 @@ public sealed class ThumbnailsPane : IPane
             // phases leave the render running.
             if (a.InRecycleQueue) cts.Cancel();   // only cancel re-realisation candidates
         });
-        cache.PreviewAsync(page, 0, RenderOptions.BuiltInAnnots, WorkPriority.Visible, cts.Token)
+        cache.PreviewAsync(page, 0, RenderOptions.Annotations, WorkPriority.Visible, cts.Token)
             .ContinueWith(task =>
             {
                 // Containers are recycled, so the render is applied only if this container still
@@ -303,7 +303,7 @@ public sealed class ThumbnailsPane : IPane
             if (_list.ContainerFromIndex(p) is GridViewItem gvi
                 && gvi.ContentTemplateRoot is StackPanel sp && sp.Children[0] is Border b && b.Child is Image img)
             {
-                _doc.Cache.PreviewAsync(p, 0, RenderOptions.BuiltInAnnots)
+                _doc.Cache.PreviewAsync(p, 0, RenderOptions.Annotations, WorkPriority.Visible, default)
                     .ContinueWith(task =>
                     {
                         if (task.Status == TaskStatus.RanToCompletion && task.Result != null)

@@ -47,7 +47,14 @@ public sealed class FieldsPane : IPane
 
     public void SetDocument(DocTab? tab) { _doc = tab; Refresh(); }
     public void OnDocumentChanged(ChangeInfo change) { if (change.Structure || change.Fields) Refresh(); }
-    public void OnPageChanged() { }
+    /// <summary>Brings the first field of the page now shown into view in the list.</summary>
+    public void OnPageChanged()
+    {
+        if (_doc is null) return;
+        int page = _doc.ActiveView.CurrentPage;
+        if (_list.Items.OfType<ListViewItem>().FirstOrDefault(i => i.Tag is FieldEntry f && f.Page == page) is { } item)
+            _list.ScrollIntoView(item);
+    }
     public void OnShown() => Refresh();
 
     /// <summary>Reloads the list from the active document; a load overtaken by a newer one is dropped.</summary>

@@ -15,12 +15,12 @@ public sealed partial class AppCommands
 {
     private void RegisterConvert()
     {
-        Add("convert.scan", "scan", () => ScanInto(false), search: "scanner scannen einscannen");
-        Add("convert.fromfiles", "from-files", CreateFromFiles);
-        Add("convert.combine", "combine", () => CombineFiles(false), search: "zusammenführen kombinieren merge");
-        Add("convert.fromimages", "from-images", CreateFromImages);
-        Add("convert.clipboard", "paste", CreateFromClipboard);
-        Add("convert.blank", "blank", CreateBlank, "Ctrl+N", scope: KeyScope.Global);
+        Add("convert.scan", "scan", () => ScanInto(false), search: "scanner scannen einscannen", needsDoc: false);
+        Add("convert.fromfiles", "from-files", CreateFromFiles, needsDoc: false);
+        Add("convert.combine", "combine", () => CombineFiles(false), search: "zusammenführen kombinieren merge", needsDoc: false);
+        Add("convert.fromimages", "from-images", CreateFromImages, needsDoc: false);
+        Add("convert.clipboard", "paste", CreateFromClipboard, needsDoc: false);
+        Add("convert.blank", "blank", CreateBlank, "Ctrl+N", scope: KeyScope.Global, needsDoc: false);
 
         Add("convert.rasterize", "rasterize", () => Rasterize(),
             canExecute: () => CanModify, needsPdf: true);
@@ -195,7 +195,7 @@ public sealed partial class AppCommands
                         r.S("device"),
                         r.S("source"),
                         r.S("color"),
-                        r.I("res"),
+                        r.I("dpi"),
                         percent);
                     // The pages are returned even when fewer were recovered than requested; the
                     // log records the shortfall.

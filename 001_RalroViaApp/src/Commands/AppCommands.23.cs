@@ -87,7 +87,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Null means the dialog was cancelled. An empty title still builds the table of contents.
         if (title is null)
             return;
-        await Edit(L.T("cmd.bm.buildtoc"), d => Bookmarks.BuildToc(d, roots, title));
+        await Edit(L.T("cmd.bm.buildtoc"), d => Core.Ops.Bookmarks.BuildToc(d, roots, title));
         _w.Toast(L.T("toc.done"), InfoBarSeverity.Success);
     }
 

@@ -274,6 +274,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 		Later("comments.printable", "print");
 		Later("comments.history", "audit");
 		foreach (var form in ContextMenus.ShapeConversions) Later(form, "distance");
+		Add("comments.type", "convert", () => ChangeTypeDialog(), canExecute: () => CanModify && Tab?.SelectedAnnots.Count > 0);
 		Add("comments.copytext", "copy",
 			() => CopyCommentText(), canExecute: () => Tab?.SelectedAnnots.Count > 0);
 		Later("edit.copyrich", "copy");

@@ -57,7 +57,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 return;
             }
             var s = CommentStyles.Load(tools[last]);
-            color.Color = ParseColor(s.Color);
+            color.Color = Theme.Parse(s.Color);
             fill.IsChecked = s.Fill;
             // A stored width of zero or less means "not set", so the tool's default line width is
             // shown instead of an empty value.
@@ -99,7 +99,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             if (last >= 0 && last < tools.Count)
             {
                 var s = CommentStyles.Load(tools[last]);
-                color.Color = ParseColor(s.Color);
+                color.Color = Theme.Parse(s.Color);
                 fill.IsChecked = s.Fill;
                 width.Value = s.Width;
                 opacity.Value = 100 - s.Transparency;
@@ -146,7 +146,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             {
                 // A server-given reason selects a specific localised message; without one the
                 // error text comes from the status code and body.
-                throw new ApiException((int)r.StatusCode,
+                throw new ApiException(r.StatusCode,
                     RedactionModels.Err(body) is { Reason.Length: > 0 } e
                         ? L.T($"redact.snapshot.blocked.{e.Reason}")
                         : ApiErrorCode(body, r.StatusCode));
@@ -154,12 +154,12 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             // The redacted result goes to a uniquely named temp file, tied to the source session
             // id, so repeated snapshots never overwrite each other.
             string file = System.IO.Path.Combine(AppPaths.TempSession!,
-                $"{v.Session.Id}-redact-{DocumentSession.NewSessionId()}.pdf");
+                $"{v.Session.Id}-redact-{PdfSession.NewSessionId()}.pdf");
             byte[] bytes = Convert.FromBase64String(RedactionModels.File(body)!.Data);
             await File.WriteAllBytesAsync(file, bytes);
             // Registering the file as a temp of the current tab lets it be removed with that tab.
             Tab?.AddTemp(file);
-            await _w.Tabs.AddTab(Session.FromDisk(file), Tab?.Folder, TabRole.Redaction);
+            await _w.Tabs.AddTab(PdfSession.FromDisk(file), Tab?.Folder, TabRole.Redaction);
         }
         finally
         {
@@ -611,7 +611,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             bool fromSupport = m.AuthorKind == "garranor";
             f.Custom((fromSupport ? L.T("thread.garranor") : L.T("thread.you")) + " · " + m.At.LocalDateTime.ToString("dd.MM.yyyy HH:mm"),
-                Ui.Text(m.Body, 12.5), null, null);
+                Ui.Text(m.Body, 12.5));
         }
         // Only these statuses take replies; for any other status there is no reply field and no
         // send button.
@@ -732,7 +732,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             {
                 // The task is always completed, with false when composing throws, so the awaiting
                 // UI never hangs.
-                done.SetResult(Mail.Compose(hwnd, subject, "", path));
+                done.SetResult(Mail.Compose(hwnd, subject, "", [path]));
             }
             catch (Exception e)
             {

@@ -98,13 +98,13 @@ public sealed partial class AppCommands
             .Output("out", "{Dateiname}_{Seite:000}")
             .ShowAsync();
         if (r == null) return;
-        var folder = await Dialogs.PickFolder();
+        var folder = OutFolder(r, "out");
         if (folder == null) return;
         var o = new ImageExportOptions
         {
             Format = r.S("format") switch { "jpeg" => ImageFormatKind.Jpeg, "tiff" => ImageFormatKind.Tiff, _ => ImageFormatKind.Png },
             Dpi = r.D("dpi"), JpegQuality = r.I("quality"), Gray = r.B("gray"), Annotations = r.B("annots"),
-            MultiPageTiff = r.B("multitiff"), NamePattern = r.S("out"),
+            MultiPageTiff = r.B("multitiff"), NamePattern = r.S("out.name"),
         };
         var pages = (List<int>)r["pages"]!;
         var bytes = tab.Session.Bytes;
@@ -112,7 +112,7 @@ public sealed partial class AppCommands
         if (await _w.Busy(L.T("cmd.export.images"), () => ExportImagesAsync(_w, bytes, pages, folder, o, name)) is { } done)
         {
             _w.Toast(L.F("export.done", pages.Count), InfoBarSeverity.Success);
-            await OpenFolderOf(Directory.EnumerateFiles(done).FirstOrDefault() ?? done);
+            await AfterOutput(r, "out", Directory.EnumerateFiles(done).Take(1).ToList());
         }
     }
 

@@ -163,12 +163,22 @@ public sealed class FormDialog(string id, string title)
         return Labeled(key, label, Ui.Row(6, box, browse), () => (box.Text.Trim(), box.Text.Trim()));
     }
 
-    /// <summary>The pattern of output file names; macros such as {Dateiname} are filled in by the caller.</summary>
+    /// <summary>Where output files go: "key.name" is the file-name pattern (macros such as
+    /// {Dateiname} are filled in by the caller), "key.folder" the folder (empty = Documents),
+    /// "key.open" whether the folder is shown afterwards.</summary>
     public FormDialog Output(string key, string pattern)
     {
-        var box = new TextBox { Header = L.T("ui.output"), Text = pattern };
-        ToolTipService.SetToolTip(box, L.T("macros.hint"));
-        return Put(key, box, () => (box.Text, box.Text));
+        var name = new TextBox { Header = L.T("ui.output.name"), Text = pattern };
+        ToolTipService.SetToolTip(name, L.T("macros.hint"));
+        var folder = new TextBox { Header = L.T("ui.output.folder"), PlaceholderText = L.T("ui.output.documents"), MinWidth = 300 };
+        var browse = new Button { Content = L.T("ui.browse"), VerticalAlignment = VerticalAlignment.Bottom };
+        browse.Click += async (_, _) => { if (await Dialogs.PickFolder() is { } f) folder.Text = f; };
+        var open = new CheckBox { Content = L.T("ui.output.open"), IsChecked = Remembered(key + ".open", true) };
+        _panel.Children.Add(Ui.Col(6, name, Ui.Row(6, folder, browse), open));
+        _fields.Add(new Field(key + ".name", () => (name.Text, name.Text)));
+        _fields.Add(new Field(key + ".folder", () => (folder.Text.Trim(), folder.Text.Trim())));
+        _fields.Add(new Field(key + ".open", () => (open.IsChecked == true, open.IsChecked == true ? "true" : "false"), true));
+        return this;
     }
 
     public FormDialog Custom(string label, UIElement content)

@@ -183,6 +183,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Placing a block changes the document, so it needs both an editable document and an
         // active company.
         Add("company.block", "stamp-company", () => PlaceCompanyBlock(), enabled: () => CanModify && Account.CompanyMode, needsEdit: true);
+        // The block is drawn again from the company data when it is next placed.
+        Account.Changed += () => _companyBlock = null;
         Add("company.signature", "place-signature", () => CompanySignatureDialog(), enabled: () => Account.CompanyMode);
         Add("company.messages", "messages", () => InboxDialog(), null, null, null, false, null, false, false, KeyScope.Document, "");
         // The same inbox opens from the Help menu.
@@ -343,6 +345,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// <summary>The stored company block PNG as an unplaced annotation.</summary>
     private Task<AnnotSpec?> NextCompanyBlock()
     {
+        _companyBlock ??= RenderCompanyBlock();
         if (_companyBlock == null)
         {
             // A null result tells the click tool there is nothing to place.
@@ -374,6 +377,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             return;
         }
+        _companyBlock ??= RenderCompanyBlock();
         if (_companyBlock == null)
         {
             await Dialogs.Message(L.T("cmd.company.block"), L.T("company.noblock"));

@@ -84,6 +84,15 @@ public sealed partial class AppCommands
         target.Source = await Previews.Png(png);
     }
 
+    /// <summary>The company block of the signed-in employee (letterhead, approved signature, city and
+    /// date) as the company's template draws it; null without a company or template.</summary>
+    private byte[]? RenderCompanyBlock()
+    {
+        if (!Account.CompanyMode || Account.Company is not { Template: { } t } d) return null;
+        return CompanyBlockImage.RenderTemplate(d, t, d.Employee, Account.ApprovedSignature,
+            CompanyBlockImage.DateLine(d.Company.City, DateTime.Today), Account.Logo);
+    }
+
     /// <summary>A large icon above its label (a placeholder tile for something not yet rendered).</summary>
     static FrameworkElement IconPreview(string icon, string label)
     {

@@ -45,6 +45,14 @@ public sealed partial class AppCommands
         var own = UserStamps().Select(d => Of(d, "o:" + d.Id, true)).ToList();
         items.AddRange(_recentStamps.Select(k => builtIn.Concat(own).FirstOrDefault(i => i.Key == k)).OfType<GalleryItem>());
         items.AddRange(builtIn.Concat(own).Where(i => !_recentStamps.Contains(i.Key)));
+        // The company stamp, for employees allowed to stamp: its image comes from the account.
+        if (Account.Stamp is { } companyStamp)
+        {
+            var def = new StampDef("company", L.T("stamp.company"), "", "#000000", "company", null, 0, 0);
+            items.Insert(0, new GalleryItem("c:company", def.Text, def.Text + " company firma",
+                () => { var img = new Image { Height = 60 }; img.Loaded += async (_, _) => img.Source = await Previews.Png(companyStamp); return img; },
+                () => { _stampBytes = companyStamp; UseStampDef(def, "c:company"); _gallery?.Hide(); return Task.CompletedTask; }));
+        }
 
         var grid = new GridView { MaxHeight = 420, Width = 520, SelectionMode = ListViewSelectionMode.None, IsItemClickEnabled = true };
         var search = new TextBox { PlaceholderText = L.T("stamp.search") };

@@ -215,7 +215,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Tool("tool.selecttext", "select-text", () => new SelectTextTool(), annot: false);
         Tool("tool.selectcomments", "select-comments", () => new SelectAnnotTool(this, false), annot: false);
         Tool("tool.snapshot", "snapshot",
-            () => new RectTool("snapshot", (v, page, pdf, _) => Snapshot(v, page, pdf), true), annot: false);
+            () => new RectTool("snapshot", (v, page, pdf, _) => SnapshotAsync(v, pdf, page), true), annot: false);
         Tool("tool.zoom", "zoom-tool", () => new ZoomTool(), annot: false);
         // Entries that only group a menu pass a null run, so they are never executed directly.
         Add("tools.other", "select-comments", null!,

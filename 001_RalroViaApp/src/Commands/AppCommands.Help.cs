@@ -153,7 +153,35 @@ public sealed partial class AppCommands
         Settings.Save();
         _w.Ribbon.BuildQuickAccess();
         _reg.BuildKeyMap(edits);
+        SaveShortcuts();
         _reg.NotifyStateChanged();
+    }
+
+    private static string ShortcutsFile => AppPaths.File("shortcuts.json");
+
+    /// <summary>Shortcuts the user changed (id → shortcut text) become the commands' shortcuts; the
+    /// window then builds the key map from them.</summary>
+    private void LoadShortcuts()
+    {
+        try
+        {
+            if (!File.Exists(ShortcutsFile)) return;
+            var saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(ShortcutsFile));
+            foreach (var (id, text) in saved ?? [])
+                if (_reg.TryGet(id, out var c)) c.Shortcut = text;
+        }
+        catch (Exception e) when (e is IOException or System.Text.Json.JsonException or UnauthorizedAccessException)
+        {
+            Log.Error("shortcuts: " + e.Message);
+        }
+    }
+
+    /// <summary>Keeps every shortcut that differs from its command's default.</summary>
+    private void SaveShortcuts()
+    {
+        var changed = _reg.All.Where(c => (c.Shortcut ?? "") != (c.DefaultShortcut ?? "")).ToDictionary(c => c.Id, c => c.Shortcut ?? "");
+        try { File.WriteAllText(ShortcutsFile, System.Text.Json.JsonSerializer.Serialize(changed)); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log.Error("shortcuts: " + e.Message); }
     }
 
     /// <summary>A shortcut row matches the search by label, English label, id or shortcut text.</summary>

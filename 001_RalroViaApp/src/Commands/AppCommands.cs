@@ -117,6 +117,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         RegisterHelp(); RegisterTemplates(); RegisterCompany(); RegisterFormat(); RegisterMisc();
         RegisterObjects(); RegisterParity(); RegisterContext(); RegisterMenus(); RegisterPass2();
         RegisterLicence(); RegisterCompanyTemplate();
+        LoadShortcuts();
     }
 
     /// <summary>Applies an edit to the active document, skipping when read-only.</summary>

@@ -9,14 +9,12 @@ namespace RalroVia.App.Commands;
 
 /// <summary>
 /// The settings dialog most commands show: fields are added in order (each returns the dialog),
-/// <see cref="ShowAsync"/> returns their values, or null when cancelled. A dialog id remembers the
-/// last check, choice and number values of its fields for the rest of the session.
+/// <see cref="ShowAsync"/> returns their values, or null when cancelled. The id names the dialog
+/// for UI automation.
 /// </summary>
 public sealed class FormDialog(string id, string title)
 {
-    private static readonly Dictionary<string, object?> Last = [];
-
-    private sealed record Field(string Key, Func<(object? Value, string Text)> Read, bool Remember = false);
+    private sealed record Field(string Key, Func<(object? Value, string Text)> Read);
 
     private readonly List<Field> _fields = [];
     private readonly StackPanel _panel = new() { Spacing = 10, Width = 420 };
@@ -33,18 +31,16 @@ public sealed class FormDialog(string id, string title)
     public string PrimaryText { get; set; } = L.T("ui.ok");
     public bool ShowPrimaryButton { get; set; } = true;
 
-    private T Remembered<T>(string key, T value) => Last.TryGetValue(id + "/" + key, out var v) && v is T t ? t : value;
-
-    private FormDialog Put(string key, FrameworkElement el, Func<(object?, string)> read, bool remember = false, bool secondary = false)
+    private FormDialog Put(string key, FrameworkElement el, Func<(object?, string)> read, bool secondary = false)
     {
         if (secondary) el.Margin = new Thickness(24, -4, 0, 0);
         _panel.Children.Add(el);
-        _fields.Add(new Field(key, read, remember));
+        _fields.Add(new Field(key, read));
         return this;
     }
 
-    private FormDialog Labeled(string key, string label, FrameworkElement el, Func<(object?, string)> read, bool remember = false)
-        => Put(key, Ui.Col(4, Ui.Text(label, 12.5, "TextMuted", wrap: TextWrapping.Wrap), el), read, remember);
+    private FormDialog Labeled(string key, string label, FrameworkElement el, Func<(object?, string)> read)
+        => Put(key, Ui.Col(4, Ui.Text(label, 12.5, "TextMuted", wrap: TextWrapping.Wrap), el), read);
 
     public FormDialog Heading(string text)
     {
@@ -83,9 +79,9 @@ public sealed class FormDialog(string id, string title)
 
     public FormDialog Check(string key, string label, bool value = false)
     {
-        var box = new CheckBox { Content = label, IsChecked = Remembered(key, value) };
+        var box = new CheckBox { Content = label, IsChecked = value };
         box.Click += (_, _) => Changed();
-        return Put(key, box, () => (box.IsChecked == true, box.IsChecked == true ? "true" : "false"), remember: true);
+        return Put(key, box, () => (box.IsChecked == true, box.IsChecked == true ? "true" : "false"));
     }
 
     public FormDialog Number(string key, string label, double value, double min, double max, double step = 1, int decimals = 0)
@@ -93,7 +89,7 @@ public sealed class FormDialog(string id, string title)
         var box = new NumberBox
         {
             Header = label, Minimum = min, Maximum = max, SmallChange = step, LargeChange = step * 10,
-            Value = Remembered(key, value), SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
+            Value = value, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
             NumberFormatter = new Windows.Globalization.NumberFormatting.DecimalFormatter
             {
                 FractionDigits = decimals,
@@ -105,7 +101,7 @@ public sealed class FormDialog(string id, string title)
         {
             var v = double.IsNaN(box.Value) ? value : Math.Round(Math.Clamp(box.Value, min, max), decimals);
             return (v, v.ToString(CultureInfo.InvariantCulture));
-        }, remember: true);
+        });
     }
 
     public FormDialog Choice(string key, string label, IEnumerable<(string Value, string Label)> items, string defaultValue)
@@ -113,14 +109,13 @@ public sealed class FormDialog(string id, string title)
         var list = items.ToList();
         var box = new ComboBox { Header = label, MinWidth = 260 };
         foreach (var (v, l) in list) box.Items.Add(new ComboBoxItem { Content = l, Tag = v });
-        var start = Remembered(key, defaultValue);
-        box.SelectedIndex = Math.Max(0, list.FindIndex(x => x.Value == start));
+        box.SelectedIndex = Math.Max(0, list.FindIndex(x => x.Value == defaultValue));
         box.SelectionChanged += (_, _) => Changed();
         return Put(key, box, () =>
         {
             var v = (box.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
             return (v, v);
-        }, remember: true);
+        });
     }
 
     public FormDialog Radio(string key, string label, IEnumerable<(string Value, string Label)> items, string selected)
@@ -128,14 +123,13 @@ public sealed class FormDialog(string id, string title)
         var list = items.ToList();
         var box = new RadioButtons { Header = label };
         foreach (var (_, l) in list) box.Items.Add(l);
-        var start = Remembered(key, selected);
-        box.SelectedIndex = Math.Max(0, list.FindIndex(x => x.Value == start));
+        box.SelectedIndex = Math.Max(0, list.FindIndex(x => x.Value == selected));
         box.SelectionChanged += (_, _) => Changed();
         return Put(key, box, () =>
         {
             var v = box.SelectedIndex >= 0 && box.SelectedIndex < list.Count ? list[box.SelectedIndex].Value : "";
             return (v, v);
-        }, remember: true);
+        });
     }
 
     public FormDialog Color(string key, string label, string hex)
@@ -173,11 +167,11 @@ public sealed class FormDialog(string id, string title)
         var folder = new TextBox { Header = L.T("ui.output.folder"), PlaceholderText = L.T("ui.output.documents"), MinWidth = 300 };
         var browse = new Button { Content = L.T("ui.browse"), VerticalAlignment = VerticalAlignment.Bottom };
         browse.Click += async (_, _) => { if (await Dialogs.PickFolder() is { } f) folder.Text = f; };
-        var open = new CheckBox { Content = L.T("ui.output.open"), IsChecked = Remembered(key + ".open", true) };
+        var open = new CheckBox { Content = L.T("ui.output.open"), IsChecked = true };
         _panel.Children.Add(Ui.Col(6, name, Ui.Row(6, folder, browse), open));
         _fields.Add(new Field(key + ".name", () => (name.Text, name.Text)));
         _fields.Add(new Field(key + ".folder", () => (folder.Text.Trim(), folder.Text.Trim())));
-        _fields.Add(new Field(key + ".open", () => (open.IsChecked == true, open.IsChecked == true ? "true" : "false"), true));
+        _fields.Add(new Field(key + ".open", () => (open.IsChecked == true, open.IsChecked == true ? "true" : "false")));
         return this;
     }
 
@@ -314,10 +308,8 @@ public sealed class FormDialog(string id, string title)
             }
             result = v;
         };
-        if (await Dialogs.ShowAsync(d) != ContentDialogResult.Primary || result == null) return null;
-        foreach (var f in _fields.Where(f => f.Remember))
-            Last[id + "/" + f.Key] = result[f.Key];
-        return result;
+        Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(d, id);
+        return await Dialogs.ShowAsync(d) == ContentDialogResult.Primary ? result : null;
     }
 }
 

@@ -288,8 +288,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Add("ui.system", "theme", () => _w.ApplyTheme("system"), isActive: () => Settings.Current.Theme == "system", scope: KeyScope.Document, documentOnly: false);
         Add("ui.theme", "theme", null, delegates: new[] { "ui.light", "ui.dark", "ui.system" },
             scope: KeyScope.Document, documentOnly: false);
-        // The shortcut text is written "Ctrl." without a plus sign, unlike the others.
-        Add("ui.quicklaunch", "find", _w.FocusQuickLaunch, "Ctrl.", scope: KeyScope.Global, documentOnly: false);
+        Add("ui.quicklaunch", "find", _w.FocusQuickLaunch, "Ctrl+.", scope: KeyScope.Global, documentOnly: false);
     }
 
     // ----- helpers -----

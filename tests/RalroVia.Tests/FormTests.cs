@@ -65,4 +65,103 @@ public class FormTests
         Assert.True(TestPdf.Dark(shown.Pixels, shown.Width, 75, 225, 270, 240) > 0.05);
         Assert.True(TestPdf.Dark(empty.Pixels, empty.Width, 75, 225, 270, 240) < 0.01);
     }
+
+    [Fact]
+    public void CheckBoxAndRadioGroupToggle()
+    {
+        var pdf = FormFields.SetValues(Form(), new Dictionary<string, string> { ["Agree"] = "Ja", ["Answer"] = "Yes" }, true);
+        Assert.Equal("Ja", Field(pdf, "Agree").Value);
+        Assert.Equal("Yes", Field(pdf, "Answer").Value);
+        pdf = FormFields.SetValues(pdf, new Dictionary<string, string> { ["Agree"] = "", ["Answer"] = "No" }, true);
+        Assert.Equal("", Field(pdf, "Agree").Value);
+        Assert.Equal("No", Field(pdf, "Answer").Value);
+
+        using var doc = PdfiumDocument.Open(pdf);
+        var fields = PdfiumThread.Invoke(doc.Fields);
+        Assert.False(fields.Single(f => f.Name == "Agree").Checked);
+        Assert.Equal([false, true], fields.Where(f => f.Name == "Answer").Select(f => f.Checked));
+    }
+
+    [Fact]
+    public void NormalizeChecksNumbersAndDatesAndMoneyIsShownWithItsCurrency()
+    {
+        var pdf = FormFields.Add(TestPdf.Make("x"),
+        [
+            new FieldSpec { Kind = FieldKind.Text, Name = "Price", Page = 0, Rect = NameRect, Format = FieldFormat.Money },
+            new FieldSpec { Kind = FieldKind.DateField, Name = "When", Page = 0, Rect = ColorRect },
+        ]);
+        var price = Field(pdf, "Price").Spec;
+        Assert.Equal((FieldFormat.Money, 2, "€"), (price.Format, price.Decimals, price.Currency));
+        Assert.Equal(("1234.5", null), FormFields.Normalize(price, "1.234,5 €"));
+        Assert.Equal(("1234.5", null), FormFields.Normalize(price, "1,234.50"));
+        Assert.Equal(("zwölf", "number"), FormFields.Normalize(price, "zwölf"));
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal("1.234,50 €", FormFields.Display(price, "1234.5"));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+
+        var when = Field(pdf, "When").Spec;
+        Assert.Equal(FieldFormat.Date, when.Format);
+        Assert.Equal(("03.02.2026", null), FormFields.Normalize(when, "3.2.2026"));
+        Assert.Equal("date", FormFields.Normalize(when, "31.02.2026").Error);
+    }
+
+    [Fact]
+    public void CalculateFillsTheSumField()
+    {
+        var pdf = FormFields.Add(TestPdf.Make("x"),
+        [
+            new FieldSpec { Kind = FieldKind.Text, Name = "A", Page = 0, Rect = NameRect, Format = FieldFormat.Number },
+            new FieldSpec { Kind = FieldKind.Text, Name = "B", Page = 0, Rect = ColorRect, Format = FieldFormat.Number },
+            new FieldSpec { Kind = FieldKind.Text, Name = "Total", Page = 0, Rect = SizeRect, Format = FieldFormat.Number, CalcOp = "sum", CalcFields = ["A", "B"] },
+        ]);
+        pdf = FormFields.SetValues(pdf, new Dictionary<string, string> { ["A"] = "2", ["B"] = "3.25" }, true);
+        pdf = FormFields.Calculate(pdf);
+        Assert.Equal("5.25", Field(pdf, "Total").Value);
+        var total = Field(pdf, "Total").Spec;
+        Assert.Equal("sum", total.CalcOp);
+        Assert.Equal(["A", "B"], total.CalcFields);
+    }
+
+    [Fact]
+    public void ResetClearsValuesOrRestoresDefaults()
+    {
+        var pdf = FormFields.Add(Form(), [new FieldSpec { Kind = FieldKind.Text, Name = "City", Page = 0, Rect = new RectD(300, 600, 100, 20), DefaultValue = "Berlin" }]);
+        pdf = FormFields.SetValues(pdf, new Dictionary<string, string> { ["Name"] = "Ann", ["Agree"] = "Ja", ["City"] = "Rom" }, true);
+        pdf = FormFields.Reset(pdf, null);
+        Assert.Equal(("", "", "Berlin"), (Field(pdf, "Name").Value, Field(pdf, "Agree").Value, Field(pdf, "City").Value));
+    }
+
+    static readonly Dictionary<string, string> Values = new()
+    {
+        ["Name"] = "Jörg \"Jo\" Müller, (Berlin)", ["Agree"] = "Ja", ["Answer"] = "No", ["Color"] = "Green", ["Size"] = "M",
+    };
+
+    [Fact]
+    public void ExportedDataParsesBackIntoABlankCopy()
+    {
+        var blank = Form();
+        var filled = FormFields.SetValues(blank, Values, true);
+        Dictionary<string, string> Read(byte[] pdf) => FormFields.List(pdf).ToDictionary(f => f.Name, f => f.Value);
+
+        Assert.Equal(Values, Read(FormFields.SetValues(blank, FormFields.ParseXfdf(FormFields.ExportXfdf(filled, "form.pdf")), true)));
+        Assert.Equal(Values, Read(FormFields.SetValues(blank, FormFields.ParseFdf(FormFields.ExportFdf(filled, "form.pdf")), true)));
+        var rows = FormFields.ParseCsv(FormFields.ExportCsv(filled));
+        Assert.Equal(Values, Read(FormFields.SetValues(blank, Assert.Single(rows), true)));
+    }
+
+    [Fact]
+    public void CsvWithTwoRowsFillsTwoDocuments()
+    {
+        var blank = Form();
+        var rows = FormFields.ParseCsv("\uFEFFName;Agree;Color\r\nAnn;Ja;Red\r\n\"Bo; Jr.\";;Green\r\n\r\n");
+        Assert.Equal(2, rows.Count);
+        // Every row starts from the same blank bytes, as the mail merge does.
+        var pdfs = rows.Select(r => FormFields.SetValues(blank, r, true)).ToList();
+        Assert.Equal(("Ann", "Ja", "Red"), (Field(pdfs[0], "Name").Value, Field(pdfs[0], "Agree").Value, Field(pdfs[0], "Color").Value));
+        Assert.Equal(("Bo; Jr.", "", "Green"), (Field(pdfs[1], "Name").Value, Field(pdfs[1], "Agree").Value, Field(pdfs[1], "Color").Value));
+    }
 }

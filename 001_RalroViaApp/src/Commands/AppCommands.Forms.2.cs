@@ -19,7 +19,7 @@ public sealed partial class AppCommands
         // unplaced (Page < 0) fields are skipped. Checkboxes, radios and buttons are never stepped
         // into.
         var all = (await FieldsOf(tab)).Where(x =>
-            (x.Kind is FieldKind.Text or FieldKind.Dropdown or FieldKind.ListBox or FieldKind.Signature)
+            (x.Kind is FieldKind.Text or FieldKind.ComboBox or FieldKind.ListBox or FieldKind.Signature)
             && !x.Spec.ReadOnly && !x.Spec.Hidden && x.Page >= 0).ToList();
         if (all.Count == 0) return;
         var i = all.FindIndex(x => x.Name == from.Name);
@@ -64,9 +64,9 @@ public sealed partial class AppCommands
         {
             var (w, h) = kind switch
             {
-                FieldKind.Checkbox or FieldKind.Radio => (14, 14), FieldKind.ListBox => (140, 60),
+                FieldKind.Checkbox or FieldKind.RadioButton => (14, 14), FieldKind.ListBox => (140, 60),
                 FieldKind.Image => (180, 50), FieldKind.Barcode or FieldKind.QrCode => (90, 90),
-                FieldKind.Button => (100, 24), _ => (160, 20),
+                FieldKind.PushButton => (100, 24), _ => (160, 20),
             };
             // A click too small to be a drag gives a rectangle of default size whose top edge sits
             // at the clicked point, hence Y - h.
@@ -79,19 +79,19 @@ public sealed partial class AppCommands
         var name = Enumerable.Range(1, 999).Select(i => baseName + i).First(n => !names.Contains(n));
         var d = new FormDialog("newfield", L.T("field.new." + kind.ToString().ToLowerInvariant()))
             .Text("name", L.T("field.name"), name);
-        if (kind == FieldKind.Radio)
+        if (kind == FieldKind.RadioButton)
         {
-            var groups = fields.Where(x => x.Kind == FieldKind.Radio).Select(x => x.Name).ToList();
+            var groups = fields.Where(x => x.Kind == FieldKind.RadioButton).Select(x => x.Name).ToList();
             if (groups.Count > 0)
                 d.Choice("group", L.T("field.radiogroup"),
                     new[] { ("", L.T("field.radiogroup.new")) }.Concat(groups.Select(g => (g, g))).ToList(), groups[^1]);
             // The default export value counts all radio widgets in the document plus one, so it
             // suggests "Option 3" when two radio buttons already exist.
-            d.Text("export", L.T("field.exportvalue"), L.T("field.option") + " " + (fields.Where(x => x.Kind == FieldKind.Radio).Sum(x => x.Widgets.Count) + 1));
+            d.Text("export", L.T("field.exportvalue"), L.T("field.option") + " " + (fields.Where(x => x.Kind == FieldKind.RadioButton).Sum(x => x.Widgets.Count) + 1));
         }
-        if (kind is FieldKind.Dropdown or FieldKind.ListBox)
+        if (kind is FieldKind.ComboBox or FieldKind.ListBox)
             d.Text("options", L.T("field.options"), "", multi: true, placeholder: L.T("field.options.placeholder"));
-        if (kind == FieldKind.Button)
+        if (kind == FieldKind.PushButton)
         {
             d.Text("caption", L.T("field.caption"), L.T("field.caption.default"));
             d.Choice("action", L.T("field.action"),
@@ -101,7 +101,7 @@ public sealed partial class AppCommands
         if (kind == FieldKind.Barcode)
             d.Text("bcfields", L.T("field.barcodefields"),
                 string.Join(", ", fields.Where(x => x.Kind is FieldKind.Text or FieldKind.Signature).Take(6).Select(x => x.Name)));
-        if (kind is FieldKind.Text or FieldKind.Checkbox or FieldKind.Radio or FieldKind.Dropdown or FieldKind.ListBox or FieldKind.Signature)
+        if (kind is FieldKind.Text or FieldKind.Checkbox or FieldKind.RadioButton or FieldKind.ComboBox or FieldKind.ListBox or FieldKind.Signature)
             d.Check("required", L.T("field.required"));
         d.PrimaryText = L.T("ui.ok");
         var r = await d.ShowAsync();
@@ -113,16 +113,16 @@ public sealed partial class AppCommands
         var spec = new FieldSpec { Kind = kind, Name = name, Page = page, Rect = rect, Required = r.B("required") };
         spec = kind switch
         {
-            FieldKind.Radio => spec with
+            FieldKind.RadioButton => spec with
             {
                 Name = r.S("group") is { Length: > 0 } g ? g : name,
                 ExportValue = r.S("export").Trim() is { Length: > 0 } e ? e : "Option",
             },
-            FieldKind.Dropdown or FieldKind.ListBox => spec with
+            FieldKind.ComboBox or FieldKind.ListBox => spec with
             {
                 Options = r.S("options").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
             },
-            FieldKind.Button => spec with
+            FieldKind.PushButton => spec with
             {
                 Caption = r.S("caption"),
                 Action = r.S("action") == "url" ? "url:" + r.S("url").Trim() : r.S("action"),

@@ -164,4 +164,73 @@ public class FormTests
         Assert.Equal(("Ann", "Ja", "Red"), (Field(pdfs[0], "Name").Value, Field(pdfs[0], "Agree").Value, Field(pdfs[0], "Color").Value));
         Assert.Equal(("Bo; Jr.", "", "Green"), (Field(pdfs[1], "Name").Value, Field(pdfs[1], "Agree").Value, Field(pdfs[1], "Color").Value));
     }
+
+    [Fact]
+    public void DesignedFieldsAreRenamedMovedReorderedAndDeleted()
+    {
+        var pdf = Form();
+        var name = Field(pdf, "Name");
+        pdf = FormFields.Update(pdf, "Name", name.Spec with { Name = "FullName", Required = true, Multiline = true, Tooltip = "Your name" });
+        var renamed = Field(pdf, "FullName");
+        Assert.True(renamed.Spec.Required && renamed.Spec.Multiline);
+        Assert.Equal(("Your name", NameRect), (renamed.Spec.Tooltip, renamed.Rect));
+
+        var to = new RectD(300, 700, 150, 30);
+        pdf = FormFields.Move(pdf, "Answer", 1, to);
+        Assert.Equal([YesRect, to], Field(pdf, "Answer").Widgets.Select(w => w.Rect));
+
+        // By rows the moved radio button (highest on the page) comes first; by columns the left column does.
+        Assert.Equal(["Answer", "FullName", "Agree", "Color", "Size"], FormFields.List(FormFields.AutoTabOrder(pdf, false)).Select(f => f.Name));
+        Assert.Equal(["FullName", "Agree", "Answer", "Color", "Size"], FormFields.List(FormFields.AutoTabOrder(pdf, true)).Select(f => f.Name));
+
+        pdf = FormFields.Delete(pdf, ["Answer", "Color"]);
+        Assert.Equal(["FullName", "Agree", "Size"], FormFields.List(pdf).Select(f => f.Name));
+        using var doc = PdfiumDocument.Open(pdf);
+        Assert.Equal(["FullName", "Agree", "Size"], PdfiumThread.Invoke(doc.Fields).Select(f => f.Name));
+        Assert.Equal(3, PdfiumThread.Invoke(() => doc.Annotations(0)).Count);
+    }
+
+    [Fact]
+    public void IdentifyFindsBlanksAndNamesThemAfterTheirLabels()
+    {
+        RalroVia.Core.Engine.Fonts.EnsureResolver();
+        using var flat = new PdfSharp.Pdf.PdfDocument();
+        var page = flat.AddPage();
+        using (var g = PdfSharp.Drawing.XGraphics.FromPdfPage(page))
+        {
+            var font = new PdfSharp.Drawing.XFont("Arial", 12);
+            g.DrawString("Name:", font, PdfSharp.Drawing.XBrushes.Black, 72, 100);
+            g.DrawLine(PdfSharp.Drawing.XPens.Black, 130, 102, 330, 102);
+            g.DrawString("Agree", font, PdfSharp.Drawing.XBrushes.Black, 72, 150);
+            g.DrawRectangle(PdfSharp.Drawing.XPens.Black, 130, 139, 12, 12);
+        }
+        using var ms = new MemoryStream();
+        flat.Save(ms);
+        using var doc = PdfiumDocument.Open(ms.ToArray());
+
+        var found = FormFields.Identify(doc, [0]);
+
+        Assert.Equal([("Name", FieldKind.Text), ("Agree", FieldKind.Checkbox)], found.Select(f => (f.Name, f.Kind)));
+        // The text field stands on the line (740 pt from the bottom of 842), as wide as the line.
+        Assert.InRange(found[0].Rect.Y, 738, 742);
+        Assert.InRange(found[0].Rect.W, 199, 202);
+        var added = FormFields.List(FormFields.Add(ms.ToArray(), found));
+        Assert.Equal(["Name", "Agree"], added.Select(f => f.Name));
+    }
+
+    [Fact]
+    public async Task ImageFieldShowsTheChosenPicture()
+    {
+        var pdf = FormFields.Add(TestPdf.Make("x"), [new FieldSpec { Kind = FieldKind.Image, Name = "Logo", Page = 0, Rect = new RectD(100, 500, 100, 50) }]);
+        Assert.Equal(FieldKind.Image, Field(pdf, "Logo").Kind);
+        var red = new byte[20 * 10 * 4];
+        for (int i = 0; i < red.Length; i += 4) (red[i + 2], red[i + 3]) = (255, 255);
+        pdf = FormFields.SetImage(pdf, "Logo", RalroVia.Core.Content.ImageXObject.Png(red, 20, 10));
+
+        using var doc = PdfiumDocument.Open(pdf);
+        var bmp = await PdfiumThread.Run(() => doc.RenderPage(0, 595));
+        // The middle of the widget (x 150, y 842 - 525) is red.
+        int at = ((842 - 525) * bmp.Width + 150) * 4;
+        Assert.Equal((0, 0, 255), (bmp.Pixels[at], bmp.Pixels[at + 1], bmp.Pixels[at + 2]));
+    }
 }

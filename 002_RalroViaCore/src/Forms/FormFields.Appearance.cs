@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using PdfSharp.Pdf;
 using QRCoder;
 using RalroVia.Core.Content;
-using RalroVia.Core.Pdfium;
 using static RalroVia.Core.Engine.PdfLow;
 
 namespace RalroVia.Core.Forms;

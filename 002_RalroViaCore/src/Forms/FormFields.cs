@@ -1,7 +1,5 @@
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Advanced;
 using RalroVia.Core.Content;
-using RalroVia.Core.Engine;
 using RalroVia.Core.Pdfium;
 using static RalroVia.Core.Engine.PdfLow;
 
@@ -568,8 +566,8 @@ public static partial class FormFields
         if (field.Elements.ContainsKey("/Kids") || node.Widgets.Count == 0) return field;
         var doc = field.Owner;
         var widget = new PdfDictionary(doc);
-        foreach (var key in new[] { "/Type", "/Subtype", "/Rect", "/P", "/F", "/MK", "/BS", "/AP", "/AS", "/A", "/Border", "/H", "/StructParent", "/DA", "/Q" })
-            if (field.Elements.ContainsKey(key) && !(key is "/DA" or "/Q"))
+        foreach (var key in new[] { "/Type", "/Subtype", "/Rect", "/P", "/F", "/MK", "/BS", "/AP", "/AS", "/A", "/Border", "/H", "/StructParent" })
+            if (field.Elements.ContainsKey(key))
             {
                 widget.Elements[key] = field.Elements[key]!;
                 field.Elements.Remove(key);

@@ -155,7 +155,8 @@ public sealed class PdfSession : IDisposable
         Doc = doc;
         Version++;
         Dirty = true;
-        old.Dispose();
+        // Work already queued on the old document (renders, field reads) runs before it is closed.
+        _ = PdfiumThread.Run(old.Dispose, WorkPriority.Idle);
         return previous;
     }
 

@@ -23,7 +23,7 @@ public static class Raster
             int W = Math.Max(1, (int)Math.Round(g.BoxWidth * s)), H = Math.Max(1, (int)Math.Round(g.BoxHeight * s));
             int rot = g.Rotation;
             // PDFium renders clockwise while rotation by rot quarter-turns; compensate
-            RenderedBitmap bmp = d.RenderTile(page, s, 0, 0, W, H, (4 - rot) & 3, annotations ? RenderOptions.RenderAnnotations : 0);
+            RenderedBitmap bmp = d.RenderTile(page, s, 0, 0, W, H, (4 - rot) & 3, annotations ? RenderOptions.Annotations : 0);
             return new PageRaster { Width = bmp.Width, Height = bmp.Height, Bgra = bmp.Pixels, Box = new RectD(g.Left, g.Bottom, g.BoxWidth, g.BoxHeight), Rotation = rot };
         });
 
@@ -199,6 +199,9 @@ public static class Raster
         // The search only looks at 128..255 because the paper is assumed to be the brightest
         // dominant tone. On a tie the lower value wins.
         for (int v = 128; v < 256; v++) if (h[v] > h[peak]) peak = v;
+        // On a page with less than 1 % ink the black point found above lies in the paper, which
+        // would turn the whole page black; it is kept 30 levels below the white point instead.
+        black = Math.Min(black, peak - 38);
         // The white point stays at least 30 levels above black, so a flat or dark page cannot
         // collapse the ramp.
         white = Math.Max(black + 30, peak - 8);

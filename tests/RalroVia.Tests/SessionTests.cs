@@ -1,14 +1,15 @@
-using PdfSharp.Pdf;
+using RalroVia.Core.Content;
+using RalroVia.Core.Editing;
 using RalroVia.Core.Engine;
+using RalroVia.Core.Ops;
 using RalroVia.Core.Pdfium;
 
 namespace RalroVia.Tests;
 
 public class SessionTests
 {
-    /// <summary>The rotate edit as a byte-to-byte recipe (what PageOps.Rotate does for one page).</summary>
-    static Func<byte[], byte[]> Rotate(int page, int degrees) =>
-        b => PdfLow.Edit(b, d => d.Pages[page].Rotate = (d.Pages[page].Rotate + degrees) % 360);
+    /// <summary>The rotate command's edit (AppCommands.12).</summary>
+    static Func<byte[], byte[]> Rotate(int page, int degrees) => b => PageOps.Rotate(b, [page], degrees);
 
     static int Rotation(PdfSession s, int page) => PdfiumThread.Invoke(() => s.Doc.Geometry[page].Rotation);
 
@@ -67,6 +68,28 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task PdfiumEditIsOneUndoStep()
+    {
+        using var s = PdfSession.Open(TestPdf.Make("first"));
+        var before = s.Bytes;
+        ChangeInfo? told = null;
+        s.Changed += c => told = c;
+        var change = ChangeInfo.ForPages(0);
+
+        // The add-text command's edit (AppCommands.11).
+        Assert.True(await s.ApplyPdfiumAsync("add text", d => PageEditor.AddText(d, 0, 72, 400, "added line", 14, Rgb.Black, false), change));
+
+        Assert.Same(change, told);
+        Assert.Equal((1, true), (s.Version, s.Dirty));
+        Assert.Contains("added line", PdfiumThread.Invoke(() => s.Doc.PageTextString(0)));
+        using (var saved = PdfiumDocument.Open(s.Bytes))
+            Assert.Contains("added line", PdfiumThread.Invoke(() => saved.PageTextString(0)));
+        Assert.True(await s.UndoAsync());
+        Assert.Same(before, s.Bytes);
+        Assert.DoesNotContain("added line", PdfiumThread.Invoke(() => s.Doc.PageTextString(0)));
+    }
+
+    [Fact]
     public void StagedProtectionIsWrittenOnSaveAndKeptOnTheNextSave()
     {
         var path = Path.Combine(Path.GetTempPath(), PdfSession.NewSessionId() + ".pdf");
@@ -85,7 +108,7 @@ public class SessionTests
             var saved = File.ReadAllBytes(path);
             Assert.Throws<PdfPasswordException>(() => PdfiumDocument.Open(saved));
             using (var d = PdfiumDocument.Open(saved, "usr"))
-                Assert.Contains("secret text", d.PageTextString(0));
+                Assert.Contains("secret text", PdfiumThread.Invoke(() => d.PageTextString(0)));
 
             // Reopened with the user password: restricted, so read-only, and saved with the same
             // protection again.

@@ -154,6 +154,19 @@ public class FormTests
     }
 
     [Fact]
+    public void ImportReadsNestedFdfAndPlainXmlAndRejectsOtherData()
+    {
+        // Kids nest under their parent's name; hex strings, UTF-16 strings and name values all count.
+        var fdf = System.Text.Encoding.Latin1.GetBytes("%FDF-1.2\n1 0 obj << /FDF << /Fields [ << /T (Address) /Kids [ << /T (City) /V <4265726C696E> >> ] >> "
+            + "<< /T (Agree) /V /Ja >> << /T (Name) /V (\xFE\xFF\x00J\x00\xF6) >> ] >> >> endobj trailer << /Root 1 0 R >> %%EOF");
+        Assert.Equal(new Dictionary<string, string> { ["Address.City"] = "Berlin", ["Agree"] = "Ja", ["Name"] = "Jö" }, FormFields.ParseFdf(fdf));
+        Assert.Equal(new Dictionary<string, string> { ["Name"] = "Ann", ["Address.City"] = "Rom" },
+            FormFields.ParseXfdf("<fields><Name>Ann</Name><Address><City>Rom</City></Address></fields>"));
+        Assert.Throws<FormatException>(() => FormFields.ParseFdf("not form data"u8.ToArray()));
+        Assert.Throws<System.Xml.XmlException>(() => FormFields.ParseXfdf("<fields>"));
+    }
+
+    [Fact]
     public void CsvWithTwoRowsFillsTwoDocuments()
     {
         var blank = Form();

@@ -303,7 +303,7 @@ public sealed class ThumbnailsPane : IPane
             if (_list.ContainerFromIndex(p) is GridViewItem gvi
                 && gvi.ContentTemplateRoot is StackPanel sp && sp.Children[0] is Border b && b.Child is Image img)
             {
-                _doc.Cache.PreviewAsync(p, 0, RenderOptions.Annotations)
+                _doc.Cache.PreviewAsync(p, 0, RenderOptions.Annotations, WorkPriority.Visible, default)
                     .ContinueWith(task =>
                     {
                         if (task.Status == TaskStatus.RanToCompletion && task.Result != null)

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using RalroVia.App.Features;
-using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Engine;
 using RalroVia.Core.Annotations;

@@ -15,11 +15,9 @@ using RalroVia.App.View;
 using RalroVia.Core.Content;
 using RalroVia.Core.Editing;
 using RalroVia.Core.Engine;
-using RalroVia.Core.Forms;
 using RalroVia.Core.Model;
 using RalroVia.Core.Ops;
 using RalroVia.Core.Pdfium;
-using RalroVia.Core.Security;
 
 namespace RalroVia.App.Commands;
 

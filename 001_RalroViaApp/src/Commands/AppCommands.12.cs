@@ -6,10 +6,8 @@ using Microsoft.UI.Xaml.Media;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Conversion;
-using RalroVia.Core.Forms;
 using RalroVia.Core.Model;
 using RalroVia.Core.Ops;
-using RalroVia.Core.Pdfium;
 
 namespace RalroVia.App.Commands;
 

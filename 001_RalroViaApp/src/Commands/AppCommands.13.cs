@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using RalroVia.App.Panes;
-using RalroVia.App.Shell;
 using RalroVia.Core.Engine;
 using RalroVia.Core.Model;
 using RalroVia.Core.Ops;

@@ -7,7 +7,6 @@ using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Controls;
 using Windows.Storage.Pickers;
 using RalroVia.App.Features;
-using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;

@@ -4,12 +4,10 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.VisualBasic.FileIO;
 using Mp = RalroVia.Core.Pdfium;
 using Annotations = RalroVia.Core.Annotations;
-using RalroVia.App.Panes;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Engine;
 using RalroVia.Core.Ops;
-using RalroVia.Core.Pdfium;
 
 namespace RalroVia.App.Commands;
 

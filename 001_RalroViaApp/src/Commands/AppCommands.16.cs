@@ -18,7 +18,6 @@ using RalroVia.App.Shell;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;
 using RalroVia.Core.Engine;
-using RalroVia.Core.Forms;
 using RalroVia.Core.Pdfium;
 using Windows.ApplicationModel.DataTransfer;
 

@@ -5,7 +5,6 @@ using Microsoft.Windows.Storage.Pickers;
 using System.Text.RegularExpressions;
 using RalroVia.App.View;
 using RalroVia.Core.Account;
-using RalroVia.Core.Annotations;
 using RalroVia.Core.Model;
 using RalroVia.Core.Pdfium;
 using RalroVia.Core.Templates;

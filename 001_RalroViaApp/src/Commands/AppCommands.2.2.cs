@@ -4,9 +4,7 @@ using System.Text.Json;
 using PdfSharp.Pdf;
 using RalroVia.Core.Conversion;
 using RalroVia.Core.Engine;
-using RalroVia.Core.Forms;
 using RalroVia.Core.Ops;
-using RalroVia.App.Shell;
 using RalroVia.App.View;
 
 namespace RalroVia.App.Commands;

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml.Controls;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Account;
-using RalroVia.Core.Content;
 using RalroVia.Core.Forms;
 using RalroVia.Core.Pdfium;
 using Windows.Devices.Enumeration;

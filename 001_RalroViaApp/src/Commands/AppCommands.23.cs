@@ -12,12 +12,9 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using RalroVia.App.Panes;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
-using RalroVia.Core;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;
-using RalroVia.Core.Forms;
 using RalroVia.Core.Pdfium;
-using RalroVia.Core.Security;
 
 namespace RalroVia.App.Commands;
 

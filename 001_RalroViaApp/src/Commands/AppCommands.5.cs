@@ -10,7 +10,6 @@ using RalroVia.Core.Account;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Annotations;
-using RalroVia.Core.Engine;
 using RalroVia.Core.Forms;
 using RalroVia.Core.Model;
 using RalroVia.Core.Pdfium;

@@ -3,10 +3,8 @@ using Microsoft.UI.Xaml.Controls;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;
 using RalroVia.Core.Engine;
-using RalroVia.Core.Forms;
 using RalroVia.Core.Ops;
 using RalroVia.Core.Pdfium;
-using RalroVia.App.Shell;
 using RalroVia.App.View;
 
 namespace RalroVia.App.Commands;

@@ -1,6 +1,5 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Engine;
 using WinRT.Interop;

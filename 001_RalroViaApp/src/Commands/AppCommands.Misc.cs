@@ -136,7 +136,7 @@ public sealed partial class AppCommands
              .Choice("format", L.T("field.format"), Enum.GetValues<FieldFormat>().Select(FormatChoice), s.Format.ToString())
              .Number("decimals", L.T("field.decimals"), s.Decimals, 0, 10)
              .Choice("calc", L.T("form.calculated"), [("", L.T("field.calc.none")), ("sum", L.T("field.calc.sum")),
-                 ("product", L.T("field.calc.product")), ("average", L.T("field.calc.average")), ("min", L.T("field.calc.min")), ("max", L.T("field.calc.max"))],
+                 ("product", L.T("field.calc.product")), ("average", L.T("field.calc.average")), ("minima", L.T("field.calc.min")), ("maxima", L.T("field.calc.max"))],
                  s.CalcOp.ToLowerInvariant())
              .Text("calcfields", L.T("field.calcfields"), string.Join(", ", s.CalcFields), placeholder:
                  string.Join(", ", fields.Where(x => IsOtherTextField(f, x)).Take(4).Select(FieldName)), secondary: true);

@@ -178,21 +178,21 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             // Refreshing may find no company, so the toast reports which state resulted rather
             // than plain success.
             _w.Toast(Account.CompanyMode ? L.T("company.refreshed") : L.T("company.none"), InfoBarSeverity.Success);
-        }, enabled: () => Account.SignedInEmail != null);
-        Add("company.signout", "signout", () => SignOutDialog(), enabled: () => Account.SignedInEmail != null);
+        }, enabled: () => Account.SignedInEmail != null, needsDoc: false);
+        Add("company.signout", "signout", () => SignOutDialog(), enabled: () => Account.SignedInEmail != null, needsDoc: false);
         // Placing a block changes the document, so it needs both an editable document and an
         // active company.
         Add("company.block", "stamp-company", () => PlaceCompanyBlock(), enabled: () => CanModify && Account.CompanyMode, needsEdit: true);
         // The block is drawn again from the company data when it is next placed.
         Account.Changed += () => _companyBlock = null;
-        Add("company.signature", "place-signature", () => CompanySignatureDialog(), enabled: () => Account.CompanyMode);
+        Add("company.signature", "place-signature", () => CompanySignatureDialog(), enabled: () => Account.CompanyMode, needsDoc: false);
         Add("company.messages", "messages", () => InboxDialog(), null, null, null, false, null, false, false, KeyScope.Document, "");
         // The same inbox opens from the Help menu.
         Add("help.messages", "messages", () => InboxDialog(), null, null, null, false, null, false, false, KeyScope.Document, "");
         Add("help.contact", "contact-dev", () => ContactDialog(), null, null, null, false, null, false, false, KeyScope.Document, "problem melden fehler feedback idee kontakt");
         Add("share.email", "email", () => EmailDocument(), "Ctrl+Shift+E", needsEdit: true, keywords: "mail senden");
         Add("share.link", "share-link", () => ShareLinkDialog(), null, null, null, false, null, false, true, KeyScope.Document, "link teilen freigeben", false);
-        Add("share.mylinks", "share-link", () => MyLinksDialog());
+        Add("share.mylinks", "share-link", () => MyLinksDialog(), needsDoc: false);
         // Toolbar button for placing a company block: registered as a picker tool so it behaves
         // like the other annotation buttons and appears in the configurable toolbar.
         Tools.Register("tool.companyblock", () => new ClickTool("tool.companyblock", this, "stamp", NextCompanyBlock), true);

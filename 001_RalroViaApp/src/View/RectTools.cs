@@ -63,51 +63,30 @@ sealed class PageDrag
     }
 }
 
-/// <summary>
-/// Drags a rectangle and hands it on (snapshot, link, crop, signature, image, shape, QR code, form
-/// field): the view, the page, the rectangle in PDF space and the rectangle in layout coordinates.
-/// With <paramref name="through"/> a press on an existing comment still starts the rectangle.
-/// </summary>
-public sealed class RectTool(string id, Action<DocumentView, int, RectD, object> onRect, bool through = false) : ViewTool
+/// <summary>The dashed band <see cref="RectTool"/> and <see cref="ZoomTool"/> drag out on one page.</summary>
+public abstract class BandTool(bool fill) : ViewTool
 {
-    readonly PageDrag _drag = new();
+    private protected readonly PageDrag Drag = new();
     Rectangle? _band;
 
-    public override string Id => id;
-    public bool Through => through;
     public override InputSystemCursorShape Cursor => InputSystemCursorShape.Cross;
 
     public override bool Pressed(PagePointer p)
     {
         if (p.Page < 0) return false;
-        _drag.Begin(p);
-        _band = new Rectangle
-        {
-            Stroke = Theme.Brush("Accent"), StrokeThickness = 1 / View.Zoom, StrokeDashArray = [3, 2],
-            Fill = Theme.Brush("SelectionFill"), IsHitTestVisible = false,
-        };
-        PageDrag.Place(_band, _drag.LayoutRect);
+        Drag.Begin(p);
+        _band = new Rectangle { Stroke = Theme.Brush("Accent"), StrokeThickness = 1 / View.Zoom, StrokeDashArray = [3, 2], IsHitTestVisible = false };
+        if (fill) _band.Fill = Theme.Brush("SelectionFill");
+        PageDrag.Place(_band, Drag.LayoutRect);
         View.Overlay.Children.Add(_band);
         return true;
     }
 
     public override void Moved(PagePointer p)
     {
-        if (!_drag.Active || _band == null) return;
-        _drag.Move(View, p);
-        PageDrag.Place(_band, _drag.LayoutRect);
-    }
-
-    public override void Released(PagePointer p)
-    {
-        if (!_drag.Active) return;
-        _drag.Move(View, p);
-        int page = _drag.Page;
-        var rect = _drag.PdfRect(View);
-        var layout = _drag.LayoutRect;
-        _drag.Finish();
-        Detach();
-        onRect(View, page, rect, layout);
+        if (!Drag.Active || _band == null) return;
+        Drag.Move(View, p);
+        PageDrag.Place(_band, Drag.LayoutRect);
     }
 
     public override void Detach()
@@ -117,41 +96,43 @@ public sealed class RectTool(string id, Action<DocumentView, int, RectD, object>
     }
 }
 
-/// <summary>Click to zoom in (Ctrl or Alt: out) about the point, drag to zoom to a rectangle.</summary>
-public sealed class ZoomTool : ViewTool
+/// <summary>
+/// Drags a rectangle and hands it on (snapshot, link, crop, signature, image, shape, QR code, form
+/// field): the view, the page, the rectangle in PDF space and the rectangle in layout coordinates.
+/// With <paramref name="through"/> a press on an existing comment still starts the rectangle.
+/// </summary>
+public sealed class RectTool(string id, Action<DocumentView, int, RectD, object> onRect, bool through = false) : BandTool(true)
 {
-    readonly PageDrag _drag = new();
-    Rectangle? _band;
-
-    public override string Id => "tool.zoom";
-    public override InputSystemCursorShape Cursor => InputSystemCursorShape.Cross;
-
-    public override bool Pressed(PagePointer p)
-    {
-        if (p.Page < 0) return false;
-        _drag.Begin(p);
-        _band = new Rectangle { Stroke = Theme.Brush("Accent"), StrokeThickness = 1 / View.Zoom, StrokeDashArray = [3, 2], IsHitTestVisible = false };
-        PageDrag.Place(_band, _drag.LayoutRect);
-        View.Overlay.Children.Add(_band);
-        return true;
-    }
-
-    public override void Moved(PagePointer p)
-    {
-        if (!_drag.Active || _band == null) return;
-        _drag.Move(View, p);
-        PageDrag.Place(_band, _drag.LayoutRect);
-    }
+    public override string Id => id;
+    public bool Through => through;
 
     public override void Released(PagePointer p)
     {
-        if (!_drag.Active) return;
-        _drag.Move(View, p);
-        int page = _drag.Page;
-        bool click = _drag.IsClick(View);
-        var rect = _drag.PdfRect(View);
-        var at = _drag.Pdf(View, _drag.Start);
-        _drag.Finish();
+        if (!Drag.Active) return;
+        Drag.Move(View, p);
+        int page = Drag.Page;
+        var rect = Drag.PdfRect(View);
+        var layout = Drag.LayoutRect;
+        Drag.Finish();
+        Detach();
+        onRect(View, page, rect, layout);
+    }
+}
+
+/// <summary>Click to zoom in (Ctrl or Alt: out) about the point, drag to zoom to a rectangle.</summary>
+public sealed class ZoomTool() : BandTool(false)
+{
+    public override string Id => "tool.zoom";
+
+    public override void Released(PagePointer p)
+    {
+        if (!Drag.Active) return;
+        Drag.Move(View, p);
+        int page = Drag.Page;
+        bool click = Drag.IsClick(View);
+        var rect = Drag.PdfRect(View);
+        var at = Drag.Pdf(View, Drag.Start);
+        Drag.Finish();
         Detach();
         if (!click) { View.ZoomToPdfRect(page, rect); return; }
         // A click: the next zoom step, centred on the point clicked.
@@ -159,12 +140,6 @@ public sealed class ZoomTool : ViewTool
         double w = View.Scroller.ViewportWidth / next / PageLayout.DipPerPoint;
         double h = View.Scroller.ViewportHeight / next / PageLayout.DipPerPoint;
         View.ZoomToPdfRect(page, new RectD(at.X - w / 2, at.Y - h / 2, w, h));
-    }
-
-    public override void Detach()
-    {
-        if (_band != null) View.Overlay.Children.Remove(_band);
-        _band = null;
     }
 }
 

@@ -35,7 +35,6 @@ public sealed class DocumentView : UserControl
     readonly Dictionary<int, List<LinkInfo>> _links = new();
     readonly HashSet<int> _annotsLoading = new();
     readonly List<object> _placements = new();
-    int _listsVersion = -1;
     PageLayout _layout = null!;
     ViewTool? _tool, _helper, _active;
     CancellationTokenSource _renderCts = new();
@@ -504,18 +503,9 @@ public sealed class DocumentView : UserControl
 
     // ───────────────────────────── comments and links ─────────────────────────────
 
-    void CheckListsVersion()
-    {
-        if (_listsVersion == Session.Version) return;
-        _listsVersion = Session.Version;
-        _annots.Clear();
-        _links.Clear();
-    }
-
     /// <summary>The comments of a page as last read; null while they are being read (the read is started).</summary>
     public IReadOnlyList<AnnotInfo>? AnnotsOf(int page)
     {
-        CheckListsVersion();
         if (_annots.TryGetValue(page, out var list)) return list;
         if (page >= 0 && page < PageCount && _annotsLoading.Add(page)) _ = Load();
         return null;
@@ -529,7 +519,6 @@ public sealed class DocumentView : UserControl
 
     public async Task<IReadOnlyList<AnnotInfo>> AnnotsAsync(int page)
     {
-        CheckListsVersion();
         if (_annots.TryGetValue(page, out var cached)) return cached;
         var doc = Session.Doc;
         int ver = Session.Version;
@@ -554,7 +543,6 @@ public sealed class DocumentView : UserControl
     public LinkInfo? LinkAt(PagePointer p)
     {
         if (p.Page < 0) return null;
-        CheckListsVersion();
         if (!_links.TryGetValue(p.Page, out var links))
         {
             var doc = Session.Doc;

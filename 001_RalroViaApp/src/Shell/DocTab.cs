@@ -188,6 +188,8 @@ public sealed class DocTab
         {
             View2 = new RalroVia.App.View.DocumentView(Session, Cache);
             App.Main?.Cmds.ConfigureView(View2);
+            // The new view gets the current tool like the first one (a view without a tool takes no pointer input).
+            App.Main?.Cmds.Tools.Apply(this);
         }
         var sep = new Border { Background = Theme.Brush("PaneBorder") };
         if (mode == "horizontal")

@@ -23,6 +23,7 @@ public sealed class PaneHost : Grid
     private readonly ContentControl _body = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
     private readonly TextBlock _title = Ui.Title("", 13);
     private readonly Grid _frame = new();
+    private readonly Border _splitter = new() { Width = 5, Background = Theme.Brush("PaneBorder"), Opacity = 0.6 };
     private DocTab? _doc;
 
     /// <summary>The id of the pane shown, or null when the pane area is closed.</summary>
@@ -48,8 +49,7 @@ public sealed class PaneHost : Grid
         _frame.Children.Add(Ui.At(_body, 0, 1));
         _frame.Width = Width0;
 
-        var splitter = new Border { Width = 5, Background = Theme.Brush("PaneBorder"), Opacity = 0.6 };
-        Drag(splitter);
+        Drag(_splitter);
 
         // Left: rail | pane | splitter. Right: splitter | pane (one pane, no rail).
         if (_left)
@@ -60,7 +60,7 @@ public sealed class PaneHost : Grid
             var railBorder = new Border { Child = _rail, BorderBrush = Theme.Brush("PaneBorder"), BorderThickness = new Thickness(0, 0, 1, 0) };
             Children.Add(Ui.At(railBorder, 0));
             Children.Add(Ui.At(_frame, 1));
-            Children.Add(Ui.At(splitter, 2));
+            Children.Add(Ui.At(_splitter, 2));
             foreach (var (id, cmd, _) in _kinds)
             {
                 var b = Ui.Flat(Icons.Image(IconOf(id, cmd), 20), () => Toggle(id),
@@ -73,10 +73,9 @@ public sealed class PaneHost : Grid
         {
             ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            Children.Add(Ui.At(splitter, 0));
+            Children.Add(Ui.At(_splitter, 0));
             Children.Add(Ui.At(_frame, 1));
         }
-        _frame.Tag = splitter;
         Close();
     }
 
@@ -106,7 +105,7 @@ public sealed class PaneHost : Grid
         _title.Text = _w.Commands.TryGet(cmd, out var c) ? c.Label : id;
         _frame.Width = Width0;
         _frame.Visibility = Visibility.Visible;
-        ((FrameworkElement)_frame.Tag).Visibility = Visibility.Visible;
+        _splitter.Visibility = Visibility.Visible;
         Visibility = Visibility.Visible;
         MarkRail();
         pane.OnShown();
@@ -122,7 +121,7 @@ public sealed class PaneHost : Grid
         if (Current != null) _lastShown = Current;
         Current = null;
         _frame.Visibility = Visibility.Collapsed;
-        ((FrameworkElement)_frame.Tag).Visibility = Visibility.Collapsed;
+        _splitter.Visibility = Visibility.Collapsed;
         if (!_left) Visibility = Visibility.Collapsed;
         MarkRail();
     }

@@ -157,8 +157,7 @@ public sealed class DocumentView : UserControl
         _content.Height = _layout.Height;
         DropPages();
         RedrawDecorations();
-        _tool?.Relayout();
-        _helper?.Relayout();
+        RelayoutTools();
         QueueRender();
     }
 
@@ -278,10 +277,7 @@ public sealed class DocumentView : UserControl
         {
             Zoom = Scroller.ZoomFactor;
             ZoomMode = null;
-            ZoomChanged?.Invoke(Zoom);
-            RedrawDecorations();
-            _tool?.Relayout();
-            _helper?.Relayout();
+            OnZoomed();
         }
         if (Layout is LayoutMode.Continuous or LayoutMode.TwoPagesContinuous && PageCount > 0)
         {
@@ -348,11 +344,16 @@ public sealed class DocumentView : UserControl
         Scroller.ChangeView(Math.Max(0, cx * zoom - Scroller.ViewportWidth / 2),
             Math.Max(0, cy * zoom - Scroller.ViewportHeight / 2), (float)zoom, true);
         if (!changed) return;
-        ZoomChanged?.Invoke(zoom);
-        RedrawDecorations();
-        _tool?.Relayout();
-        _helper?.Relayout();
+        OnZoomed();
         QueueRender();
+    }
+
+    /// <summary>After a zoom change: the listeners, the decorations and the tools' adorners follow it.</summary>
+    void OnZoomed()
+    {
+        ZoomChanged?.Invoke(Zoom);
+        RedrawDecorations();
+        RelayoutTools();
     }
 
     /// <summary>Changes the page arrangement; <paramref name="coverPage"/> null keeps the cover setting.</summary>
@@ -485,7 +486,7 @@ public sealed class DocumentView : UserControl
         Zoom = z;
         Scroller.ChangeView(Math.Max(0, (r.X + r.Width / 2) * z - Scroller.ViewportWidth / 2),
             Math.Max(0, (r.Y + r.Height / 2) * z - Scroller.ViewportHeight / 2), (float)z, true);
-        if (changed) { ZoomChanged?.Invoke(z); RedrawDecorations(); _tool?.Relayout(); _helper?.Relayout(); }
+        if (changed) OnZoomed();
         SetCurrent(page);
         QueueRender();
     }

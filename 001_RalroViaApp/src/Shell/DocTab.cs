@@ -72,8 +72,10 @@ public sealed class DocTab
 
     /// <summary>Placement previews drawn on the page each view shows.</summary>
     public System.Collections.ObjectModel.ObservableCollection<PlacementMarker> Marks { get; } = new();
-    /// <summary>The folder the document's file lies in; null for a document never saved.</summary>
-    public string? Folder => Session.FilePath is { } p ? System.IO.Path.GetDirectoryName(p) : null;
+    /// <summary>The folder the document belongs to: the one it was opened with (the original's for a copy),
+    /// else its file's; null for a document never saved.</summary>
+    public string? Folder { get => _folder ?? (Session.FilePath is { } p ? System.IO.Path.GetDirectoryName(p) : null); set => _folder = value; }
+    private string? _folder;
     private readonly List<string> _temps = new();
 
     /// <summary>A temporary file that belongs to this tab and is deleted when the tab goes.</summary>

@@ -9,13 +9,13 @@ namespace RalroVia.App;
 public enum TabRole { Document, Redaction }
 
 /// <summary>
-/// The document tabs: the tab strip, the open <see cref="DocTab"/>s in strip order, the folder and
-/// role of each, and the files of closed tabs for "reopen closed".
+/// The document tabs: the tab strip, the open <see cref="DocTab"/>s in strip order, the role of
+/// each, and the files of closed tabs for "reopen closed".
 /// </summary>
 public sealed class TabManager
 {
     private readonly MainWindow _w;
-    private readonly Dictionary<DocTab, (string? Folder, TabRole Role)> _info = new();
+    private readonly Dictionary<DocTab, TabRole> _roles = new();
     private readonly Stack<string> _closed = new();
 
     public TabView View { get; }
@@ -49,13 +49,13 @@ public sealed class TabManager
     }
 
     /// <summary>
-    /// Opens a session as a new tab. <paramref name="folder"/> is where the document belongs (its
-    /// file's folder, or the original's for a copy).
+    /// Opens a session as a new tab. <paramref name="folder"/> is where the document belongs (the
+    /// original's for a copy); null leaves it to its file's folder.
     /// </summary>
     public async Task<DocTab?> AddTab(PdfSession session, string? folder, TabRole role, bool background = false)
     {
-        var tab = new DocTab(session);
-        _info[tab] = (folder ?? (session.FilePath is { } p ? Path.GetDirectoryName(p) : null), role);
+        var tab = new DocTab(session) { Folder = folder };
+        _roles[tab] = role;
         Docs.Add(tab);
         View.TabItems.Add(tab.Item);
         _w.Attach(tab);
@@ -66,8 +66,7 @@ public sealed class TabManager
         return tab;
     }
 
-    public string? FolderOf(DocTab tab) => _info.TryGetValue(tab, out var i) ? i.Folder : null;
-    public TabRole RoleOf(DocTab tab) => _info.TryGetValue(tab, out var i) ? i.Role : TabRole.Document;
+    public TabRole RoleOf(DocTab tab) => _roles.TryGetValue(tab, out var r) ? r : TabRole.Document;
 
     public void Select(DocTab tab) => View.SelectedItem = tab.Item;
 
@@ -83,7 +82,7 @@ public sealed class TabManager
     public void Remove(DocTab tab)
     {
         if (tab.Session.FilePath is { } p && RoleOf(tab) == TabRole.Document) _closed.Push(p);
-        _info.Remove(tab);
+        _roles.Remove(tab);
         Docs.Remove(tab);
         View.TabItems.Remove(tab.Item);
     }

@@ -81,7 +81,8 @@ public sealed class DocTab
     /// <summary>A temporary file that belongs to this tab and is deleted when the tab goes.</summary>
     public void AddTemp(string path) => _temps.Add(path);
 
-    private void DeleteTemps()
+    /// <summary>Deletes the tab's temporary files (the tab is being closed).</summary>
+    public void DeleteTemps()
     {
         foreach (var f in _temps)
             try { File.Delete(f); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Error("temp: " + ex.Message); }
@@ -140,8 +141,6 @@ public sealed class DocTab
         Item.Content = Root;
         Item.Tag = this;
         Marks.CollectionChanged += (_, _) => DrawMarks();
-        // The header leaves the visual tree when the tab is taken off the strip.
-        Item.Unloaded += (_, _) => { if (App.Main?.Docs.Contains(this) != true) DeleteTemps(); };
         // The tab is selected before the menu opens, so menu commands act on this document and not
         // on the tab that was active before.
         Item.RightTapped += (_, e) =>

@@ -47,7 +47,7 @@ public sealed class Settings
     /// <summary>Puts a file at the top of the recent list (keeping its pin) and saves.</summary>
     public void AddRecent(string path, int page)
     {
-        var old = Recent.FirstOrDefault(r => string.Equals(r.Path, path, StringComparison.OrdinalIgnoreCase));
+        var old = FindRecent(path);
         if (old != null) Recent.Remove(old);
         Recent.Insert(0, new RecentFile { Path = path, Opened = DateTime.Now, Pinned = old?.Pinned ?? false, Page = page });
         // Pinned entries are never dropped; the oldest unpinned go once the list is over RecentMax.
@@ -55,6 +55,9 @@ public sealed class Settings
             if (!Recent[i].Pinned) Recent.RemoveAt(i);
         Save();
     }
+
+    /// <summary>The recent-list entry of a file (paths compared as Windows does), or null.</summary>
+    public RecentFile? FindRecent(string path) => Recent.FirstOrDefault(r => PathKeys.Key(r.Path) == PathKeys.Key(path));
 
     // ---------- identity and account ----------
     public string InstallId { get; set; } = "";

@@ -381,5 +381,5 @@ public sealed partial class AppCommands
     }
 
     private void Later(string id, string icon, bool needsDoc = true)
-        => Add(id, icon, needsDoc: needsDoc);
+        => Add(id, icon, later: true, needsDoc: needsDoc);
 }

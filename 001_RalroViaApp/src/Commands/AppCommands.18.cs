@@ -293,7 +293,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Add("bm.promote", "back", () => BookmarkPane(p => p.Promote()), null, () => CanModify);
         Add("bm.demote", "forward", () => BookmarkPane(p => p.Demote()), null, () => CanModify);
         Add("bm.sort", "reverse", () => BookmarkPane(p => p.Sort()), null, () => CanModify);
-        Add("bm.buildtoc", "toc", () => BuildToc(), null, () => CanModify);
+        Add("bm.buildtoc", "toc", () => BuildTocAsync(), null, () => CanModify);
         Add("bm.exporttext", "export-text", () => ExportBookmarks());
         Add("bm.importtext", "import", () => ImportBookmarks(), null, () => CanModify);
     }

@@ -25,8 +25,6 @@ public sealed partial class AppCommands
 
     private Task AddBookmarkFromView() => BookmarkPane(p => p.AddBookmark(false));
 
-    private Task BuildToc() => BuildTocAsync();
-
     /// <summary>Puts generated bookmarks into the outline, after asking whether they replace it or go after it.</summary>
     private async Task UseBookmarks(string title, List<BookmarkNode> roots)
     {

@@ -101,9 +101,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     {
         string n = new(raw.ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
         // Only an input that is letters and digits after stripping, starts with the product prefix
-        // and has exactly 27 characters is re-dashed. Anything else comes back trimmed and
+        // and has exactly 29 characters is re-dashed. Anything else comes back trimmed and
         // upper-cased so the server can give its own verdict.
-        return n.StartsWith("RALROVIA") && n.Length == 27 ? $"RALROVIA-{n[6]}-{string.Join("-", Enumerable.Range(0, 4).Select(i => n.Substring(7 + i * 5, 5)))}" : raw.Trim().ToUpperInvariant();
+        return n.StartsWith("RALROVIA") && n.Length == 29 ? $"RALROVIA-{n[8]}-{string.Join("-", Enumerable.Range(0, 4).Select(i => n.Substring(9 + i * 5, 5)))}" : raw.Trim().ToUpperInvariant();
     }
 
     /// <summary>Key entry, live-validated against the key format — spaces and lower case are normalised away.</summary>

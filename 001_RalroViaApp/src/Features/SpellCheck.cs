@@ -69,20 +69,6 @@ public sealed class SpellCheck : IDisposable
         return list;
     }
 
-    /// <summary>The checker's suggestions for a word, best first.</summary>
-    public List<string> Suggest(string word)
-    {
-        var list = new List<string>();
-        Checker.Suggest(word, out var e);
-        try
-        {
-            var one = new string[1];
-            while (e.Next(1, one, IntPtr.Zero) == 0) list.Add(one[0]);
-        }
-        finally { Marshal.ReleaseComObject(e); }
-        return list;
-    }
-
     /// <summary>Ignores the word for the rest of this checker's life.</summary>
     public void Ignore(string word) => Checker.Ignore(word);
 

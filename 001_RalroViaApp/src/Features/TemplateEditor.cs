@@ -463,6 +463,13 @@ public sealed class TemplateEditor
             // The form is reused when the dialog opens again, so it leaves this one first.
             dialog.Content = null;
             if (result == ContentDialogResult.None) return;
+            // An e-invoice needs its own edition (FeatureGate "tpl.einvoice"); without it the unlock dialog
+            // opens and the form comes back.
+            if (editor.EInvoice && !Core.Account.FeatureGate.Allowed("tpl.einvoice", account.Licence.Edition))
+            {
+                await w.Cmds.UnlockDialog("tpl.einvoice");
+                continue;
+            }
 
             DocData doc = editor.Collect();
             Totals totals = InvoiceCalc.Calc(doc);

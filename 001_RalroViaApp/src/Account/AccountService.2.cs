@@ -159,11 +159,6 @@ public sealed partial class AccountService
         return Math.Clamp(score, 0, 4);
     }
 
-    // MARK: Threads
-
-    /// <summary>Posts a reply to a support thread.</summary>
-    public Task PostMessage(string threadId, string text) => Reply(threadId, text);
-
     // MARK: Share links
 
     /// <summary>

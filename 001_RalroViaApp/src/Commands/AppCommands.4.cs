@@ -635,7 +635,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             try
             {
-                await Account.PostMessage(id, r.S("msg").Trim());
+                await Account.Reply(id, r.S("msg").Trim());
             }
             catch (HttpRequestException e)
             {

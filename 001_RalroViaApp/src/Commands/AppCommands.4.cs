@@ -373,7 +373,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
     private async Task PlaceCompanyBlock()
     {
-        if (View is not { } v || Tab is not { Session: { } s })
+        if (View is null || Tab is null)
         {
             return;
         }
@@ -383,36 +383,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             await Dialogs.Message(L.T("cmd.company.block"), L.T("company.noblock"));
             return;
         }
-        (int w, int h) = RalroVia.Core.Content.SignatureImages.Size(_companyBlock);
-        // The company block is placed at a set width with the proportional height of the image.
-        const double width = 230;
-        double height = width * h / Math.Max(1, w);
-        double x = 0, y = 0;
-        await v.BeginPlacement(img =>
-        {
-            x = img.X;
-            y = img.Y;
-            // Earlier markers are cleared so only one placement preview is shown at a time.
-            while (Tab.Marks.Count > 0)
-            {
-                Tab.Marks.Remove(Tab.Marks[^1]);
-            }
-            Tab.Marks.Add(new PlacementMarker(L.T("ph.signature"), img.X, img.Y, width, height, RalroVia.Core.Content.Rgb.Black, L.T("company.block.contents")));
-        },
-            list =>
-            {
-                // The recorded placement always uses page 1 and the last clicked position captured
-                // above.
-                list.Add(new
-                {
-                    type = "signature",
-                    page = 1,
-                    rect = new double[] { x, y, width, height },
-                    file = System.IO.Path.GetFileName(s.FilePath!),
-                    certified = true
-                });
-                return Task.CompletedTask;
-            });
+        // The company-block tool writes the block (see NextCompanyBlock) as a stamp where the page is clicked.
+        Tools.Select("tool.companyblock");
     }
 
     /// <summary>Company signature onboarding and management (§2.10, §3.6). Stroke signatures are not

@@ -10,9 +10,6 @@ public sealed record AnnotRef(int Page, int Index, Core.Pdfium.AnnotInfo Info)
     public Core.Pdfium.AnnotSubtype Subtype => Info.Subtype;
 }
 
-/// <summary>A placement preview drawn on the page (PDF space): what will go there and where.</summary>
-public sealed record PlacementMarker(string Label, double X, double Y, double W, double H, Core.Content.Rgb Color, string Contents);
-
 /// <summary>One open document: its session, its view, its header button.</summary>
 public sealed class DocTab
 {
@@ -70,8 +67,6 @@ public sealed class DocTab
     public bool GridOn { get; set; }
     public Rulers? RulerBars { get; set; }
 
-    /// <summary>Placement previews drawn on the page each view shows.</summary>
-    public System.Collections.ObjectModel.ObservableCollection<PlacementMarker> Marks { get; } = new();
     /// <summary>The folder the document belongs to: the one it was opened with (the original's for a copy),
     /// else its file's; null for a document never saved.</summary>
     public string? Folder { get => _folder ?? (Session.FilePath is { } p ? System.IO.Path.GetDirectoryName(p) : null); set => _folder = value; }
@@ -87,23 +82,6 @@ public sealed class DocTab
         foreach (var f in _temps)
             try { File.Delete(f); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Error("temp: " + ex.Message); }
         _temps.Clear();
-    }
-
-    private void DrawMarks()
-    {
-        foreach (var v in Views)
-        {
-            if (Marks.Count == 0) { v.ClearDecorations("marks"); continue; }
-            v.SetDecorations("marks", Marks.Select(m => new RalroVia.App.View.Decoration
-            {
-                Group = "marks", Page = v.CurrentPage,
-                Rects = [new Core.Pdfium.RectD(m.X, m.Y, m.W, m.H)],
-                Fill = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(48, C(m.Color.R), C(m.Color.G), C(m.Color.B))),
-                Stroke = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, C(m.Color.R), C(m.Color.G), C(m.Color.B))),
-                StrokeWidth = 1.5,
-            }));
-        }
-        static byte C(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
     }
 
     public Grid Root { get; } = new();
@@ -140,7 +118,6 @@ public sealed class DocTab
         Root.Children.Add(Ui.At(_frame, 0, 1));
         Item.Content = Root;
         Item.Tag = this;
-        Marks.CollectionChanged += (_, _) => DrawMarks();
         // The tab is selected before the menu opens, so menu commands act on this document and not
         // on the tab that was active before.
         Item.RightTapped += (_, e) =>

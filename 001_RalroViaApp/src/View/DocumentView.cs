@@ -34,7 +34,6 @@ public sealed class DocumentView : UserControl
     readonly Dictionary<int, IReadOnlyList<AnnotInfo>> _annots = new();
     readonly Dictionary<int, List<LinkInfo>> _links = new();
     readonly HashSet<int> _annotsLoading = new();
-    readonly List<object> _placements = new();
     PageLayout _layout = null!;
     ViewTool? _tool, _helper, _active;
     CancellationTokenSource _renderCts = new();
@@ -725,49 +724,5 @@ public sealed class DocumentView : UserControl
         }
         e.Handled = handled;
         if (!handled) base.OnKeyDown(e);
-    }
-
-    // ───────────────────────────── placement ─────────────────────────────
-
-    /// <summary>
-    /// Lets the user place something by clicking on a page: every click calls <paramref name="place"/>
-    /// with the PDF point, Enter accepts the last place and hands the view's placement record to
-    /// <paramref name="record"/>, Escape gives up. The tool that was active comes back afterwards.
-    /// </summary>
-    public Task BeginPlacement(Action<PointD> place, Func<List<object>, Task> record)
-    {
-        var done = new TaskCompletionSource();
-        var previous = _tool!;
-        SetTool(new PlacementTool(place, async accepted =>
-        {
-            SetTool(previous);
-            if (accepted) await record(_placements);
-            done.TrySetResult();
-        }));
-        return done.Task;
-    }
-
-    sealed class PlacementTool(Action<PointD> place, Action<bool> finish) : ViewTool
-    {
-        bool _placed;
-        public override string Id => "placement";
-        public override InputSystemCursorShape Cursor => InputSystemCursorShape.Cross;
-
-        public override bool Pressed(PagePointer p)
-        {
-            if (p.Page < 0) return false;
-            place(p.Pdf);
-            _placed = true;
-            // A double click accepts at once.
-            if (p.Clicks >= 2) finish(true);
-            return false;
-        }
-
-        public override bool Key(VirtualKey key, bool ctrl, bool shift)
-        {
-            if (key == VirtualKey.Enter && _placed) { finish(true); return true; }
-            if (key == VirtualKey.Escape) { finish(false); return true; }
-            return false;
-        }
     }
 }

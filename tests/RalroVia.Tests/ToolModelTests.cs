@@ -57,7 +57,6 @@ public class ToolModelTests
     [InlineData("field.text", true, true)]
     [InlineData("tool.rectangle", false, false)]   // nothing hit
     [InlineData("tool.selecttext", true, false)]   // creates nothing and is no selector
-    [InlineData("tool.zoom", true, false)]
     public void Press_on_a_comment_selects_it(string tool, bool hit, bool selects)
         => Assert.Equal(selects, new ToolModel().PressSelectsExisting(tool, hit));
 

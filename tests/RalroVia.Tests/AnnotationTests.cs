@@ -15,20 +15,12 @@ public class AnnotationTests
     static AnnotSpec Note => new() { Subtype = AnnotSubtype.Text, Page = 0, Rect = new RectD(400, 600, 20, 20), Color = Rgb.Red, Contents = "Notiz", Author = "Ben" };
     static AnnotSpec Box => new() { Subtype = AnnotSubtype.Square, Page = 0, Rect = new RectD(100, 300, 120, 60), Color = Rgb.Red, Interior = new Rgb(0, 0, 1), BorderWidth = 2 };
 
-    static List<AnnotInfo> Annots(byte[] pdf, int page = 0)
-    {
-        using var doc = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => doc.Annotations(page));
-    }
+    static List<AnnotInfo> Annots(byte[] pdf, int page = 0) => TestPdf.Read(pdf, d => d.Annotations(page));
 
-    static RenderedBitmap Render(byte[] pdf, RenderOptions options = RenderOptions.Annotations)
-    {
-        using var doc = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => doc.RenderPage(0, 595, options));
-    }
+    static RenderedBitmap Render(byte[] pdf, RenderOptions options = RenderOptions.Annotations) => TestPdf.Render(pdf, 0, options);
 
     /// <summary>BGRA of the pixel at page point (x, y), y up, on a 595 px wide rendering of the A4 page.</summary>
-    static (byte B, byte G, byte R) Pixel(RenderedBitmap b, double x, double y)
+    static (int B, int G, int R) Pixel(RenderedBitmap b, double x, double y)
     {
         int i = ((int)(842 - y) * b.Width + (int)x) * 4;
         return (b.Pixels[i], b.Pixels[i + 1], b.Pixels[i + 2]);
@@ -62,7 +54,7 @@ public class AnnotationTests
         var note = Pixel(with, 402, 611);
         Assert.True(note.R > 200 && note.G < 80 && note.B < 80, $"note pixel {note}");
         var without = Render(pdf, RenderOptions.None);
-        Assert.Equal((255, 255, 255), ((int)Pixel(without, 150, 762).R, (int)Pixel(without, 150, 762).G, (int)Pixel(without, 150, 762).B));
+        Assert.Equal((255, 255, 255), Pixel(without, 150, 762));
     }
 
     [Fact]
@@ -94,8 +86,8 @@ public class AnnotationTests
         Assert.Equal(Box.Rect.Moved(10, -200), list[1].Rect);
         // The blue fill is now drawn at the new place only.
         var bmp = Render(pdf);
-        Assert.Equal((255, 0, 0), ((int)Pixel(bmp, 170, 130).B, (int)Pixel(bmp, 170, 130).G, (int)Pixel(bmp, 170, 130).R));
-        Assert.Equal((255, 255, 255), ((int)Pixel(bmp, 120, 330).B, (int)Pixel(bmp, 120, 330).G, (int)Pixel(bmp, 120, 330).R));
+        Assert.Equal((255, 0, 0), Pixel(bmp, 170, 130));
+        Assert.Equal((255, 255, 255), Pixel(bmp, 120, 330));
     }
 
     [Fact]
@@ -302,15 +294,15 @@ public class AnnotationTests
     public void ImageStampShowsItsPictureAndKeepsItThroughRestyleAndResize()
     {
         // A 4 × 2 pixel picture, pure blue.
-        var png = ImageXObject.Png([.. Enumerable.Range(0, 8).SelectMany(_ => new byte[] { 255, 0, 0, 255 })], 4, 2);
+        var png = TestPdf.Png(4, 2, 255, 0, 0);
         var spec = Stamps.Spec(new StampDef("img", "Bild", "", "#000000", "image", "/x.png", 0, 0), new MacroContext(), 0, "Ann", png);
         Assert.Equal((150d, 75d), (spec.Rect.W, spec.Rect.H));
         var pdf = AnnotWriter.Add(TestPdf.Make("x"), [spec with { Rect = spec.Rect with { X = 100, Y = 300 } }]);
-        Assert.Equal((255, 0, 0), ((int)Pixel(Render(pdf), 170, 330).B, (int)Pixel(Render(pdf), 170, 330).G, (int)Pixel(Render(pdf), 170, 330).R));
+        Assert.Equal((255, 0, 0), Pixel(Render(pdf), 170, 330));
         pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Color = Rgb.Red, Contents = "neu" });
         pdf = AnnotWriter.Resize(pdf, 0, 0, new RectD(100, 300, 300, 150));
         var bmp = Render(pdf);
-        Assert.Equal((255, 0, 0), ((int)Pixel(bmp, 390, 440).B, (int)Pixel(bmp, 390, 440).G, (int)Pixel(bmp, 390, 440).R));
+        Assert.Equal((255, 0, 0), Pixel(bmp, 390, 440));
         Assert.Equal("neu", Assert.Single(Annots(pdf)).Contents);
     }
 
@@ -332,9 +324,7 @@ public class AnnotationTests
         var pdf = AnnotWriter.Add(TestPdf.Make("one", "two"), [Highlight, Note with { Page = 1, Contents = "Bitte prüfen" }]);
         using var doc = PdfiumDocument.Open(pdf);
         var labels = new CommentSummary.Labels("Kommentare", "Seite", "Keine", "erstellt", t => "Typ" + t);
-        var summary = CommentSummary.Build(doc, "a.pdf", labels);
-        using var sum = PdfiumDocument.Open(summary);
-        var text = string.Join("\n", PdfiumThread.Invoke(() => Enumerable.Range(0, sum.PageCount).Select(sum.PageTextString).ToList()));
+        var text = string.Join("\n", TestPdf.Texts(CommentSummary.Build(doc, "a.pdf", labels)));
         foreach (var s in new[] { "Kommentare", "a.pdf", "Seite 1", "TypHighlight · Ann", "gelb", "Seite 2", "TypText · Ben", "Bitte prüfen" })
             Assert.Contains(s, text);
         Assert.DoesNotContain("Keine", text);

@@ -11,19 +11,13 @@ public class CommandTests
 {
     static AnnotSpec Box => new() { Subtype = AnnotSubtype.Square, Page = 0, Rect = new RectD(100, 300, 120, 60), Color = Rgb.Red, Contents = "Kasten" };
 
-    static T Read<T>(byte[] pdf, Func<PdfiumDocument, T> read)
-    {
-        using var doc = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => read(doc));
-    }
-
     [Fact]
     public void ChangedTypeIsWrittenWithTheGeometryItNeeds()
     {
         var pdf = AnnotWriter.Add(TestPdf.Make("Typ"), [Box]);
         // comments.type → ChangeType: the rectangle's corners become the line's ends.
         var line = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Subtype = AnnotSubtype.Line, Start = new PointD(100, 300), End = new PointD(220, 360) });
-        var a = Read(line, d => d.Annotations(0)).Single();
+        var a = TestPdf.Read(line, d => d.Annotations(0)).Single();
         Assert.Equal(AnnotSubtype.Line, a.Subtype);
         Assert.Equal("Kasten", a.Contents);
         Assert.Equal(100, a.LineStart!.Value.X, 1);
@@ -31,7 +25,7 @@ public class CommandTests
 
         // To a text markup type the rectangle is the one quad.
         var mark = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Subtype = AnnotSubtype.Highlight, Quads = [s.Rect] });
-        var h = Read(mark, d => d.Annotations(0)).Single();
+        var h = TestPdf.Read(mark, d => d.Annotations(0)).Single();
         Assert.Equal(AnnotSubtype.Highlight, h.Subtype);
         Assert.Single(h.Quads);
     }
@@ -41,7 +35,7 @@ public class CommandTests
     {
         var pdf = TestPdf.Make("1", "2", "3", "4", "5");
         var outline = Bookmarks.Write(pdf, Bookmarks.EveryNth(5, 2, "Seite {Seite}"));
-        var roots = Read(outline, d => d.Bookmarks());
+        var roots = TestPdf.Read(outline, d => d.Bookmarks());
         Assert.Equal(["Seite 1", "Seite 3", "Seite 5"], roots.Select(r => r.Title));
         Assert.Equal([0, 2, 4], roots.Select(r => r.PageIndex));
     }
@@ -66,6 +60,6 @@ public class CommandTests
     public void WordCountCountsTheWordsOfEachPage()
     {
         var pdf = TestPdf.Make("eins zwei drei", "vier");
-        Assert.Equal((3, 1), Read(pdf, d => (d.WordCount(0), d.WordCount(1))));
+        Assert.Equal((3, 1), TestPdf.Read(pdf, d => (d.WordCount(0), d.WordCount(1))));
     }
 }

@@ -13,27 +13,6 @@ public class ConversionTests
 {
     static readonly byte[] Two = TestPdf.Make("alpha", "bravo");
 
-    /// <summary>A PDF of one A4 page drawn by the test.</summary>
-    static byte[] Draw(Action<XGraphics> draw)
-    {
-        Fonts.EnsureResolver();
-        using var doc = new PdfDocument();
-        using (var g = XGraphics.FromPdfPage(doc.AddPage())) draw(g);
-        return PdfLow.Save(doc);
-    }
-
-    static async Task<RenderedBitmap> Render(byte[] pdf, int page = 0, int width = 595)
-    {
-        using var d = PdfiumDocument.Open(pdf);
-        return await PdfiumThread.Run(() => d.RenderPage(page, width));
-    }
-
-    static string Text(byte[] pdf, int page)
-    {
-        using var d = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => d.PageTextString(page).Trim());
-    }
-
     static string Temp()
     {
         var dir = Path.Combine(Path.GetTempPath(), "ralrovia-" + Guid.NewGuid().ToString("N"));
@@ -54,7 +33,7 @@ public class ConversionTests
     [Fact]
     public void ExcelExportPutsTheTableIntoCellsWithNumbersAsNumbers()
     {
-        var pdf = Draw(g =>
+        var pdf = TestPdf.Draw(g =>
         {
             var f = new XFont("Arial", 12);
             g.DrawString("Artikel", f, XBrushes.Black, 72, 100); g.DrawString("Preis", f, XBrushes.Black, 300, 100);
@@ -79,19 +58,14 @@ public class ConversionTests
         var slides = p.PresentationPart!.SlideParts.ToList();
         Assert.Equal(2, slides.Count);
         var size = p.PresentationPart.Presentation!.SlideSize!;
-        Assert.Equal((595.28 * 12700, 841.89 * 12700), (size.Cx!.Value, size.Cy!.Value), new Tolerance(12700));
+        Assert.Equal(595.28 * 12700, size.Cx!.Value, 12700.0);
+        Assert.Equal(841.89 * 12700, size.Cy!.Value, 12700.0);
         var descriptions = slides.Select(s => s.Slide!.Descendants<DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties>()
             .Single(n => n.Id! == 2U).Description!.Value).ToList();
         Assert.Contains(descriptions, d => d!.Contains("alpha"));
         Assert.Contains(descriptions, d => d!.Contains("bravo"));
         using var img = Image.FromStream(slides[0].ImageParts.Single().GetStream());
         Assert.Equal((595, 842), (img.Width, img.Height));
-    }
-
-    sealed class Tolerance(double d) : IEqualityComparer<(double, double)>
-    {
-        public bool Equals((double, double) a, (double, double) b) => Math.Abs(a.Item1 - b.Item1) <= d && Math.Abs(a.Item2 - b.Item2) <= d;
-        public int GetHashCode((double, double) v) => 0;
     }
 
     [Fact]
@@ -129,7 +103,7 @@ public class ConversionTests
     [Fact]
     public void ImagesToPdfSizesThePageToTheImageOrFitsItOnPaper()
     {
-        var png = OpsTests.Png(192, 96); // 96 dpi: 144 x 72 pt
+        var png = TestPdf.Noise(192, 96); // 96 dpi: 144 x 72 pt
         var b = ImagesToPdf.Build([png, png], new ImagesToPdf.Options());
         using (var d = PdfiumDocument.Open(b))
         {
@@ -141,45 +115,47 @@ public class ConversionTests
         Assert.Equal((842, 595), (Math.Round(a4.Geometry[0].Width), Math.Round(a4.Geometry[0].Height)));
     }
 
-    [Fact]
-    public async Task RasterizeTurnsThePageIntoAGrayImage()
-    {
-        var b = Raster.Rasterize(Two, [1], new RasterOptions { Dpi = 100, Color = RasterColor.Gray });
-        Assert.Equal("", Text(b, 1));
-        Assert.Equal("alpha", Text(b, 0));
-        var bmp = await Render(b, 1);
-        Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 72, 75, 300, 105) > 0.02);
-        Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, 0, 300, 595, 800));
-        using var doc = PdfLow.Open(b);
-        var img = PdfLow.Dict(PdfLow.Dict(doc.Pages[1].Resources.Elements["/XObject"])!.Elements["/TALMERIORaster"])!;
-        Assert.Equal(("DeviceGray", 8, 826), (PdfLow.Str(img, "/ColorSpace"), img.Elements.GetInteger("/BitsPerComponent"), img.Elements.GetInteger("/Width")));
-    }
+    /// <summary>The picture the rasterizer put on a page.</summary>
+    static PdfDictionary RasterImage(PdfDocument doc, int page) =>
+        PdfLow.Dict(PdfLow.Dict(doc.Pages[page].Resources.Elements["/XObject"])!.Elements["/TALMERIORaster"])!;
 
     [Fact]
-    public void RasterizeInBlackAndWhiteStoresOneBitPixels()
+    public void RasterizeTurnsThePageIntoAGrayOrOneBitImage()
     {
-        var b = Raster.Rasterize(Two, [0], new RasterOptions { Dpi = 72, Color = RasterColor.BlackWhite });
-        using var doc = PdfLow.Open(b);
-        var img = PdfLow.Dict(PdfLow.Dict(doc.Pages[0].Resources.Elements["/XObject"])!.Elements["/TALMERIORaster"])!;
-        Assert.Equal(1, img.Elements.GetInteger("/BitsPerComponent"));
-        var bits = img.Stream.UnfilteredValue;
+        var b = Raster.Rasterize(Two, [1], new RasterOptions { Dpi = 100, Color = RasterColor.Gray });
+        Assert.Equal(["alpha", ""], TestPdf.Texts(b));
+        var bmp = TestPdf.Render(b, 1);
+        Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 72, 75, 300, 105) > 0.02);
+        Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, 0, 300, 595, 800));
+        using (var doc = PdfLow.Open(b))
+        {
+            var img = RasterImage(doc, 1);
+            Assert.Equal(("DeviceGray", 8, 826), (PdfLow.Str(img, "/ColorSpace"), img.Elements.GetInteger("/BitsPerComponent"), img.Elements.GetInteger("/Width")));
+        }
+
+        // In black and white the pixels are stored one bit each.
+        using var bw = PdfLow.Open(Raster.Rasterize(Two, [0], new RasterOptions { Dpi = 72, Color = RasterColor.BlackWhite }));
+        var mono = RasterImage(bw, 0);
+        Assert.Equal(1, mono.Elements.GetInteger("/BitsPerComponent"));
+        var bits = mono.Stream.UnfilteredValue;
         // 595 pixels pack into 75 bytes a row; the text rows hold black (zero) bits.
         Assert.Equal(75 * 842, bits.Length);
         Assert.Contains(bits, v => v != 0xFF);
     }
 
     [Fact]
-    public async Task GrayscaleRecoloursVectorsAndImages()
+    public void GrayscaleRecoloursVectorsAndImages()
     {
-        var pdf = Draw(g =>
+        var pdf = TestPdf.Draw(g =>
         {
             g.DrawRectangle(XBrushes.Red, 50, 50, 200, 100);
-            g.DrawImage(XImage.FromStream(new MemoryStream(Colour(40, 20))), 300, 50, 200, 100);
+            // A solid blue picture.
+            g.DrawImage(XImage.FromStream(new MemoryStream(TestPdf.Png(40, 20, 200, 60, 30))), 300, 50, 200, 100);
         });
         var (gray, report) = Recolor.ToGray(pdf);
         Assert.Equal(1, report.Images);
         Assert.True(report.Operators >= 1);
-        var bmp = await Render(gray);
+        var bmp = TestPdf.Render(gray);
         foreach (var (x, y) in new[] { (150, 100), (400, 100) })
         {
             int i = (y * bmp.Width + x) * 4;
@@ -187,14 +163,6 @@ public class ConversionTests
             Assert.Equal(bmp.Pixels[i + 1], bmp.Pixels[i + 2]);
             Assert.InRange(bmp.Pixels[i], 50, 200);
         }
-    }
-
-    /// <summary>A solid blue PNG.</summary>
-    static byte[] Colour(int w, int h)
-    {
-        var px = new byte[w * h * 4];
-        for (int i = 0; i < px.Length; i += 4) (px[i], px[i + 1], px[i + 2], px[i + 3]) = ((byte)200, (byte)60, (byte)30, (byte)255);
-        return RalroVia.Core.Content.ImageXObject.Png(px, w, h);
     }
 
     [Fact]
@@ -218,17 +186,13 @@ public class ConversionTests
     /// <summary>Two files holding the same noisy picture, each drawn small, combined into one.</summary>
     static byte[] Photos()
     {
-        Fonts.EnsureResolver();
-        using var doc = new PdfDocument();
-        doc.Info.Title = "Fotos";
-        using (var g = XGraphics.FromPdfPage(doc.AddPage()))
-            g.DrawImage(XImage.FromStream(new MemoryStream(OpsTests.Png(900, 900))), 50, 50, 200, 200);
-        var one = PdfLow.Save(doc);
+        var one = PdfLow.Edit(TestPdf.Draw(g => g.DrawImage(XImage.FromStream(new MemoryStream(TestPdf.Noise(900, 900))), 50, 50, 200, 200)),
+            doc => doc.Info.Title = "Fotos");
         return RalroVia.Core.Ops.PageOps.Merge([new("a.pdf", one), new("b.pdf", one)], false);
     }
 
     [Fact]
-    public async Task OptimizeDownsamplesSharesImagesAndStillRenders()
+    public void OptimizeDownsamplesSharesImagesAndStillRenders()
     {
         var pdf = Photos();
         var (small, rep) = Optimizer.Run(pdf, new OptimizeOptions { RemoveMetadata = true });
@@ -247,18 +211,13 @@ public class ConversionTests
         Assert.InRange(img.Elements.GetInteger("/Width"), 415, 419);
         foreach (var page in new[] { 0, 1 })
         {
-            var bmp = await Render(small, page);
+            var bmp = TestPdf.Render(small, page);
             Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 60, 60, 240, 240) > 0.1);
         }
-    }
-
-    [Fact]
-    public void OptimizeLeavesImagesBelowTheThresholdAlone()
-    {
-        var pdf = Photos();
-        var (_, rep) = Optimizer.Run(pdf, new OptimizeOptions { DownsampleAboveDpi = 400, Deduplicate = false });
-        Assert.Equal(0, rep.ImagesResampled);
-        Assert.Equal(0, rep.Duplicates);
-        Assert.Empty(rep.Removed);
+        // Images below the threshold are left alone, and so are the duplicates when not asked.
+        var (_, kept) = Optimizer.Run(pdf, new OptimizeOptions { DownsampleAboveDpi = 400, Deduplicate = false });
+        Assert.Equal(0, kept.ImagesResampled);
+        Assert.Equal(0, kept.Duplicates);
+        Assert.Empty(kept.Removed);
     }
 }

@@ -69,15 +69,8 @@ public class EditingTests
     [Fact]
     public async Task AddedImageRendersInItsRect()
     {
-        // A 4 × 4 black PNG made with System.Drawing, as the app's picker would hand over.
-        byte[] png;
-        using (var bmp = new System.Drawing.Bitmap(4, 4))
-        {
-            using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.Black);
-            using var ms = new MemoryStream();
-            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-            png = ms.ToArray();
-        }
+        // A 4 × 4 black PNG, as the app's picker would hand over.
+        var png = TestPdf.Png(4, 4, 0, 0, 0);
         using var doc = PdfiumDocument.Open(TestPdf.Make("x"));
         await PdfiumThread.Run(() => PageEditor.AddImage(doc, 0, new RectD(100, 400, 80, 40), png));
         using var saved = Reopen(doc);

@@ -1,4 +1,5 @@
 using System.Globalization;
+using PdfSharp.Drawing;
 using RalroVia.Core.Forms;
 using RalroVia.Core.Pdfium;
 
@@ -206,20 +207,15 @@ public class FormTests
     [Fact]
     public void IdentifyFindsBlanksAndNamesThemAfterTheirLabels()
     {
-        RalroVia.Core.Engine.Fonts.EnsureResolver();
-        using var flat = new PdfSharp.Pdf.PdfDocument();
-        var page = flat.AddPage();
-        using (var g = PdfSharp.Drawing.XGraphics.FromPdfPage(page))
+        var flat = TestPdf.Draw(g =>
         {
-            var font = new PdfSharp.Drawing.XFont("Arial", 12);
-            g.DrawString("Name:", font, PdfSharp.Drawing.XBrushes.Black, 72, 100);
-            g.DrawLine(PdfSharp.Drawing.XPens.Black, 130, 102, 330, 102);
-            g.DrawString("Agree", font, PdfSharp.Drawing.XBrushes.Black, 72, 150);
-            g.DrawRectangle(PdfSharp.Drawing.XPens.Black, 130, 139, 12, 12);
-        }
-        using var ms = new MemoryStream();
-        flat.Save(ms);
-        using var doc = PdfiumDocument.Open(ms.ToArray());
+            var font = new XFont("Arial", 12);
+            g.DrawString("Name:", font, XBrushes.Black, 72, 100);
+            g.DrawLine(XPens.Black, 130, 102, 330, 102);
+            g.DrawString("Agree", font, XBrushes.Black, 72, 150);
+            g.DrawRectangle(XPens.Black, 130, 139, 12, 12);
+        });
+        using var doc = PdfiumDocument.Open(flat);
 
         var found = FormFields.Identify(doc, [0]);
 
@@ -227,7 +223,7 @@ public class FormTests
         // The text field stands on the line (740 pt from the bottom of 842), as wide as the line.
         Assert.InRange(found[0].Rect.Y, 738, 742);
         Assert.InRange(found[0].Rect.W, 199, 202);
-        var added = FormFields.List(FormFields.Add(ms.ToArray(), found));
+        var added = FormFields.List(FormFields.Add(flat, found));
         Assert.Equal(["Name", "Agree"], added.Select(f => f.Name));
     }
 
@@ -236,9 +232,7 @@ public class FormTests
     {
         var pdf = FormFields.Add(TestPdf.Make("x"), [new FieldSpec { Kind = FieldKind.Image, Name = "Logo", Page = 0, Rect = new RectD(100, 500, 100, 50) }]);
         Assert.Equal(FieldKind.Image, Field(pdf, "Logo").Kind);
-        var red = new byte[20 * 10 * 4];
-        for (int i = 0; i < red.Length; i += 4) (red[i + 2], red[i + 3]) = (255, 255);
-        pdf = FormFields.SetImage(pdf, "Logo", RalroVia.Core.Content.ImageXObject.Png(red, 20, 10));
+        pdf = FormFields.SetImage(pdf, "Logo", TestPdf.Png(20, 10, 0, 0, 255));
 
         using var doc = PdfiumDocument.Open(pdf);
         var bmp = await PdfiumThread.Run(() => doc.RenderPage(0, 595));

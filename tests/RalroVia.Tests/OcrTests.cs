@@ -1,7 +1,6 @@
 using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using RalroVia.Core.Conversion;
-using RalroVia.Core.Engine;
+using RalroVia.Core.Ops;
 using RalroVia.Core.Pdfium;
 
 namespace RalroVia.Tests;
@@ -14,57 +13,44 @@ public class OcrTests
     static byte[] Scan(string text) =>
         Raster.Rasterize(TestPdf.Make(text), [0], new RasterOptions { Dpi = 200, Color = RasterColor.Gray });
 
-    static List<RectD> Find(byte[] pdf, int page, string word)
-    {
-        using var d = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => d.Find(page, word, false, false).SelectMany(h => h.Rects).ToList());
-    }
+    /// <summary>A scanned page followed by a page with a text layer.</summary>
+    static byte[] ScanThenText() => PageOps.Insert(Scan("Rechnung Nummer 4711"), TestPdf.Make("bravo charlie delta"));
 
     [Fact]
     public void APageOfPictureTextCountsAsWithoutText()
     {
-        var pdf = PageOpsInsert(Scan("Rechnung Nummer 4711"), TestPdf.Make("bravo charlie delta"));
+        var pdf = ScanThenText();
         using var d = PdfiumDocument.Open(pdf);
         Assert.Equal([0], Ocr.PagesWithoutText(d, [0, 1]));
         Assert.Contains("de-DE", Ocr.Languages());
         Assert.Contains("en-US", Ocr.Languages());
     }
 
-    static byte[] PageOpsInsert(byte[] a, byte[] b) => RalroVia.Core.Ops.PageOps.Insert(a, b);
-
     [Fact]
     public async Task RecognisedWordsLandWhereTheyWereDrawn()
     {
-        var pdf = PageOpsInsert(Scan("Rechnung Nummer 4711"), TestPdf.Make("bravo charlie delta"));
+        var pdf = ScanThenText();
         var (ocr, words) = await Ocr.RunAsync(pdf, [0, 1], new OcrOptions());
         Assert.Equal([0], words.Keys);
         Assert.Equal(3, words[0]);
-        var drawn = Assert.Single(Find(TestPdf.Make("Rechnung Nummer 4711"), 0, "Nummer"));
-        var found = Assert.Single(Find(ocr, 0, "Nummer"));
+        var drawn = Assert.Single(TestPdf.Find(TestPdf.Make("Rechnung Nummer 4711"), 0, "Nummer"));
+        var found = Assert.Single(TestPdf.Find(ocr, 0, "Nummer"));
         Assert.Equal(drawn.X, found.X, 4.0);
         Assert.Equal(drawn.Y + drawn.H / 2, found.Y + found.H / 2, 4.0);
         Assert.Equal(drawn.W, found.W, 6.0);
         // The page that had text is left as it was, unless recognition is forced.
-        using (var d = PdfiumDocument.Open(ocr))
-            Assert.Equal("bravo charlie delta", PdfiumThread.Invoke(() => d.PageTextString(1).Trim()));
+        Assert.Equal("bravo charlie delta", TestPdf.Texts(ocr)[1]);
         var (_, forced) = await Ocr.RunAsync(pdf, [1], new OcrOptions { Force = true, Language = "en-US" });
         Assert.Equal(3, forced[1]);
     }
 
     /// <summary>A page of text lines turned by <paramref name="degrees"/>.</summary>
-    static byte[] Skewed(double degrees)
+    static byte[] Skewed(double degrees) => TestPdf.Draw(g =>
     {
-        Fonts.EnsureResolver();
-        using var doc = new PdfDocument();
-        var page = doc.AddPage();
-        using (var g = XGraphics.FromPdfPage(page))
-        {
-            g.RotateAtTransform(-degrees, new XPoint(297, 421));
-            var f = new XFont("Arial", 16);
-            for (int i = 0; i < 12; i++) g.DrawString($"Zeile {i + 1}: Sehr geehrte Damen und Herren, anbei die Rechnung", f, XBrushes.Black, 60, 200 + i * 30);
-        }
-        return PdfLow.Save(doc);
-    }
+        g.RotateAtTransform(-degrees, new XPoint(297, 421));
+        var f = new XFont("Arial", 16);
+        for (int i = 0; i < 12; i++) g.DrawString($"Zeile {i + 1}: Sehr geehrte Damen und Herren, anbei die Rechnung", f, XBrushes.Black, 60, 200 + i * 30);
+    });
 
     static double Skew(byte[] pdf)
     {
@@ -98,7 +84,7 @@ public class OcrTests
         Assert.True(Math.Abs(Skew(enhanced)) < 0.5);
         var (result, words) = await Ocr.RunAsync(enhanced, [0], new OcrOptions { Force = true });
         Assert.True(words[0] > 50);
-        Assert.Equal(12, Find(result, 0, "Rechnung").Count);
+        Assert.Equal(12, TestPdf.Find(result, 0, "Rechnung").Count);
     }
 
     [Fact]
@@ -113,6 +99,6 @@ public class OcrTests
         b = Raster.Rasterize(b, [0], new RasterOptions { Dpi = 300, Color = RasterColor.BlackWhite, Enhance = true, Deskew = true }, null);
         var (pdf, words) = await Ocr.RunAsync(b, [0], new OcrOptions { Language = "de-DE" }, null, default);
         Assert.Equal(3, words[0]);
-        Assert.Single(Find(pdf, 0, "Lieferschein"));
+        Assert.Single(TestPdf.Find(pdf, 0, "Lieferschein"));
     }
 }

@@ -1,5 +1,4 @@
 using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 using RalroVia.Core.Engine;
 using RalroVia.Core.Ops;
 using RalroVia.Core.Pdfium;
@@ -8,24 +7,10 @@ namespace RalroVia.Tests;
 
 public class OpsTests
 {
-    /// <summary>The text of every page, trimmed.</summary>
-    static List<string> Texts(byte[] pdf)
-    {
-        using var d = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => Enumerable.Range(0, d.PageCount).Select(p => d.PageTextString(p).Trim()).ToList());
-    }
-
     static PageGeometry Geometry(byte[] pdf, int page)
     {
         using var d = PdfiumDocument.Open(pdf);
         return d.Geometry[page];
-    }
-
-    /// <summary>Page-space boxes of a word found on a page.</summary>
-    static List<RectD> Where(byte[] pdf, int page, string word)
-    {
-        using var d = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => d.Find(page, word, false, false).SelectMany(h => h.Rects).ToList());
     }
 
     static readonly byte[] Abc = TestPdf.Make("alpha", "bravo", "charlie");
@@ -34,17 +19,17 @@ public class OpsTests
     public void InsertPutsTheOtherPagesBeforeTheTargetOrAtTheEnd()
     {
         var other = TestPdf.Make("xray", "yankee");
-        Assert.Equal(["alpha", "xray", "yankee", "bravo", "charlie"], Texts(PageOps.Insert(Abc, other, at: 1)));
-        Assert.Equal(["alpha", "bravo", "charlie", "yankee"], Texts(PageOps.Insert(Abc, other, [1])));
+        Assert.Equal(["alpha", "xray", "yankee", "bravo", "charlie"], TestPdf.Texts(PageOps.Insert(Abc, other, at: 1)));
+        Assert.Equal(["alpha", "bravo", "charlie", "yankee"], TestPdf.Texts(PageOps.Insert(Abc, other, [1])));
         // An out-of-range position prepends or appends.
-        Assert.Equal("xray", Texts(PageOps.Insert(Abc, other, null, -5))[0]);
+        Assert.Equal("xray", TestPdf.Texts(PageOps.Insert(Abc, other, null, -5))[0]);
     }
 
     [Fact]
     public void InsertBlankAddsPagesOfTheGivenSize()
     {
         var b = PageOps.InsertBlank(Abc, 1, 2, 612, 792);
-        Assert.Equal(["alpha", "", "", "bravo", "charlie"], Texts(b));
+        Assert.Equal(["alpha", "", "", "bravo", "charlie"], TestPdf.Texts(b));
         Assert.Equal(612, Geometry(b, 2).Width, 1);
         Assert.Equal(792, Geometry(b, 2).Height, 1);
     }
@@ -52,7 +37,7 @@ public class OpsTests
     [Fact]
     public void DeleteRemovesPagesButNeverTheLast()
     {
-        Assert.Equal(["bravo"], Texts(PageOps.Delete(Abc, [2, 0, 0, 9])));
+        Assert.Equal(["bravo"], TestPdf.Texts(PageOps.Delete(Abc, [2, 0, 0, 9])));
         Assert.Throws<InvalidOperationException>(() => PageOps.Delete(Abc, [0, 1, 2]));
     }
 
@@ -63,26 +48,26 @@ public class OpsTests
         using var d = PdfiumDocument.Open(b);
         var empty = PdfiumThread.Invoke(() => Enumerable.Range(0, d.PageCount).Where(p => d.IsPageEmpty(p)).ToList());
         Assert.Equal([1], empty);
-        Assert.Equal(["alpha", "bravo", "charlie"], Texts(PageOps.Delete(b, empty)));
+        Assert.Equal(["alpha", "bravo", "charlie"], TestPdf.Texts(PageOps.Delete(b, empty)));
     }
 
     [Fact]
     public void ReorderingKeepsEveryPageWhereItBelongs()
     {
-        Assert.Equal(["bravo", "charlie", "alpha"], Texts(PageOps.Move(Abc, [0], 2)));
-        Assert.Equal(["alpha", "alpha", "bravo", "charlie", "charlie"], Texts(PageOps.Duplicate(Abc, [0, 2])));
-        Assert.Equal(["charlie", "bravo", "alpha"], Texts(PageOps.Swap(Abc, 0, 2)));
-        Assert.Equal(["charlie", "bravo", "alpha"], Texts(PageOps.Reverse(Abc)));
-        Assert.Equal(["bravo", "alpha", "charlie"], Texts(PageOps.Reverse(Abc, [0, 1])));
-        Assert.Equal(["charlie", "charlie", "alpha"], Texts(PageOps.Reorder(Abc, [2, 2, 0])));
+        Assert.Equal(["bravo", "charlie", "alpha"], TestPdf.Texts(PageOps.Move(Abc, [0], 2)));
+        Assert.Equal(["alpha", "alpha", "bravo", "charlie", "charlie"], TestPdf.Texts(PageOps.Duplicate(Abc, [0, 2])));
+        Assert.Equal(["charlie", "bravo", "alpha"], TestPdf.Texts(PageOps.Swap(Abc, 0, 2)));
+        Assert.Equal(["charlie", "bravo", "alpha"], TestPdf.Texts(PageOps.Reverse(Abc)));
+        Assert.Equal(["bravo", "alpha", "charlie"], TestPdf.Texts(PageOps.Reverse(Abc, [0, 1])));
+        Assert.Equal(["charlie", "charlie", "alpha"], TestPdf.Texts(PageOps.Reorder(Abc, [2, 2, 0])));
     }
 
     [Fact]
     public void ReplaceAndExtractTakeTheChosenPages()
     {
         var other = TestPdf.Make("xray", "yankee");
-        Assert.Equal(["alpha", "yankee", "charlie"], Texts(PageOps.Replace(Abc, [1], other, [1])));
-        Assert.Equal(["charlie", "alpha"], Texts(PageOps.Extract(Abc, [2, 0])));
+        Assert.Equal(["alpha", "yankee", "charlie"], TestPdf.Texts(PageOps.Replace(Abc, [1], other, [1])));
+        Assert.Equal(["charlie", "alpha"], TestPdf.Texts(PageOps.Extract(Abc, [2, 0])));
     }
 
     [Fact]
@@ -100,8 +85,8 @@ public class OpsTests
     {
         var parts = PageOps.Split(Abc, [[0, 1], [], [2]]);
         Assert.Equal(2, parts.Count);
-        Assert.Equal(["alpha", "bravo"], Texts(parts[0]));
-        Assert.Equal(["charlie"], Texts(parts[1]));
+        Assert.Equal(["alpha", "bravo"], TestPdf.Texts(parts[0]));
+        Assert.Equal(["charlie"], TestPdf.Texts(parts[1]));
     }
 
     [Fact]
@@ -116,7 +101,6 @@ public class OpsTests
     [Fact]
     public void GroupsByBookmarksSpanFromEachBookmarkToTheNext()
     {
-        Fonts.EnsureResolver();
         var b = PdfLow.Edit(TestPdf.Make("a", "b", "c", "d"), doc =>
         {
             doc.Outlines.Add("Two", doc.Pages[1]);
@@ -145,11 +129,11 @@ public class OpsTests
     {
         var b = PageOps.AutoCrop(Abc, [0]);
         var g = Geometry(b, 0);
-        var word = Assert.Single(Where(Abc, 0, "alpha"));
+        var word = Assert.Single(TestPdf.Find(Abc, 0, "alpha"));
         Assert.InRange(g.Left, word.X - 10, word.X);
         Assert.InRange(g.Right, word.Right, word.Right + 10);
         Assert.True(g.Height < 60);
-        Assert.Equal("alpha", Texts(b)[0]);
+        Assert.Equal("alpha", TestPdf.Texts(b)[0]);
     }
 
     [Fact]
@@ -159,8 +143,8 @@ public class OpsTests
         Assert.Equal((612.0, 792.0), (Geometry(b, 0).Width, Geometry(b, 0).Height));
         // The content shrinks by 792 / 842 and is centred across the wider sheet.
         double k = 792 / 841.89, dx = (612 - 595.28 * k) / 2;
-        var before = Assert.Single(Where(Abc, 0, "alpha"));
-        var word = Assert.Single(Where(b, 0, "alpha"));
+        var before = Assert.Single(TestPdf.Find(Abc, 0, "alpha"));
+        var word = Assert.Single(TestPdf.Find(b, 0, "alpha"));
         Assert.Equal(before.X * k + dx, word.X, 0.5);
         Assert.Equal(before.Y * k, word.Y, 0.5);
         Assert.Equal(842, Geometry(b, 1).Height, 0);
@@ -179,7 +163,7 @@ public class OpsTests
     public void MergeJoinsTheFilesWithABookmarkEach()
     {
         var b = PageOps.Merge([new("first.pdf", Abc, [2]), new("second.pdf", TestPdf.Make("xray"))], true);
-        Assert.Equal(["charlie", "xray"], Texts(b));
+        Assert.Equal(["charlie", "xray"], TestPdf.Texts(b));
         using var d = PdfiumDocument.Open(b);
         Assert.Equal([("first", 0), ("second", 1)], PdfiumThread.Invoke(() => d.Bookmarks()).Select(m => (m.Title, m.PageIndex)));
     }
@@ -189,14 +173,14 @@ public class OpsTests
     {
         var o = new WatermarkOptions { Text = "DRAFT {Seite}", Angle = 0, HAlign = HAlign.Left, VAlign = VAlign.Bottom, FontSize = 30 };
         var b = PageMarks.AddWatermark(Abc, [1], o);
-        Assert.Empty(Where(b, 0, "DRAFT"));
-        var r = Assert.Single(Where(b, 1, "DRAFT 2"));
+        Assert.Empty(TestPdf.Find(b, 0, "DRAFT"));
+        var r = Assert.Single(TestPdf.Find(b, 1, "DRAFT 2"));
         // Bottom left, 20 pt in from the edges.
         Assert.InRange(r.X, 15, 40);
         Assert.InRange(r.Y, 15, 50);
         var (clean, removed) = PageMarks.RemoveAll(b, MarkKind.Watermark);
         Assert.Equal(1, removed);
-        Assert.Equal("bravo", Texts(clean)[1]);
+        Assert.Equal("bravo", TestPdf.Texts(clean)[1]);
         // Removing another kind leaves the watermark.
         Assert.Equal(0, PageMarks.RemoveAll(b, MarkKind.Bates).Removed);
     }
@@ -219,11 +203,11 @@ public class OpsTests
     {
         var o = new HeaderFooterOptions { HeaderLeft = "Kopf", FooterCenter = "Seite {Seite} von {Seiten}", FooterRight = "", FontSize = 10, StartNumber = 5 };
         var b = PageMarks.AddHeaderFooter(Abc, [0, 2], o);
-        Assert.Contains("Seite 5 von 6", Texts(b)[0]);
-        Assert.Contains("Seite 6 von 6", Texts(b)[2]);
-        Assert.Equal("bravo", Texts(b)[1]);
-        Assert.True(Assert.Single(Where(b, 0, "Kopf")).Y > 790);
-        Assert.True(Where(b, 0, "von").Single().Y < 50);
+        Assert.Contains("Seite 5 von 6", TestPdf.Texts(b)[0]);
+        Assert.Contains("Seite 6 von 6", TestPdf.Texts(b)[2]);
+        Assert.Equal("bravo", TestPdf.Texts(b)[1]);
+        Assert.True(Assert.Single(TestPdf.Find(b, 0, "Kopf")).Y > 790);
+        Assert.True(TestPdf.Find(b, 0, "von").Single().Y < 50);
     }
 
     [Fact]
@@ -236,7 +220,7 @@ public class OpsTests
         Assert.Equal(3, PageMarks.RemoveAll(first, MarkKind.Bates).Removed);
         Assert.Equal(0, PageMarks.RemoveAll(first, MarkKind.HeaderFooter).Removed);
 
-        static List<string> Where3(byte[] pdf) => Texts(pdf).Select(t => t.Split('\n').Last().Trim()).ToList();
+        static List<string> Where3(byte[] pdf) => TestPdf.Texts(pdf).Select(t => t.Split('\n').Last().Trim()).ToList();
     }
 
     [Fact]
@@ -252,30 +236,16 @@ public class OpsTests
     [Fact]
     public void SpaceAuditCountsImagesAndFonts()
     {
-        Fonts.EnsureResolver();
-        var png = Png(400, 300);
-        using var doc = new PdfDocument();
-        var page = doc.AddPage();
-        using (var g = XGraphics.FromPdfPage(page))
+        var items = SpaceAudit.Run(TestPdf.Draw(g =>
         {
-            g.DrawImage(XImage.FromStream(new MemoryStream(png)), 0, 0, 400, 300);
+            g.DrawImage(XImage.FromStream(new MemoryStream(TestPdf.Noise(400, 300))), 0, 0, 400, 300);
             g.DrawString("text", new XFont("Arial", 12), XBrushes.Black, 50, 400);
-        }
-        var items = SpaceAudit.Run(PdfLow.Save(doc));
+        }));
         var images = Assert.Single(items, i => i.Kind == "images");
         Assert.True(images.Bytes > 1000);
         Assert.Contains(items, i => i.Kind == "fonts" && i.Objects >= 2);
         Assert.Contains(items, i => i.Kind == "content");
         Assert.Equal(items.OrderByDescending(i => i.Bytes), items);
-    }
-
-    /// <summary>A PNG of noise, so it does not compress away.</summary>
-    internal static byte[] Png(int w, int h)
-    {
-        var px = new byte[w * h * 4];
-        new Random(1).NextBytes(px);
-        for (int i = 3; i < px.Length; i += 4) px[i] = 255;
-        return RalroVia.Core.Content.ImageXObject.Png(px, w, h);
     }
 
     [Fact]
@@ -330,7 +300,7 @@ public class OpsTests
         Assert.Equal((ChangeKind.Replaced, "100", "120", 0), (c.Kind, c.OldText, c.NewText, c.NewPage));
         Assert.Equal([0], r.VisuallyChangedPages);
         var marked = Compare.Annotate(neu, r, "alt.pdf", "neu.pdf", "Prüfer");
-        var texts = Texts(marked);
+        var texts = TestPdf.Texts(marked);
         Assert.Equal(3, texts.Count);
         Assert.Contains("~ 100 → 120", texts[2]);
         Assert.Contains("Textänderungen: 1", texts[2]);
@@ -338,7 +308,7 @@ public class OpsTests
         var note = Assert.Single(PdfiumThread.Invoke(() => d.Annotations(0)));
         Assert.Equal(AnnotSubtype.Highlight, note.Subtype);
         // The highlight lies over the new word.
-        var word = Assert.Single(Where(neu, 0, "120"));
+        var word = Assert.Single(TestPdf.Find(neu, 0, "120"));
         Assert.True(note.Rect.Intersects(word));
         // Without changes the summary says so and nothing is marked.
         Assert.Empty(Compare.Run(old, old).Changes);
@@ -349,7 +319,7 @@ public class OpsTests
     {
         var roots = new List<BookmarkNode> { new() { Title = "Kapitel Bravo", PageIndex = 1 } };
         var b = Bookmarks.BuildToc(Abc, roots, "Inhalt");
-        var texts = Texts(b);
+        var texts = TestPdf.Texts(b);
         Assert.Equal(4, texts.Count);
         Assert.Contains("Inhalt", texts[0]);
         // The entry prints the page number after the contents page.

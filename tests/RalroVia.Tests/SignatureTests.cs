@@ -66,14 +66,7 @@ public class SignatureTests
     public async Task AppearanceWithImageStaysInsideTheRectOnARotatedPage()
     {
         // A black 8 × 4 PNG (with alpha), as the app's stored hand-drawn signature is handed over.
-        byte[] png;
-        using (var img = new System.Drawing.Bitmap(8, 4))
-        {
-            using (var g = System.Drawing.Graphics.FromImage(img)) g.Clear(System.Drawing.Color.Black);
-            using var ms = new MemoryStream();
-            img.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-            png = ms.ToArray();
-        }
+        var png = TestPdf.Png(8, 4, 0, 0, 0);
         var rotated = RalroVia.Core.Engine.PdfLow.Edit(TestPdf.Make("contract"), d => d.Pages[0].Rotate = 90);
         var signed = await Sign(rotated, Visible() with { Image = png });
         Assert.Equal(SignatureStatus.ValidUntrusted, Assert.Single(SignatureValidator.Validate(signed)).Status);

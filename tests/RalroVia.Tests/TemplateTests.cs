@@ -3,7 +3,6 @@ using System.Xml.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using RalroVia.Core.Engine;
-using RalroVia.Core.Pdfium;
 using RalroVia.Core.Templates;
 
 namespace RalroVia.Tests;
@@ -34,11 +33,7 @@ public class TemplateTests
         return new RenderInput(doc, totals, labels, doc.Sender.FooterLines(labels.VatIdLabel, labels.TaxNoLabel), doc.Number);
     }
 
-    static string Text(byte[] pdf)
-    {
-        using var doc = PdfiumDocument.Open(pdf);
-        return PdfiumThread.Invoke(() => string.Join("\n", Enumerable.Range(0, doc.PageCount).Select(doc.PageTextString)));
-    }
+    static string Text(byte[] pdf) => string.Join("\n", TestPdf.Texts(pdf));
 
     [Fact]
     public void InvoiceWithTwoRatesRendersTheCalculatedTotals()

@@ -262,7 +262,9 @@ public class OpsTests
         var s = Assert.Single(down);
         Assert.Equal((2, 3), (s.Cols, s.Rows));
         Assert.Equal([0, 3, 1, 4, 2, -1], s.Cells);
-        Assert.Equal((3, 2), (Imposition.Sheets(pages, SheetLayout.Nup, 6, true, true, false, default)[0].Cols, 2));
+        // Landscape: 3 columns by 2 rows.
+        var wide = Imposition.Sheets(pages, SheetLayout.Nup, 6, true, true, false, default)[0];
+        Assert.Equal((3, 2), (wide.Cols, wide.Rows));
     }
 
     [Fact]
@@ -311,7 +313,11 @@ public class OpsTests
         var word = Assert.Single(TestPdf.Find(neu, 0, "120"));
         Assert.True(note.Rect.Intersects(word));
         // Without changes the summary says so and nothing is marked.
-        Assert.Empty(Compare.Run(old, old).Changes);
+        var same = Compare.Run(old, old);
+        Assert.Empty(same.Changes);
+        var unmarked = Compare.Annotate(old, same, "alt.pdf", "alt.pdf", "Prüfer");
+        Assert.Contains("Textänderungen: 0", TestPdf.Texts(unmarked)[2]);
+        Assert.Empty(TestPdf.Read(unmarked, d => d.Annotations(0)));
     }
 
     [Fact]

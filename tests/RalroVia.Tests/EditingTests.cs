@@ -94,13 +94,21 @@ public class EditingTests
     }
 
     [Fact]
-    public async Task MoveAndDeleteReachTheSavedPage()
+    public async Task MoveResizeAndDeleteReachTheSavedPage()
     {
         using var doc = PdfiumDocument.Open(TestPdf.Make("Hello"));
         var text = await TextObject(doc, "Hello");
         await PdfiumThread.Run(() => PageEditor.Move(doc, 0, [text.Index], 0, -300));
         var moved = await TextObject(doc, "Hello");
         Assert.Equal(text.Bounds.Y - 300, moved.Bounds.Y, 0);
+        // Resized as the objects.resize command does, from its bounds to the dragged box.
+        var to = new RectD(moved.Bounds.X + 10, moved.Bounds.Y + 5, moved.Bounds.W * 2, moved.Bounds.H * 2);
+        await PdfiumThread.Run(() => PageEditor.Resize(doc, 0, moved.Index, moved.Bounds, to));
+        var resized = (await TextObject(doc, "Hello")).Bounds;
+        Assert.Equal(to.X, resized.X, 0.5);
+        Assert.Equal(to.Y, resized.Y, 0.5);
+        Assert.Equal(to.W, resized.W, 0.5);
+        Assert.Equal(to.H, resized.H, 0.5);
         await PdfiumThread.Run(() => PageEditor.Delete(doc, 0, [moved.Index]));
         using var saved = Reopen(doc);
         Assert.DoesNotContain("Hello", PdfiumThread.Invoke(() => saved.PageTextString(0)));

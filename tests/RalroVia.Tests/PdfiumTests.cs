@@ -15,6 +15,10 @@ public class PdfiumTests
         // The text sits about 80..100 pt from the top, from x = 72; the rest of the page is white.
         Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 72, 75, 300, 105) > 0.05);
         Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, 0, 300, 595, 800));
+        // A tile of the view (RenderCache) is the same window of the page at the same scale.
+        var tile = await PdfiumThread.Run(() => doc.RenderTile(0, 595 / doc.Geometry[0].Width, 60, 70, 300, 40));
+        for (int y = 0; y < 40; y++)
+            Assert.Equal(bmp.Pixels.AsSpan(((70 + y) * 595 + 60) * 4, 300 * 4), tile.Pixels.AsSpan(y * 300 * 4, 300 * 4));
     }
 
     [Fact]

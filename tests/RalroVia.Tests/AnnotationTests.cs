@@ -162,6 +162,25 @@ public class AnnotationTests
     }
 
     [Fact]
+    public void ErasedInkKeepsOnlyTheStrokesLeft()
+    {
+        var ink = new AnnotSpec { Subtype = AnnotSubtype.Ink, Page = 0, Ink = [[new(50, 50), new(150, 50)], [new(300, 300), new(400, 300)]], Color = Rgb.Black, BorderWidth = 4 };
+        var pdf = AnnotWriter.Add(TestPdf.Make("x"), [ink]);
+        // As the eraser host writes a partly erased ink: the strokes left replace the old ones.
+        pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Ink = [s.Ink[1]] });
+        Assert.Single(Assert.Single(Annots(pdf)).Ink);
+        using (var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import))
+        {
+            var stroke = Assert.Single(AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 0)!, 0, 0)!.Ink);
+            Assert.Equal([new PointD(300, 300), new PointD(400, 300)], stroke);
+        }
+        // The appearance is redrawn: the erased stroke is gone, the other still shows.
+        var bmp = Render(pdf);
+        Assert.Equal((255, 255, 255), Pixel(bmp, 100, 50));
+        Assert.True(Pixel(bmp, 350, 300).R < 60);
+    }
+
+    [Fact]
     public void StampSpecExpandsItsMacrosAndIsDrawn()
     {
         var def = Stamps.BuiltIn.First(d => d.SubText.Contains("{Benutzer}"));

@@ -19,6 +19,13 @@ public class AnnotationTests
 
     static RenderedBitmap Render(byte[] pdf, RenderOptions options = RenderOptions.Annotations) => TestPdf.Render(pdf, 0, options);
 
+    /// <summary>The spec AnnotWriter reads back from an annotation of the first page.</summary>
+    static AnnotSpec Spec(byte[] pdf, int index)
+    {
+        using var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import);
+        return AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], index)!, 0, 0)!;
+    }
+
     /// <summary>BGRA of the pixel at page point (x, y), y up, on a 595 px wide rendering of the A4 page.</summary>
     static (int B, int G, int R) Pixel(RenderedBitmap b, double x, double y)
     {
@@ -64,8 +71,7 @@ public class AnnotationTests
         int index = -1;
         pdf = PdfLow.Edit(pdf, doc => index = AnnotWriter.AddTo(doc, Box with { Dash = [3, 2], Opacity = 0.5, Subject = "Kasten" }));
         Assert.Equal(1, index);
-        using var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import);
-        var s = AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 1)!, 0, 0)!;
+        var s = Spec(pdf, 1);
         Assert.Equal(AnnotSubtype.Square, s.Subtype);
         Assert.Equal(Box.Rect, s.Rect);
         Assert.Equal(new Rgb(0, 0, 1), s.Interior);
@@ -169,11 +175,7 @@ public class AnnotationTests
         // As the eraser host writes a partly erased ink: the strokes left replace the old ones.
         pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Ink = [s.Ink[1]] });
         Assert.Single(Assert.Single(Annots(pdf)).Ink);
-        using (var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import))
-        {
-            var stroke = Assert.Single(AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 0)!, 0, 0)!.Ink);
-            Assert.Equal([new PointD(300, 300), new PointD(400, 300)], stroke);
-        }
+        Assert.Equal([new PointD(300, 300), new PointD(400, 300)], Assert.Single(Spec(pdf, 0).Ink));
         // The appearance is redrawn: the erased stroke is gone, the other still shows.
         var bmp = Render(pdf);
         Assert.Equal((255, 255, 255), Pixel(bmp, 100, 50));
@@ -191,8 +193,7 @@ public class AnnotationTests
         // Placed as the stamp tool does, it reads back and paints in its colour.
         var placed = spec with { Rect = spec.Rect with { X = 100, Y = 300 } };
         var pdf = AnnotWriter.Add(TestPdf.Make("x"), [placed]);
-        using (var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import))
-            Assert.Equal("13.12.2026 · Ann", AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 0)!, 0, 0)!.StampSubText);
+        Assert.Equal("13.12.2026 · Ann", Spec(pdf, 0).StampSubText);
         Assert.Equal(AnnotSubtype.Stamp, Assert.Single(Annots(pdf)).Subtype);
         var bmp = Render(pdf);
         var c = Rgb.FromHex(def.Color);
@@ -287,8 +288,7 @@ public class AnnotationTests
         var pdf = AnnotWriter.Add(TestPdf.Make("x"), [spec]);
         var a = Assert.Single(Annots(pdf));
         Assert.Equal((AnnotSubtype.PolyLine, "PolyLineDimension", 3), (a.Subtype, a.Intent, a.Vertices.Count));
-        using var d = PdfLow.Open(pdf, PdfDocumentOpenMode.Import);
-        var back = AnnotWriter.Read(PdfLow.AnnotAt(d.Pages[0], 0)!, 0, 0)!;
+        var back = Spec(pdf, 0);
         Assert.Equal(scale, back.Scale);
         Assert.Equal(spec.MeasureLabel, back.MeasureLabel);
         // The label sits after the last vertex, inside the annotation's rectangle.

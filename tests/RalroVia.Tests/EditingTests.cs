@@ -69,15 +69,8 @@ public class EditingTests
     [Fact]
     public async Task AddedImageRendersInItsRect()
     {
-        // A 4 × 4 black PNG made with System.Drawing, as the app's picker would hand over.
-        byte[] png;
-        using (var bmp = new System.Drawing.Bitmap(4, 4))
-        {
-            using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.Black);
-            using var ms = new MemoryStream();
-            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-            png = ms.ToArray();
-        }
+        // A 4 × 4 black PNG, as the app's picker would hand over.
+        var png = TestPdf.Png(4, 4, 0, 0, 0);
         using var doc = PdfiumDocument.Open(TestPdf.Make("x"));
         await PdfiumThread.Run(() => PageEditor.AddImage(doc, 0, new RectD(100, 400, 80, 40), png));
         using var saved = Reopen(doc);
@@ -101,13 +94,21 @@ public class EditingTests
     }
 
     [Fact]
-    public async Task MoveAndDeleteReachTheSavedPage()
+    public async Task MoveResizeAndDeleteReachTheSavedPage()
     {
         using var doc = PdfiumDocument.Open(TestPdf.Make("Hello"));
         var text = await TextObject(doc, "Hello");
         await PdfiumThread.Run(() => PageEditor.Move(doc, 0, [text.Index], 0, -300));
         var moved = await TextObject(doc, "Hello");
         Assert.Equal(text.Bounds.Y - 300, moved.Bounds.Y, 0);
+        // Resized as the objects.resize command does, from its bounds to the dragged box.
+        var to = new RectD(moved.Bounds.X + 10, moved.Bounds.Y + 5, moved.Bounds.W * 2, moved.Bounds.H * 2);
+        await PdfiumThread.Run(() => PageEditor.Resize(doc, 0, moved.Index, moved.Bounds, to));
+        var resized = (await TextObject(doc, "Hello")).Bounds;
+        Assert.Equal(to.X, resized.X, 0.5);
+        Assert.Equal(to.Y, resized.Y, 0.5);
+        Assert.Equal(to.W, resized.W, 0.5);
+        Assert.Equal(to.H, resized.H, 0.5);
         await PdfiumThread.Run(() => PageEditor.Delete(doc, 0, [moved.Index]));
         using var saved = Reopen(doc);
         Assert.DoesNotContain("Hello", PdfiumThread.Invoke(() => saved.PageTextString(0)));

@@ -172,6 +172,8 @@ public class AnnotationTests
     {
         var ink = new AnnotSpec { Subtype = AnnotSubtype.Ink, Page = 0, Ink = [[new(50, 50), new(150, 50)], [new(300, 300), new(400, 300)]], Color = Rgb.Black, BorderWidth = 4 };
         var pdf = AnnotWriter.Add(TestPdf.Make("x"), [ink]);
+        // The eraser hits the strokes as PDFium reads them back.
+        Assert.Equal([new PointD(50, 50), new PointD(150, 50)], Assert.Single(Annots(pdf)).Ink[0]);
         // As the eraser host writes a partly erased ink: the strokes left replace the old ones.
         pdf = AnnotWriter.Update(pdf, [(0, 0)], s => s with { Ink = [s.Ink[1]] });
         Assert.Single(Assert.Single(Annots(pdf)).Ink);

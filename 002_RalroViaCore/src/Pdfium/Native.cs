@@ -316,13 +316,13 @@ internal static class Native
     /// <summary>
     /// A null buffer returns the number of vertices, so the array can be sized before reading them.
     /// </summary>
-    [DllImport(Dll)] public static extern uint FPDFAnnot_GetVertices(nint annot, FsPointF[]? buffer, uint length);
+    [DllImport(Dll)] public static extern uint FPDFAnnot_GetVertices(nint annot, [In, Out] FsPointF[]? buffer, uint length);
     [DllImport(Dll)] public static extern uint FPDFAnnot_GetInkListCount(nint annot);
     /// <summary>
     /// This follows the same count-first pattern, applied to each ink path index below
     /// FPDFAnnot_GetInkListCount.
     /// </summary>
-    [DllImport(Dll)] public static extern uint FPDFAnnot_GetInkListPath(nint annot, uint index, FsPointF[]? buffer, uint length);
+    [DllImport(Dll)] public static extern uint FPDFAnnot_GetInkListPath(nint annot, uint index, [In, Out] FsPointF[]? buffer, uint length);
     [DllImport(Dll)] public static extern int FPDFAnnot_GetLine(nint annot, out FsPointF start, out FsPointF end);
     [DllImport(Dll)] public static extern int FPDFAnnot_GetBorder(nint annot, out float hr, out float vr, out float width);
     [DllImport(Dll)] public static extern nint FPDFAnnot_GetLinkedAnnot(nint annot, byte[] key);

@@ -12,63 +12,31 @@ public static class ImageXObject
     /// <summary>An RGBA PNG (8 bits a channel).</summary>
     public static byte[] Png(byte[] bgra, int w, int h)
     {
-        var raw = new byte[(w * 4 + 1) * h];
-        for (int y = 0; y < h; y++)
-        {
-            int o = y * (w * 4 + 1) + 1;
-            for (int x = 0; x < w; x++)
-            {
-                int i = (y * w + x) * 4, j = o + x * 4;
-                raw[j] = bgra[i + 2]; raw[j + 1] = bgra[i + 1]; raw[j + 2] = bgra[i]; raw[j + 3] = bgra[i + 3];
-            }
-        }
+        using var bmp = ToBitmap(bgra, w, h);
         using var ms = new MemoryStream();
-        ms.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);
-        var ihdr = new byte[13];
-        BigEndian(ihdr, 0, (uint)w); BigEndian(ihdr, 4, (uint)h);
-        ihdr[8] = 8; ihdr[9] = 6;
-        Chunk(ms, "IHDR", ihdr);
-        using (var z = new MemoryStream())
-        {
-            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) zs.Write(raw);
-            Chunk(ms, "IDAT", z.ToArray());
-        }
-        Chunk(ms, "IEND", []);
+        bmp.Save(ms, ImageFormat.Png);
         return ms.ToArray();
     }
 
-    static void BigEndian(byte[] b, int at, uint v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
-
-    static void Chunk(Stream s, string type, byte[] data)
+    /// <summary>A 32-bit ARGB bitmap holding the BGRA pixels (no row padding).</summary>
+    internal static Bitmap ToBitmap(byte[] bgra, int w, int h)
     {
-        var head = new byte[8];
-        BigEndian(head, 0, (uint)data.Length);
-        for (int i = 0; i < 4; i++) head[4 + i] = (byte)type[i];
-        s.Write(head);
-        s.Write(data);
-        uint crc = Crc(Crc(0xFFFFFFFF, head.AsSpan(4)), data) ^ 0xFFFFFFFF;
-        var c = new byte[4];
-        BigEndian(c, 0, crc);
-        s.Write(c);
-    }
-
-    static uint Crc(uint crc, ReadOnlySpan<byte> data)
-    {
-        foreach (byte b in data)
-        {
-            crc ^= b;
-            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-        }
-        return crc;
+        var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+        for (int y = 0; y < h; y++) Marshal.Copy(bgra, y * w * 4, data.Scan0 + y * data.Stride, w * 4);
+        bmp.UnlockBits(data);
+        return bmp;
     }
 
     /// <summary>A baseline JPEG at the given quality (1–100).</summary>
     public static byte[] Jpeg(byte[] bgra, int w, int h, int quality)
     {
-        using var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-        var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-        for (int y = 0; y < h; y++) Marshal.Copy(bgra, y * w * 4, data.Scan0 + y * data.Stride, w * 4);
-        bmp.UnlockBits(data);
+        using var bmp = ToBitmap(bgra, w, h);
+        return Jpeg(bmp, quality);
+    }
+
+    internal static byte[] Jpeg(Image bmp, int quality)
+    {
         var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
         using var args = new EncoderParameters(1);
         args.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Clamp(quality, 1, 100));

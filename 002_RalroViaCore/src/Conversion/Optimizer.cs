@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -11,6 +10,7 @@ using PdfSharp.Pdf.Content.Objects;
 using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;
 using RalroVia.Core.Engine;
+using RalroVia.Core.Security;
 
 namespace RalroVia.Core.Conversion;
 
@@ -27,36 +27,16 @@ public static class Optimizer
         var removed = new List<string>();
         var input = o.FlattenComments ? Flattening.FlattenAll(pdf) : pdf;
         if (o.FlattenComments) removed.Add("comments");
-        var result = PdfLow.Edit(input, doc =>
+        // The parts the options name are dropped as the sanitizer drops them.
+        var (cleaned, stages) = Sanitize.Run(input, new SanitizeOptions
         {
-            var catalog = doc.Internals.Catalog;
-            var names = PdfLow.Dict(catalog.Elements["/Names"]);
+            Metadata = o.RemoveMetadata, Thumbnails = o.RemoveThumbnails, PrivateData = o.RemovePrivateData,
+            Scripts = o.RemoveJavaScript, Attachments = o.RemoveAttachments, Bookmarks = o.RemoveBookmarks, FormFields = o.RemoveForms,
+        });
+        removed.AddRange(stages);
+        var result = PdfLow.Edit(cleaned, doc =>
+        {
             var objects = doc.Internals.GetAllObjects().OfType<PdfDictionary>().ToList();
-            void Drop(bool on, string what, Func<bool> remove) { if (on && remove()) removed.Add(what); }
-            Drop(o.RemoveMetadata, "metadata", () =>
-            {
-                var any = catalog.Elements.Remove("/Metadata") | doc.Info.Elements.Count > 0;
-                doc.Info.Elements.Clear();
-                return any;
-            });
-            Drop(o.RemoveThumbnails, "thumbnails", () => doc.Pages.Cast<PdfPage>().Count(p => p.Elements.Remove("/Thumb")) > 0);
-            Drop(o.RemovePrivateData, "private data", () => objects.Count(d => d.Elements.Remove("/PieceInfo")) > 0);
-            Drop(o.RemoveJavaScript, "javascript", () =>
-            {
-                var n = names?.Elements.Remove("/JavaScript") == true ? 1 : 0;
-                foreach (var d in objects.Append(catalog))
-                {
-                    if (d.Elements.Remove("/AA")) n++;
-                    foreach (var key in new[] { "/A", "/OpenAction" })
-                        if (PdfLow.Dict(d.Elements[key]) is { } a && PdfLow.Str(a, "/S") == "JavaScript") { d.Elements.Remove(key); n++; }
-                }
-                return n > 0;
-            });
-            Drop(o.RemoveAttachments, "attachments", () =>
-                (names?.Elements.Remove("/EmbeddedFiles") == true) | RemoveAnnots(doc, "FileAttachment"));
-            Drop(o.RemoveBookmarks, "bookmarks", () => catalog.Elements.Remove("/Outlines"));
-            Drop(o.RemoveForms, "forms", () => catalog.Elements.Remove("/AcroForm") | RemoveAnnots(doc, "Widget"));
-
             // Duplicates go first, so each image is resampled once.
             if (o.Deduplicate) duplicates = Deduplicate(objects);
             // Images: the highest resolution at which each one is drawn decides.
@@ -86,18 +66,6 @@ public static class Optimizer
             }
         });
         return (result, new OptimizeReport(pdf.LongLength, result.LongLength, resampled, recompressed, duplicates, removed));
-    }
-
-    static bool RemoveAnnots(PdfDocument doc, string subtype)
-    {
-        var n = 0;
-        foreach (PdfPage page in doc.Pages)
-        {
-            var annots = PdfLow.Annots(page, create: false);
-            for (var i = annots.Elements.Count - 1; i >= 0; i--)
-                if (PdfLow.Dict(annots.Elements[i]) is { } a && PdfLow.Str(a, "/Subtype") == subtype) { annots.Elements.RemoveAt(i); n++; }
-        }
-        return n > 0;
     }
 
     /// <summary>Follows q/Q and cm through a content stream and its forms; an image drawn with
@@ -150,11 +118,8 @@ public static class Optimizer
             bgra[i * 4 + 2] = data[s];
             bgra[i * 4 + 3] = 255;
         }
-        if (w == sw && h == sh) return ImageXObject.Jpeg(bgra, w, h, quality);
-        using var src = new Bitmap(sw, sh, PixelFormat.Format32bppArgb);
-        var bd = src.LockBits(new Rectangle(0, 0, sw, sh), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-        for (int y = 0; y < sh; y++) Marshal.Copy(bgra, y * sw * 4, bd.Scan0 + y * bd.Stride, sw * 4);
-        src.UnlockBits(bd);
+        using var src = ImageXObject.ToBitmap(bgra, sw, sh);
+        if (w == sw && h == sh) return ImageXObject.Jpeg(src, quality);
         using var dst = new Bitmap(w, h, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(dst))
         {
@@ -165,11 +130,7 @@ public static class Optimizer
             wrap.SetWrapMode(WrapMode.TileFlipXY);
             g.DrawImage(src, new Rectangle(0, 0, w, h), 0, 0, sw, sh, GraphicsUnit.Pixel, wrap);
         }
-        var scaled = new byte[w * h * 4];
-        var dd = dst.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        for (int y = 0; y < h; y++) Marshal.Copy(dd.Scan0 + y * dd.Stride, scaled, y * w * 4, w * 4);
-        dst.UnlockBits(dd);
-        return ImageXObject.Jpeg(scaled, w, h, quality);
+        return ImageXObject.Jpeg(dst, quality);
     }
 
     /// <summary>Points every reference to a byte-identical image at its first copy; the copies are

@@ -590,7 +590,8 @@ public static class AnnotWriter
 
     const double K = 0.5523;
 
-    static string Ellipse(double cx, double cy, double rx, double ry) =>
+    /// <summary>A closed ellipse path of four Bézier arcs.</summary>
+    internal static string Ellipse(double cx, double cy, double rx, double ry) =>
         $"{N(cx + rx)} {N(cy)} m " +
         $"{N(cx + rx)} {N(cy + ry * K)} {N(cx + rx * K)} {N(cy + ry)} {N(cx)} {N(cy + ry)} c " +
         $"{N(cx - rx * K)} {N(cy + ry)} {N(cx - rx)} {N(cy + ry * K)} {N(cx - rx)} {N(cy)} c " +
@@ -702,7 +703,7 @@ public static class AnnotWriter
 
     static double D(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
 
-    static double? Number(PdfItem? item) => PdfLow.Resolve(item) switch
+    internal static double? Number(PdfItem? item) => PdfLow.Resolve(item) switch
     {
         PdfReal r => r.Value,
         PdfInteger i => i.Value,
@@ -710,7 +711,7 @@ public static class AnnotWriter
     };
 
     /// <summary>A colour array: one number is grey, three RGB, four CMYK; empty or missing is none.</summary>
-    static Rgb? Color(PdfItem? item)
+    internal static Rgb? Color(PdfItem? item)
     {
         var v = PdfLow.ReadFloats(item);
         return v.Length switch

@@ -3,7 +3,9 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using PdfSharp.Pdf;
 using QRCoder;
+using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;
+using RalroVia.Core.Templates;
 using static RalroVia.Core.Engine.PdfLow;
 
 namespace RalroVia.Core.Forms;
@@ -25,8 +27,8 @@ public static partial class FormFields
         var mk = Dict(widget.Elements["/MK"]);
         var rotation = mk?.Elements["/R"] is PdfInteger r ? r.Value / 90 : 0;
         var frame = Annotations.Appearance.TextFrame(RectOf(widget), rotation);
-        var look = new Look(frame.W, frame.H, Color(mk?.Elements["/BC"]), Color(mk?.Elements["/BG"]),
-            Number(Dict(widget.Elements["/BS"])?.Elements["/W"]) ?? 1, kind == FieldKind.RadioButton);
+        var look = new Look(frame.W, frame.H, AnnotWriter.Color(mk?.Elements["/BC"]), AnnotWriter.Color(mk?.Elements["/BG"]),
+            AnnotWriter.Number(Dict(widget.Elements["/BS"])?.Elements["/W"]) ?? 1, kind == FieldKind.RadioButton);
         var resources = new PdfDictionary(doc);
         PdfDictionary Form(ContentBuilder b) => FormXObject(doc, b, frame, resources);
         var ap = new PdfDictionary(doc);
@@ -53,7 +55,7 @@ public static partial class FormFields
                     var xobjects = new PdfDictionary(doc);
                     xobjects.Elements["/Img"] = imageRef;
                     resources.Elements["/XObject"] = xobjects;
-                    double iw = Number(image.Elements["/Width"]) ?? 1, ih = Number(image.Elements["/Height"]) ?? 1;
+                    double iw = AnnotWriter.Number(image.Elements["/Width"]) ?? 1, ih = AnnotWriter.Number(image.Elements["/Height"]) ?? 1;
                     double room = look.Border;
                     double k = Math.Min((look.W - 2 * room) / iw, (look.H - 2 * room) / ih);
                     picture.Save().Cm(iw * k, 0, 0, ih * k, (look.W - iw * k) / 2, (look.H - ih * k) / 2).Do("Img").Restore();
@@ -84,12 +86,12 @@ public static partial class FormFields
             if (Fill is { } f)
             {
                 b.Fill(f);
-                if (Round) Circle(b, cx, cy, r).Op("f"); else b.Op($"0 0 {N(W)} {N(H)} re f");
+                if (Round) b.Op(AnnotWriter.Ellipse(cx, cy, r, r) + " f"); else b.Op($"0 0 {N(W)} {N(H)} re f");
             }
             if (Stroke is { } s && Border > 0)
             {
                 b.Op($"{N(s.R)} {N(s.G)} {N(s.B)} RG {N(Border)} w");
-                if (Round) Circle(b, cx, cy, r - Border / 2).Op("S");
+                if (Round) b.Op(AnnotWriter.Ellipse(cx, cy, r - Border / 2, r - Border / 2) + " S");
                 else b.Op($"{N(Border / 2)} {N(Border / 2)} {N(W - Border)} {N(H - Border)} re S");
             }
             return b;
@@ -98,23 +100,14 @@ public static partial class FormFields
 
     static string N(double v) => ContentBuilder.N(v);
 
-    static ContentBuilder Circle(ContentBuilder b, double cx, double cy, double r)
-    {
-        double k = r * 0.5523;
-        return b.Op($"{N(cx + r)} {N(cy)} m")
-            .Op($"{N(cx + r)} {N(cy + k)} {N(cx + k)} {N(cy + r)} {N(cx)} {N(cy + r)} c")
-            .Op($"{N(cx - k)} {N(cy + r)} {N(cx - r)} {N(cy + k)} {N(cx - r)} {N(cy)} c")
-            .Op($"{N(cx - r)} {N(cy - k)} {N(cx - k)} {N(cy - r)} {N(cx)} {N(cy - r)} c")
-            .Op($"{N(cx + k)} {N(cy - r)} {N(cx + r)} {N(cy - k)} {N(cx + r)} {N(cy)} c");
-    }
-
     /// <summary>The on state: a tick for a check box, a dot for a radio button.</summary>
     static ContentBuilder Mark(Look look, Rgb color, FieldKind kind)
     {
         var b = look.Frame();
         double w = look.W, h = look.H;
+        double dot = Math.Min(w, h) / 4;
         if (kind == FieldKind.RadioButton)
-            return Circle(b.Fill(color), w / 2, h / 2, Math.Min(w, h) / 4).Op("f");
+            return b.Fill(color).Op(AnnotWriter.Ellipse(w / 2, h / 2, dot, dot) + " f");
         return b.Op($"{N(color.R)} {N(color.G)} {N(color.B)} RG {N(Math.Max(1, Math.Min(w, h) * 0.12))} w 1 J 1 j")
             .Op($"{N(w * 0.22)} {N(h * 0.52)} m {N(w * 0.42)} {N(h * 0.28)} l {N(w * 0.8)} {N(h * 0.76)} l S");
     }
@@ -141,7 +134,7 @@ public static partial class FormFields
             {
                 double fs = spec.FontSize > 0 ? spec.FontSize : 10, y = look.H - pad - fs * 0.9;
                 b.Fill(spec.TextColor);
-                foreach (var line in Wrap(shown, fs, look.W - 2 * pad))
+                foreach (var line in TextWrap.Wrap(shown, look.W - 2 * pad, t => WinAnsi.Measure(t, fs)))
                 {
                     b.Text("Helv", fs, Aligned(spec.Align, line, fs, look.W, pad), y, line);
                     y -= fs * 1.15;
@@ -181,32 +174,6 @@ public static partial class FormFields
         2 => w - pad - WinAnsi.Measure(text, fs),
         _ => pad,
     };
-
-    /// <summary>Lines of at most width points, broken between words (and within a word longer than a line).</summary>
-    static List<string> Wrap(string text, double fs, double width)
-    {
-        var lines = new List<string>();
-        foreach (var paragraph in text.Replace("\r\n", "\n").Split('\n'))
-        {
-            var line = "";
-            foreach (var word in paragraph.Split(' '))
-            {
-                var candidate = line.Length == 0 ? word : line + " " + word;
-                if (WinAnsi.Measure(candidate, fs) <= width || line.Length == 0 && word.Length <= 1) { line = candidate; continue; }
-                if (line.Length > 0) lines.Add(line);
-                line = word;
-                while (line.Length > 1 && WinAnsi.Measure(line, fs) > width)
-                {
-                    int n = line.Length - 1;
-                    while (n > 1 && WinAnsi.Measure(line[..n], fs) > width) n--;
-                    lines.Add(line[..n]);
-                    line = line[n..];
-                }
-            }
-            lines.Add(line);
-        }
-        return lines;
-    }
 
     /// <summary>A QR code of the value, as large as the box allows, centred.</summary>
     static ContentBuilder Qr(Look look, string value)

@@ -1,4 +1,5 @@
 using PdfSharp.Pdf;
+using RalroVia.Core.Annotations;
 using RalroVia.Core.Content;
 using RalroVia.Core.Pdfium;
 using static RalroVia.Core.Engine.PdfLow;
@@ -115,6 +116,14 @@ public static partial class FormFields
     static string OnState(PdfDictionary widget) =>
         Dict(Dict(widget.Elements["/AP"])?.Elements["/N"])?.Elements.Keys.FirstOrDefault(k => k != "/Off")?[1..] ?? "";
 
+    /// <summary>The choices of a list or combo box; of an (export, display) pair the export value.</summary>
+    static List<string> Options(PdfDictionary field) =>
+        Array(Inherited(field, "/Opt"))?.Elements.Select(o => Resolve(o) is PdfArray pair ? Value(Resolve(pair.Elements[0])) : Value(Resolve(o))).ToList() ?? [];
+
+    /// <summary>The names of the fields a barcode field shows.</summary>
+    static List<string> BarcodeFields(PdfDictionary field) =>
+        Array(field.Elements[BarcodeKey])?.Elements.Select(x => Value(Resolve(x))).ToList() ?? [];
+
     static RectD RectOf(PdfDictionary widget)
     {
         var r = ReadFloats(widget.Elements["/Rect"]);
@@ -145,8 +154,7 @@ public static partial class FormFields
             Tooltip = Str(f, "/TU"),
             Value = value,
             DefaultValue = Value(Inherited(f, "/DV")),
-            Options = Array(Inherited(f, "/Opt"))?.Elements.Select(o => Resolve(o) is PdfArray pair ? Value(Resolve(pair.Elements[0])) : Value(Resolve(o))).ToList()
-                ?? (IReadOnlyList<string>)[],
+            Options = Options(f),
             ExportValue = widgets.Select(x => x.OnState).FirstOrDefault(s => s.Length > 0) ?? "Ja",
             Multiline = (ff & FfMultiline) != 0,
             Required = (ff & FfRequired) != 0,
@@ -159,32 +167,18 @@ public static partial class FormFields
             FontSize = fontSize,
             Align = Inherited(f, "/Q") is PdfInteger q ? q.Value : 0,
             TextColor = color,
-            BorderColor = Color(mk?.Elements["/BC"]),
-            FillColor = Color(mk?.Elements["/BG"]),
-            BorderWidth = Number(Dict(w.Elements["/BS"])?.Elements["/W"]) ?? 1,
+            BorderColor = AnnotWriter.Color(mk?.Elements["/BC"]),
+            FillColor = AnnotWriter.Color(mk?.Elements["/BG"]),
+            BorderWidth = AnnotWriter.Number(Dict(w.Elements["/BS"])?.Elements["/W"]) ?? 1,
             Caption = kind is FieldKind.PushButton && mk?.Elements["/CA"] is PdfString ca ? ca.Value : "",
             Action = ActionOf(Dict(w.Elements["/A"]) ?? Dict(f.Elements["/A"])),
-            BarcodeFields = Array(f.Elements[BarcodeKey])?.Elements.Select(x => Value(Resolve(x))).ToList() ?? (IReadOnlyList<string>)[],
+            BarcodeFields = BarcodeFields(f),
             Hidden = w.Elements["/F"] is PdfInteger fl && (fl.Value & 2) != 0,
             Rotation = mk?.Elements["/R"] is PdfInteger r ? r.Value : 0,
         };
         spec = ReadFormat(f, spec);
         return kind == FieldKind.DateField && spec.Format == FieldFormat.None ? spec with { Format = FieldFormat.Date } : spec;
     }
-
-    static double? Number(PdfItem? item) => Resolve(item) switch
-    {
-        PdfReal r => r.Value,
-        PdfInteger i => i.Value,
-        _ => null,
-    };
-
-    static Rgb? Color(PdfItem? item) => ReadFloats(item) switch
-    {
-        [var g] => new Rgb(g, g, g),
-        [var r, var g, var b] => new Rgb(r, g, b),
-        _ => null,
-    };
 
     /// <summary>Font size and colour of a default appearance string such as "/Helv 12 Tf 0 0 1 rg".</summary>
     static (double Size, Rgb Color) ParseDa(string da)
@@ -601,8 +595,7 @@ public static partial class FormFields
         node.Field.Elements["/V"] = Text(value);
         if (kind == FieldKind.ListBox)
         {
-            var opts = Array(Inherited(node.Field, "/Opt"))?.Elements.Select(o => Resolve(o) is PdfArray pair ? Value(Resolve(pair.Elements[0])) : Value(Resolve(o))).ToList() ?? [];
-            var i = opts.IndexOf(value);
+            var i = Options(node.Field).IndexOf(value);
             if (i >= 0) node.Field.Elements["/I"] = new PdfArray(doc, new PdfInteger(i));
             else node.Field.Elements.Remove("/I");
         }
@@ -614,8 +607,7 @@ public static partial class FormFields
         var nodes = Nodes(doc);
         foreach (var node in nodes.Where(n => KindOf(n.Field) is FieldKind.Barcode or FieldKind.QrCode))
         {
-            var names = Array(node.Field.Elements[BarcodeKey])?.Elements.Select(x => Value(Resolve(x))).ToList() ?? [];
-            var text = string.Join("\n", names.Select(n => nodes.FirstOrDefault(x => x.Name == n)).OfType<Node>()
+            var text = string.Join("\n", BarcodeFields(node.Field).Select(n => nodes.FirstOrDefault(x => x.Name == n)).OfType<Node>()
                 .Select(x => Value(Inherited(x.Field, "/V"))));
             if (text == Value(Inherited(node.Field, "/V"))) continue;
             SetValue(doc, node, text);

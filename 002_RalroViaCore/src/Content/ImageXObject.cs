@@ -1,8 +1,8 @@
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 using PdfSharp.Pdf;
+using RalroVia.Core.Engine;
 
 namespace RalroVia.Core.Content;
 
@@ -54,7 +54,7 @@ public static class ImageXObject
         return (img.Width, img.Height);
     }
 
-    /// <summary>An RGB image XObject (Flate), already added to the document as an indirect object.</summary>
+    /// <summary>An RGB image XObject (Flate unless tiny), already added to the document as an indirect object.</summary>
     public static PdfDictionary FromBgra(PdfDocument doc, byte[] bgra, int w, int h, int stride)
     {
         var rgb = new byte[w * h * 3];
@@ -64,18 +64,13 @@ public static class ImageXObject
                 int i = y * stride + x * 4, j = (y * w + x) * 3;
                 rgb[j] = bgra[i + 2]; rgb[j + 1] = bgra[i + 1]; rgb[j + 2] = bgra[i];
             }
-        using var z = new MemoryStream();
-        using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) zs.Write(rgb);
-        var d = new PdfDictionary(doc);
-        d.CreateStream(z.ToArray());
+        var d = PdfLow.Stream(doc, rgb);
         d.Elements["/Type"] = new PdfName("/XObject");
         d.Elements["/Subtype"] = new PdfName("/Image");
         d.Elements["/Width"] = new PdfInteger(w);
         d.Elements["/Height"] = new PdfInteger(h);
         d.Elements["/ColorSpace"] = new PdfName("/DeviceRGB");
         d.Elements["/BitsPerComponent"] = new PdfInteger(8);
-        d.Elements["/Filter"] = new PdfName("/FlateDecode");
-        doc.Internals.AddObject(d);
         return d;
     }
 }

@@ -16,8 +16,7 @@ public static partial class FormFields
             var blanks = new List<(FieldKind Kind, RectD Rect)>();
             foreach (var (type, b) in doc.PageObjects(page))
             {
-                // PDFium's page object type 2 is a path.
-                if (type != 2) continue;
+                if (type != (int)Editing.PageObjectKind.Path) continue;
                 if (b.W is >= 6 and <= 20 && Math.Abs(b.W - b.H) <= 2) blanks.Add((FieldKind.Checkbox, b));
                 else if (b.H <= 2 && b.W >= 40) blanks.Add((FieldKind.Text, new RectD(b.X, b.Y + b.H, b.W, 16)));
                 else if (b.W >= 40 && b.H is >= 12 and <= 60) blanks.Add((FieldKind.Text, b.Inflate(-1)));

@@ -430,11 +430,10 @@ public static class AnnotWriter
         var ap = new Ap(doc, rect);
         var c = ap.C;
         double w = rect.W, h = rect.H, bw = s.BorderWidth;
-        string Rg(Rgb k, bool fill) => $"{N(k.R)} {N(k.G)} {N(k.B)} {(fill ? "rg" : "RG")}";
         string Pt(PointD p) => $"{N(ap.X(p.X))} {N(ap.Y(p.Y))}";
         c.Save();
         ap.State(s.Opacity, s.Subtype == AnnotSubtype.Highlight);
-        c.Op(Rg(s.Color, false)).Op(Rg(s.Interior ?? s.Color, true)).Op($"{N(bw)} w");
+        c.Stroke(s.Color).Fill(s.Interior ?? s.Color).Op($"{N(bw)} w");
         if (s.Dash is { Length: > 0 } dash) c.Op($"[{string.Join(" ", dash.Select(N))}] 0 d");
         string paint = s.Interior is null ? "S" : bw > 0 ? "B" : "f";
         switch (s.Subtype)

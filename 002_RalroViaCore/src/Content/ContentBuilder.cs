@@ -15,6 +15,7 @@ public sealed class ContentBuilder
         => Op($"{N(a)} {N(b)} {N(c)} {N(d)} {N(e)} {N(f)} cm");
     public ContentBuilder Do(string name) => Op($"/{name} Do");
     public ContentBuilder Fill(Rgb c) => Op($"{N(c.R)} {N(c.G)} {N(c.B)} rg");
+    public ContentBuilder Stroke(Rgb c) => Op($"{N(c.R)} {N(c.G)} {N(c.B)} RG");
 
     /// <summary>One line of text in a font resource at (x, y).</summary>
     public ContentBuilder Text(string font, double size, double x, double y, string text)

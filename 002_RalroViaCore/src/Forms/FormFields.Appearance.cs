@@ -90,7 +90,7 @@ public static partial class FormFields
             }
             if (Stroke is { } s && Border > 0)
             {
-                b.Op($"{N(s.R)} {N(s.G)} {N(s.B)} RG {N(Border)} w");
+                b.Stroke(s).Op($"{N(Border)} w");
                 if (Round) b.Op(AnnotWriter.Ellipse(cx, cy, r - Border / 2, r - Border / 2) + " S");
                 else b.Op($"{N(Border / 2)} {N(Border / 2)} {N(W - Border)} {N(H - Border)} re S");
             }
@@ -108,7 +108,7 @@ public static partial class FormFields
         double dot = Math.Min(w, h) / 4;
         if (kind == FieldKind.RadioButton)
             return b.Fill(color).Op(AnnotWriter.Ellipse(w / 2, h / 2, dot, dot) + " f");
-        return b.Op($"{N(color.R)} {N(color.G)} {N(color.B)} RG {N(Math.Max(1, Math.Min(w, h) * 0.12))} w 1 J 1 j")
+        return b.Stroke(color).Op($"{N(Math.Max(1, Math.Min(w, h) * 0.12))} w 1 J 1 j")
             .Op($"{N(w * 0.22)} {N(h * 0.52)} m {N(w * 0.42)} {N(h * 0.28)} l {N(w * 0.8)} {N(h * 0.76)} l S");
     }
 

@@ -129,10 +129,7 @@ public static class PageEditor
 
     private static IntPtr EmbeddedArial(PdfiumDocument d, bool bold, bool unicode)
     {
-        // Elsewhere than on Windows the metric-compatible Liberation Sans stands in for Arial.
-        string path = OperatingSystem.IsWindows()
-            ? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), bold ? "arialbd.ttf" : "arial.ttf")
-            : System.IO.Path.Combine("/usr/share/fonts/truetype/liberation2", bold ? "LiberationSans-Bold.ttf" : "LiberationSans-Regular.ttf");
+        string path = Engine.Fonts.FontFile("Arial", bold, false);
         byte[]? bytes;
         // Font files are read once per style and cached; a missing file is cached as null, so the
         // standard font is used from then on.

@@ -680,7 +680,7 @@ public static class AnnotWriter
             Cloudy = PdfLow.Dict(e["/BE"]) is { } be && PdfLow.Str(be, "/S") == "C",
             Icon = sub is AnnotSubtype.Text or AnnotSubtype.FileAttachment && PdfLow.Str(annot, "/Name") is { Length: > 0 } icon ? icon : "Comment",
             OpenPopup = PdfLow.Resolve(e["/Open"]) is PdfBoolean { Value: true },
-            FileData = fs is null ? null! : EmbeddedFile(fs)!,
+            FileData = fs is null ? null! : Attachments.Decode(Attachments.FileStream(fs)),
             FileName = fs is null ? "" : PdfLow.Str(fs, "/UF") is { Length: > 0 } uf ? uf : PdfLow.Str(fs, "/F"),
             StampText = stamp.ElementAtOrDefault(0) ?? "",
             StampSubText = stamp.ElementAtOrDefault(1) ?? "",
@@ -739,14 +739,6 @@ public static class AnnotWriter
             list.Add(RectD.FromPoints(xs.Min(), ys.Min(), xs.Max(), ys.Max()));
         }
         return list;
-    }
-
-    static byte[]? EmbeddedFile(PdfDictionary fs)
-    {
-        var ef = PdfLow.Dict(fs.Elements["/EF"]);
-        var file = ef is null ? null : PdfLow.Dict(ef.Elements["/UF"]) ?? PdfLow.Dict(ef.Elements["/F"]);
-        if (file?.Stream is null) return null;
-        return file.Stream.TryUncompress() ? file.Stream.Value : file.Stream.UnfilteredValue;
     }
 
     /// <summary>The page index and top of a /Dest or GoTo action; (-1, null) when there is none.</summary>

@@ -91,7 +91,7 @@ public static class Attachments
         return result;
     }
 
-    static PdfDictionary FileStream(PdfDictionary fs)
+    internal static PdfDictionary FileStream(PdfDictionary fs)
     {
         var ef = PdfLow.Dict(fs.Elements["/EF"]);
         // The /UF stream is preferred, with /F as the fallback.
@@ -114,7 +114,7 @@ public static class Attachments
         return null;
     }
 
-    static byte[] Decode(PdfDictionary file)
+    internal static byte[] Decode(PdfDictionary file)
     {
         if (file?.Stream == null) return null;
         // If the stream cannot be uncompressed, its bytes are returned still encoded.

@@ -202,14 +202,12 @@ public static partial class FormFields
     static PdfDictionary FormXObject(PdfDocument doc, ContentBuilder b,
         (double A, double B, double C, double D, double E, double F, double W, double H) frame, PdfDictionary resources)
     {
-        var x = new PdfDictionary(doc);
+        var x = Stream(doc, b.Bytes());
         x.Elements["/Type"] = new PdfName("/XObject");
         x.Elements["/Subtype"] = new PdfName("/Form");
         x.Elements["/BBox"] = Floats(doc, 0, 0, frame.W, frame.H);
         if (frame.A != 1 || frame.D != 1) x.Elements["/Matrix"] = Floats(doc, frame.A, frame.B, frame.C, frame.D, frame.E, frame.F);
         x.Elements["/Resources"] = resources;
-        x.CreateStream(b.Bytes());
-        doc.Internals.AddObject(x);
         return x;
     }
 

@@ -430,11 +430,10 @@ public static class AnnotWriter
         var ap = new Ap(doc, rect);
         var c = ap.C;
         double w = rect.W, h = rect.H, bw = s.BorderWidth;
-        string Rg(Rgb k, bool fill) => $"{N(k.R)} {N(k.G)} {N(k.B)} {(fill ? "rg" : "RG")}";
         string Pt(PointD p) => $"{N(ap.X(p.X))} {N(ap.Y(p.Y))}";
         c.Save();
         ap.State(s.Opacity, s.Subtype == AnnotSubtype.Highlight);
-        c.Op(Rg(s.Color, false)).Op(Rg(s.Interior ?? s.Color, true)).Op($"{N(bw)} w");
+        c.Stroke(s.Color).Fill(s.Interior ?? s.Color).Op($"{N(bw)} w");
         if (s.Dash is { Length: > 0 } dash) c.Op($"[{string.Join(" ", dash.Select(N))}] 0 d");
         string paint = s.Interior is null ? "S" : bw > 0 ? "B" : "f";
         switch (s.Subtype)
@@ -590,7 +589,8 @@ public static class AnnotWriter
 
     const double K = 0.5523;
 
-    static string Ellipse(double cx, double cy, double rx, double ry) =>
+    /// <summary>A closed ellipse path of four Bézier arcs.</summary>
+    internal static string Ellipse(double cx, double cy, double rx, double ry) =>
         $"{N(cx + rx)} {N(cy)} m " +
         $"{N(cx + rx)} {N(cy + ry * K)} {N(cx + rx * K)} {N(cy + ry)} {N(cx)} {N(cy + ry)} c " +
         $"{N(cx - rx * K)} {N(cy + ry)} {N(cx - rx)} {N(cy + ry * K)} {N(cx - rx)} {N(cy)} c " +
@@ -680,7 +680,7 @@ public static class AnnotWriter
             Cloudy = PdfLow.Dict(e["/BE"]) is { } be && PdfLow.Str(be, "/S") == "C",
             Icon = sub is AnnotSubtype.Text or AnnotSubtype.FileAttachment && PdfLow.Str(annot, "/Name") is { Length: > 0 } icon ? icon : "Comment",
             OpenPopup = PdfLow.Resolve(e["/Open"]) is PdfBoolean { Value: true },
-            FileData = fs is null ? null! : EmbeddedFile(fs)!,
+            FileData = fs is null ? null! : Attachments.Decode(Attachments.FileStream(fs)),
             FileName = fs is null ? "" : PdfLow.Str(fs, "/UF") is { Length: > 0 } uf ? uf : PdfLow.Str(fs, "/F"),
             StampText = stamp.ElementAtOrDefault(0) ?? "",
             StampSubText = stamp.ElementAtOrDefault(1) ?? "",
@@ -702,7 +702,7 @@ public static class AnnotWriter
 
     static double D(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
 
-    static double? Number(PdfItem? item) => PdfLow.Resolve(item) switch
+    internal static double? Number(PdfItem? item) => PdfLow.Resolve(item) switch
     {
         PdfReal r => r.Value,
         PdfInteger i => i.Value,
@@ -710,7 +710,7 @@ public static class AnnotWriter
     };
 
     /// <summary>A colour array: one number is grey, three RGB, four CMYK; empty or missing is none.</summary>
-    static Rgb? Color(PdfItem? item)
+    internal static Rgb? Color(PdfItem? item)
     {
         var v = PdfLow.ReadFloats(item);
         return v.Length switch
@@ -739,14 +739,6 @@ public static class AnnotWriter
             list.Add(RectD.FromPoints(xs.Min(), ys.Min(), xs.Max(), ys.Max()));
         }
         return list;
-    }
-
-    static byte[]? EmbeddedFile(PdfDictionary fs)
-    {
-        var ef = PdfLow.Dict(fs.Elements["/EF"]);
-        var file = ef is null ? null : PdfLow.Dict(ef.Elements["/UF"]) ?? PdfLow.Dict(ef.Elements["/F"]);
-        if (file?.Stream is null) return null;
-        return file.Stream.TryUncompress() ? file.Stream.Value : file.Stream.UnfilteredValue;
     }
 
     /// <summary>The page index and top of a /Dest or GoTo action; (-1, null) when there is none.</summary>

@@ -163,6 +163,8 @@ public sealed class PrintDialog
     foreach (var n in new[] { "print.dup.off", "print.dup.long", "print.dup.short" }) _duplex.Items.Add(L.T(n));
     foreach (var n in new[] { "print.pages.all", "print.pages.size", "print.pages.custom" }) _sizing.Items.Add(L.T(n));
     _orientation.SelectedIndex = 0; _duplex.SelectedIndex = 0; _sizing.SelectedIndex = 0;
+    foreach (var n in new[] { "print.layout.persheet", "print.layout.nup", "print.layout.booklet" }) _layout.Items.Add(L.T(n));
+    _layout.SelectedIndex = 0;
 
     // Handlers are attached before the lists are filled, so filling them already triggers
     // (debounced) refreshes.

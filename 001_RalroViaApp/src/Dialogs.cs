@@ -129,7 +129,8 @@ public static class Dialogs
 /// <summary>
 /// The dialogs on screen. WinUI shows one ContentDialog at a time, so a dialog opened while another
 /// is up hides that one for as long as it is open; the one below then comes back as it was and its
-/// caller never sees the interruption. Code inside a dialog can close it with a result.
+/// caller never sees the interruption. A dialog its own code already hid stays closed. Code inside
+/// a dialog can close it with a result.
 /// </summary>
 public sealed class DialogService
 {
@@ -140,6 +141,7 @@ public sealed class DialogService
         public ContentDialog Dialog { get; } = dialog;
         public ContentDialogResult? Forced;
         public bool Suspended;
+        public bool Closing;
         public TaskCompletionSource Closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource Resume = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
@@ -151,12 +153,13 @@ public sealed class DialogService
         Shown? below = _stack.Count > 0 ? _stack.Peek() : null;
         if (below != null)
         {
-            below.Suspended = true;
+            below.Suspended = !below.Closing;
             below.Resume = new(TaskCreationOptions.RunContinuationsAsynchronously);
             below.Dialog.Hide();
             await below.Closed.Task;
         }
         var me = new Shown(d);
+        d.Closing += (_, _) => me.Closing = !me.Suspended;
         _stack.Push(me);
         try
         {

@@ -41,6 +41,7 @@ public static class Theme
         ["ButtonCheckedBorder"] = ("#8eb0ec", "#5a77b8"),
         ["Text"] = ("#1f2328", "#e6e8ec"),
         ["TextMuted"] = ("#5f6672", "#9aa1ad"),
+        ["TextSecondary"] = ("#4a515c", "#b8bec8"),
         ["CanvasBg"] = ("#8c9199", "#3b3e44"),
         ["PageShadow"] = ("#40000000", "#80000000"),
         ["PageBorder"] = ("#9aa0a8", "#202226"),
@@ -75,6 +76,7 @@ public static class Theme
         ["Hover"] = ("#14000000","#1fffffff"),
         ["Card"] = ("#ffffff","#2d2f34"),
         ["CardBorder"] = ("#dde1e7","#3a3d43"),
+        ["SurfaceNeutral"] = ("#f4f5f7","#2a2c31"),
         ["Transparent"] = ("#00000000", "#00000000"),
     };
 

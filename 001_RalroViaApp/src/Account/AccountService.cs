@@ -204,8 +204,8 @@ public sealed partial class AccountService
                 App.UiQueue?.TryEnqueue(() => _w.ShowAppBanner(title, text, (string?)banner["url"], null, null, false));
             }
             // A banner stays hidden once the user dismissed that exact version string; a newer
-            // version shows again.
-            if (Update is { } upd && Settings.Current.UpdateDismissed != upd.Version)
+            // version shows again. With automatic update checks off, no offer is shown here.
+            if (Settings.Current.CheckUpdates && Update is { } upd && Settings.Current.UpdateDismissed != upd.Version)
             {
                 // Covers returns null when coverage is unknown (no release date or no licence
                 // data); then no cover note is shown and the normal update action is offered.

@@ -114,7 +114,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // are review marks, and only the last one is displayed as the current status.
         var replies = live.Where(x => x.InReplyTo == a.Index && x.State.Length == 0).ToList();
         var states = live.Where(x => x.InReplyTo == a.Index && x.State.Length > 0).ToList();
-        var box = new TextBox { Text = a.Contents, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 120, Width = 460, IsSpellCheckEnabled = true };
+        var box = new TextBox { Text = a.Contents, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 120, Width = 460, IsSpellCheckEnabled = Settings.Current.SpellCheckComments };
         var root = Ui.Col(6, Ui.Text(a.Author + " · " + Pretty(a.Modified), 12, "TextMuted"), box);
         if (states.Count > 0)
             root.Children.Add(Ui.Text(L.T("ann.status") + ": " + L.T("status." + states[^1].State.ToLowerInvariant()), 12.5, "Accent"));
@@ -125,7 +125,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 Ui.Text(r.Contents, 13, "Text", null, TextWrapping.Wrap));
             root.Children.Add(item);
         }
-        var reply = new TextBox { PlaceholderText = L.T("ann.replyplaceholder"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Width = 460, IsSpellCheckEnabled = true };
+        var reply = new TextBox { PlaceholderText = L.T("ann.replyplaceholder"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Width = 460, IsSpellCheckEnabled = Settings.Current.SpellCheckComments };
         root.Children.Add(reply);
         string title = L.T("cmd.tool.note");
         var content = new ScrollViewer { Content = root, MaxHeight = 520 };

@@ -411,20 +411,15 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 		// CanExecute of every entry is read once while the items are built.
 		_w.RefreshState();
 
+		var state = new ContextMenuState { pointer = p, owner = this, view = view, tab = tab, annot = annot };
 		ShowMenu(view, view.LastContextPosition, ids, ids =>
 		{
 			IEnumerable<MenuFlyoutItemBase> Item(Command c)
 			{
 				yield return Ui.MenuItem(c.Label, () => _reg.Execute(c.Id), c.Icon, c.Shortcut);
 			}
-			// Notiz an der Klickstelle.
-			if (ids == "#notehere")
-			{
-				return [Ui.MenuItem(L.T("cmd.dropnote"), async () =>
-				{
-					await AddNoteAt(view, p);
-				}, "add-comment", null, true)];
-			}
+			// "@note" (note at the click point) and "@convert" (shape conversions) come from the menu state.
+			if (ids.StartsWith('@')) return state.ExtraItems(ids);
 			// A "#"-prefixed id that happens to be registered is shown as that single command, so
 			// a registered id is always checked before the special cases below.
 			if (_reg.TryGet(ids, out _)) return [.. Item(_reg.Get(ids))];

@@ -36,7 +36,7 @@ public sealed class NotePopup
         _box = new TextBox
         {
             Text = a.Contents, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
-            MinHeight = 90, MaxHeight = 260, IsSpellCheckEnabled = true,
+            MinHeight = 90, MaxHeight = 260, IsSpellCheckEnabled = Settings.Current.SpellCheckComments,
             Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 251, 214)),
             BorderThickness = new Thickness(0), FontSize = 13,
         };

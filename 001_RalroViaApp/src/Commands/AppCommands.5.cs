@@ -418,6 +418,14 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 			{
 				yield return Ui.MenuItem(c.Label, () => _reg.Execute(c.Id), c.Icon, c.Shortcut);
 			}
+			// Notiz an der Klickstelle.
+			if (ids == "#notehere")
+			{
+				return [Ui.MenuItem(L.T("cmd.dropnote"), async () =>
+				{
+					await AddNoteAt(view, p);
+				}, "add-comment", null, true)];
+			}
 			// "@note" (note at the click point) and "@convert" (shape conversions) come from the menu state.
 			if (ids.StartsWith('@')) return state.ExtraItems(ids);
 			// A "#"-prefixed id that happens to be registered is shown as that single command, so

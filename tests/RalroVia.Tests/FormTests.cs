@@ -111,6 +111,22 @@ public class FormTests
     }
 
     [Fact]
+    public void ANumberAsTheEditorShowsItIsReadBackUnchanged()
+    {
+        var count = new FieldSpec { Format = FieldFormat.Number, Decimals = 0 };
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            foreach (var name in new[] { "de-DE", "en-US" })
+            {
+                CultureInfo.CurrentCulture = new CultureInfo(name);
+                Assert.Equal(("1234", null), FormFields.Normalize(count, FormFields.Display(count, "1234")));
+            }
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void CalculateFillsTheSumField()
     {
         var pdf = FormFields.Add(TestPdf.Make("x"),
@@ -202,6 +218,16 @@ public class FormTests
         using var doc = PdfiumDocument.Open(pdf);
         Assert.Equal(["FullName", "Agree", "Size"], PdfiumThread.Invoke(doc.Fields).Select(f => f.Name));
         Assert.Equal(3, PdfiumThread.Invoke(() => doc.Annotations(0)).Count);
+    }
+
+    [Fact]
+    public void FieldPropertiesOfARadioGroupKeepEachButtonsOnState()
+    {
+        var pdf = FormFields.SetValues(Form(), new Dictionary<string, string> { ["Answer"] = "No" }, true);
+        pdf = FormFields.Update(pdf, "Answer", Field(pdf, "Answer").Spec with { Tooltip = "Yes or no" });
+        Assert.Equal(["Yes", "No"], Field(pdf, "Answer").Widgets.Select(w => w.OnState));
+        using var doc = PdfiumDocument.Open(pdf);
+        Assert.Equal([false, true], PdfiumThread.Invoke(doc.Fields).Where(f => f.Name == "Answer").Select(f => f.Checked));
     }
 
     [Fact]

@@ -335,4 +335,16 @@ public class OpsTests
         Assert.Equal([("Inhalt", 0), ("Kapitel Bravo", 2)], PdfiumThread.Invoke(() => d.Bookmarks()).Select(m => (m.Title, m.PageIndex)));
         Assert.Equal(2, PdfiumThread.Invoke(() => d.Links(0)).Single().DestPage);
     }
+
+    [Fact]
+    public void AWebLinkBookmarkKeepsItsAddressThroughPaneEditsAndTheToc()
+    {
+        var pdf = Bookmarks.Write(Abc, [new() { Title = "Start", PageIndex = 0 }, new() { Title = "Web", Uri = "https://example.org/" }]);
+        var roots = TestPdf.Read(pdf, d => d.Bookmarks());
+        roots[0].Title = "Anfang";
+        pdf = Bookmarks.Write(pdf, roots);
+        Assert.Equal(("Web", -1, "https://example.org/"), TestPdf.Read(pdf, d => d.Bookmarks()).Select(m => (m.Title, m.PageIndex, m.Uri)).Last());
+        var toc = TestPdf.Read(Bookmarks.BuildToc(pdf, roots, "Inhalt"), d => d.Bookmarks());
+        Assert.Equal(("Web", -1, "https://example.org/"), toc.Select(m => (m.Title, m.PageIndex, m.Uri)).Last());
+    }
 }

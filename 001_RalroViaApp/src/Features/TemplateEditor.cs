@@ -357,7 +357,7 @@ public sealed class TemplateEditor
             // fires.
             _form.Children.Add(Ui.Button(L.T("tpl.item.add"), () => { AddItemRow(new("", "1", "C62", "", 19)); Changed(); }, false, "add-bookmark"));
 
-            if (_kind == TemplateKind.Order)
+            if (_kind == TemplateKind.Delivery)
             {
                 Check("showprices", L.T("tpl.showprices"), doc.ShowPrices);
             }

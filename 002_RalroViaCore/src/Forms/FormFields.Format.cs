@@ -18,13 +18,14 @@ public static partial class FormFields
     {
         var t = text.Trim();
         if (t.Length == 0) return ("", null);
+        var group = CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator;
         switch (spec.Format)
         {
             case FieldFormat.Number or FieldFormat.Money:
-                return ParseNumber(t.Replace(spec.Currency, "")) is { } n ? (Invariant(Math.Round(n, spec.Decimals)), null) : (text, "number");
+                return ParseNumber(t.Replace(spec.Currency, ""), group) is { } n ? (Invariant(Math.Round(n, spec.Decimals)), null) : (text, "number");
             case FieldFormat.Percent:
                 // Typed as a percentage ("15" or "15 %"), stored as the fraction 0.15.
-                return ParseNumber(t.Replace("%", "")) is { } p ? (Invariant(Math.Round(p / 100, spec.Decimals + 2)), null) : (text, "number");
+                return ParseNumber(t.Replace("%", ""), group) is { } p ? (Invariant(Math.Round(p / 100, spec.Decimals + 2)), null) : (text, "number");
             case FieldFormat.Date:
                 return ParseDate(spec, t) is { } d ? (d.ToString(NetDate(spec.DateFormat), CultureInfo.InvariantCulture), null) : (text, "date");
             case FieldFormat.Phone:
@@ -55,9 +56,10 @@ public static partial class FormFields
 
     /// <summary>
     /// A number typed either way: "1.234,56" and "1,234.56" alike; a lone comma is a decimal comma,
-    /// a lone dot a decimal point unless it appears more than once.
+    /// a lone dot a decimal point unless it appears more than once or is the given group separator
+    /// (typed input passes the culture's, so "1.234" as Display shows it in German is 1234).
     /// </summary>
-    static double? ParseNumber(string s)
+    static double? ParseNumber(string s, string group = "")
     {
         s = new string(s.Where(ch => !char.IsWhiteSpace(ch) && ch != '\'').ToArray());
         if (s.Length == 0) return null;
@@ -65,8 +67,8 @@ public static partial class FormFields
         if (comma >= 0 && dot >= 0)
             s = comma > dot ? s.Replace(".", "").Replace(',', '.') : s.Replace(",", "");
         else if (comma >= 0)
-            s = s.Count(ch => ch == ',') > 1 ? s.Replace(",", "") : s.Replace(',', '.');
-        else if (s.Count(ch => ch == '.') > 1)
+            s = s.Count(ch => ch == ',') > 1 || group == "," ? s.Replace(",", "") : s.Replace(',', '.');
+        else if (s.Count(ch => ch == '.') > 1 || group == ".")
             s = s.Replace(".", "");
         return ParseInvariant(s);
     }

@@ -282,7 +282,8 @@ public static partial class FormFields
         if (spec.DefaultValue.Length > 0) field.Elements["/DV"] = ValueItem(spec.Kind, spec.DefaultValue);
         else field.Elements.Remove("/DV");
         CalculationOrder(AcroForm(doc), field, spec.CalcOp.Length > 0);
-        foreach (var w in node.Widgets) WriteWidget(w, spec);
+        // A radio group's buttons keep their own on-states; the spec holds only the first one's.
+        foreach (var w in node.Widgets) WriteWidget(w, spec.Kind == FieldKind.RadioButton ? spec with { ExportValue = OnState(w) } : spec);
         var updated = Nodes(doc).First(n => n.Field == field);
         SetValue(doc, updated, spec.Value);
         Appear(doc, updated);
@@ -609,6 +610,8 @@ public static partial class FormFields
         {
             var text = string.Join("\n", BarcodeFields(node.Field).Select(n => nodes.FirstOrDefault(x => x.Name == n)).OfType<Node>()
                 .Select(x => Value(Inherited(x.Field, "/V"))));
+            // With every source empty there is nothing to encode, so no code is drawn.
+            if (text.All(c => c == '\n')) text = "";
             if (text == Value(Inherited(node.Field, "/V"))) continue;
             SetValue(doc, node, text);
             Appear(doc, node);

@@ -272,7 +272,16 @@ public static class Bookmarks
         int page = Math.Clamp(n.PageIndex, 0, doc.PageCount - 1);
         // An empty title is written as "-".
         var o = into.Add(n.Title.Length > 0 ? n.Title : "-", doc.Pages[page], n.Open);
-        if (n.Y is double y) { o.PageDestinationType = PdfSharp.Pdf.PdfPageDestinationType.Xyz; o.Top = y; }
+        // A web-link bookmark opens its URI instead of going to a page.
+        if (n.Uri.Length > 0)
+        {
+            var act = new PdfDictionary(doc);
+            act.Elements["/S"] = new PdfName("/URI");
+            act.Elements["/URI"] = new PdfString(n.Uri);
+            o.Elements["/A"] = act;
+            o.DestinationPage = null!;
+        }
+        else if (n.Y is double y) { o.PageDestinationType = PdfSharp.Pdf.PdfPageDestinationType.Xyz; o.Top = y; }
         foreach (var c in n.Children) Add(o.Outlines, c, doc);
     }
 

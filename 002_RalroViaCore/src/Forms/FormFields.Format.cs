@@ -56,8 +56,8 @@ public static partial class FormFields
 
     /// <summary>
     /// A number typed either way: "1.234,56" and "1,234.56" alike; a lone comma is a decimal comma,
-    /// a lone dot a decimal point unless it appears more than once or is the given group separator
-    /// (typed input passes the culture's, so "1.234" as Display shows it in German is 1234).
+    /// a lone dot a decimal point unless it appears more than once, or is the given group separator with
+    /// three digits after it (typed input passes the culture's, so "1.234" as Display shows it in German is 1234).
     /// </summary>
     static double? ParseNumber(string s, string group = "")
     {
@@ -67,8 +67,8 @@ public static partial class FormFields
         if (comma >= 0 && dot >= 0)
             s = comma > dot ? s.Replace(".", "").Replace(',', '.') : s.Replace(",", "");
         else if (comma >= 0)
-            s = s.Count(ch => ch == ',') > 1 || group == "," ? s.Replace(",", "") : s.Replace(',', '.');
-        else if (s.Count(ch => ch == '.') > 1 || group == ".")
+            s = s.Count(ch => ch == ',') > 1 || group == "," && s.Length - comma == 4 ? s.Replace(",", "") : s.Replace(',', '.');
+        else if (s.Count(ch => ch == '.') > 1 || group == "." && s.Length - dot == 4)
             s = s.Replace(".", "");
         return ParseInvariant(s);
     }

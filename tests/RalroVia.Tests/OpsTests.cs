@@ -119,7 +119,7 @@ public class OpsTests
         var g = Geometry(b, 0);
         Assert.Equal((50f, 600f, 350f, 800f), (g.Left, g.Bottom, g.Right, g.Top));
         Assert.Equal(842, Geometry(PageOps.Crop(b, [0], _ => null), 0).Height, 0);
-        // Margins follow the displayed page: on a page turned 90° the left margin trims the box's top.
+        // Margins follow the displayed page: on a page turned 90° the left margin trims the box's bottom.
         var turned = PageOps.CropMargins(PageOps.Rotate(Abc, [0], 90), [0], 100, 0, 0, 0);
         Assert.Equal(742, Geometry(turned, 0).BoxHeight, 0);
     }
@@ -157,6 +157,19 @@ public class OpsTests
         var g = Geometry(b, 0);
         Assert.Equal(595 + 40, g.Width, 0);
         Assert.Equal(842 + 60, g.Height, 0);
+    }
+
+    [Fact]
+    public void MarksCropAndMarginsFollowTheTurnedPageAsDisplayed()
+    {
+        var turned = PageOps.Rotate(Abc, [0], 90);
+        RectD Shown(byte[] pdf, string word) => Geometry(pdf, 0).ToDisplay(Assert.Single(TestPdf.Find(pdf, 0, word)));
+        var x = Shown(turned, "alpha").X;
+        Assert.Equal(x - 100, Shown(PageOps.CropMargins(turned, [0], 100, 0, 0, 0), "alpha").X, 1);
+        Assert.Equal(x + 50, Shown(PageOps.AddMargins(turned, [0], 50, 0, 0, 0), "alpha").X, 1);
+        // A header set top left shows top left, reading across the page.
+        var head = Shown(PageMarks.AddHeaderFooter(turned, [0], new HeaderFooterOptions { HeaderLeft = "Kopf" }), "Kopf");
+        Assert.True(head.X < 60 && head.Y < 40 && head.W > head.H);
     }
 
     [Fact]
@@ -252,38 +265,45 @@ public class OpsTests
     public void NupFillsRowsOrColumnsOnTheSheetGrid()
     {
         var pages = Enumerable.Range(0, 5).ToList();
-        var across = Imposition.Sheets(pages, SheetLayout.Nup, 4, false, true, false, BookletSides.LeftToRight);
+        var across = Imposition.Sheets(pages, SheetLayout.Nup, 4, false, 0, false, BookletSides.LeftToRight);
         Assert.Equal(2, across.Count);
         Assert.Equal((2, 2), (across[0].Cols, across[0].Rows));
         Assert.Equal([0, 1, 2, 3], across[0].Cells);
         Assert.Equal([4, -1, -1, -1], across[1].Cells);
-        var down = Imposition.Sheets(pages, SheetLayout.Nup, 6, false, false, false, BookletSides.LeftToRight);
+        var down = Imposition.Sheets(pages, SheetLayout.Nup, 6, false, 2, false, BookletSides.LeftToRight);
         // Portrait: 2 columns by 3 rows, filled column by column.
         var s = Assert.Single(down);
         Assert.Equal((2, 3), (s.Cols, s.Rows));
         Assert.Equal([0, 3, 1, 4, 2, -1], s.Cells);
         // Landscape: 3 columns by 2 rows.
-        var wide = Imposition.Sheets(pages, SheetLayout.Nup, 6, true, true, false, default)[0];
+        var wide = Imposition.Sheets(pages, SheetLayout.Nup, 6, true, 0, false, default)[0];
         Assert.Equal((3, 2), (wide.Cols, wide.Rows));
+    }
+
+    [Fact]
+    public void NupPlacesThePagesInEachOfTheThreeOrders()
+    {
+        int[] Cells(int order) => Imposition.Sheets([0, 1, 2, 3], SheetLayout.Nup, 4, false, order, false, default)[0].Cells;
+        Assert.Equal([[0, 1, 2, 3], [1, 0, 3, 2], [0, 2, 1, 3]], new[] { 0, 1, 2 }.Select(Cells));
     }
 
     [Fact]
     public void BookletFoldsThePagesIntoSheetOrder()
     {
         var pages = Enumerable.Range(10, 6).ToList(); // six pages pad to eight
-        var sheets = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, true, false, BookletSides.LeftToRight);
+        var sheets = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, 0, false, BookletSides.LeftToRight);
         Assert.Equal([[-1, 10], [11, -1], [15, 12], [13, 14]], sheets.Select(x => x.Cells));
         Assert.All(sheets, x => Assert.Equal((2, 1), (x.Cols, x.Rows)));
-        var rtl = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, true, false, BookletSides.RightToLeft);
+        var rtl = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, 0, false, BookletSides.RightToLeft);
         Assert.Equal([10, -1], rtl[0].Cells);
-        var oneSided = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, true, false, BookletSides.OneSided);
+        var oneSided = Imposition.Sheets(pages, SheetLayout.Booklet, 2, true, 0, false, BookletSides.OneSided);
         Assert.Equal([[-1, 10], [15, 12], [11, -1], [13, 14]], oneSided.Select(x => x.Cells));
     }
 
     [Fact]
     public void PerSheetPrintsOnePageASheetInReverseWhenAsked()
     {
-        var sheets = Imposition.Sheets([3, 4, 5], SheetLayout.PerSheet, 2, false, true, true, default);
+        var sheets = Imposition.Sheets([3, 4, 5], SheetLayout.PerSheet, 2, false, 0, true, default);
         Assert.Equal([[5], [4], [3]], sheets.Select(x => x.Cells));
     }
 

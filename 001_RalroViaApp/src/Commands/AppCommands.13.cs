@@ -315,7 +315,7 @@ public sealed partial class AppCommands
                     {
                         "hr" => o with { HeaderLeft = "", HeaderCenter = "", HeaderRight = o.BatesToken, FooterRight = "", FooterCenter = "" },
                         "fc" => o with { FooterLeft = "", FooterRight = "", FooterCenter = o.BatesToken },
-                        _ => o
+                        _ => o with { FooterRight = o.BatesToken }
                     };
                 int pageCount;
                 // The page count is read from a separately opened copy and disposed at once; the

@@ -231,7 +231,7 @@ public sealed class PrintDialog
     }
     var source = Pages();
     var perSheet = int.Parse(_perSheet.SelectedItem as string ?? "2");
-    var sheets = Imposition.Sheets(source, layout, perSheet, landscape, _order.SelectedIndex == 0,
+    var sheets = Imposition.Sheets(source, layout, perSheet, landscape, _order.SelectedIndex,
       _reverse.IsChecked == true, (BookletSides)Math.Max(0, _bookletSides.SelectedIndex));
     var job = new PrintJob
     {

@@ -9,10 +9,10 @@ public enum BookletSides { OneSided, LeftToRight, RightToLeft }
 /// <summary>Places page indexes on printed sheets; a cell of -1 stays blank.</summary>
 public static class Imposition
 {
-    /// <param name="acrossFirst">N-up: fill each row from left to right first; otherwise each column top-down.</param>
+    /// <param name="order">N-up: 0 fills each row from left to right first, 1 each row from right to left, 2 each column top-down.</param>
     /// <param name="reverse">Print the sheets in reverse order.</param>
     public static List<Sheet> Sheets(IReadOnlyList<int> pages, SheetLayout layout, int perSheet, bool landscape,
-        bool acrossFirst, bool reverse, BookletSides sides)
+        int order, bool reverse, BookletSides sides)
     {
         var sheets = new List<Sheet>();
         switch (layout)
@@ -29,7 +29,7 @@ public static class Imposition
                 {
                     var cells = Enumerable.Repeat(-1, cols * rows).ToArray();
                     for (var k = 0; k < n && at + k < pages.Count; k++)
-                        cells[acrossFirst ? k : k % rows * cols + k / rows] = pages[at + k];
+                        cells[order switch { 1 => k / cols * cols + cols - 1 - k % cols, 2 => k % rows * cols + k / rows, _ => k }] = pages[at + k];
                     sheets.Add(new Sheet(cells, cols, rows));
                 }
                 break;

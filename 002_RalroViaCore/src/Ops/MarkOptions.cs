@@ -45,8 +45,7 @@ public sealed record HeaderFooterOptions
     public string HeaderRight { get; init; } = "";
     public string FooterLeft { get; init; } = "";
     public string FooterCenter { get; init; } = "";
-    /// <summary>Holds the Bates number unless set otherwise, so plain Bates options print it bottom right.</summary>
-    public string FooterRight { get; init; } = "{Bates}";
+    public string FooterRight { get; init; } = "";
     /// <summary>Distances from the page edges in points.</summary>
     public double MarginTop { get; init; } = 28.35;
     public double MarginBottom { get; init; } = 28.35;

@@ -78,9 +78,9 @@ public static class PageMarks
         {
             // For a quarter turn the width and height swap. A 612x792 media box rotated 90 is
             // drawn as a 792x612 upright space.
-            case 1: g.TranslateTransform(w, 0); g.RotateTransform(90); return (h, w);
+            case 1: g.TranslateTransform(0, h); g.RotateTransform(-90); return (h, w);
             case 2: g.TranslateTransform(w, h); g.RotateTransform(180); return (w, h);
-            case 3: g.TranslateTransform(0, h); g.RotateTransform(-90); return (h, w);
+            case 3: g.TranslateTransform(w, 0); g.RotateTransform(90); return (h, w);
             default: return (w, h);
         }
     }

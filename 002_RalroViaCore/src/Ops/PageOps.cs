@@ -227,9 +227,9 @@ public static class PageOps
             // them back into the unrotated box frame first.
             var (w, s, e, n) = g.Rotation switch
             {
-                1 => (bottom, right, top, left),
+                1 => (top, left, bottom, right),
                 2 => (right, top, left, bottom),
-                3 => (top, left, bottom, right),
+                3 => (bottom, right, top, left),
                 _ => (left, bottom, right, top),
             };
             var box = new RectD(g.Left + w, g.Bottom + s,
@@ -300,9 +300,9 @@ public static class PageOps
                 // Margins follow the displayed orientation, not the stored frame.
                 var (l, b, r, t) = (p.Rotate / 90 & 3) switch
                 {
-                    1 => (bottom, right, top, left),
+                    1 => (top, left, bottom, right),
                     2 => (right, top, left, bottom),
-                    3 => (top, left, bottom, right),
+                    3 => (bottom, right, top, left),
                     _ => (left, bottom, right, top),
                 };
                 var m = p.MediaBox;

@@ -134,6 +134,14 @@ public class AnnotationTests
     }
 
     [Fact]
+    public void SetContentsRedrawsATextBox()
+    {
+        var box = new AnnotSpec { Subtype = AnnotSubtype.FreeText, Page = 0, Rect = new RectD(100, 400, 200, 40), Contents = "Box text", FontSize = 14 };
+        var pdf = AnnotWriter.SetContents(AnnotWriter.Add(TestPdf.Make("x"), [box]), 0, 0, "New text");
+        Assert.Equal(Render(AnnotWriter.Add(TestPdf.Make("x"), [box with { Contents = "New text" }])).Pixels, Render(pdf).Pixels);
+    }
+
+    [Fact]
     public void SetFlagSetsAndClearsOnlyThatBit()
     {
         const int locked = 128;
@@ -286,10 +294,11 @@ public class AnnotationTests
     public void MeasurementKeepsItsScaleAndLabel()
     {
         var scale = new MeasureScale(1, "mm", 100, "mm", 1);
-        var spec = new AnnotSpec { Subtype = AnnotSubtype.PolyLine, Page = 0, Vertices = [new(100, 100), new(200, 100), new(200, 200)], Intent = "PolyLineDimension", MeasureLabel = "7.055,6 mm", Scale = scale, FontSize = 10 };
+        var spec = new AnnotSpec { Subtype = AnnotSubtype.PolyLine, Page = 0, Vertices = [new(100, 100), new(200, 100), new(200, 200)], Intent = "PolyLineDimension", MeasureLabel = "7.055,6 mm", Contents = "7.055,6 mm", Scale = scale, FontSize = 10 };
         var pdf = AnnotWriter.Add(TestPdf.Make("x"), [spec]);
         var a = Assert.Single(Annots(pdf));
-        Assert.Equal((AnnotSubtype.PolyLine, "PolyLineDimension", 3), (a.Subtype, a.Intent, a.Vertices.Count));
+        // The measurement CSV takes the value from the comment's text.
+        Assert.Equal((AnnotSubtype.PolyLine, "PolyLineDimension", 3, spec.MeasureLabel), (a.Subtype, a.Intent, a.Vertices.Count, a.Contents));
         var back = Spec(pdf, 0);
         Assert.Equal(scale, back.Scale);
         Assert.Equal(spec.MeasureLabel, back.MeasureLabel);

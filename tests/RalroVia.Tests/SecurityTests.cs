@@ -83,6 +83,28 @@ public class SecurityTests
         Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, 72, 75, (int)hit.Rects[0].X - 2, 105) > 0.05);
     }
 
+    [Fact]
+    public void RedactionMarkOverTwoLinesBlacksOutOnlyItsQuads()
+    {
+        var input = TestPdf.Draw(g =>
+        {
+            var font = new PdfSharp.Drawing.XFont("Arial", 24);
+            foreach (var (t, x, y) in new[] { ("Name:", 72, 100), ("Erika Muster", 180, 100), ("Konto", 72, 140), ("DE89", 180, 140) })
+                g.DrawString(t, font, PdfSharp.Drawing.XBrushes.Black, x, y);
+        });
+        // The mark as the redact tool makes it: the end of the first line and the start of the next.
+        var quads = TestPdf.Find(input, 0, "Erika Muster").Concat(TestPdf.Find(input, 0, "Konto")).ToList();
+        var marked = AnnotWriter.Add(input, [new AnnotSpec { Subtype = AnnotSubtype.Redact, Page = 0, Quads = quads, Rect = quads[0].Union(quads[1]) }]);
+        using var src = PdfLow.Open(marked, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        var (output, report) = Redaction.Apply(marked, [new RedactionArea(0, AnnotWriter.Read(PdfLow.AnnotAt(src.Pages[0], 0)!, 0, 0)!.Quads, Rgb.Black)]);
+        Assert.True(report.Clean);
+        var text = TestPdf.Texts(output)[0];
+        Assert.Contains("Name:", text);
+        Assert.Contains("DE89", text);
+        Assert.DoesNotContain("Muster", text);
+        Assert.DoesNotContain("Konto", text);
+    }
+
     /// <summary>A page with metadata, an XMP stream, JavaScript (open action and name tree) and an attachment.</summary>
     static byte[] Loaded() => PdfLow.Edit(TestPdf.Make("public text"), doc =>
     {

@@ -28,7 +28,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     private void RegisterObjects()
     {
         Tool("tool.edittext", "edit-text", () => new EditTextTool(this), null, true, false, () => CanModify);
-        Tool("tool.editobjects", "edit-objects", () => new EditObjectsTool(this), null, true, false, () => CanModify);
+        Tool("tool.editobjects", "edit-objects", () => new EditObjectsTool(this, _editFilter), null, true, false, () => CanModify);
         Tool("add.text", "add-text", () => new EditTextTool(this), null, true, false, () => CanModify);
         Tool("add.image", "add-image", () => new RectTool("add-image", (v, page, rect, _) => AddImageAt(v, page, rect), true), null, true, false, () => CanModify);
         Tool("add.rect", "rectangle", () => new RectTool("add-rect", (v, page, rect, _) => AddShapeAt(v, page, rect, PageEditor.Shape.Rectangle), true), null, true, false, () => CanModify);

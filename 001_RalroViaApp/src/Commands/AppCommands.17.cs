@@ -60,8 +60,11 @@ public sealed partial class AppCommands :
             return;
         }
         var overlay = form.S("overlay");
+        // PDFium reports no attachment points for Redact marks: their /QuadPoints are read from the file.
+        using var src = RalroVia.Core.Engine.PdfLow.Open(tab.Session.Bytes, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
         var areas = marks.Select(m => new RedactionArea(m.Page,
-            m.Quads.Count > 0 ? m.Quads : [m.Rect],
+            RalroVia.Core.Engine.PdfLow.AnnotAt(src.Pages[m.Page], m.Index) is { } d
+                && RalroVia.Core.Annotations.AnnotWriter.Read(d, m.Page, src.Pages[m.Page].Rotate / 90 & 3) is { Quads.Count: > 0 } s ? s.Quads : [m.Rect],
             // Fülldeckung aus der Markierung – die einzige per Dialog eingestellte Farbe (§17.3).
             m.InteriorColor == 0 ? Rgb.Black
                 : new Rgb(((m.InteriorColor >> 16) & 0xFF) / 255.0,

@@ -10,12 +10,12 @@ namespace RalroVia.App.Commands;
 public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHost, IObjectHost
 {
     /// <summary>
-    /// Renders the given PDF-space region of one page at 150 dpi and places it on the clipboard as
-    /// a PNG bitmap.
+    /// Renders the given PDF-space region of one page at the set resolution (SnapshotDpi) and places
+    /// it on the clipboard as a PNG bitmap.
     /// </summary>
     private async Task SnapshotAsync(DocumentView v, RectD pdf, int page)
     {
-        const int dpi = 150;
+        int dpi = Settings.Current.SnapshotDpi;
         var m = v.Map(page);
         var view = m.ToView(pdf);
         // PDF units are 1/72 inch, so 150 dpi gives a factor of about 2.083; a 72-point wide

@@ -79,11 +79,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         {
             List<(string, RalroVia.Core.Content.Rgb)> palette =
             [
-                ("Highlight", RalroVia.Core.Content.DefaultAppearance.Highlight),
-                ("Underline", RalroVia.Core.Content.DefaultAppearance.Markup),
-                ("StrikeOut", RalroVia.Core.Content.DefaultAppearance.Markup),
-                ("Squiggly", RalroVia.Core.Content.DefaultAppearance.Markup),
-                ("Squiggly", RalroVia.Core.Content.DefaultAppearance.Markup)
+                ("tool.highlight", RalroVia.Core.Content.DefaultAppearance.Highlight),
+                ("tool.underline", RalroVia.Core.Content.DefaultAppearance.Markup),
+                ("tool.strikeout", RalroVia.Core.Content.DefaultAppearance.Markup),
+                ("tool.squiggly", RalroVia.Core.Content.DefaultAppearance.Markup),
+                ("tool.squiggly", RalroVia.Core.Content.DefaultAppearance.Markup)
             ];
             foreach ((string tool, RalroVia.Core.Content.Rgb c) in palette)
             {
@@ -92,7 +92,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 CommentStyles.Save(tool, Hex(c), true, RalroVia.Core.Content.DefaultAppearance.LineWidth(tool), 0);
             }
             // Underline must not be filled or tinted.
-            CommentStyles.Save("Underline", Hex(RalroVia.Core.Content.DefaultAppearance.Markup), false, 1, 0);
+            CommentStyles.Save("tool.underline", Hex(RalroVia.Core.Content.DefaultAppearance.Markup), false, 1, 0);
             // The form is reloaded from the store so the dialog reflects the reset values; here a
             // zero width is shown as stored, without the default-width substitution that Fill
             // applies.

@@ -498,7 +498,7 @@ public sealed class DocumentView : UserControl
     public void FollowLink(LinkInfo link)
     {
         if (link.DestPage >= 0) GoToPage(link.DestPage, link.DestY);
-        else if (Uri.TryCreate(link.Uri, UriKind.Absolute, out var uri)) _ = Launcher.LaunchUriAsync(uri);
+        else if (Uri.TryCreate(link.Uri, UriKind.Absolute, out _)) _ = App.Main.Cmds.OpenLinkAsync(link.Uri);
     }
 
     // ───────────────────────────── comments and links ─────────────────────────────

@@ -3,12 +3,13 @@ namespace RalroVia.App.View;
 public sealed class EditObjectsTool : ViewTool
 {
     IObjectHost _host;
+    string _filter;
     (int P, Core.Editing.PageObject O)? _sel;
 
     Microsoft.UI.Xaml.Shapes.Rectangle? _frame, _handle, _ghost;
     Windows.Foundation.Point _start;
     bool _resizing, _dragging;
-    public EditObjectsTool(IObjectHost host) => _host = host;
+    public EditObjectsTool(IObjectHost host, string filter) => (_host, _filter) = (host, filter);
     public override string Id => "edit-objects";
     public override Microsoft.UI.Input.InputSystemCursorShape Cursor => _cursor;
     Microsoft.UI.Input.InputSystemCursorShape _cursor = Microsoft.UI.Input.InputSystemCursorShape.Arrow;
@@ -75,7 +76,8 @@ public sealed class EditObjectsTool : ViewTool
     async System.Threading.Tasks.Task SelectAt(PagePointer p)
     {
         var list = await _host.ObjectsOf(View, p.Page);
-        var hit = Core.Editing.PageEditor.HitTest(list, p.Pdf.X, p.Pdf.Y, 1.5);
+        // The object-edit filter (editobj.images, editobj.shapes) leaves only objects of its kind to pick.
+        var hit = Core.Editing.PageEditor.HitTest(list!.Where(o => _filter switch { "images" => o.Kind == Core.Editing.PageObjectKind.Image, "shapes" => o.Kind == Core.Editing.PageObjectKind.Path, _ => true }).ToList(), p.Pdf.X, p.Pdf.Y, 1.5);
         _sel = hit is null ? null : (p.Page, hit);
         ShowFrame();
         if (hit is not null)

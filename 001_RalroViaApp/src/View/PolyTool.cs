@@ -149,6 +149,7 @@ public sealed class PolyTool(string id, IAnnotHost host, bool closed, bool cloud
             {
                 Intent = _measure == "area" ? "PolygonDimension" : "PolyLineDimension",
                 MeasureLabel = Label(),
+                Contents = Label(),
                 Scale = scale,
                 Subject = L.T(_measure == "area" ? "cmd.tool.area" : "cmd.tool.perimeter"),
             };

@@ -79,10 +79,12 @@ public static class AnnotWriter
         });
     });
 
-    public static byte[] SetContents(byte[] pdf, int page, int index, string text) => Each(pdf, [(page, index)], (doc, d, _, _) =>
+    public static byte[] SetContents(byte[] pdf, int page, int index, string text) => Each(pdf, [(page, index)], (doc, d, _, turns) =>
     {
         d.Elements["/Contents"] = PdfLow.Text(text);
         d.Elements["/M"] = new PdfString(PdfLow.Date(DateTimeOffset.Now));
+        // A text box draws its contents, so its appearance is drawn again with the new text.
+        if (Read(d, page, turns) is { Subtype: AnnotSubtype.FreeText } s) Write(d, s);
     });
 
     /// <summary>Adds a reply (a /Text annotation with /IRT) to an annotation. A reply carrying a
@@ -279,7 +281,8 @@ public static class AnnotWriter
                 else dest.Elements.Add(new PdfName("/Fit"));
                 e["/Dest"] = dest;
             }
-            return;
+            // A visible link gets its border drawn; an invisible one has no appearance.
+            if (!s.BorderVisible) return;
         }
         e["/AP"] = keep ?? Appearance(doc, s, rect);
     }
@@ -457,7 +460,7 @@ public static class AnnotWriter
                     c.Op(sb + " S");
                 }
                 break;
-            case AnnotSubtype.Square:
+            case AnnotSubtype.Square or AnnotSubtype.Link:
                 if (s.Cloudy) c.Op(CloudPath([new(bw / 2 + Cloud(bw), bw / 2 + Cloud(bw)), new(w - bw / 2 - Cloud(bw), bw / 2 + Cloud(bw)), new(w - bw / 2 - Cloud(bw), h - bw / 2 - Cloud(bw)), new(bw / 2 + Cloud(bw), h - bw / 2 - Cloud(bw))], Cloud(bw)) + " " + paint);
                 else c.Op($"{N(bw / 2)} {N(bw / 2)} {N(w - bw)} {N(h - bw)} re {paint}");
                 break;

@@ -155,6 +155,35 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task OwnerOpenOrUnlockKeepsTheFilesOpenPasswordAndPermissions()
+    {
+        // Open password, owner password; low-resolution printing and form filling only.
+        var file = PdfSecurity.Encrypt(TestPdf.Make("x"), new("open-1", "owner-2", Print: true, PrintHighRes: false,
+            ModifyContent: false, ExtractText: false, ModifyAnnotations: false, FillForms: true, Assemble: false, ExtractForAccessibility: false));
+        uint own;
+        using (var user = PdfSession.Open(file, "open-1")) own = user.Security.Permissions;
+
+        // Opened with the owner password: editable, but the open password is unknown, so saving asks for it.
+        using (var owner = PdfSession.Open(file, "owner-2"))
+        {
+            Assert.False(owner.ReadOnly);
+            Assert.True(owner.ProtectionNeedsPasswords);
+            Assert.Equal(own, owner.Security.FilePermissions);
+        }
+
+        // Opened with the open password, unlocked as UnlockOwner does, edited and saved.
+        using var s = PdfSession.Open(file, "open-1");
+        s.Security.OwnerPassword = "owner-2";
+        s.Security.Permissions = uint.MaxValue;
+        Assert.True(await s.ApplyAsync("rotate", Rotate(0, 90), null));
+        var saved = s.BytesForSaving();
+        Assert.Throws<PdfPasswordException>(() => PdfiumDocument.Open(saved));
+        using var again = PdfSession.Open(saved, "open-1");
+        Assert.Equal(own, again.Security.Permissions);
+        Assert.True(again.ReadOnly);
+    }
+
+    [Fact]
     public void DocInfoRoundTrips()
     {
         var info = new DocInfo { Title = "Angebot Nr. 7", Author = "Jörg Müller", Subject = "Dächer", Keywords = "pdf, test" };

@@ -112,13 +112,17 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             await Reselect(view, new List<(int, int)> { (a.Page, a.Index) });
     }
 
-    /// <summary>A second tab with the same bytes, name and unsaved state.</summary>
+    /// <summary>A second tab with the same bytes, name, unsaved state and protection.</summary>
     private async Task DuplicateTab()
     {
         if (Tab is not { } tab) return;
         // The copy gets the current bytes, including unsaved edits, and keeps the dirty state, so
         // closing it still prompts to save.
-        await _w.OpenBytesAsync(tab.Session.Bytes, display: tab.Session.DisplayName, dirty: tab.Session.Dirty);
+        if (await _w.OpenBytesAsync(tab.Session.Bytes, display: tab.Session.DisplayName, dirty: tab.Session.Dirty) is not { } copy) return;
+        var (s, c) = (tab.Session.Security, copy.Session.Security);
+        (c.Encrypted, c.UserPasswordRequired, c.UserPassword, c.OwnerPassword, c.Permissions, c.FilePermissions, c.Changed, c.NewOptions) =
+            (s.Encrypted, s.UserPasswordRequired, s.UserPassword, s.OwnerPassword, s.Permissions, s.FilePermissions, s.Changed, s.NewOptions);
+        _w.RefreshState();
     }
 
     /// <summary>Moves the file into a chosen folder under the same name.</summary>
@@ -150,7 +154,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             else
             {
                 File.Move(old, target);
-                tab.Session.SaveTo(target);
+                tab.Session.FilePath = target;
+                tab.Session.DisplayName = Path.GetFileName(target);
             }
             tab.UpdateHeader();
             _w.Toast(L.F("doc.moved", dir), severity: InfoBarSeverity.Success);

@@ -93,6 +93,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         copy.Security.UserPassword = s.Security.UserPassword;
         copy.Security.UserPasswordRequired = s.Security.UserPasswordRequired;
         copy.Security.Permissions = s.Security.Permissions;
+        copy.Security.FilePermissions = s.Security.FilePermissions;
         var result = copy.BytesForSaving();
         copy.Dispose();
         return result;
@@ -352,7 +353,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Add("file.closeall", "close", () => _w.CloseAll(), onlyInContext: true);
         Add("file.reopen", "recent", () => _w.ReopenClosed(), "Ctrl+Shift+W", needsDoc: false);
         Add("file.settings", "settings", () => Preferences(), "Ctrl+K", needsDoc: false);
-        Add("file.exit", "exit", () => _w.Close(), "Ctrl+Q", needsDoc: false);
+        Add("file.exit", "exit", () => _w.Quit(), "Ctrl+Q", needsDoc: false);
 
         Add("file.opensession", "sessions", () => OpenSessionFile(), scope: KeyScope.Document, needsDoc: false);
         Add("file.savesession", "sessions", () => SaveSessionFile(), scope: KeyScope.Document);

@@ -38,7 +38,7 @@ public sealed class TabManager
             Background = Theme.Brush("DocTabBg"),
         };
         View.AddTabButtonClick += (_, _) => _ = _w.Commands.Execute("file.open");
-        View.TabCloseRequested += async (_, e) => { if (e.Tab.Tag is DocTab t) await _w.CloseTab(t, false); };
+        View.TabCloseRequested += async (_, e) => { if (e.Tab.Tag is DocTab t) await _w.CloseTab(t, true); };
         View.SelectionChanged += (_, _) => ActiveChanged?.Invoke();
         // A tab dragged to another place in the strip moves in Docs too, so "next tab" follows the strip.
         View.TabItemsChanged += (_, _) =>
@@ -78,10 +78,10 @@ public sealed class TabManager
         Select(Docs[((i + delta) % Docs.Count + Docs.Count) % Docs.Count]);
     }
 
-    /// <summary>Takes the tab off the strip; its file is remembered for <see cref="PopClosed"/>.</summary>
-    public void Remove(DocTab tab)
+    /// <summary>Takes the tab off the strip; with <paramref name="remember"/> its file is remembered for <see cref="PopClosed"/>.</summary>
+    public void Remove(DocTab tab, bool remember)
     {
-        if (tab.Session.FilePath is { } p && RoleOf(tab) == TabRole.Document) _closed.Push(p);
+        if (remember && tab.Session.FilePath is { } p && RoleOf(tab) == TabRole.Document) _closed.Push(p);
         _roles.Remove(tab);
         Docs.Remove(tab);
         View.TabItems.Remove(tab.Item);

@@ -27,7 +27,7 @@ public sealed class PdfSession : IDisposable
     public static PdfSession Open(byte[] bytes, string? password = null)
     {
         var doc = PdfiumDocument.Open(bytes, password);
-        var (revision, permissions) = PdfiumThread.Invoke(() => (doc.SecurityRevision, doc.Permissions));
+        var (revision, permissions, filePermissions) = PdfiumThread.Invoke(() => (doc.SecurityRevision, doc.Permissions, doc.UserPermissions));
         if (revision <= 0) return new PdfSession(bytes, doc);
         var plain = PdfiumThread.Invoke(() => doc.Save(false, true));
         bool userRequired = password != null && PdfiumDocument.NeedsPassword(bytes);
@@ -35,10 +35,12 @@ public sealed class PdfSession : IDisposable
         var s = session.Security;
         s.Encrypted = true;
         s.Permissions = permissions;
+        s.FilePermissions = filePermissions;
         s.UserPasswordRequired = userRequired;
-        s.UserPassword = userRequired ? password : null;
         // PDFium grants every permission only to the owner password (or to a user password that
-        // allows everything, where keeping it as both does no harm).
+        // allows everything, where keeping it as both does no harm); a password that grants more
+        // than the file's own permissions is the owner password, so the open password stays unknown.
+        s.UserPassword = userRequired && permissions == filePermissions ? password : null;
         s.OwnerPassword = permissions == uint.MaxValue ? password : null;
         return session;
     }
@@ -82,12 +84,12 @@ public sealed class PdfSession : IDisposable
     public bool CanRedo => _redo.Count > 0;
 
     /// <summary>
-    /// The document is encrypted, nothing new is staged, and neither of its passwords is known, so
-    /// its protection cannot be written again.
+    /// The document is encrypted, nothing new is staged, and neither of its passwords is known (or
+    /// its open password is needed and not known), so its protection cannot be written again.
     /// </summary>
     public bool ProtectionNeedsPasswords =>
-        Security.Encrypted && !Security.Changed
-        && string.IsNullOrEmpty(Security.OwnerPassword) && string.IsNullOrEmpty(Security.UserPassword);
+        Security.Encrypted && !Security.Changed && string.IsNullOrEmpty(Security.UserPassword)
+        && (Security.UserPasswordRequired || string.IsNullOrEmpty(Security.OwnerPassword));
 
     /// <summary>Raised after an edit, undo or redo with what it changed.</summary>
     public event Action<ChangeInfo>? Changed;
@@ -169,7 +171,7 @@ public sealed class PdfSession : IDisposable
         var s = Security;
         if (s.Changed) return s.NewOptions is null ? Bytes : PdfSecurity.Encrypt(Bytes, s.NewOptions);
         if (!s.Encrypted) return Bytes;
-        var p = s.Permissions;
+        var p = s.FilePermissions;
         // PDF numbers the permission bits from 1: print 3, modify 4, copy 5, annotate 6, fill forms 9,
         // accessibility 10, assemble 11, high-quality print 12.
         bool Bit(int n) => (p & (1u << (n - 1))) != 0;

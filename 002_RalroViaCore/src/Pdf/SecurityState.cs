@@ -20,6 +20,9 @@ public sealed class SecurityState
     /// <summary>PDF /P permission flags; all bits set by default.</summary>
     public uint Permissions { get; set; } = 0xFFFFFFFF;
 
+    /// <summary>The file's own /P permission flags, written again on save; unlocking widens only <see cref="Permissions"/>.</summary>
+    public uint FilePermissions { get; set; } = 0xFFFFFFFF;
+
     /// <summary>True once the protection was changed.</summary>
     public bool Changed { get; set; }
 

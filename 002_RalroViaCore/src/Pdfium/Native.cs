@@ -87,6 +87,7 @@ internal static class Native
     /// </summary>
     [DllImport(Dll)] public static extern int FPDF_GetPageSizeByIndexF(nint doc, int index, out FsSizeF size);
     [DllImport(Dll)] public static extern uint FPDF_GetDocPermissions(nint doc);
+    [DllImport(Dll)] public static extern uint FPDF_GetDocUserPermissions(nint doc);
     [DllImport(Dll)] public static extern int FPDF_GetSecurityHandlerRevision(nint doc);
     [DllImport(Dll)] public static extern int FPDF_GetFileVersion(nint doc, out int version);
     /// <summary>

@@ -338,6 +338,8 @@ public sealed class PdfiumDocument : IDisposable
     /// The two lowest permission bits are always set in the returned value.
     /// </summary>
     public uint Permissions => Native.FPDF_GetDocPermissions(_doc) | 3;
+    /// <summary>The file's own /P, whichever password opened it; the two lowest bits set as above.</summary>
+    public uint UserPermissions => Native.FPDF_GetDocUserPermissions(_doc) | 3;
     public int FormType => Native.FPDF_GetFormType(_doc);
     public int SecurityRevision => Native.FPDF_GetSecurityHandlerRevision(_doc);
     public int FileVersion => Native.FPDF_GetFileVersion(_doc, out int v) == 0 ? 0 : v;

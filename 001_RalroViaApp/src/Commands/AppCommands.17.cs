@@ -60,11 +60,16 @@ public sealed partial class AppCommands :
             return;
         }
         var overlay = form.S("overlay");
-        // PDFium reports no attachment points for Redact marks: their /QuadPoints are read from the file.
-        using var src = RalroVia.Core.Engine.PdfLow.Open(tab.Session.Bytes, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
-        var areas = marks.Select(m => new RedactionArea(m.Page,
-            RalroVia.Core.Engine.PdfLow.AnnotAt(src.Pages[m.Page], m.Index) is { } d
-                && RalroVia.Core.Annotations.AnnotWriter.Read(d, m.Page, src.Pages[m.Page].Rotate / 90 & 3) is { Quads.Count: > 0 } s ? s.Quads : [m.Rect],
+        // PDFium reports no attachment points for Redact marks: their /QuadPoints are read from the
+        // session bytes off the UI thread, as the annotation copy does.
+        var quads = await Task.Run(() =>
+        {
+            using var src = RalroVia.Core.Engine.PdfLow.Open(tab.Session.Bytes, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+            return marks.Select(m => RalroVia.Core.Engine.PdfLow.AnnotAt(src.Pages[m.Page], m.Index) is { } d
+                && RalroVia.Core.Annotations.AnnotWriter.Read(d, m.Page, src.Pages[m.Page].Rotate / 90 & 3) is { Quads.Count: > 0 } s ? s.Quads : [m.Rect]).ToList();
+        });
+        var areas = marks.Select((m, i) => new RedactionArea(m.Page,
+            quads[i],
             // Fülldeckung aus der Markierung – die einzige per Dialog eingestellte Farbe (§17.3).
             m.InteriorColor == 0 ? Rgb.Black
                 : new Rgb(((m.InteriorColor >> 16) & 0xFF) / 255.0,

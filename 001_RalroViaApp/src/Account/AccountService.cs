@@ -141,9 +141,14 @@ public sealed partial class AccountService
     {
         var c = new HttpRequestMessage(r.Method, r.RequestUri);
         foreach (var h in r.Headers) c.Headers.TryAddWithoutValidation(h.Key, h.Value);
-        // Only StringContent bodies are copied, so a retried PUT with ByteArrayContent (signature
-        // upload, share upload) goes out with no body.
+        // StringContent bodies are copied as JSON; other bodies (signature upload, share upload)
+        // are copied as bytes with their content type.
         if (r.Content is StringContent sc) c.Content = new StringContent(sc.ReadAsStringAsync().Result, Encoding.UTF8, "application/json");
+        else if (r.Content is not null)
+        {
+            c.Content = new ByteArrayContent(r.Content.ReadAsByteArrayAsync().Result);
+            c.Content.Headers.ContentType = r.Content.Headers.ContentType;
+        }
         return c;
     }
 
@@ -375,7 +380,7 @@ public sealed partial class AccountService
         var msgs = (r?["messages"] as JsonArray ?? [])
             .OfType<JsonObject>()
             .Select(m => new InboxMessage(
-                (string?)m["id"] ?? m["id"]?.ToString() ?? "",
+                m["id"]?.ToString() ?? "",
                 (string?)m["title"] ?? "", (string?)m["body"] ?? "",
                 (string?)m["cta"]?["label"], (string?)m["cta"]?["url"],
                 Time(m["at"]), (bool?)m["read"] == true, (bool?)m["banner"] == true))

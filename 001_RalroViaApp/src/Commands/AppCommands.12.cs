@@ -129,7 +129,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             else
             {
                 var path = await Dialogs.SaveFile(baseName + " (" + RangeText(pages) + ").pdf", "PDF", ".pdf");
-                if (path != null) await File.WriteAllBytesAsync(path, data);
+                if (path == null) return; await File.WriteAllBytesAsync(path, data);
             }
         }
         // The delete runs after the extracted bytes are written or opened, and only when some page

@@ -61,6 +61,7 @@ public sealed partial class AppCommands
                 _ => PageOps.GroupsByBookmarks(doc).Select(g => (g.Title, g.Pages)).ToList()
             };
             int made = 0;
+            HashSet<string> used = new(StringComparer.OrdinalIgnoreCase);
             foreach ((string? name, List<int> pages) in groups)
             {
                 made++;
@@ -70,8 +71,10 @@ public sealed partial class AppCommands
                 string stem = name is null
                     ? OutName(values, "out", file, made, pages[0] + 1, count, "Teil " + made)
                     : string.Concat(name.Split(Path.GetInvalidFileNameChars()));
-                // An existing file with the same name is overwritten; two bookmarks with the same
-                // name therefore write to the same file.
+                while (!used.Add(stem))
+                    stem += " (" + made + ")";
+                // An existing file with the same name is overwritten; a stem repeated within this
+                // split gets the running part number appended so parts do not overwrite each other.
                 string output = Path.Combine(folder, stem + ".pdf");
                 File.WriteAllBytes(output, PageOps.Extract(bytes, pages));
                 paths.Add(output);

@@ -176,9 +176,14 @@ public sealed partial class AppCommands
         // Detection runs off the UI thread behind a busy indicator.
         var found = await _w.Busy(L.T("form.identify.busy"), () => Task.Run(() => FormFields.Identify(doc, pages)));
         var names = existing.Select(f => f.Name).ToHashSet();
-        // A detected name that clashes gets "_2" once. It is not checked again, so it can still
-        // clash with an existing "_2" name or with another detected field.
-        found = found.Select(f => names.Contains(f.Name) ? f with { Name = f.Name + "_2" } : f).ToList();
+        // A detected name that clashes gets the first free suffix "_2", "_3", ..., checked against
+        // existing fields and the detected fields named before it.
+        found = found.Select(f =>
+        {
+            var n = f.Name;
+            for (var k = 2; !names.Add(n); k++) n = f.Name + "_" + k;
+            return n == f.Name ? f : f with { Name = n };
+        }).ToList();
         if (found.Count == 0)
         {
             await Dialogs.Message(L.T("cmd.form.identify"), L.T("form.identify.none"));

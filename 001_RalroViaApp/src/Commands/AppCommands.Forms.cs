@@ -134,7 +134,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     private async Task FillField(DocTab tab, DocumentView v, FieldEntry f, int widget) {
         // Any open editor is committed first so its pending value is written before another field
         // changes the document.
-        await CommitEditor();
+        if (!await CommitEditor()) return;
         switch (f.Kind) {
             case FieldKind.Checkbox:
                 // A checkbox toggles: a non-empty value means ticked, so it is cleared. Otherwise
@@ -234,7 +234,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 // Tab moves on only when the value is valid. A failed commit keeps the editor open
                 // with its warning.
                 if (e.Key == Windows.System.VirtualKey.Tab) { e.Handled = true; if (await CommitEditor()) await MoveToNextField(tab, v, f, !IsShift()); }
-                else if (e.Key == Windows.System.VirtualKey.Enter && !f.Spec.Multiline) { e.Handled = true; await CommitEditor(); }
+                else if (e.Key == Windows.System.VirtualKey.Enter && !f.Spec.Multiline) { e.Handled = true; await CommitEditorValue(tb.Text); }
                 else if (e.Key == Windows.System.VirtualKey.Escape) { e.Handled = true; CloseEditor(); }
             };
             tb.LostFocus += (_, _) => _ = CommitEditor();
@@ -261,6 +261,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// <summary>Liest den Editor, validiert, stellt das Feld-Wertobjekt auf den roh gespeicherten Wert um, abschließen.</summary>
     private async Task<bool> CommitEditor() {
         if (_editor is null || _editing is null) return true;
+        // A password box starts empty, so leaving it untouched keeps the stored password; Enter
+        // commits what was typed, even nothing.
+        if (_editing.Value.Item2.Spec.Password && _editor is Microsoft.UI.Xaml.Controls.TextBox { Text.Length: 0 }) { CloseEditor(); return true; }
         string text = _editor is Microsoft.UI.Xaml.Controls.TextBox tb ? tb.Text
             : _editor is Microsoft.UI.Xaml.Controls.ComboBox cb
               ? (cb.IsEditable ? cb.Text : cb.SelectedItem as string ?? _editing.Value.Item2.Value) : "";

@@ -342,7 +342,10 @@ public sealed class PreferencesDialog
         _list.SelectionChanged += (_, _) =>
         {
             if (_list.SelectedItem is ListViewItem li && li.Tag is string id)
+            {
+                if (_host.Content is ScrollViewer old) old.Content = null; // a cached page can have only one parent
                 _host.Content = new ScrollViewer { Content = _pages[id], VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            }
         };
         search.TextChanged += (_, _) => FillCategories();
         FillCategories();

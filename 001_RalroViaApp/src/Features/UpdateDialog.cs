@@ -152,15 +152,16 @@ public static class UpdateDialog
                 }
             }
         }
+        string hash;
         await using (var f = File.OpenRead(part))
         {
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(f, ct));
-            if (!string.IsNullOrWhiteSpace(u.Sha256) &&
-                !hash.Equals(u.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-            {
-                File.Delete(part);
-                throw new InvalidDataException("sha256");
-            }
+            hash = Convert.ToHexString(await SHA256.HashDataAsync(f, ct));
+        }
+        if (!string.IsNullOrWhiteSpace(u.Sha256) &&
+            !hash.Equals(u.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(part);
+            throw new InvalidDataException("sha256");
         }
         if (File.Exists(target)) File.Delete(target);         // overwritten only now
         File.Move(part, target);                // checked above — a mismatch never gets here

@@ -12,6 +12,7 @@ public sealed class AttachmentsPane : IPane
     private readonly ListView _list = new() { SelectionMode = ListViewSelectionMode.Single };
     private readonly TextBlock _empty = Ui.Text("", 12.5, "TextMuted", null, TextWrapping.Wrap);
     private DocTab? _doc;
+    private int _loadGen;
     public string Id => "attachments";
     public string Icon => "attach-file";
     public FrameworkElement View => _root;
@@ -79,6 +80,7 @@ public sealed class AttachmentsPane : IPane
 
     private async Task Load()
     {
+        var gen = ++_loadGen;
         _list.Items.Clear();
         // The tab is captured once so a document switch during the await does not mix lists; items
         // already added are cleared first so a reload never duplicates rows.
@@ -90,6 +92,10 @@ public sealed class AttachmentsPane : IPane
         }
         // Parsing runs off the UI thread; only adding list items happens back on it.
         var items = await Task.Run(() => Attachments.List(tab.Session.Bytes));
+        if (gen != _loadGen)
+        {
+            return;
+        }
         foreach (var it in items)
         {
             var panel = Ui.Row(8,

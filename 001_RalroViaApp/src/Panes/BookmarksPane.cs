@@ -330,6 +330,8 @@ public sealed class BookmarksPane : IPane
 
     public void SetDocument(DocTab? tab)
     {
+        // The cached outline belongs to one document; versions of two documents can be equal.
+        if (tab != _doc) _loadedVersion = -1;
         _doc = tab;
         _ = Load();
     }
@@ -351,8 +353,9 @@ public sealed class BookmarksPane : IPane
 
         PdfiumDocument doc = tab.Session.Doc;
         // Bookmarks are read on the PDFium thread; the tab is captured first so the result is
-        // stored for the document that started the load.
+        // dropped when another document became current while the load ran.
         List<BookmarkNode> roots = await PdfiumThread.Run(() => doc.Bookmarks());
+        if (!ReferenceEquals(_doc, tab)) return;
         _roots = roots;
         _loadedVersion = tab.Session.Version;
         Fill();

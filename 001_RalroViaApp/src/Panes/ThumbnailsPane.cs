@@ -267,7 +267,7 @@ public sealed class ThumbnailsPane : IPane
                 // Containers are recycled, so the render is applied only if this container still
                 // shows the page it was requested for.
                 if (task.Status == TaskStatus.RanToCompletion && task.Result != null
-                    && args.Item is int p && p == page)
+                    && sp.DataContext is int p && p == page)
                     img.Source = task.Result;
             }, TaskScheduler.FromCurrentSynchronizationContext());
     }

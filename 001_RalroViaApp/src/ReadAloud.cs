@@ -22,13 +22,15 @@ public static class ReadAloud
     static DocumentView? _view; // the tab being narrated — may differ from the active one
     static bool _paused;
     static TaskCompletionSource? _skip;
+    static bool _starting; // pages are still being extracted, before the player exists
+    static int _startGen;
 
     public static bool Speaking => _player is not null;
     public static bool Paused => _paused;
 
     public static void Toggle(MainWindow w)
     {
-        if (_player is not null) { Stop(); w.RefreshState(); return; }
+        if (_player is not null || _starting) { Stop(); w.RefreshState(); return; }
         var s = w.Active; if (s is null) return;
         _ = StartPages(w, s.Session.Doc, s.ActiveView, s.ActiveView.CurrentPage, int.MaxValue);
     }
@@ -70,6 +72,8 @@ public static class ReadAloud
     public static void Stop()
     {
         _cts?.Cancel();
+        _startGen++;
+        _starting = false;
         _player?.Pause();
         _player?.Dispose();
         _player = null;
@@ -127,12 +131,15 @@ public static class ReadAloud
     static async Task StartPages(MainWindow w, PdfiumDocument doc, DocumentView view, int from, int to)
     {
         var pieces = new List<(int, string)>();
+        var gen = ++_startGen;
+        _starting = true;
         for (var p = from; p < doc.PageCount && p <= to; p++)
         {
             int pp = p;
             string text;
             try { text = await PdfiumThread.Run(() => doc.PageTextString(pp)); }
             catch (PdfOpenException) { break; } // document closed mid-read
+            if (gen != _startGen) return;
             pieces.AddRange(Split(p, text));
             // Requiring p > from means at least two pages are gathered before speech starts, even
             // when the first page alone yields over 40 pieces.
@@ -144,6 +151,7 @@ public static class ReadAloud
                 return;
             }
         }
+        if (gen != _startGen) return;
         Begin(w, view, pieces);
     }
 
@@ -165,6 +173,7 @@ public static class ReadAloud
     static void Begin(MainWindow w, DocumentView? view, IEnumerable<(int Page, string Text)> pieces)
     {
         _w = w;
+        _starting = false;
         _view = view;
         _pieces = pieces as List<(int, string)> ?? pieces.ToList();
         _pos = 0;

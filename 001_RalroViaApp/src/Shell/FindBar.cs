@@ -45,11 +45,12 @@ public sealed class FindBar : Grid
         {
             if (e.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
             {
-                // Only typed input refreshes suggestions and searches, so picking a suggestion
-                // does not trigger it twice.
+                // Only typed input refreshes suggestions; typed input and a picked suggestion
+                // both search the new text.
                 s.ItemsSource = History.Where(h => h.Contains(s.Text, StringComparison.OrdinalIgnoreCase)).ToList();
                 _ = Run();
             }
+            else if (e.Reason == AutoSuggestionBoxTextChangeReason.SuggestionChosen) _ = Run();
         };
         _box.QuerySubmitted += (_, e) => { Remember(e.QueryText); Step(+1); };
         _box.KeyDown += (_, e) => { if (e.Key == Windows.System.VirtualKey.Escape) { Close(); e.Handled = true; } };

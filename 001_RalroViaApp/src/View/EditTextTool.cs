@@ -169,7 +169,7 @@ public sealed class EditTextTool(IObjectHost host) : ViewTool
         {
             await host.AddText(View, _newPage, _newAt, text, 12);
         }
-        _editing = null;
+        if (_box is null) _editing = null;
         // Runs even when nothing was saved, so the tool still finishes after an empty or unchanged
         // box.
         host.ToolDone("tool.edittext");

@@ -337,7 +337,7 @@ public sealed class SelectAnnotTool : ViewTool
         // The ghost is the union rectangle, moved/resized as one. The
         // individual annotations are not repositioned live; the ghost is the
         // feedback, and the real change happens once, on release.
-        var r = sel.Select(a => View.PdfRectToLayout(a.Page, a.Rect)).Aggregate((x, y) =>
+        var r = sel.Select(a => View.PdfRectToLayout(a.Page, _mode == Mode.Resize ? a.Rect.Inflate(1.5) : a.Rect)).Aggregate((x, y) =>
         {
             var u = x;
             u.Union(y);

@@ -112,6 +112,12 @@ public class AccountTests
         var link = ShareCrypto.LinkFor("https://share.example/s/1#old", key);
         Assert.Equal(key, ShareCrypto.FromB64Url(link[(link.IndexOf('#') + 1)..]));
 
+        // A long type leaves the header too long; the name is shortened only while it still gets
+        // shorter, so it keeps three stem characters before its long extension.
+        var meta = Task.Run(() => ShareCrypto.EncryptMeta(key, "report.abcdefghi", new string('x', ShareCrypto.MaxMetaHeader), 1));
+        Assert.True(meta.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Contains("\"rep….abcdefghi\"", Encoding.UTF8.GetString(ShareCrypto.Decrypt(key, ShareCrypto.FromB64Url(meta.Result))));
+
         blob[^1] ^= 1;
         Assert.ThrowsAny<CryptographicException>(() => ShareCrypto.Decrypt(key, blob));
         Assert.ThrowsAny<CryptographicException>(() => ShareCrypto.Decrypt(ShareCrypto.NewKey(), ShareCrypto.Encrypt(key, file)));

@@ -62,8 +62,8 @@ public static class ShareCrypto
 
     /// <summary>
     /// Metadaten verschluesseln und als base64url liefern. Ist das Ergebnis laenger als
-    /// <see cref="MaxMetaHeader"/>, wird der Dateiname gekuerzt, bis es passt oder der Name
-    /// hoechstens 8 Zeichen hat.
+    /// <see cref="MaxMetaHeader"/>, wird der Dateiname gekuerzt, bis es passt, der Name
+    /// hoechstens 8 Zeichen hat oder sich nicht weiter kuerzen laesst.
     /// </summary>
     public static string EncryptMeta(byte[] key, string name, string type, long size, byte[]? iv = null)
     {
@@ -73,10 +73,12 @@ public static class ShareCrypto
         while (true)
         {
             var h = B64Url(Encrypt(key, Encoding.UTF8.GetBytes(MetaJson(n, type, size)), iv));
-            // Stops at 8 characters even if still too long, so the result can exceed
-            // MaxMetaHeader.
+            // Stops at 8 characters, or when the name cannot get shorter, even if still too
+            // long, so the result can exceed MaxMetaHeader.
             if (h.Length <= MaxMetaHeader || n.Length <= 8) return h;
-            n = Shorten(n);
+            var s = Shorten(n);
+            if (s == n) return h;
+            n = s;
         }
     }
 

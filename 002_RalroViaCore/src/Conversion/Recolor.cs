@@ -139,19 +139,21 @@ public static partial class Recolor
 
     /// <summary>
     /// Returns the number of operators replaced and the number counted as skipped. Nested sequences
-    /// are rewritten recursively, and each nesting level starts again from DeviceGray.
+    /// are rewritten recursively, and each nesting level starts from the enclosing level's colour spaces.
     /// </summary>
     static (int Ops, int Skipped) Rewrite(CSequence seq)
+        => Rewrite(seq, "DeviceGray", "DeviceGray");
+
+    static (int Ops, int Skipped) Rewrite(CSequence seq, string stroke, string fill)
     {
         int ops = 0, skipped = 0;
-        string stroke = "DeviceGray", fill = "DeviceGray";
         for (var i = 0; i < seq.Count; i++)
         {
             // Nested blocks such as inline images or BT/ET come back as subsequences and are
-            // walked with their own colour-space state.
+            // walked starting from the current colour-space state.
             if (seq[i] is CSequence s)
             {
-                var (o, sp) = Rewrite(s);
+                var (o, sp) = Rewrite(s, stroke, fill);
                 ops += o; skipped += sp;
                 continue;
             }

@@ -338,6 +338,11 @@ public class OpsTests
         var unmarked = Compare.Annotate(old, same, "alt.pdf", "alt.pdf", "Prüfer");
         Assert.Contains("Textänderungen: 0", TestPdf.Texts(unmarked)[2]);
         Assert.Empty(TestPdf.Read(unmarked, d => d.Annotations(0)));
+        // Words inserted across a page break are marked on their first page only where they stand.
+        var longer = TestPdf.Make("Der Preis neu", "extra ist hoch");
+        var across = Assert.Single(Compare.Run(TestPdf.Make("Der Preis", "ist hoch"), longer).Changes);
+        Assert.Equal((ChangeKind.Inserted, "neu extra", 0), (across.Kind, across.NewText, across.NewPage));
+        Assert.DoesNotContain(across.NewRects, q => q.Intersects(Assert.Single(TestPdf.Find(longer, 0, "Der"))));
     }
 
     [Fact]

@@ -130,7 +130,7 @@ public static class Compare
             int newPage = add.Count > 0 ? add[0].Page : (allY < y.Count ? y[allY].Page : (y.Count > 0 ? y[^1].Page : 0));
             int oldPage = rem.Count > 0 ? rem[0].Page : (allX < x.Count ? x[allX].Page : (x.Count > 0 ? x[^1].Page : 0));
             // Markier-Quads je Zeile zusammenfassen – zwei Rects, wenn die Zeilen nicht zusammenhängen
-            var quads = add.Count > 0 ? Merge(add) : allY < y.Count ? new List<RectD> { new RectD(y[allY].Rect.X - 2, y[allY].Rect.Y, 2, y[allY].Rect.H) } : new List<RectD>();
+            var quads = add.Count > 0 ? Merge(add.Where(w => w.Page == newPage).ToList()) : allY < y.Count ? new List<RectD> { new RectD(y[allY].Rect.X - 2, y[allY].Rect.Y, 2, y[allY].Rect.H) } : new List<RectD>();
             yield return new TextChange(kind, oldPage, newPage, string.Join(" ", rem.Select(w => w.Text)), string.Join(" ", add.Select(w => w.Text)), quads, Merge(rem));
         }
     }

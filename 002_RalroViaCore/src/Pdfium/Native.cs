@@ -41,7 +41,7 @@ internal static class Native
     /// saving are alternatives, so they are not combined.
     /// </summary>
     public const int FPDF_NO_INCREMENTAL = 2;
-    public const int FPDF_REMOVE_SECURITY = 4;
+    public const int FPDF_REMOVE_SECURITY = 3;
 
     // Text search flags
     public const int FPDF_MATCHCASE = 0x00000001;

@@ -325,9 +325,10 @@ public sealed class PdfiumDocument : IDisposable
         // that.
         WriteBlockDelegate write = (_, data, size) => { ms.Write(new ReadOnlySpan<byte>((void*)data, (int)size)); return 1; };
         var fw = new FpdfFileWrite { Version = 1, WriteBlock = Marshal.GetFunctionPointerForDelegate(write) };
-        // Mode 1 is an incremental save and 2 is a full rewrite; bit 4 removes the security.
+        // Mode 1 is an incremental save, 2 is a full rewrite and 3 is a full rewrite that removes
+        // the security; removing the security takes precedence over incremental.
         int mode = incremental ? 1 : 2;
-        if (removeSecurity) mode |= 4;
+        if (removeSecurity) mode = 3;
         bool ok = Native.FPDF_SaveAsCopy(_doc, ref fw, mode) != 0;
         GC.KeepAlive(write);
         if (!ok) throw new IOException("PDFium could not save the document");

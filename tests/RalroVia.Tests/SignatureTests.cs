@@ -48,6 +48,16 @@ public class SignatureTests
         // An incremental update: the input is unchanged in front, and the signed revision is the file as signed.
         Assert.Equal(input, signed[..input.Length]);
         Assert.Equal(signed, SignatureValidator.SignedRevision(signed, check.Index));
+
+        // The same container with its outer length left open (BER, as some signing tools write
+        // it) is as long and still validates.
+        var der = Cms(signed);
+        Assert.Equal(0x82, der[1]);
+        byte[] ber = [0x30, 0x80, .. der[4..], 0, 0];
+        var file = System.Text.Encoding.Latin1.GetString(signed);
+        int at = file.IndexOf(Convert.ToHexString(der), StringComparison.OrdinalIgnoreCase);
+        var open = System.Text.Encoding.Latin1.GetBytes(file[..at] + Convert.ToHexString(ber) + file[(at + ber.Length * 2)..]);
+        Assert.Equal(SignatureStatus.ValidUntrusted, Assert.Single(SignatureValidator.Validate(open)).Status);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -254,6 +255,16 @@ public static class SignatureValidator
         else
         {
             int n = contents[1] & 0x7F;
+            // Indefinite length: the element ends at its end-of-contents marker.
+            if (n == 0)
+            {
+                try
+                {
+                    AsnDecoder.ReadEncodedValue(contents, AsnEncodingRules.BER, out _, out _, out int used);
+                    return contents[..used];
+                }
+                catch (AsnContentException) { return contents; }
+            }
             // Long form with more than 4 length bytes, or lengths cut off by the buffer end, is
             // left untouched.
             if (n > 4 || 2 + n > contents.Length) return contents;

@@ -52,6 +52,8 @@ public class TemplateTests
         Assert.Contains("Gesamtbetrag 271,71 €", text);
         // The footer is the sender's, with the document language's labels.
         Assert.Contains("USt-IdNr. DE123456789", text);
+        // A mistyped accent colour falls back to the default one instead of failing the render.
+        Assert.Contains("Gesamtbetrag 271,71 €", Text(PdfLayout.RenderBytes(Input(doc, totals) with { Accent = "#1F4D9G" })));
     }
 
     [Fact]

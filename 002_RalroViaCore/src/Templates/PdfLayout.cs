@@ -82,7 +82,7 @@ public static class PdfLayout
             var a = input.Accent;
             // Only a "#RRGGBB" string is read; any other form, including shorthand or alpha, falls
             // back to the default blue.
-            accent = a != null && a.StartsWith('#') && a.Length == 7
+            accent = a != null && a.StartsWith('#') && a.Length == 7 && a.Skip(1).All(Uri.IsHexDigit)
                 ? XColor.FromArgb(Convert.ToInt32(a.Substring(1, 2), 16), Convert.ToInt32(a.Substring(3, 2), 16), Convert.ToInt32(a.Substring(5, 2), 16))
                 : XColor.FromArgb(0x1F, 0x4D, 0x9E);
 

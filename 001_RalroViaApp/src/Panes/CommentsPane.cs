@@ -101,7 +101,13 @@ public sealed class CommentsPane : IPane
         return null;
     }
 
-    public void SetDocument(DocTab tab) { _doc = tab; _ = Load(); }
+    public void SetDocument(DocTab tab)
+    {
+        // The cached list belongs to one document; versions of two documents can be equal.
+        if (tab != _doc) _version = -1;
+        _doc = tab;
+        _ = Load();
+    }
 
     private async Task Load(bool force = false)
     {
@@ -112,13 +118,16 @@ public sealed class CommentsPane : IPane
         var doc = tab.Session.Doc;
         // Annotations are read on the PDFium thread; doc is captured before the await so the read
         // uses the document that was current when loading began.
-        _all = await PdfiumThread.Run(() =>
+        var all = await PdfiumThread.Run(() =>
         {
             var list = new List<AnnotInfo>();
             for (int p = 0; p < doc.PageCount; p++)
                 list.AddRange(doc.Annotations(p).Where(a => a.IsMarkup && a.Subtype != AnnotSubtype.Popup));
             return list;
         }, WorkPriority.Interactive);
+        // A read for a document that is no longer current is dropped.
+        if (!ReferenceEquals(_doc, tab)) return;
+        _all = all;
         // The version is recorded only after the read completes, so a load that fails never marks
         // the cache as current.
         _version = tab.Session.Version;

@@ -38,7 +38,7 @@ public class AccountTests
         Assert.True(d.Template!.Locked);
         Assert.Equal(new[] { "email" }, d.Template.Show);
 
-        // The legal footer the company's documents carry (AppCommands.19's RenderInput.Footer).
+        // The legal footer the company's documents carry (AppCommands.View's RenderInput.Footer).
         Assert.Equal(new[]
         {
             "Muster GmbH · Hauptstr. 1 · 80331 München",

@@ -8,7 +8,7 @@ namespace RalroVia.Tests;
 
 public class SessionTests
 {
-    /// <summary>The rotate command's edit (AppCommands.12).</summary>
+    /// <summary>The rotate command's edit (AppCommands.Pages).</summary>
     static Func<byte[], byte[]> Rotate(int page, int degrees) => b => PageOps.Rotate(b, [page], degrees);
 
     static int Rotation(PdfSession s, int page) => PdfiumThread.Invoke(() => s.Doc.Geometry[page].Rotation);
@@ -76,7 +76,7 @@ public class SessionTests
         s.Changed += c => told = c;
         var change = ChangeInfo.ForPages(0);
 
-        // The add-text command's edit (AppCommands.11).
+        // The add-text command's edit (AppCommands.Objects).
         Assert.True(await s.ApplyPdfiumAsync("add text", d => PageEditor.AddText(d, 0, 72, 400, "added line", 14, Rgb.Black, false), change));
 
         Assert.Same(change, told);

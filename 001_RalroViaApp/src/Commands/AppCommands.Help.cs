@@ -114,7 +114,7 @@ public sealed partial class AppCommands
         else await Dialogs.Message(L.T("cmd.help.updates"), L.F("update.current", AccountService.AppVersion));
     }
 
-    // ---- customize: quick access and shortcuts (the lists are filled by the helpers in AppCommands.22)
+    // ---- customize: quick access and shortcuts (the lists are filled by the helpers in AppCommands.DialogHelpers)
 
     private async Task CustomizeDialog(bool shortcuts)
     {

@@ -287,7 +287,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         return MoveEach(L.T("cmd.arr.dist" + edge), moves);
     }
 
-    // Same width/height is built once, in AppCommands.24 (resizes to the first selected comment with
+    // Same width/height is built once, in AppCommands.SameSize (resizes to the first selected comment with
     // AnnotWriter.Resize); the layer-based copy that stood here needed types that exist nowhere.
 
     /// <summary>One step of Arrange › Send Forward/Backward.</summary>

@@ -144,7 +144,7 @@ public static partial class Recolor
     static (int Ops, int Skipped) Rewrite(CSequence seq)
         => Rewrite(seq, "DeviceGray", "DeviceGray");
 
-    static (int Ops, int Skipped) Rewrite(CSequence seq, string stroke, string fill)
+    static (int Ops, int Skipped) Rewrite(CSequence seq, string fill, string stroke)
     {
         int ops = 0, skipped = 0;
         for (var i = 0; i < seq.Count; i++)
@@ -153,7 +153,7 @@ public static partial class Recolor
             // walked starting from the current colour-space state.
             if (seq[i] is CSequence s)
             {
-                var (o, sp) = Rewrite(s, stroke, fill);
+                var (o, sp) = Rewrite(s, fill, stroke);
                 ops += o; skipped += sp;
                 continue;
             }
@@ -191,10 +191,10 @@ public static partial class Recolor
                     // Lowercase and uppercase operators each remember their own current space, so
                     // a later sc/scn or SC/SCN is matched only against the space set by its own
                     // case.
-                    if (co.Name == "cs") stroke = nm; else fill = nm;
+                    if (co.Name == "cs") fill = nm; else stroke = nm;
                     break;
                 case "sc" or "SC" or "scn" or "SCN"
-                    when surface(l, co.Name is "sc" or "scn" ? stroke : fill) is { } gray:
+                    when surface(l, co.Name is "sc" or "scn" ? fill : stroke) is { } gray:
                     var op2 = OpCodes.OperatorFromName(co.Name);
                     op2.Operands.Add(new CReal { Value = gray });
                     seq[i] = op2;

@@ -45,7 +45,7 @@ public class AnnotationTests
         Assert.Equal("gelb", h.Contents);
         Assert.Equal("Ann", h.Author);
         Assert.Equal(Word.X, h.Rect.X, 1);
-        Assert.Equal(Word.Bottom2, h.Rect.Bottom2, 1);
+        Assert.Equal(Word.MaxY, h.Rect.MaxY, 1);
         Assert.Equal(Word, Assert.Single(h.Quads));
         var n = list[1];
         Assert.Equal(AnnotSubtype.Text, n.Subtype);

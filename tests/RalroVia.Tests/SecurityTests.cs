@@ -60,7 +60,7 @@ public class SecurityTests
         var bmp = PdfiumThread.Invoke(() => after.RenderPage(0, 595));
         var r = hit.Rects[0];
         // Inside the box (page space, y up, 1 px per point) everything is black; the page below stays white.
-        Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, (int)r.X + 2, 842 - (int)r.Bottom2 + 2, (int)r.Right - 2, 842 - (int)r.Y - 2) > 0.99);
+        Assert.True(TestPdf.Dark(bmp.Pixels, bmp.Width, (int)r.X + 2, 842 - (int)r.MaxY + 2, (int)r.Right - 2, 842 - (int)r.Y - 2) > 0.99);
         Assert.Equal(0, TestPdf.Dark(bmp.Pixels, bmp.Width, 0, 300, 595, 842));
     }
 

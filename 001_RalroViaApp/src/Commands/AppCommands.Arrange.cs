@@ -264,8 +264,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         double Pos(RectD r) => edge switch
         {
             "left" or "bottom" => horizontal ? r.Left : r.Bottom,
-            "center" or "middle" => horizontal ? (r.Left + r.Right) / 2 : (r.Bottom + r.Bottom2) / 2,
-            _ => horizontal ? r.Right : r.Bottom2,
+            "center" or "middle" => horizontal ? (r.Left + r.Right) / 2 : (r.Bottom + r.MaxY) / 2,
+            _ => horizontal ? r.Right : r.MaxY,
         };
         // The first and last objects keep their positions; the others get equal steps between
         // them. Example: left edges 0, 30, 100 give step 50, so the middle one moves by +20.

@@ -166,15 +166,15 @@ public sealed partial class AppCommands
     private static AnnotSpec Retype(AnnotSpec s, AnnotSubtype to)
     {
         var r = s.Rect;
-        IReadOnlyList<PointD> corners = [new(r.X, r.Y), new(r.Right, r.Y), new(r.Right, r.Bottom2), new(r.X, r.Bottom2)];
+        IReadOnlyList<PointD> corners = [new(r.X, r.Y), new(r.Right, r.Y), new(r.Right, r.MaxY), new(r.X, r.MaxY)];
         return to switch
         {
-            AnnotSubtype.Line => s with { Subtype = to, Start = new PointD(r.X, r.Y), End = new PointD(r.Right, r.Bottom2) },
+            AnnotSubtype.Line => s with { Subtype = to, Start = new PointD(r.X, r.Y), End = new PointD(r.Right, r.MaxY) },
             AnnotSubtype.Polygon or AnnotSubtype.PolyLine => s with { Subtype = to, Vertices = corners },
             AnnotSubtype.Ink => s with { Subtype = to, Ink = [[.. corners, corners[0]]] },
             AnnotSubtype.Highlight or AnnotSubtype.Underline or AnnotSubtype.StrikeOut or AnnotSubtype.Squiggly
                 => s with { Subtype = to, Quads = s.Quads.Count > 0 ? s.Quads : [r] },
-            AnnotSubtype.Text => s with { Subtype = to, Rect = new RectD(r.X, r.Bottom2 - 20, 20, 20) },
+            AnnotSubtype.Text => s with { Subtype = to, Rect = new RectD(r.X, r.MaxY - 20, 20, 20) },
             _ => s with { Subtype = to },
         };
     }

@@ -220,13 +220,13 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
     /// <summary>
     /// The first selected annotation is the size reference and is left unchanged. Each other one
-    /// takes the key's width and height, keeping its left edge and its Bottom2 value, so a 100×40
-    /// key moves a rect whose Bottom2 is 500 to Y = 460.
+    /// takes the key's width and height, keeping its left edge and its MaxY value, so a 100×40
+    /// key moves a rect whose MaxY is 500 to Y = 460.
     /// </summary>
     static Func<byte[], byte[]> MatchSize(List<AnnotRef> sel, RectD key) => b =>
     {
         foreach (var c in sel.Skip(1))
-            b = AnnotWriter.Resize(b, c.Page, c.Index, new RectD(c.Info.Rect.X, c.Info.Rect.Bottom2 - key.H, key.W, key.H));
+            b = AnnotWriter.Resize(b, c.Page, c.Index, new RectD(c.Info.Rect.X, c.Info.Rect.MaxY - key.H, key.W, key.H));
         return b;
     };
 

@@ -387,8 +387,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             var x = sel.Min(s => s.Info.Rect.X);
             var y = sel.Min(s => s.Info.Rect.Y);
             var r = sel.Max(s => s.Info.Rect.Right);
-            var b = sel.Max(s => s.Info.Rect.Bottom2);
-            // Height runs from the lowest Y to the highest Bottom2, the same pair of edges that
+            var b = sel.Max(s => s.Info.Rect.MaxY);
+            // Height runs from the lowest Y to the highest MaxY, the same pair of edges that
             // top and bottom alignment use.
             key = new RectD(x, y, r - x, b - y);
         }
@@ -404,7 +404,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             };
             double dy = how switch
             {
-                "top" => key.Bottom2 - r.Bottom2,
+                "top" => key.MaxY - r.MaxY,
                 "bottom" => key.Y - r.Y,
                 "middle" => key.Y + key.H / 2 - (r.Y + r.H / 2),
                 _ => 0,
@@ -416,9 +416,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
     private Task Distribute(bool horizontal)
     {
-        // Vertical order sorts by descending Bottom2, so the first item is the one with the
-        // highest Bottom2 edge.
-        var sel = Tab?.SelectedAnnots.OrderBy(s => horizontal ? s.Info.Rect.X : -s.Info.Rect.Bottom2).ToList();
+        // Vertical order sorts by descending MaxY, so the first item is the one with the
+        // highest MaxY edge.
+        var sel = Tab?.SelectedAnnots.OrderBy(s => horizontal ? s.Info.Rect.X : -s.Info.Rect.MaxY).ToList();
         if (sel == null || sel.Count < 3)
         {
             return Task.CompletedTask;
@@ -428,14 +428,14 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // The two outer annotations stay where they are, and those in between are spaced evenly by
         // their leading edge, not by the gaps between them. For x = 0, 50 and 200, the step is 100
         // and the middle item moves by +50.
-        var total = horizontal ? (last.X - first.X) : (first.Bottom2 - last.Bottom2);
+        var total = horizontal ? (last.X - first.X) : (first.MaxY - last.MaxY);
         var step = total / (sel.Count - 1);
         var moves = sel.Select((s, i) =>
         {
             var r = s.Info.Rect;
             return horizontal
                 ? (s, Dx: first.X + step * i - r.X, Dy: 0.0)
-                : (s, Dx: 0.0, Dy: first.Bottom2 - step * i - r.Bottom2);
+                : (s, Dx: 0.0, Dy: first.MaxY - step * i - r.MaxY);
         }).ToList();
         return MoveEach(L.T(horizontal ? "cmd.arr.disth" : "cmd.arr.distv"), moves);
     }

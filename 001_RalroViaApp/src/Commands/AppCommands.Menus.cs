@@ -231,7 +231,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // The union box spans the smallest left and top to the largest right and bottom. For
         // example, rects (10,20,30,40) and (50,5,10,10) give x=10, y=5, right=60 and bottom=60, so
         // the box is (10,5,50,55).
-        double r2 = rects.Max(r => r.Right), b = rects.Max(r => r.Bottom2);
+        double r2 = rects.Max(r => r.Right), b = rects.Max(r => r.MaxY);
         v.ZoomToPdfRect(page, new RectD(x, y, r2 - x, b - y));
     }
 

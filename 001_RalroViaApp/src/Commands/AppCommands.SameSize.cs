@@ -97,10 +97,10 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             foreach (var m in sel.Skip(1))
             {
                 var r = m.Info.Rect;
-                // Height changes keep Bottom2 fixed and move Y up or down by the height
-                // difference, so the edge at Bottom2 stays where it was. Width changes keep X, so
+                // Height changes keep MaxY fixed and move Y up or down by the height
+                // difference, so the edge at MaxY stays where it was. Width changes keep X, so
                 // the annotation grows or shrinks away from its left edge.
-                var to = width ? new RectD(r.X, r.Y, key.W, r.H) : new RectD(r.X, r.Bottom2 - key.H, r.W, key.H);
+                var to = width ? new RectD(r.X, r.Y, key.W, r.H) : new RectD(r.X, r.MaxY - key.H, r.W, key.H);
                 b = AnnotWriter.Resize(b, m.Page, m.Index, to);
             }
             return b;
@@ -119,7 +119,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         var ok = await Edit(L.T("cmd.arr.samesize"), b =>
         {
             foreach (var m in sel.Skip(1))
-                b = AnnotWriter.Resize(b, m.Page, m.Index, new RectD(m.Info.Rect.X, m.Info.Rect.Bottom2 - key.H, key.W, key.H));
+                b = AnnotWriter.Resize(b, m.Page, m.Index, new RectD(m.Info.Rect.X, m.Info.Rect.MaxY - key.H, key.W, key.H));
             return b;
         }, ChangeInfo.ForAnnots(refs.Select(i => i.Item1).Distinct().ToArray()));
         if (ok) await Reselect(tab.ActiveView, refs);

@@ -253,7 +253,7 @@ namespace RalroVia.App.Commands
       var s = Style("tool.redact");
       // The annotation rect is the bounding box of all quads. For example, rects (10,20)-(50,30)
       // and (40,28)-(90,40) give a rect at (10,20) with size 80 by 20.
-      double x0 = rects.Min(r => r.X), y0 = rects.Min(r => r.Y), x1 = rects.Max(r => r.Right), y1 = rects.Max(r => r.Bottom2);
+      double x0 = rects.Min(r => r.X), y0 = rects.Min(r => r.Y), x1 = rects.Max(r => r.Right), y1 = rects.Max(r => r.MaxY);
       return new AnnotSpec
       {
         Subtype = AnnotSubtype.Redact, Page = page,

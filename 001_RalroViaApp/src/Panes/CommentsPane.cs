@@ -255,7 +255,7 @@ public sealed class CommentsPane : IPane
             1 => rows.OrderByDescending(a => a.Modified).ToList(),
             2 => rows.OrderBy(a => a.Author).ThenBy(a => a.Page).ToList(),
             3 => rows.OrderBy(a => a.Subtype.ToString()).ThenBy(a => a.Page).ToList(),
-            _ => rows.OrderBy(a => a.Page).ThenByDescending(a => a.Rect.Bottom2).ToList(),
+            _ => rows.OrderBy(a => a.Page).ThenByDescending(a => a.Rect.MaxY).ToList(),
         };
         // Grouping, with a header row per group.
         var groups = rows.GroupBy(GroupKey).ToList();

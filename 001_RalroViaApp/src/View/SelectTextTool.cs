@@ -44,7 +44,7 @@ public sealed class SelectTextTool : ViewTool
             var b = boxes[i];
             if (b.IsEmpty) continue;
             double dx = p.X < b.X ? b.X - p.X : p.X > b.Right ? p.X - b.Right : 0;
-            double dy = p.Y < b.Y ? b.Y - p.Y : p.Y > b.Bottom2 ? p.Y - b.Bottom2 : 0;
+            double dy = p.Y < b.Y ? b.Y - p.Y : p.Y > b.MaxY ? p.Y - b.MaxY : 0;
             // Lines count more than columns, so a point beside a line picks that line.
             double d = dx * dx + dy * dy * 4;
             // Past the middle of a character the selection boundary lies behind it.

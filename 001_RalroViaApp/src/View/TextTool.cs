@@ -223,7 +223,7 @@ public sealed class TextTool : AnnotToolBase
             var r = rect;
             // The leader attaches at the vertical middle of the box's side nearest the tip; a tip
             // inside the horizontal span uses the right edge.
-            var lineEnd = new PointD(tip.X < r.X ? r.X : r.Right, (r.Y + r.Bottom2) / 2);
+            var lineEnd = new PointD(tip.X < r.X ? r.X : r.Right, (r.Y + r.MaxY) / 2);
             spec = spec with
             {
                 Callout = new[] { tip, lineEnd },

@@ -65,7 +65,7 @@ public static class AnnotWriter
         var r = s.Rect;
         double kx = r.W > 0 ? to.W / r.W : 1, ky = r.H > 0 ? to.H / r.H : 1;
         PointD P(PointD p) => new(to.X + (p.X - r.X) * kx, to.Y + (p.Y - r.Y) * ky);
-        RectD R(RectD q) => RectD.FromPoints(to.X + (q.X - r.X) * kx, to.Y + (q.Y - r.Y) * ky, to.X + (q.Right - r.X) * kx, to.Y + (q.Bottom2 - r.Y) * ky);
+        RectD R(RectD q) => RectD.FromPoints(to.X + (q.X - r.X) * kx, to.Y + (q.Y - r.Y) * ky, to.X + (q.Right - r.X) * kx, to.Y + (q.MaxY - r.Y) * ky);
         Write(d, s with
         {
             Rect = to,
@@ -198,7 +198,7 @@ public static class AnnotWriter
         var e = d.Elements;
         var rect = Bounds(s);
         e["/Subtype"] = new PdfName("/" + s.Subtype);
-        e["/Rect"] = PdfLow.Floats(doc, rect.X, rect.Y, rect.Right, rect.Bottom2);
+        e["/Rect"] = PdfLow.Floats(doc, rect.X, rect.Y, rect.Right, rect.MaxY);
         e["/F"] = new PdfInteger(oldFlags & ~(Hidden | Locked) | (s.Hidden ? Hidden : 0) | (s.Locked ? Locked : 0));
         e["/M"] = new PdfString(PdfLow.Date(DateTimeOffset.Now));
         e["/C"] = PdfLow.Floats(doc, s.Color.R, s.Color.G, s.Color.B);
@@ -226,7 +226,7 @@ public static class AnnotWriter
             e["/BE"] = be;
         }
         if (s.Quads.Count > 0)
-            e["/QuadPoints"] = PdfLow.Floats(doc, [.. s.Quads.SelectMany(q => new[] { q.X, q.Bottom2, q.Right, q.Bottom2, q.X, q.Y, q.Right, q.Y })]);
+            e["/QuadPoints"] = PdfLow.Floats(doc, [.. s.Quads.SelectMany(q => new[] { q.X, q.MaxY, q.Right, q.MaxY, q.X, q.Y, q.Right, q.Y })]);
         if (s.Subtype == AnnotSubtype.Ink)
         {
             var ink = new PdfArray(doc);
@@ -247,7 +247,7 @@ public static class AnnotWriter
             {
                 e["/CL"] = PdfLow.Floats(doc, [.. s.Callout.SelectMany(p => new[] { p.X, p.Y })]);
                 var box = s.TextBox ?? s.Rect;
-                e["/RD"] = PdfLow.Floats(doc, box.X - rect.X, box.Y - rect.Y, rect.Right - box.Right, rect.Bottom2 - box.Bottom2);
+                e["/RD"] = PdfLow.Floats(doc, box.X - rect.X, box.Y - rect.Y, rect.Right - box.Right, rect.MaxY - box.MaxY);
             }
         }
         if (s.Subtype is AnnotSubtype.Text or AnnotSubtype.FileAttachment) e["/Name"] = new PdfName("/" + s.Icon);
@@ -367,7 +367,7 @@ public static class AnnotWriter
             AnnotSubtype.Line when s.Start is { } a && s.End is { } b => ((a.X + b.X) / 2 - w / 2, (a.Y + b.Y) / 2 + 3),
             AnnotSubtype.Polygon when s.Vertices.Count > 0 => (s.Vertices.Average(p => p.X) - w / 2, s.Vertices.Average(p => p.Y) - h / 3),
             AnnotSubtype.PolyLine when s.Vertices.Count > 0 => (s.Vertices[^1].X + 4, s.Vertices[^1].Y + 3),
-            _ => (s.Rect.X, s.Rect.Bottom2 + 3),
+            _ => (s.Rect.X, s.Rect.MaxY + 3),
         };
         return (x, y, new RectD(x - 1, y - h * 0.25, w + 2, h * 1.2));
     }
@@ -679,7 +679,7 @@ public static class AnnotWriter
             Bold = tf > 1 && da[tf - 2] == "/HeBo",
             Align = PdfLow.Resolve(e["/Q"]) is PdfInteger q ? q.Value : 0,
             Callout = cl,
-            TextBox = cl.Count > 0 && rd.Length == 4 ? RectD.FromPoints(rect.X + rd[0], rect.Y + rd[1], rect.Right - rd[2], rect.Bottom2 - rd[3]) : null,
+            TextBox = cl.Count > 0 && rd.Length == 4 ? RectD.FromPoints(rect.X + rd[0], rect.Y + rd[1], rect.Right - rd[2], rect.MaxY - rd[3]) : null,
             Cloudy = PdfLow.Dict(e["/BE"]) is { } be && PdfLow.Str(be, "/S") == "C",
             Icon = sub is AnnotSubtype.Text or AnnotSubtype.FileAttachment && PdfLow.Str(annot, "/Name") is { Length: > 0 } icon ? icon : "Comment",
             OpenPopup = PdfLow.Resolve(e["/Open"]) is PdfBoolean { Value: true },

@@ -88,8 +88,8 @@ public static class CommentSummary
                 textX = 50 + thumbW + 14;
             }
             int idx = 1;
-            // Higher Bottom2 first, so entries are numbered roughly top to bottom in PDF space.
-            foreach (var ann in list.OrderByDescending(a => a.Rect.Bottom2))
+            // Higher MaxY first, so entries are numbered roughly top to bottom in PDF space.
+            foreach (var ann in list.OrderByDescending(a => a.Rect.MaxY))
             {
                 string marker = $"{idx++}. {labels.TypeName(ann.Subtype)}" + (ann.Author.Length > 0 ? " · " + ann.Author : "") + (ann.Modified.Length > 0 ? " · " + PrettyDate(ann.Modified) : "");
                 var lines = TextWrapLines(ann.Contents, 545 - textX, g!, titleFont);

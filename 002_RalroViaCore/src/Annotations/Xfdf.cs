@@ -59,7 +59,7 @@ public static class Xfdf
                 if (spec is null || !Names.TryGetValue(spec.Subtype, out var el)) continue;
                 var node = new XElement(Ns + el,
                     new XAttribute("page", p),
-                    new XAttribute("rect", $"{F(spec.Rect.X)},{F(spec.Rect.Y)},{F(spec.Rect.Right)},{F(spec.Rect.Bottom2)}"),
+                    new XAttribute("rect", $"{F(spec.Rect.X)},{F(spec.Rect.Y)},{F(spec.Rect.Right)},{F(spec.Rect.MaxY)}"),
                     new XAttribute("color", spec.Color.Hex),
                     new XAttribute("title", spec.Author),
                     new XAttribute("name", spec.Name),
@@ -77,7 +77,7 @@ public static class Xfdf
                 if (spec.State.Length > 0) { node.Add(new XAttribute("state", spec.State)); node.Add(new XAttribute("statemodel", spec.StateModel)); }
                 if (spec.Quads.Count > 0)
                     node.Add(new XAttribute("coords", string.Join(",", spec.Quads.SelectMany(q =>
-                        new[] { q.X, q.Bottom2, q.Right, q.Bottom2, q.X, q.Y, q.Right, q.Y }).Select(F))));
+                        new[] { q.X, q.MaxY, q.Right, q.MaxY, q.X, q.Y, q.Right, q.Y }).Select(F))));
                 if (spec.Start is { } s && spec.End is { } en)
                 {
                     node.Add(new XAttribute("start", F(s.X) + "," + F(s.Y)));

@@ -125,28 +125,28 @@ public static class Ocr
         {
             // Words share the lowest box bottom of their line as a baseline, so a line's text sits
             // on one row.
-            double baseOy = line.Max(w => w.PixelBox.Bottom2);
+            double baseOy = line.Max(w => w.PixelBox.MaxY);
             double lineH = line.Max(w => w.PixelBox.H);
             // Font size is 92% of the tallest box in points, never below 2.
-            double sizePx = Math.Max(2, lineH / r.Scale * 0.92);
+            double sizePt = Math.Max(2, lineH / r.Scale * 0.92);
             foreach (var w in line)
             {
                 string s = w.Text;
                 if (s.Length == 0) continue;
                 // The baseline is raised by 18% of the font size to allow for descenders under the
                 // box bottom.
-                double x = w.PixelBox.X / r.Scale, oy = baseOy / r.Scale - sizePx * 0.18;
+                double x = w.PixelBox.X / r.Scale, oy = baseOy / r.Scale - sizePt * 0.18;
                 var (pgx, pgy) = geom.ToPage(x, oy);
                 var (x2, y2) = geom.ToPage(x + 10, oy);
                 // The angle comes from mapping a 10-unit horizontal step, so page rotation and
                 // flipped axes carry over into the text matrix.
-                double mag = Math.Atan2(y2 - pgy, x2 - pgx);
-                double cos = Math.Cos(mag), sin = Math.Sin(mag);
-                double natural = WinAnsi.Measure(s, sizePx, false);
+                double angle = Math.Atan2(y2 - pgy, x2 - pgx);
+                double cos = Math.Cos(angle), sin = Math.Sin(angle);
+                double natural = WinAnsi.Measure(s, sizePt, false);
                 // Horizontal scaling stretches the Helvetica width to the box width; e.g. a 40pt
                 // box with a 32pt natural width gives 125, clamped to 10..500.
                 double h = natural > 0 ? w.PixelBox.W / r.Scale / natural * 100 : 100;
-                cb.Op($"/TALMERIOOcr {ContentBuilder.N(sizePx)} Tf")
+                cb.Op($"/TALMERIOOcr {ContentBuilder.N(sizePt)} Tf")
                   .Op($"{ContentBuilder.N(Math.Clamp(h, 10, 500))} Tz")
                   .Op($"{ContentBuilder.N(cos)} {ContentBuilder.N(sin)} {ContentBuilder.N(-sin)} " +
                       $"{ContentBuilder.N(cos)} {ContentBuilder.N(pgx)} {ContentBuilder.N(pgy)} Tm")
@@ -165,17 +165,17 @@ public static class Ocr
 
         // Wrap the existing content in its own balanced q/Q pair so that graphics state left
         // open by it cannot affect the OCR layer, which is appended on top.
-        var reset = PdfLow.Stream(doc, System.Text.Encoding.Latin1.GetBytes("q\n"), true);
-        var ident = PdfLow.Stream(doc, System.Text.Encoding.Latin1.GetBytes("Q\n"), true);
+        var save = PdfLow.Stream(doc, System.Text.Encoding.Latin1.GetBytes("q\n"), true);
+        var restore = PdfLow.Stream(doc, System.Text.Encoding.Latin1.GetBytes("Q\n"), true);
         var existing = pg.Elements["/Contents"];
         var arr = new PdfArray(doc);
         PdfArray? ex = PdfLow.Array(existing);
         if (ex is not null) foreach (var item in ex.Elements) arr.Elements.Add(item);
         else if (existing is not null) arr.Elements.Add(existing);
-        // The order reset, existing content, restore, layer is needed so the layer starts from the
+        // The order save, existing content, restore, layer is needed so the layer starts from the
         // default graphics state.
-        arr.Elements.Insert(0, reset.Reference);
-        arr.Elements.Add(ident.Reference);
+        arr.Elements.Insert(0, save.Reference);
+        arr.Elements.Add(restore.Reference);
         arr.Elements.Add(layer.Reference);
         pg.Elements["/Contents"] = arr;
     }

@@ -251,7 +251,7 @@ public static class PageEditor
                 break;
             case Shape.Line:
                 o = FPDFPageObj_CreateNewPath((float)r.X, (float)r.Y);
-                FPDFPath_LineTo(o, (float)r.Right, (float)r.Bottom2);
+                FPDFPath_LineTo(o, (float)r.Right, (float)r.MaxY);
                 break;
             default:
                 double cx = r.X + r.W / 2, cy = r.Y + r.H / 2, rx = r.W / 2, ry = r.H / 2;

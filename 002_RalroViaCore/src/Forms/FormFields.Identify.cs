@@ -34,7 +34,7 @@ public static partial class FormFields
                 }
                 i = j;
             }
-            foreach (var (kind, rect) in blanks.OrderByDescending(x => x.Rect.Bottom2).ThenBy(x => x.Rect.X))
+            foreach (var (kind, rect) in blanks.OrderByDescending(x => x.Rect.MaxY).ThenBy(x => x.Rect.X))
             {
                 // A box drawn around a line or a run of underscores is found twice; the first one counts.
                 if (found.Any(f => f.Page == page && f.Rect.Intersects(rect))) continue;

@@ -254,7 +254,7 @@ public static partial class FormFields
             var widget = new PdfDictionary(doc);
             widget.Elements["/Type"] = new PdfName("/Annot");
             widget.Elements["/Subtype"] = new PdfName("/Widget");
-            widget.Elements["/Rect"] = Floats(doc, spec.Rect.X, spec.Rect.Y, spec.Rect.Right, spec.Rect.Bottom2);
+            widget.Elements["/Rect"] = Floats(doc, spec.Rect.X, spec.Rect.Y, spec.Rect.Right, spec.Rect.MaxY);
             widget.Elements["/P"] = Ref(doc.Pages[spec.Page]);
             widget.Elements["/Parent"] = Ref(field);
             WriteWidget(widget, spec);
@@ -316,7 +316,7 @@ public static partial class FormFields
     {
         var node = Nodes(doc).FirstOrDefault(n => n.Name == name);
         if (node == null || widget < 0 || widget >= node.Widgets.Count) return;
-        node.Widgets[widget].Elements["/Rect"] = Floats(doc, to.X, to.Y, to.Right, to.Bottom2);
+        node.Widgets[widget].Elements["/Rect"] = Floats(doc, to.X, to.Y, to.Right, to.MaxY);
         Appear(doc, node);
     });
 
@@ -440,8 +440,8 @@ public static partial class FormFields
     {
         var items = widgets.Select(w => (W: w, R: RectOf(w))).ToList();
         // Primary axis: the top edge (descending) for rows, the left edge for columns.
-        double Primary((PdfDictionary W, RectD R) x) => byColumns ? x.R.X : -x.R.Bottom2;
-        double Secondary((PdfDictionary W, RectD R) x) => byColumns ? -x.R.Bottom2 : x.R.X;
+        double Primary((PdfDictionary W, RectD R) x) => byColumns ? x.R.X : -x.R.MaxY;
+        double Secondary((PdfDictionary W, RectD R) x) => byColumns ? -x.R.MaxY : x.R.X;
         double Size((PdfDictionary W, RectD R) x) => byColumns ? x.R.W : x.R.H;
         var result = new List<PdfDictionary>();
         var rest = items.OrderBy(Primary).ToList();

@@ -79,14 +79,14 @@ public readonly struct PageMap
     public RectD ToView(RectD r)
     {
         var (ax, ay) = ToView(r.X, r.Y);
-        var (bx, by) = ToView(r.Right, r.Bottom2);
+        var (bx, by) = ToView(r.Right, r.MaxY);
         return RectD.FromPoints(ax, ay, bx, by);
     }
 
     public RectD ToPage(RectD v)
     {
         var (ax, ay) = ToPage(v.X, v.Y);
-        var (bx, by) = ToPage(v.Right, v.Bottom2);
+        var (bx, by) = ToPage(v.Right, v.MaxY);
         return RectD.FromPoints(ax, ay, bx, by);
     }
 }

@@ -106,7 +106,7 @@ public static class Bookmarks
             sb.Append(c);
             // Spaces und Zellen ohne Glyph verzerren den Median der Zeile.
             if (!char.IsWhiteSpace(c) && t.FontSizes[i] > 0) sizes.Add(t.FontSizes[i]);
-            if (!t.Boxes[i].IsEmpty) top = Math.Max(top, t.Boxes[i].Bottom2);
+            if (!t.Boxes[i].IsEmpty) top = Math.Max(top, t.Boxes[i].MaxY);
         }
         Flush();
         return result;
@@ -118,7 +118,7 @@ public static class Bookmarks
         {
             var list = new List<BookmarkNode>();
             for (int p = 0; p < d.PageCount; p++)
-                foreach (var a in d.Annotations(p).Where(x => x.Subtype == AnnotSubtype.Highlight).OrderByDescending(x => x.Rect.Bottom2))
+                foreach (var a in d.Annotations(p).Where(x => x.Subtype == AnnotSubtype.Highlight).OrderByDescending(x => x.Rect.MaxY))
                 {
                     var title = a.Contents.Trim();
                     if (title.Length == 0)
@@ -127,7 +127,7 @@ public static class Bookmarks
                     // 117 characters plus the ellipsis give 118, below the 120 limit.
                     if (title.Length > 120) title = title[..117] + "…";
                     // Line breaks are removed so each title stays on one line in ExportText.
-                    list.Add(new BookmarkNode { Title = title.Replace('\n', ' ').Replace('\r', ' '), PageIndex = p, Y = a.Rect.Bottom2 + 2 });
+                    list.Add(new BookmarkNode { Title = title.Replace('\n', ' ').Replace('\r', ' '), PageIndex = p, Y = a.Rect.MaxY + 2 });
                 }
             return list;
         });

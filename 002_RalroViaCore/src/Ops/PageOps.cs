@@ -208,7 +208,7 @@ public static class PageOps
                 var box = boxFor(i);
                 if (box is { } b)
                     p.CropBox = new PdfRectangle(
-                        new XPoint(b.X, b.Y), new XPoint(b.Right, b.Bottom2));
+                        new XPoint(b.X, b.Y), new XPoint(b.Right, b.MaxY));
                 else
                     p.Elements.Remove("/CropBox");
             }

@@ -106,7 +106,7 @@ public static class Redaction
     /// touching.
     /// </summary>
     static bool Touches(float l, float b, float r, float t, List<RectD> rects)
-        => rects.Any(x => l < x.Right && x.X < r && b < x.Bottom2 && x.Y < t);
+        => rects.Any(x => l < x.Right && x.X < r && b < x.MaxY && x.Y < t);
 
     // Rasterise → delete the touched objects → image patches of the removed
     // objects' regions inserted via pdfium.
@@ -156,9 +156,9 @@ public static class Redaction
         (int px, int py) ToPixel(double ux, double uy) => ((int)Math.Round((ux - ml) * scale), (int)Math.Round((mt - uy) * scale));
         foreach (var r in rects)
         {
-            // The rect's top edge (Bottom2) gives the smaller pixel row, so (x0, y0) is the
+            // The rect's top edge (MaxY) gives the smaller pixel row, so (x0, y0) is the
             // upper-left corner of the pixel area.
-            var (x0, y0) = ToPixel(r.X, r.Bottom2);
+            var (x0, y0) = ToPixel(r.X, r.MaxY);
             var (x1, y1) = ToPixel(r.Right, r.Y);
             // Pixels inside the redaction rects are painted opaque black before any patch is cut,
             // so a patch can never carry the hidden content back onto the page.
@@ -180,7 +180,7 @@ public static class Redaction
         // region gets a single patch and shared areas are not stacked twice.
         foreach (var r in Merge(doomed.Select(x => x.b.Intersect(new RectD(ml, mb, boxW, boxH))).Where(r => !r.IsEmpty).ToList()))
         {
-            var (x0, y0) = ToPixel(r.X, r.Bottom2);
+            var (x0, y0) = ToPixel(r.X, r.MaxY);
             var (x1, y1) = ToPixel(r.Right, r.Y);
             x0 = Math.Clamp(x0, 0, W); x1 = Math.Clamp(x1, 0, W);
             y0 = Math.Clamp(y0, 0, H); y1 = Math.Clamp(y1, 0, H);

@@ -884,10 +884,10 @@ public sealed class PdfiumDocument : IDisposable
         nint tp = TextPage(pageIndex);
         // The rectangle is passed as left, top, right, bottom. The first call with a null buffer
         // returns the length.
-        int n = Native.FPDFText_GetBoundedText(tp, r.X, r.Bottom2, r.Right, r.Y, null, 0);
+        int n = Native.FPDFText_GetBoundedText(tp, r.X, r.MaxY, r.Right, r.Y, null, 0);
         if (n <= 0) return "";
         var buf = new char[n + 1];
-        Native.FPDFText_GetBoundedText(tp, r.X, r.Bottom2, r.Right, r.Y, buf, n);
+        Native.FPDFText_GetBoundedText(tp, r.X, r.MaxY, r.Right, r.Y, buf, n);
         return new string(buf, 0, n).TrimEnd('\0');
     }
 

@@ -30,7 +30,7 @@ public sealed class PageText
             var r = Boxes[i];
             if (r.IsEmpty) continue;
             double dx = x < r.X ? r.X - x : x > r.Right ? x - r.Right : 0;
-            double dy = y < r.Y ? r.Y - y : y > r.Bottom2 ? y - r.Bottom2 : 0;
+            double dy = y < r.Y ? r.Y - y : y > r.MaxY ? y - r.MaxY : 0;
             // Weight vertical distance more so clicks snap to the right line.
             double d = dx * dx + dy * dy * 4;
             if (d < bestD) { bestD = d; best = i; }
@@ -51,7 +51,7 @@ public sealed class PageText
             var r = Boxes[i];
             if (r.IsEmpty) continue;
             double cx = r.X + r.W / 2, cy = r.Y + r.H / 2;
-            double dy = y < r.Y ? r.Y - y : y > r.Bottom2 ? y - r.Bottom2 : 0;
+            double dy = y < r.Y ? r.Y - y : y > r.MaxY ? y - r.MaxY : 0;
             double dx = x < r.X ? r.X - x : x > r.Right ? x - r.Right : 0;
             // A vertical gap costs 16 times a horizontal one. The tiny centre-distance terms only
             // break ties, such as a point inside overlapping boxes. Returns -1 only when every box
@@ -99,7 +99,7 @@ public sealed class PageText
     /// 8.
     /// </summary>
     static bool SameLine(RectD a, RectD b)
-        => Math.Min(a.Bottom2, b.Bottom2) - Math.Max(a.Y, b.Y) > Math.Min(a.H, b.H) * 0.5;
+        => Math.Min(a.MaxY, b.MaxY) - Math.Max(a.Y, b.Y) > Math.Min(a.H, b.H) * 0.5;
 
     public string Range(int start, int end)
     {

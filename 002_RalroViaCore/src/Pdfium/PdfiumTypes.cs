@@ -8,7 +8,7 @@ public readonly record struct RectD(double X, double Y, double W, double H)
 {
     public double Right => X + W;
     /// <summary>Y + H: the top edge in PDF space, the bottom edge in view space.</summary>
-    public double Bottom2 => Y + H;
+    public double MaxY => Y + H;
     public double Left => X;
     public double Bottom => Y;
     public bool IsEmpty => W <= 0 || H <= 0;
@@ -20,18 +20,18 @@ public readonly record struct RectD(double X, double Y, double W, double H)
     {
         if (IsEmpty) return o;
         if (o.IsEmpty) return this;
-        return FromPoints(Math.Min(X, o.X), Math.Min(Y, o.Y), Math.Max(Right, o.Right), Math.Max(Bottom2, o.Bottom2));
+        return FromPoints(Math.Min(X, o.X), Math.Min(Y, o.Y), Math.Max(Right, o.Right), Math.Max(MaxY, o.MaxY));
     }
 
     /// <summary>The common part; an empty rectangle when there is none.</summary>
     public RectD Intersect(RectD o)
     {
-        double l = Math.Max(X, o.X), b = Math.Max(Y, o.Y), r = Math.Min(Right, o.Right), t = Math.Min(Bottom2, o.Bottom2);
+        double l = Math.Max(X, o.X), b = Math.Max(Y, o.Y), r = Math.Min(Right, o.Right), t = Math.Min(MaxY, o.MaxY);
         return r > l && t > b ? new RectD(l, b, r - l, t - b) : default;
     }
 
-    public bool Intersects(RectD o) => X < o.Right && o.X < Right && Y < o.Bottom2 && o.Y < Bottom2;
-    public bool Contains(double x, double y) => x >= X && x <= Right && y >= Y && y <= Bottom2;
+    public bool Intersects(RectD o) => X < o.Right && o.X < Right && Y < o.MaxY && o.Y < MaxY;
+    public bool Contains(double x, double y) => x >= X && x <= Right && y >= Y && y <= MaxY;
     /// <summary>Grows every side by d; a negative value shrinks.</summary>
     public RectD Inflate(double d) => new(X - d, Y - d, Math.Max(0, W + 2 * d), Math.Max(0, H + 2 * d));
     public RectD Moved(double dx, double dy) => this with { X = X + dx, Y = Y + dy };
@@ -98,14 +98,14 @@ public sealed class PageGeometry(float left, float bottom, float right, float to
     public RectD ToDisplay(RectD r)
     {
         var (ax, ay) = ToDisplay(r.X, r.Y);
-        var (bx, by) = ToDisplay(r.Right, r.Bottom2);
+        var (bx, by) = ToDisplay(r.Right, r.MaxY);
         return RectD.FromPoints(ax, ay, bx, by);
     }
 
     public RectD ToPage(RectD r)
     {
         var (ax, ay) = ToPage(r.X, r.Y);
-        var (bx, by) = ToPage(r.Right, r.Bottom2);
+        var (bx, by) = ToPage(r.Right, r.MaxY);
         return RectD.FromPoints(ax, ay, bx, by);
     }
 }

@@ -80,7 +80,7 @@ public static class PadesSigner
         StringBuilder w = new();
         w.Append("<</Type /Annot /Subtype /Widget /FT /Sig /F 132 /T ").Append(IncrementalUpdate.TextString(field));
         w.Append(" /V ").Append(sigNum).Append(" 0 R /P ").Append(IncrementalUpdate.Ref(page));
-        w.Append(" /Rect [").Append(ContentBuilder.N(rect.X)).Append(' ').Append(ContentBuilder.N(rect.Y)).Append(' ').Append(ContentBuilder.N(rect.Right)).Append(' ').Append(ContentBuilder.N(rect.Bottom2)).Append(']');
+        w.Append(" /Rect [").Append(ContentBuilder.N(rect.X)).Append(' ').Append(ContentBuilder.N(rect.Y)).Append(' ').Append(ContentBuilder.N(rect.Right)).Append(' ').Append(ContentBuilder.N(rect.MaxY)).Append(']');
         w.Append(" /AP <</N ").Append(apNum).Append(" 0 R>>>>");
         b.Put(widgetNum, 0, w.ToString());
         // appearance form
@@ -89,7 +89,7 @@ public static class PadesSigner
         byte[] content = cert is null ? [] : Appearance(rect, rot, o, signer, o.Image is not null);
         StringBuilder ap = new StringBuilder("/Type /XObject /Subtype /Form /BBox [")
             .Append(ContentBuilder.N(rect.X)).Append(' ').Append(ContentBuilder.N(rect.Y)).Append(' ')
-            .Append(ContentBuilder.N(rect.Right)).Append(' ').Append(ContentBuilder.N(rect.Bottom2))
+            .Append(ContentBuilder.N(rect.Right)).Append(' ').Append(ContentBuilder.N(rect.MaxY))
             .Append("] /Resources <</Font <</Helv ").Append(fontNum).Append(" 0 R>>");
         if (o.Image is not null) { ap.Append(" /XObject <</Im0 ").Append(imgNum).Append(" 0 R>>"); }
         ap.Append(">>");

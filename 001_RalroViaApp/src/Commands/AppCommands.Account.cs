@@ -236,7 +236,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 ? L.T("company.err." + (Account.CompanyError == "licence ended" ? "licence" : Account.CompanyError == "employee disabled" ? "disabled" : "none"))
                 : L.T("account.nocompany"), 12.5, "TextMuted"));
         }
-        // Account actions, each reachable from the surface where its data appears (§9.2).
+        // Account actions, each reachable from the surface where its data appears.
         StackPanel actions = Ui.Row(8,
             Ui.Button(L.T("cmd.company.refresh"), async () =>
             {
@@ -290,7 +290,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             }
             catch (ApiException e)
             {
-                // R2 no-user-enumeration: one message for every login failure.
+                // No user enumeration: one message for every login failure.
                 await Dialogs.Message(L.T("account.signin"), e.Message);
             }
             catch (HttpRequestException e)
@@ -387,7 +387,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         Tools.Select("tool.companyblock");
     }
 
-    /// <summary>Company signature onboarding and management (§2.10, §3.6). Stroke signatures are not
+    /// <summary>Company signature onboarding and management. Stroke signatures are not
     /// offered here on purpose: placing drawn signatures is off until biometric data protection
     /// is decided.</summary>
     private async Task CompanySignatureDialog()
@@ -489,7 +489,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         return o.ToArray();
     }
 
-    /// <summary>Inbox of messages and threads (§2.7, §5.3); read state is sent back.</summary>
+    /// <summary>Inbox of messages and threads; read state is sent back.</summary>
     private async Task InboxDialog()
     {
         List<InboxMessage> msgs;
@@ -569,7 +569,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         }
     }
 
-    /// <summary>A server thread: its messages and a new-message field (§11.7).</summary>
+    /// <summary>A server thread: its messages and a new-message field.</summary>
     private async Task ThreadDialog(string id)
     {
         ThreadDetail d;
@@ -616,11 +616,11 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         }
     }
 
-    /// <summary>Thread system (§11.4, §11.9): a kinded, statused thread with the diagnostic package opted in.</summary>
+    /// <summary>Thread system: a kinded, statused thread with the diagnostic package opted in.</summary>
     private async Task ContactDialog()
     {
         string diag = AccountService.Diagnostics();
-        // Logged-in users send from their account address without retyping it (§11.4).
+        // Logged-in users send from their account address without retyping it.
         FormDialog f = new FormDialog("contact", L.T("cmd.help.contact"))
             .Note(L.T("contact.text"))
             .Radio("kind", L.T("contact.kind"), [

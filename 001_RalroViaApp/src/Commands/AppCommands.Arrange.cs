@@ -23,7 +23,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// Registers the remaining menu ids; most are placeholders via Later, and the rest route to an
     /// existing command, tool or dialog so every id resolves to something.
     /// </summary>
-    private void RegisterParity()
+    private void RegisterRemaining()
     {
         Add("snapshot.options", "snapshot", () => new PreferencesDialog(_w).ShowAsync("snapshot"),
             null, null, null, false, null, false, false, KeyScope.Document, "", false);
@@ -212,7 +212,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             null, () => Tab?.SelectedAnnots.Count > 0 && CanModify, null, false, null, false, true, KeyScope.Document, "", false);
     }
 
-    /// <summary>Comment style wiring — the implemented rows of Parity §5.A/§5.C/§5.G.</summary>
+    /// <summary>Comment style wiring.</summary>
     private Task ApplyColorPreset(string hex) => ApplyStyle(
         s => s with { Color = Rgb.FromHex(hex) },
         st => st with { Color = hex });
@@ -251,7 +251,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         s => start ? s with { StartEnding = ending } : s with { EndEnding = ending },
         st => st);
 
-    /// <summary>Distribute › … (Parity EA-10): equal gaps between the object borders.</summary>
+    /// <summary>Distribute › …: equal gaps between the object borders.</summary>
     private Task DistributeEdge(string edge)
     {
         // Sorting uses the left or bottom edge regardless of which edge is aligned, so the order

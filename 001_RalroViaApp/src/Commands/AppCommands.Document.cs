@@ -14,11 +14,8 @@ namespace RalroVia.App.Commands;
 /// <summary>Document commands.</summary>
 public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHost, IObjectHost
 {
-    private void RegisterPass2()
+    private void RegisterDocument()
     {
-        // Flag bits are tested with a bitwise AND, so this is bit 2 (value 4). FlagLocked is
-        // defined elsewhere and IsLocked below tests bit 7 (value 128).
-        const int FlagPrint = 1 << 2;
         Add("comments.locked", "lock", () => ToggleFlag(FlagLocked),
             enabled: () => Tab?.SelectedAnnots.Count > 0 && CanModify, check: () => AllFlag(FlagLocked));
         Add("comments.printable", "print", () => ToggleFlag(FlagPrint),
@@ -82,7 +79,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         }, ChangeInfo.ForAnnots(items.Select(i => i.Item1).Distinct().ToArray()));
     }
 
-    public bool IsLocked(Mp.AnnotInfo a) => (a.Flags & 1 << 7) != 0;
+    public bool IsLocked(Mp.AnnotInfo a) => (a.Flags & FlagLocked) != 0;
 
     /// <summary>
     /// Every selected comment must be transformable and unlocked. One locked item disables the

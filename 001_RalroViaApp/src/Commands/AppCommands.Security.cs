@@ -41,20 +41,20 @@ namespace RalroVia.App.Commands
         enabled: () => HasDoc && (Doc.Security.Encrypted || Doc.Security.NewOptions != null));
       Add("security.policies", "policy", () => PoliciesDialog(), null, null, null, false, null, false, false);
 
-      // Redacción (P18)
+      // Redacción
       Add("redact.text", "redact", () => RedactSelectedText(), enabled: () => CanModify);
       Add("redact.apply", "apply-redaction", () => ApplyRedactions(), enabled: () => CanModify);
       Add("redact.find", "find-redact", () => FindAndRedact(), enabled: () => CanModify);
       Add("redact.sanitize", "sanitize", () => SanitizeDialog(), enabled: () => CanModify);
 
-      // Firmas (P19)
+      // Firmas
       Add("sign.document", "sign", () => StartSigning(), enabled: () => HasDoc);
       Add("sign.timestamp", "timestamp", () => TimestampDocument(), enabled: () => HasDoc);
       Add("sign.validate", "validate", () => ValidateSignatures());
       Add("sign.clear", "clear-signatures", () => ClearSignature(null), enabled: () => HasDoc);
       Add("sign.ids", "digital-id", () => DigitalIdManager(), null, null, null, false, null, false, false);
 
-      // Firma a mano alzada · Firma/Visto colocados (V30)
+      // Firma a mano alzada · Firma/Visto colocados
       Add("freesign.place", "signatures-initials",
         () => PlaceFreeSign(), enabled: () => CanModify);
       Add("freesign.manage", "place-signature", () => ManageFreeSign(), null, null, null, false, null, false, false);
@@ -227,7 +227,7 @@ namespace RalroVia.App.Commands
         await SecurityDialog(null);
     }
 
-    // Redacción (P18) ---------------------------------------------
+    // Redacción ---------------------------------------------
 
     async Task RedactSelectedText()
     {

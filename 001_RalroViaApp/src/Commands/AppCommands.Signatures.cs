@@ -22,7 +22,7 @@ namespace RalroVia.App.Commands;
 public sealed partial class AppCommands :
     IAnnotHost, ISelectionHost, IEraserHost, RalroVia.App.View.IObjectHost
 {
-     // ── Abschwärzen (§17) ─────────────────────────────────────
+     // ── Abschwärzen ─────────────────────────────────────
 
     async Task ApplyRedactions()
     {
@@ -70,7 +70,7 @@ public sealed partial class AppCommands :
         });
         var areas = marks.Select((m, i) => new RedactionArea(m.Page,
             quads[i],
-            // Fülldeckung aus der Markierung – die einzige per Dialog eingestellte Farbe (§17.3).
+            // Fülldeckung aus der Markierung – die einzige per Dialog eingestellte Farbe.
             m.InteriorColor == 0 ? Rgb.Black
                 : new Rgb(((m.InteriorColor >> 16) & 0xFF) / 255.0,
                           ((m.InteriorColor >> 8) & 0xFF) / 255.0,
@@ -134,7 +134,7 @@ public sealed partial class AppCommands :
                 InfoBarSeverity.Success);
     }
 
-    // ── Digitale Signaturen (§18): PAdES-B, lokal erstellt, komplett bestätigbar ──
+    // ── Digitale Signaturen: PAdES-B, lokal erstellt, komplett bestätigbar ──
 
     async Task<bool> CheckSignable(DocTab tab)
     {
@@ -210,7 +210,7 @@ public sealed partial class AppCommands :
             ids = IdChoices();
             if (ids.Count == 0) return;
         }
-        // Freihand-Zeichnung verwalten (§18.2.10):
+        // Freihand-Zeichnung verwalten:
         // Als Sichtbarkeit unter der Kennung direkt wählbar – es gibt nur eine; „ohne Bild“
         // bleibt die Ausnahme für besonders nüchterne Unterschriftsfelder.
         var images = FreeSignItems("sig");
@@ -286,7 +286,7 @@ public sealed partial class AppCommands :
             all.All(c => c.Status == SignatureStatus.Valid) ? InfoBarSeverity.Success : InfoBarSeverity.Warning);
     }
 
-    /// <summary>Macht eine Signatur ungeschehen (§18.9) – intern über die Revisionen,
+    /// <summary>Macht eine Signatur ungeschehen – intern über die Revisionen,
     /// und nur, wenn sie die letzte ist.</summary>
     public async Task ClearSignature(SignatureCheck? which)
     {
@@ -305,7 +305,7 @@ public sealed partial class AppCommands :
         if (await Edit(L.T("cmd.sign.clear"), _ => before)) _w.Toast(L.T("sign.cleared"), InfoBarSeverity.Success);
     }
 
-    // ── Digitale Kennungen für Signaturen (§18.2.4): erstellen, verwalten ─────────
+    // ── Digitale Kennungen für Signaturen: erstellen, verwalten ─────────
 
     /// <summary>Einheitliche Verwaltung der persönlichen Signaturidentitäten: übersehen und anlegen,
     /// öffentlichen Teil zum Weitergeben ausleiten, wieder entfernen.</summary>
@@ -415,7 +415,7 @@ public sealed partial class AppCommands :
         _w.Toast(L.T("ids.created"), InfoBarSeverity.Success);
     }
 
-    /// <summary>Freihand-Zeichnungen der Art, nach Bezeichnung sortiert (§18.2.10).</summary>
+    /// <summary>Freihand-Zeichnungen der Art, nach Bezeichnung sortiert.</summary>
     static List<string> FreeSignItems(string kind) =>
         [.. Secure.Store.List("freesign-" + kind + "-").OrderBy(n => n, StringComparer.Ordinal)];
 

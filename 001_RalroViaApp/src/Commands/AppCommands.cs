@@ -115,7 +115,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         RegisterFile(); RegisterView(); RegisterTools(); RegisterComment(); RegisterOrganize();
         RegisterProtect(); RegisterForm(); RegisterConvert(); RegisterReview(); RegisterBookmarks();
         RegisterHelp(); RegisterTemplates(); RegisterCompany(); RegisterFormat(); RegisterMisc();
-        RegisterObjects(); RegisterParity(); RegisterContext(); RegisterMenus(); RegisterPass2();
+        RegisterObjects(); RegisterRemaining(); RegisterContext(); RegisterMenus(); RegisterDocument();
         RegisterLicence(); RegisterCompanyTemplate();
         LoadShortcuts();
     }

@@ -6,9 +6,9 @@ using RalroVia.Core.Pdfium;
 namespace RalroVia.App.View;
 
 /// <summary>
-/// Bitmap caches for one open document. Tile bitmaps are a size-bounded LRU (`§8c`); page previews are
+/// Bitmap caches for one open document. Tile bitmaps are a size-bounded LRU; page previews are
 /// few and parked. Keys carry a per-page version that a mutation bumps, so a cached bitmap goes unused
-/// the moment its page's content moves (`§8c`, `§9`). Renders run on the native thread; the WriteableBitmap
+/// the moment its page's content moves. Renders run on the native thread; the WriteableBitmap
 /// is then built from the rendered pixels after the await and stored here.
 /// </summary>
 public sealed class RenderCache
@@ -43,7 +43,7 @@ public sealed class RenderCache
 	public PdfSession Session => _session;
 
 	/// <summary>Applies <paramref name="change"/>'s dirty pages after a mutation. A structural change or a new page
-	/// count bumps the structure counter instead, which invalidates every key (`§8c` no-stale-bitmap).</summary>
+	/// count bumps the structure counter instead, which invalidates every key, so no stale bitmap is shown.</summary>
 	public void Invalidate(ChangeInfo change, int newPageCount)
 	{
 		// A changed page count means page indices no longer line up, so every key is invalidated
@@ -86,7 +86,7 @@ public sealed class RenderCache
 	}
 
 	/// <summary>The most recent cached preview of the page at this rotation, whatever its content version;
-	/// shown while a fresh render is in flight so an edited page never reverts to a blank rectangle (`§9`).</summary>
+	/// shown while a fresh render is in flight so an edited page never reverts to a blank rectangle.</summary>
 	public WriteableBitmap? AnyPreview(int page, int rot)
 	{
 		WriteableBitmap? best = null; long bestStamp = -1;

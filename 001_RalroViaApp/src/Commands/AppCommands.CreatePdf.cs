@@ -182,19 +182,19 @@ public sealed partial class AppCommands
                 using var session = ScanSupport.CreateSession(folder, r.I("pages"), taskCancellation.Token);
                 // Closing the window cancels the running scan; the handler is detached in the
                 // finally so a finished scan leaves no subscription behind.
-                void CancelApplication() => taskCancellation.Cancel();
-                _w.Closing += CancelApplication;
+                void CancelScan() => taskCancellation.Cancel();
+                _w.Closing += CancelScan;
                 try
                 {
-                    var percent = new Progress<int>(progress =>
-                        Status = L.F("scan.progress", progress));
+                    var progress = new Progress<int>(percent =>
+                        Status = L.F("scan.progress", percent));
                     var accepted = await ScanSupport.Scan(
                         session,
                         r.S("device"),
                         r.S("source"),
                         r.S("color"),
                         r.I("dpi"),
-                        percent);
+                        progress);
                     // The pages are returned even when fewer were recovered than requested; the
                     // log records the shortfall.
                     Log.Info($"scan: pages recovered = {session.RecoveredPages}/{session.RequestedPages}; result = {accepted}");
@@ -202,7 +202,7 @@ public sealed partial class AppCommands
                 }
                 finally
                 {
-                    _w.Closing -= CancelApplication;
+                    _w.Closing -= CancelScan;
                     taskCancellation.Dispose();
                 }
             });

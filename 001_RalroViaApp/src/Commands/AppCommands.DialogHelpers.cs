@@ -104,7 +104,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 if (source == Windows.Devices.Scanners.ImageScannerScanSource.Flatbed)
                 {
                     var flatbed = scanner.FlatbedConfiguration;
-                    ImgPnt(flatbed);
+                    PreferPngFormat(flatbed);
                     // An unsupported colour mode leaves the device's current mode unchanged.
                     if (flatbed.IsColorModeSupported(SC(r.S("color")))) flatbed.ColorMode = SC(r.S("color"));
                     flatbed.DesiredResolution = new Windows.Devices.Scanners.ImageScannerResolution { DpiX = dpi, DpiY = dpi };
@@ -112,7 +112,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 else if (source == Windows.Devices.Scanners.ImageScannerScanSource.Feeder)
                 {
                     var feeder = scanner.FeederConfiguration;
-                    ImgPnt(feeder);
+                    PreferPngFormat(feeder);
                     if (feeder.IsColorModeSupported(SC(r.S("color")))) feeder.ColorMode = SC(r.S("color"));
                     feeder.DesiredResolution = new Windows.Devices.Scanners.ImageScannerResolution { DpiX = dpi, DpiY = dpi };
                     // Duplex is only enabled when it was requested and the feeder can scan both

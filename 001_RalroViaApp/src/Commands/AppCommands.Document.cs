@@ -2,7 +2,7 @@ using System.IO;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.VisualBasic.FileIO;
-using Mp = RalroVia.Core.Pdfium;
+using RalroVia.Core.Pdfium;
 using Annotations = RalroVia.Core.Annotations;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
@@ -79,7 +79,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         }, ChangeInfo.ForAnnots(items.Select(i => i.Item1).Distinct().ToArray()));
     }
 
-    public bool IsLocked(Mp.AnnotInfo a) => (a.Flags & FlagLocked) != 0;
+    public bool IsLocked(AnnotInfo a) => (a.Flags & FlagLocked) != 0;
 
     /// <summary>
     /// Every selected comment must be transformable and unlocked. One locked item disables the
@@ -99,7 +99,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             await Reselect(tab.ActiveView, items);
     }
 
-    public async Task RotateSelected(DocumentView view, Mp.AnnotInfo a, double degrees)
+    public async Task RotateSelected(DocumentView view, AnnotInfo a, double degrees)
     {
         // Rotations smaller than half a degree are ignored. Locked comments and subtypes that
         // cannot be transformed are skipped the same way CanTransform does for the menu commands.

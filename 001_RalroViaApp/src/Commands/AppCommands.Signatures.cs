@@ -350,7 +350,7 @@ public sealed partial class AppCommands :
             if (n >= choices.Count || choices[n].Store is not { } store) return;
             var cert = DigitalIds.FindInStore(store.Thumbprint);
             if (cert == null) return;
-            DigitalIds.WriteCer(cert, await MainWindow.SaveDialogAsync(store.Name + ".cer", Dialogs.ML(L.T("sig.savingfile")), ".cer"));
+            DigitalIds.WriteCer(cert, await MainWindow.SaveDialogAsync(store.Name + ".cer", Dialogs.OneLine(L.T("sig.savingfile")), ".cer"));
         }, pill: false);
         var panel = Ui.Col(8, Ui.Text(L.T("ids.text"), 12.5, "Text"), list, Ui.Row(8, create, remove, export),
             Ui.Text(L.T("sign.legal"), 11.5, "TextMuted"));

@@ -20,7 +20,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// Prefers PNG and falls back to JPEG; if the scanner supports neither, the configured format
     /// is left unchanged.
     /// </summary>
-    internal static void ImgPnt(IImageScannerFormatConfiguration cfg)
+    internal static void PreferPngFormat(IImageScannerFormatConfiguration cfg)
     {
         if (cfg.IsFormatSupported(ImageScannerFormat.Png)) cfg.Format = ImageScannerFormat.Png;
         else if (cfg.IsFormatSupported(ImageScannerFormat.Jpeg)) cfg.Format = ImageScannerFormat.Jpeg;
@@ -41,16 +41,16 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 
     private bool IsContinuous => View?.Layout == LayoutMode.Continuous;
     private bool IsTwoPage => View?.Layout == LayoutMode.TwoPages;
-    private bool IsRecto2 => View?.Layout is LayoutMode.TwoPages or LayoutMode.TwoPagesContinuous && !View.CoverPage;
+    private bool IsTwoPagesWithoutCover => View?.Layout is LayoutMode.TwoPages or LayoutMode.TwoPagesContinuous && !View.CoverPage;
     private bool IsCover => View?.CoverPage ?? false;
     /// <summary>
     /// Without a view, night mode reads as off; a flag combined with others still counts as set.
     /// </summary>
     private bool IsDark => View != null && View.RenderFlags.HasFlag(RenderOptions.DarkPaper);
-    private bool IsBW => View != null && View.RenderFlags.HasFlag(RenderOptions.Grayscale);
-    private bool OleOn => View != null && View.RenderFlags.HasFlag(RenderOptions.LcdText);
+    private bool IsGray => View != null && View.RenderFlags.HasFlag(RenderOptions.Grayscale);
+    private bool LcdTextOn => View != null && View.RenderFlags.HasFlag(RenderOptions.LcdText);
     /// <summary>
-    /// Not the negation of OleOn: with no view both OleOn and OleOff are false.
+    /// Not the negation of LcdTextOn: with no view both LcdTextOn and LcdTextOff are false.
     /// </summary>
-    private bool OleOff => View != null && !View.RenderFlags.HasFlag(RenderOptions.LcdText);
+    private bool LcdTextOff => View != null && !View.RenderFlags.HasFlag(RenderOptions.LcdText);
 }

@@ -54,14 +54,14 @@ public static class ScanSupport
         if (src == ImageScannerScanSource.Flatbed)
         {
             var cfg = scanner.FlatbedConfiguration;
-            AppCommands.ImgPnt(cfg);
+            AppCommands.PreferPngFormat(cfg);
             if (cfg.IsColorModeSupported(mode)) cfg.ColorMode = mode;
             cfg.DesiredResolution = resolution;
         }
         else if (src == ImageScannerScanSource.Feeder)
         {
             var cfg = scanner.FeederConfiguration;
-            AppCommands.ImgPnt(cfg);
+            AppCommands.PreferPngFormat(cfg);
             if (cfg.IsColorModeSupported(mode)) cfg.ColorMode = mode;
             cfg.DesiredResolution = resolution;
             cfg.MaxNumberOfPages = (uint)s.RequestedPages;

@@ -47,7 +47,7 @@ public sealed class PaneHost : Grid
         head.Children.Add(Ui.At(close, 1));
         _frame.Children.Add(Ui.At(head, 0, 0));
         _frame.Children.Add(Ui.At(_body, 0, 1));
-        _frame.Width = Width0;
+        _frame.Width = StoredWidth;
 
         Drag(_splitter);
 
@@ -79,7 +79,7 @@ public sealed class PaneHost : Grid
         Close();
     }
 
-    private double Width0 => Math.Max(160, _left ? Settings.Current.LeftPaneWidth : Settings.Current.RightPaneWidth);
+    private double StoredWidth => Math.Max(160, _left ? Settings.Current.LeftPaneWidth : Settings.Current.RightPaneWidth);
 
     private string IconOf(string id, string cmd) => _w.Commands.TryGet(cmd, out var c) ? c.Icon : id;
 
@@ -103,7 +103,7 @@ public sealed class PaneHost : Grid
         _body.Content = pane.View;
         var cmd = _kinds.First(k => k.Id == id).Command;
         _title.Text = _w.Commands.TryGet(cmd, out var c) ? c.Label : id;
-        _frame.Width = Width0;
+        _frame.Width = StoredWidth;
         _frame.Visibility = Visibility.Visible;
         _splitter.Visibility = Visibility.Visible;
         Visibility = Visibility.Visible;

@@ -412,14 +412,14 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 		_w.RefreshState();
 
 		var state = new ContextMenuState { pointer = p, owner = this, view = view, tab = tab, annot = annot };
-		ShowMenu(view, view.LastContextPosition, ids, ids =>
+		ShowMenu(view, view.LastContextPosition, ids, id =>
 		{
 			IEnumerable<MenuFlyoutItemBase> Item(Command c)
 			{
 				yield return Ui.MenuItem(c.Label, () => _reg.Execute(c.Id), c.Icon, c.Shortcut);
 			}
 			// Notiz an der Klickstelle.
-			if (ids == "#notehere")
+			if (id == "#notehere")
 			{
 				return [Ui.MenuItem(L.T("cmd.dropnote"), async () =>
 				{
@@ -427,12 +427,12 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 				}, "add-comment", null, true)];
 			}
 			// "@note" (note at the click point) and "@convert" (shape conversions) come from the menu state.
-			if (ids.StartsWith('@')) return state.ExtraItems(ids);
+			if (id.StartsWith('@')) return state.ExtraItems(id);
 			// A "#"-prefixed id that happens to be registered is shown as that single command, so
 			// a registered id is always checked before the special cases below.
-			if (_reg.TryGet(ids, out _)) return [.. Item(_reg.Get(ids))];
+			if (_reg.TryGet(id, out _)) return [.. Item(_reg.Get(id))];
 			// „Stile verwenden“: aktiver Stil je Kommentarart.
-			if (ids == "#usestyles")
+			if (id == "#usestyles")
 			{
 				return [.. MarkupTypes.Supported.Select(t => Ui.MenuItem(t.GermanLabel, () => _ = ApplyStyle(
 						s => s with { Color = Core.Content.Rgb.FromHex(Style(t.Key).Color), Interior = Style(t.Key).Fill is { } f ? Core.Content.Rgb.FromHex(f) : null,
@@ -440,7 +440,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
 						st => st), MarkupTypes.Icon(t.Key), enabled: tab.SelectedAnnots.Count > 0))];
 			}
 			// Vorhandene Kommentarart ändern: nur andere unterstützte Arten.
-			if (ids == "#converttype")
+			if (id == "#converttype")
 			{
 				// Indexing [0] assumes a selection; the branch for a clicked annotation selects it
 				// just before, so at least one annotation is selected when this runs from that

@@ -108,7 +108,7 @@ public static class CiiXml
             "");
 
         var items = Validation.UsedItems(doc);
-        var x = new X();
+        var x = new XmlBuilder();
         // The declaration comes before any element, at depth zero.
         x.Sb.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n");
 
@@ -427,7 +427,7 @@ public static class CiiXml
     /// <summary>
     /// Blank address parts are left out; the country element is always written.
     /// </summary>
-    private static void Address(X x, string zip, string street, string addition, string city, string country)
+    private static void Address(XmlBuilder x, string zip, string street, string addition, string city, string country)
     {
         x.Open("ram:PostalTradeAddress", "");
         if (!string.IsNullOrWhiteSpace(zip))
@@ -443,7 +443,7 @@ public static class CiiXml
     }
 
     /// <summary>The XML builder with an explicit nesting depth (deterministic output).</summary>
-    private sealed class X
+    private sealed class XmlBuilder
     {
         public readonly StringBuilder Sb = new();
         private int _depth;

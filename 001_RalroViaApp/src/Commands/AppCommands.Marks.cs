@@ -239,8 +239,8 @@ public sealed partial class AppCommands
         HeaderLeft = v.S("hl"), HeaderCenter = v.S("hc"), HeaderRight = v.S("hr"),
         FooterLeft = v.S("fl"), FooterCenter = v.S("fc"), FooterRight = v.S("fr"),
         FontSize = v.D("size"), Color = v.S("color"),
-        MarginTop = v.D("mtop") * 2.834645669291339, MarginBottom = v.D("mbottom") * 2.834645669291339,
-        MarginLeft = v.D("mside") * 2.834645669291339, MarginRight = v.D("mside") * 2.834645669291339,
+        MarginTop = v.D("mtop") * PdfShape.MmToPt, MarginBottom = v.D("mbottom") * PdfShape.MmToPt,
+        MarginLeft = v.D("mside") * PdfShape.MmToPt, MarginRight = v.D("mside") * PdfShape.MmToPt,
         BatesStart = bates ? (long)v.D("start") : 1, BatesDigits = bates ? v.I("digits") : 6,
         BatesPrefix = bates ? v.S("prefix") : "", BatesSuffix = bates ? v.S("suffix") : "",
         StartNumber = bates ? 1 : Math.Max(1, v.I("startnum"))

@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Media;
 using RalroVia.App.Shell;
 using RalroVia.App.View;
 using RalroVia.Core.Conversion;
+using RalroVia.Core.Engine;
 using RalroVia.Core.Model;
 using RalroVia.Core.Ops;
 
@@ -241,8 +242,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 break;
             default:
                 // Margins are in mm in the UI; PageOps.CropMargins takes points.
-                const double MM = 72 / 25.4;
-                await Edit(L.T("cmd.pages.crop"), b => PageOps.CropMargins(b, pages, r.D("left") * MM, r.D("top") * MM, r.D("right") * MM, r.D("bottom") * MM));
+                await Edit(L.T("cmd.pages.crop"), b => PageOps.CropMargins(b, pages, r.D("left") * PdfShape.MmToPt, r.D("top") * PdfShape.MmToPt, r.D("right") * PdfShape.MmToPt, r.D("bottom") * PdfShape.MmToPt));
                 break;
         }
     }
@@ -270,10 +270,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             .Pages("pages", v.PageCount, v.CurrentPage).ShowAsync();
         if (r == null) return;
         // The same mm-to-points factor as in cropping: 10 mm ≈ 28.35 pt.
-        const double MM = 72 / 25.4;
         var pages = (List<int>)r["pages"];
         await Edit(L.T("cmd.pages.margins"), b => PageOps.AddMargins(b, pages,
-            r.D("left") * MM, r.D("top") * MM, r.D("right") * MM, r.D("bottom") * MM));
+            r.D("left") * PdfShape.MmToPt, r.D("top") * PdfShape.MmToPt, r.D("right") * PdfShape.MmToPt, r.D("bottom") * PdfShape.MmToPt));
     }
 
     public async Task CombineFiles(bool intoCurrent)

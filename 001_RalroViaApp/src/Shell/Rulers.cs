@@ -48,7 +48,7 @@ public sealed class Rulers
         double unitPt = units switch { "in" => 72, "cm" => 72.0 / 2.54, _ => 72.0 / 25.4 };
         // Points become device-independent pixels at 96/72, then scale by zoom; for example, mm at
         // zoom 1 gives about 3.78 px per unit.
-        double pxPerUnit = unitPt * (96.0 / 72.0) * zoom;
+        double pxPerUnit = unitPt * RalroVia.Core.Model.PageLayout.DipPerPoint * zoom;
         double step = 1;
         // Picks the smallest step whose labels are at least 40 px apart; for mm at zoom 1 that is
         // 20 (about 76 px), and past 500 the last value stays even if narrower.

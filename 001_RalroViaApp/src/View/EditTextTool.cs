@@ -15,7 +15,6 @@ public sealed class EditTextTool(IObjectHost host) : ViewTool
     /// <summary>
     /// Points to DIPs: at 96/72, a 12 pt font becomes 16 px.
     /// </summary>
-    private const double PxPerPt = 96.0 / 72.0;
 
     private Rectangle? _hover;
     private TextBox? _box;
@@ -107,8 +106,8 @@ public sealed class EditTextTool(IObjectHost host) : ViewTool
             Text = text,
             MinWidth = Math.Max(60, r.Width + 40),
             MinHeight = 0,
-            Height = Math.Max(r.Height, sizePt * 1.5 * PxPerPt),
-            FontSize = sizePt * PxPerPt,
+            Height = Math.Max(r.Height, sizePt * 1.5 * RalroVia.Core.Model.PageLayout.DipPerPoint),
+            FontSize = sizePt * RalroVia.Core.Model.PageLayout.DipPerPoint,
             FontFamily = new FontFamily("Arial"),
             Padding = new Thickness(1, 0, 1, 0),
             BorderBrush = Theme.Brush("Accent"),

@@ -327,8 +327,8 @@ public sealed class PdfiumDocument : IDisposable
         var fw = new FpdfFileWrite { Version = 1, WriteBlock = Marshal.GetFunctionPointerForDelegate(write) };
         // Mode 1 is an incremental save, 2 is a full rewrite and 3 is a full rewrite that removes
         // the security; removing the security takes precedence over incremental.
-        int mode = incremental ? 1 : 2;
-        if (removeSecurity) mode = 3;
+        int mode = incremental ? Native.FPDF_INCREMENTAL : Native.FPDF_NO_INCREMENTAL;
+        if (removeSecurity) mode = Native.FPDF_REMOVE_SECURITY;
         bool ok = Native.FPDF_SaveAsCopy(_doc, ref fw, mode) != 0;
         GC.KeepAlive(write);
         if (!ok) throw new IOException("PDFium could not save the document");

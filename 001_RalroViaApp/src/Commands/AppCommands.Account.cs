@@ -44,7 +44,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 // so edits made before switching the dropdown are kept; the stored transparency is
                 // the inverse of the slider, e.g. a slider at 80 saves 20.
                 CommentStyles.Save(tools[last], color.Color.ToString(), fill.IsChecked ?? false,
-                    (double)width.Value, 100.0 - opacity.Value, (double)font.Value);
+                    width.Value, 100.0 - opacity.Value, font.Value);
             }
             last = list.SelectedIndex;
             Fill();
@@ -115,7 +115,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             if (i >= 0)
             {
                 CommentStyles.Save(tools[i], color.Color.ToString(), fill.IsChecked == true,
-                    (double)width.Value, 100.0 - opacity.Value, (double)font.Value);
+                    width.Value, 100.0 - opacity.Value, font.Value);
             }
         }
     }
@@ -676,11 +676,10 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Characters not allowed in file names are replaced with underscores so the display name
         // can be used as the file name.
         string path = Path.Combine(folder, string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)));
-        string snapshot = path;
         // The bytes come from the session's save path, so the copy holds the current state without
         // touching the original file.
         byte[] bytes = await Task.Run(tab.Session.BytesForSaving);
-        await File.WriteAllBytesAsync(snapshot, bytes);
+        await File.WriteAllBytesAsync(path, bytes);
         return path;
     }
 

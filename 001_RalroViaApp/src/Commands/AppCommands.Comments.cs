@@ -28,9 +28,8 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     {
         foreach (var s in Core.Annotations.Stamps.BuiltIn)
         {
-            var st = s;
             Add("stamp." + s.Id, "stamp",
-                () => { UseStampDef(st, "b:" + st.Id); return Task.CompletedTask; });
+                () => { UseStampDef(s, "b:" + s.Id); return Task.CompletedTask; });
         }
         Add("stamp.custom", "stamp", CustomStampsDialog);
         Add("stamp.image", "add-image", ImageStamp);

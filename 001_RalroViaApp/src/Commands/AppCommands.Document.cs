@@ -274,10 +274,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // A cancelled dialog or an empty page list exits without writing anything.
         if (r is null || r["pages"] is not List<int> { Count: > 0 } pages) return;
         if (OutFolder(r, "out") is not { } folder) return;
-        // Only one file is written, so the counter and the total passed to OutName are both 1.
-        int n = 1;
+        // Only one file is written, so the counter and the page passed to OutName are both 1.
         // Without a file path, the display name is used as the base for the name template.
-        string path = Path.Combine(folder, OutName(r, "out", tab.Session.FilePath ?? tab.Session.DisplayName, 1, n, v.PageCount,
+        string path = Path.Combine(folder, OutName(r, "out", tab.Session.FilePath ?? tab.Session.DisplayName, 1, 1, v.PageCount,
             Path.GetFileNameWithoutExtension(tab.Session.DisplayName)) + "." + kind);
         // Captured on the UI thread before the work moves to the background task.
         byte[] bytes = tab.Session.Bytes;

@@ -334,7 +334,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         CommentStyles.Set(toolId, d with
         {
             Color = info.Color != 0 ? Rgb.FromArgb(info.Color).Hex : d.Color,
-            Fill = info.InteriorColor != 0 ? Rgb.FromArgb(info.InteriorColor).Hex : (string?)null,
+            Fill = info.InteriorColor != 0 ? Rgb.FromArgb(info.InteriorColor).Hex : null,
             Width = info.BorderWidth,
             Opacity = info.Opacity,
         });

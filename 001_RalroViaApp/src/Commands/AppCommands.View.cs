@@ -146,7 +146,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             dlg.Heading(L.T("cmd.tpl." + KindId(kind)))
                .Text("p." + kind, L.T("tpl.numbers.prefix"), seq.Prefix)
                .Number("n." + kind, L.F("tpl.numbers.next", DateTime.Today.Year),
-                   (double)seq.NextCounter(), 1, 99999999, 1, 0);
+                   seq.NextCounter(), 1, 99999999, 1, 0);
         }
         var v = await dlg.ShowAsync();
         if (v is null) return;

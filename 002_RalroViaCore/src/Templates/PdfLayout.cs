@@ -142,12 +142,11 @@ public static class PdfLayout
 
         private double Fit(string s, bool bold, double size, double maxW, double min = 6)
         {
-            var size2 = size;
             // Shrinks in 0.25 pt steps and stops at min even if the text still overflows; the
             // caller then draws it wider than maxW.
-            while (size2 > min && Width(s, bold, size2) > maxW)
-                size2 -= 0.25;
-            return size2;
+            while (size > min && Width(s, bold, size) > maxW)
+                size -= 0.25;
+            return size;
         }
 
         // ——— pages ———

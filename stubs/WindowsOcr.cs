@@ -1,5 +1,5 @@
 // Stand-in for the Windows OCR engine (Windows.Media.Ocr) on Linux, where Windows is not there.
-// It has exactly the members 002_RalroViaCore/src/Conversion/Ocr.cs calls (OcrEngine, SoftwareBitmap,
+// It has exactly the members RalroViaCore/src/Conversion/Ocr.cs calls (OcrEngine, SoftwareBitmap,
 // Windows.Globalization.Language, AsBuffer, AsTask) and hands the page image to Debian's `tesseract`
 // command (packages tesseract-ocr, tesseract-ocr-deu, tesseract-ocr-eng), reading its hOCR output
 // back as the Windows engine reports it: lines of words with pixel boxes, and the text angle.

@@ -124,9 +124,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
                 // back from each scanned file.
                 var folderTarget = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(folder);
                 var result = await scanner.ScanFilesToFolderAsync(source, folderTarget);
-                var paths = new List<byte[]>();
-                foreach (var file in result.ScannedFiles) paths.Add(await File.ReadAllBytesAsync(file.Path));
-                return paths;
+                var images = new List<byte[]>();
+                foreach (var file in result.ScannedFiles) images.Add(await File.ReadAllBytesAsync(file.Path));
+                return images;
             });
         }
         catch (Exception ex) { Toast(L.T("scan.fail", ex.Message)); return null; }
@@ -199,7 +199,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         return null;
     }
 
-    static Func<byte[], byte[]> UpdateField(FieldEntry f, FieldSpec ns) => b => FormFields.Update(b, f.Name, ns);
+    static Func<byte[], byte[]> UpdateField(FieldEntry f, FieldSpec spec) => b => FormFields.Update(b, f.Name, spec);
 
     /// <summary>
     /// Only the fill can be removed; the font and line colours always take the new value.

@@ -126,11 +126,11 @@ public sealed partial class AppCommands
                 PageOps.Extract(bytes, [pg]), [0], o, tab.Session.FilePath ?? ""));
             return await Previews.Render(stamped, 0);
         }, v.PageCount, page);
-        FormValues? values2 = await f.ShowAsync();
-        if (values2 is null)
+        FormValues? result = await f.ShowAsync();
+        if (result is null)
             return;
-        WatermarkOptions opts = WatermarkFrom(values2);
-        List<int> pages = (List<int>)values2["pages"];
+        WatermarkOptions opts = WatermarkFrom(result);
+        List<int> pages = (List<int>)result["pages"];
         await Edit(L.T("cmd.marks.watermark.add"), b => PageMarks.AddWatermark(b, pages, opts, tab.Session.FilePath ?? ""), ChangeInfo.ForPages([.. pages]));
     }
 
@@ -169,13 +169,13 @@ public sealed partial class AppCommands
                 PageOps.Extract(bytes, [pg]), [0], values.S("color"), img, values.D("opacity") / 100));
             return await Previews.Render(shown, 0);
         }, v.PageCount, page);
-        FormValues? values2 = await f.ShowAsync();
-        if (values2 is null)
+        FormValues? result = await f.ShowAsync();
+        if (result is null)
             return;
-        List<int> pages = (List<int>)values2["pages"];
-        string? image = values2.S("source") == "image" && File.Exists(values2.S("image")) ? values2.S("image") : null;
-        await Edit(L.T("cmd.marks.background.add"), b => PageMarks.AddBackground(b, pages, values2.S("color"),
-            image, values2.D("opacity") / 100), ChangeInfo.ForPages([.. pages]));
+        List<int> pages = (List<int>)result["pages"];
+        string? image = result.S("source") == "image" && File.Exists(result.S("image")) ? result.S("image") : null;
+        await Edit(L.T("cmd.marks.background.add"), b => PageMarks.AddBackground(b, pages, result.S("color"),
+            image, result.D("opacity") / 100), ChangeInfo.ForPages([.. pages]));
     }
 
     private async Task HeaderFooterDialog(bool bates)
@@ -221,11 +221,11 @@ public sealed partial class AppCommands
                 PageOps.Extract(bytes, [pg]), [0], o with { StartNumber = o.StartNumber + pg }, path, bates));
             return await Previews.Render(stamped, 0);
         }, v.PageCount, page);
-        FormValues? values2 = await f.ShowAsync();
-        if (values2 is null)
+        FormValues? result = await f.ShowAsync();
+        if (result is null)
             return;
-        HeaderFooterOptions opts = HfFrom(values2, bates);
-        List<int> pages = (List<int>)values2["pages"];
+        HeaderFooterOptions opts = HfFrom(result, bates);
+        List<int> pages = (List<int>)result["pages"];
         await Edit(L.T(bates ? "cmd.marks.bates.add" : "cmd.marks.headerfooter.add"), b => PageMarks.AddHeaderFooter(
             b, pages, opts, path, bates), ChangeInfo.ForPages([.. pages]));
     }

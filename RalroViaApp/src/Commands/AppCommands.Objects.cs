@@ -130,7 +130,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     // Form einfügen mit Strich-/Füllfarbe und Strichstärke aus dem Stil des passenden Werkzeugs.
     private async Task AddShapeAt(DocumentView v, int page, RectD rect, PageEditor.Shape shape)
     {
-        var b = TabFor(v); if (b is not null) Tools.Done(b.ToolId);
+        var tab = TabFor(v); if (tab is not null) Tools.Done(tab.ToolId);
         // The test uses && so a horizontal or vertical line, with one side near zero, is still
         // added; only a near-zero drag in both directions is ignored.
         if (rect.W < 2 && rect.H < 2) return;
@@ -144,7 +144,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     // QR-Code: Text abfragen; nur geklickt wird er 72 pt groß unter den Klickpunkt gesetzt.
     private async Task AddQrAt(DocumentView v, int page, RectD rect)
     {
-        var b = TabFor(v); if (b is not null) Tools.Done(b.ToolId);
+        var tab = TabFor(v); if (tab is not null) Tools.Done(tab.ToolId);
         var text = await Dialogs.Input(L.T("cmd.add.qr"), L.T("addqr.text"), "https://");
         // Cancelling or entering only whitespace adds nothing; the text is trimmed before it is
         // encoded.

@@ -55,7 +55,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         // Bytes and session are captured before the background run, so the optimizer works on the
         // document as it stood when the dialog closed, even if the tab changes meanwhile.
         var bytes = tab.Session.Bytes;
-        var sec = tab.Session;
+        var session = tab.Session;
         try
         {
             var (result, rep) = await _w.Busy(L.T("optimize.busy"),
@@ -65,9 +65,9 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
             // options. With no pending change, an encrypted document is re-encrypted with its
             // current settings unless ProtectionNeedsPasswords is set, in which case the optimizer
             // output is written as is.
-            var final = sec.Security.Changed
-                ? sec.Security.NewOptions is null ? result : RalroVia.Core.Engine.PdfSecurity.Encrypt(result, sec.Security.NewOptions)
-                : sec.Security.Encrypted && !sec.ProtectionNeedsPasswords ? ReEncrypt(sec, result) : result;
+            var final = session.Security.Changed
+                ? session.Security.NewOptions is null ? result : RalroVia.Core.Engine.PdfSecurity.Encrypt(result, session.Security.NewOptions)
+                : session.Security.Encrypted && !session.ProtectionNeedsPasswords ? ReEncrypt(session, result) : result;
             await File.WriteAllBytesAsync(path, final);
             await Dialogs.Message(L.T("cmd.file.saveoptimized"),
                 L.F("optimize.report", Size(rep.Before), Size(final.Length), Math.Round(rep.Saved * 100),

@@ -136,15 +136,15 @@ namespace RalroVia.App.Commands
         v.B("restrict") && v.S("owner").Length == 0 ? L.T("sec.err.ownerempty") :
         v.B("restrict") && v.S("owner") != v.S("owner2") ? L.T("sec.err.ownermatch") :
         v.B("restrict") && v.B("useropen") && v.S("owner") == v.S("user") ? L.T("sec.err.same") : null;
-      var v2 = await dlg.ShowAsync();
-      if (v2 == null) return;
-      var changes = v2.S("changes");
-      var print = v2.S("print");
-      var restrict = v2.B("restrict");
-      var openPwd = v2.B("useropen") ? v2.S("user") : "";
+      var values = await dlg.ShowAsync();
+      if (values == null) return;
+      var changes = values.S("changes");
+      var print = values.S("print");
+      var restrict = values.B("restrict");
+      var openPwd = values.B("useropen") ? values.S("user") : "";
       // Sin contraseña de propietario, los permisos quedan FIJADOS a una clave
       // aleatoria descartada: abrir con la clave vacía no sirve para levantarlos.
-      var ownerPwd = restrict ? v2.S("owner") : Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
+      var ownerPwd = restrict ? values.S("owner") : Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
       // The "changes" choices nest: "forms" grants form filling, "comments" adds annotations on
       // top of forms, and "all" adds content edits and page assembly. "assemble" grants page
       // assembly alone. When restrict is off, every flag is true whatever the choices say.
@@ -152,26 +152,26 @@ namespace RalroVia.App.Commands
         Print: !restrict || print != "none",
         PrintHighRes: !restrict || print == "high",
         ModifyContent: !restrict || changes == "all",
-        ExtractText: !restrict || v2.B("copy"),
+        ExtractText: !restrict || values.B("copy"),
         ModifyAnnotations: !restrict || changes == "comments" || changes == "all",
         FillForms: !restrict || changes == "forms" || changes == "comments" || changes == "all",
         Assemble: !restrict || changes == "assemble" || changes == "all",
-        ExtractForAccessibility: !restrict || v2.B("access"));
+        ExtractForAccessibility: !restrict || values.B("access"));
       // Nothing is written to the file here. The options are only staged on the session and
       // applied when the document is saved.
       tab.Session.Security.Changed = true;
       tab.Session.Security.NewOptions = opts;
       tab.Session.MarkDirty(); tab.UpdateHeader();
-      if (v2.S("policyname").Trim().Length > 0)
+      if (values.S("policyname").Trim().Length > 0)
       {
-        var name = v2.S("policyname").Trim();
+        var name = values.S("policyname").Trim();
         // Saving a policy under an existing name replaces the earlier one. Passwords are never
         // stored in a policy, only whether an open password was required.
         Settings.Current.SecurityPolicies.RemoveAll(x => x.Name == name);
         Settings.Current.SecurityPolicies.Add(new SecurityPolicy
         {
-          Name = name, OpenPassword = v2.B("useropen"), Restrict = restrict, Print = print,
-          Changes = changes, Copy = v2.B("copy"), Accessibility = v2.B("access")
+          Name = name, OpenPassword = values.B("useropen"), Restrict = restrict, Print = print,
+          Changes = changes, Copy = values.B("copy"), Accessibility = values.B("access")
         });
         Settings.Save();
       }

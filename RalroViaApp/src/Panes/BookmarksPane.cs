@@ -128,10 +128,10 @@ public sealed class BookmarksPane : IPane
     {
         // Modifier state is read from the keyboard source because KeyRoutedEventArgs does not
         // carry Alt or Ctrl.
-        static Windows.UI.Core.CoreVirtualKeyStates k(Windows.System.VirtualKey v) =>
+        static Windows.UI.Core.CoreVirtualKeyStates KeyState(Windows.System.VirtualKey v) =>
             Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(v);
-        bool alt = k(Windows.System.VirtualKey.Menu).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-        bool ctrl = k(Windows.System.VirtualKey.Control).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+        bool alt = KeyState(Windows.System.VirtualKey.Menu).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+        bool ctrl = KeyState(Windows.System.VirtualKey.Control).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
         switch (e.Key)
         {
             case Windows.System.VirtualKey.Enter or Windows.System.VirtualKey.Space:

@@ -216,7 +216,7 @@ public static partial class Validation
             int? pay = doc.PaymentDaysInt();
             // The discount has to be earned before the bill is due.
             bool ok = pct is > 0 and < 100 && days is { } d
-                && (pay is not { } p2 || d <= p2);
+                && (pay is not { } payDays || d <= payDays);
             if (!ok)
                 p.Add(new Problem(ProblemCode.Skonto));
         }

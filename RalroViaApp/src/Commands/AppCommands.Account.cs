@@ -12,7 +12,7 @@ using RalroVia.Core.Pdfium;
 
 namespace RalroVia.App.Commands;
 
-/// <summary>Annotation editing view: commands, selection, eraser, properties panel.</summary>
+/// <summary>Comment styles, the account, the company block and signature, and the inbox.</summary>
 public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHost, IObjectHost
 {
     private async Task StylesDialog()

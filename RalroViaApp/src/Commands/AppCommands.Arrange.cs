@@ -16,7 +16,7 @@ using PdfLow = RalroVia.Core.Engine.PdfLow;
 
 namespace RalroVia.App.Commands;
 
-/// <summary>Registers every command the application offers: the menus, the tool-bar, the context menus and the command line all go through those ids.</summary>
+/// <summary>The remaining menu ids, comment style wiring, arrangement and output names.</summary>
 public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHost, IObjectHost
 {
     /// <summary>

@@ -23,7 +23,7 @@ using Windows.System;
 
 namespace RalroVia.App.Commands;
 
-/// <summary>All tools, menus and shortcuts with their availability guards.</summary>
+/// <summary>Form data export, the format commands, styles and alignment.</summary>
 public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHost, IObjectHost
 {
     private async Task PopulateFromRows(DocTab tab, List<Dictionary<string, string>> rows)

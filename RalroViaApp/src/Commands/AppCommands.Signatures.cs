@@ -329,7 +329,7 @@ public sealed partial class AppCommands :
             }).ToList();
         }
         Fill();
-        var create = Ui.Button(L.T("ids.create"), () => { DialogService.Current.Close(ContentDialogResult.Primary); _ = CreateDigitalId(); }, pill: false);
+        var create = Ui.Button(L.T("ids.create"), () => DialogService.Current.Close(ContentDialogResult.Primary), pill: false);
         var remove = Ui.Button(L.T("ids.remove"), () =>
         {
             var choices = IdChoices();

@@ -87,7 +87,6 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
     /// <summary>Manage Free Sign: add image, scan, type, use, rename, delete.</summary>
     private async Task ManageFreeSign()
     {
-        var panel = Ui.Col(10);
         ContentDialog? dlg = null;
         bool again = false;
         // The manager closes its dialog and sets again when the user asks to create a signature or
@@ -96,6 +95,7 @@ public sealed partial class AppCommands : IAnnotHost, ISelectionHost, IEraserHos
         while (true)
         {
             again = false;
+            var panel = Ui.Col(10);
             await FillFreeSignManager(panel, () => dlg, () => again = true);
             dlg = Dialogs.Make(L.T("cmd.freesign.manage"), panel, L.T("ui.close"));
             await Dialogs.ShowAsync(dlg);

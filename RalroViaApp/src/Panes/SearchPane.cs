@@ -118,6 +118,8 @@ public sealed class SearchPane : IPane
                             list.Add((b.PageIndex, b.Title, Array.Empty<RectD>(), L.T("pane.bookmarks")));
                     return list;
                 }, token: cts.Token);
+                // A newer run has cleared the lists and owns them now, so this run's hits are dropped.
+                if (_cts != cts) return;
                 if (hits.Count > 0)
                 {
                     _results.Items.Add(new ListViewItem

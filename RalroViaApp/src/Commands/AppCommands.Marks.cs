@@ -330,9 +330,9 @@ public sealed partial class AppCommands
                 // takes 1–12 and the second file starts at 13.
                 next += pageCount;
                 byte[] stamped = PageMarks.AddHeaderFooter(bytes, Enumerable.Range(0, pageCount).ToList(), o, file, true);
-                // Each file's output name follows the output pattern, or with renaming on is its first
-                // Bates number, so files with the same stem in different source folders can
-                // overwrite each other in the target folder.
+                // Each file's output name follows the output pattern, so files with the same stem
+                // in different source folders can overwrite each other in the target folder; with
+                // renaming on, the name is the file's first Bates number instead.
                 string output = Path.Combine(folder, values.B("rename")
                     ? Macros.FileName(o.BatesToken, new MacroContext { Bates = o.BatesStart, BatesDigits = o.BatesDigits, BatesPrefix = o.BatesPrefix }) + ".pdf"
                     : ValuesStem(values, "out", file));
